@@ -1,0 +1,7 @@
+namespace Melretro.SQLsafe.Shared
+{
+	/// <summary>
+	/// Parameterless callback type with no return value.
+	/// </summary>
+	public delegate void Method();
+}
