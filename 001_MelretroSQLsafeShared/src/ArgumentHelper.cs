@@ -162,7 +162,7 @@ namespace Melretro.SQLsafe.Shared
 			return comparer.Equals (x, y);
 		}
 
-		public static bool AnyMatch (string match, params string[] tests)
+		public static bool AnyMatch (this string match, params string[] tests)
 		{
 			return AnyMatch (match, false, tests);
 		}

@@ -70,7 +70,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
             : this(switchChar, caseSensitive, arguments, parsers)
         {
         }
-        public CommandLineParser(char switchChar, bool caseSensitive, CommandLineArgumentToken[] arguments, IEnumerable<CommandLineParser> parsers)
+        public CommandLineParser(char switchChar, bool caseSensitive, CommandLineArgumentToken[] arguments, params CommandLineParser[] parsers)
             : this(switchChar, caseSensitive, arguments)
         {
             if(parsers != null)

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
-using Melretro.SQLsafe.Shared.Service.Backup.TapeFormatStructures;
+using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO
 {

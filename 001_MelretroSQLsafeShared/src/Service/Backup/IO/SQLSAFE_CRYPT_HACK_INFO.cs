@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.TapeFormatStructures;
+using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO
 {

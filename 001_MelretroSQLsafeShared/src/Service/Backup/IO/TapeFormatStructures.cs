@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO {
 
-	public sealed class TapeFormatStructures {
+	namespace TapeFormatStructures {
 		[Serializable]
 		public struct MTF_TAPE_ADDRESS {
 			public const int Length = 4;
