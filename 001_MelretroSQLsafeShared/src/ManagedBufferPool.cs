@@ -190,7 +190,7 @@ namespace Melretro.SQLsafe.Shared
                         prevBlock.NextBlock = null;
                     this.head = currentHead;
                     var finalSize = this.TotalBytes;
-                    ManagedBufferPool.Logger.DebugFormat("Trimmed Managed Buffer Pool.  Size reduced from {0:#,0} bytes to {1:#,0} bytes.", initialSize, finalSize);
+                    Logger.DebugFormat("Trimmed Managed Buffer Pool.  Size reduced from {0:#,0} bytes to {1:#,0} bytes.", initialSize, finalSize);
                 }
             }
         }

@@ -111,7 +111,7 @@ namespace Melretro.SQLsafe.Shared
                                                                                     if (moreRequests)
                                                                                     {
                                                                                         this.workerAction(state);
-                                                                                        ReentrantWorker<TState>.Logger.DebugFormat("Not doing again for {0} seconds...", this.seperation.TotalSeconds);
+                                                                                        Logger.DebugFormat("Not doing again for {0} seconds...", this.seperation.TotalSeconds);
                                                                                         Thread.Sleep(this.seperation);
                                                                                     }
                                                                                 }
@@ -121,7 +121,7 @@ namespace Melretro.SQLsafe.Shared
                                                                                     // thread keeps serving. If the first run throws, the
                                                                                     // second run and the pause are skipped, and pending
                                                                                     // requests are picked up by the loop.
-                                                                                    ReentrantWorker<TState>.Logger.DebugFormat("Exception caught while executing {0}.  Message: {1}",
+                                                                                    Logger.DebugFormat("Exception caught while executing {0}.  Message: {1}",
                                                                                                                                this.workerAction.Method.Name,
                                                                                                                                ArgumentHelper.GetAllExceptionMessages(ex));
                                                                                 }
@@ -190,7 +190,7 @@ namespace Melretro.SQLsafe.Shared
                         }
                     }
 
-                    ReentrantWorker<TState>.Logger.DebugFormat(DebugFlag.ServiceLevel2, "Exited worker thread \"{0}.\"", this.worker.Value.Name);
+                    Logger.DebugFormat(DebugFlag.ServiceLevel2, "Exited worker thread \"{0}.\"", this.worker.Value.Name);
                     // A second Dispose finds no thread and does nothing.
                     this.worker.Value = null;
                 }

@@ -131,6 +131,32 @@ namespace Melretro.SQLsafe.Shared
 			// same thread.
 			return Monitor.TryEnter( syncRoot );
 		}
+		/// <summary>
+		/// Obtains exclusive lock over this instance until the returned object is disposed.
+		/// </summary>
+		/// <returns>The object that releases the lock when disposed.</returns>
+		public IDisposable Lock()
+		{
+			Monitor.Enter( syncRoot );
+			return new Locker( syncRoot );
+		}
+
+		private sealed class Locker : IDisposable
+		{
+			private object syncRoot;
+
+			public Locker( object syncRoot )
+			{
+				this.syncRoot = syncRoot;
+			}
+
+			public void Dispose()
+			{
+				object root = Interlocked.Exchange( ref syncRoot, null );
+				if ( root != null )
+					Monitor.Exit( root );
+			}
+		}
 
 		public override string ToString()
 		{

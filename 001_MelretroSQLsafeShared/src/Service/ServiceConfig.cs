@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using Melretro.SQLsafe.Shared.Server;
-using Melretro.SQLsafe.Shared.Core;
 namespace Melretro.SQLsafe.Shared.Service
 {
     /// <summary>

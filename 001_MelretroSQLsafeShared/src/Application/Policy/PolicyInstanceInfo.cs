@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Melretro.SQLsafe.Shared.Events;
 
 namespace Melretro.SQLsafe.Shared.Application.Policy
 {

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
-using log4net;
 
 #endregion
 

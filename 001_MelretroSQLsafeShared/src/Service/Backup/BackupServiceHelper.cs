@@ -6,8 +6,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
 using System.Security.Principal;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Microsoft.SqlServer.Management.Common;
-using Microsoft.SqlServer.Management.Smo;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {

@@ -12,7 +12,6 @@ using Amazon.S3;
 using Amazon.S3.Transfer;
 using Melretro.SQLsafe.Shared.Enums;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.IO.Common;
 using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;

@@ -6,9 +6,6 @@ using System.Text;
 using System.Threading;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service;
-using Melretro.SQLsafe.Shared.Properties;
-using Melretro.SQLsafe.Shared.Service.Backup.OLRSupport;
-using Microsoft.SqlServer.Management.Common;
 using Melretro.SQLsafe.Shared.Enums;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Melretro.SQLsafe.Shared.Encryption;
-using Melretro.SQLsafe.Shared.Notification;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.Shared.Service.Management

@@ -1,6 +1,5 @@
 using System;
 
-using Bamboo.Prevalence;
 
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management.Licensing;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Melretro.SQLsafe.Shared.Backup;
 
 namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
 {
