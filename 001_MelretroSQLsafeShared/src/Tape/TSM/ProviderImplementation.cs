@@ -643,7 +643,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             // The filespace values are fixed constants, so every backup goes into the same
             // filespace.
             var filespaceData = new RegFSData();
-            this.FillFileSpaceData(ref filespaceData);
+            FillFileSpaceData(ref filespaceData);
             // Register filespace.
             if (!IsFilespaceRegistered)
             {

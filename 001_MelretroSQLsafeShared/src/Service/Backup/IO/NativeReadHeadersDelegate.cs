@@ -3,8 +3,8 @@ using System.IO;
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO
 {
     /// <summary>
-    /// archive is ref, so the callee may replace the caller's header.
+    /// Reads both headers of a native backup; the callee sets both.
     /// </summary>
     public delegate void NativeReadHeadersDelegate(Stream stream, int backupsetIndex,
-                                                   ref BackupArchiveHeader archive, out BackupSetHeader backupSet);
+                                                   out BackupArchiveHeader archive, out BackupSetHeader backupSet);
 }
