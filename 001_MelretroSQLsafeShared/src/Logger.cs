@@ -161,6 +161,12 @@ namespace Melretro.SQLsafe.Shared
                 Write("DEBUG", message, null);
         }
 
+        public static void Debug(DebugFlag flag, object message, Exception exception)
+        {
+            if (IsEnabled(flag))
+                Write("DEBUG", message, exception);
+        }
+
         public static void DebugFormat(string format, params object[] args)
         {
             if (IsDebug)

@@ -19,6 +19,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         //
         // Summary:
         //     Standby. For more information see the SQLsafe User Manual.
-        Standby
+        Standby,
+        //
+        // Summary:
+        //     No recovery mode given.
+        None
     }
 }

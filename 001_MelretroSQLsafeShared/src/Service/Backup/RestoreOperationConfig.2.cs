@@ -39,7 +39,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         string blobTempPath;
 
         private ObjectRestoreOperationConfig()
-            : base(OperationType.ObjectLevelRestore, null, 1)
+            : base(OperationType.ObjectLevelRecovery, null, 1)
         { }
 
         public override string GetScript()

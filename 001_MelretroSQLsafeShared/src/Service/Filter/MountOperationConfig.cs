@@ -284,7 +284,7 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 				{
 					withClause.Append(", SKIP");
 				}
-				if (this.mediaSets[i].BackupType == BackupType.Database && restoreConfig.RestoreReplace)
+				if (this.mediaSets[i].BackupType == BackupType.Full && restoreConfig.RestoreReplace)
 				{
 					withClause.Append(", REPLACE");
 				}
@@ -333,7 +333,7 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 						}
 					}
 				}
-				if (this.mediaSets[i].BackupType == BackupType.Database && restoreConfig.BackupType != BackupType.File && restoreConfig.RecoveryMode == RecoveryMode.Standby)
+				if (this.mediaSets[i].BackupType == BackupType.Full && restoreConfig.BackupType != BackupType.File && restoreConfig.RecoveryMode == RecoveryMode.Standby)
 				{
 					withClause.Append(", STANDBY = ");
 					withClause.Append("N'");

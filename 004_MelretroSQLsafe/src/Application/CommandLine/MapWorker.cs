@@ -77,7 +77,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 Exception ex;
                 // The access test runs only when prompting is allowed; with the no-prompt option
                 // it is skipped and failures surface from map generation.
-                if (prompt && CliHelper.TestDiskFileAccess(agent, config, false, OperationType.RESTORE, out ex) == false)
+                if (prompt && CliHelper.TestDiskFileAccess(agent, config, false, OperationType.Restore, out ex) == false)
                 {
                     ReportError(null, config, false, ex.Message);
                     return CliResult.Error;

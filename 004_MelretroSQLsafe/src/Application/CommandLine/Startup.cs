@@ -37,7 +37,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
                 // Debug logging is off, with 6 and 33554432 bytes (32 MiB) as the remaining limits
                 // passed to the logger.
-                Logger.SetDebugMode(DebugFlag.None, 6, (ByteSize)33554432L);
+                Logger.SetDebugMode(DebugFlag.Disabled, 6, (ByteSize)33554432L);
 
                 // The no-banner switch is checked on the raw arguments, before args files are
                 // expanded, so a no-banner option inside an args file has no effect on the banner.

@@ -176,7 +176,7 @@ namespace Console.Dialogs
 
 		private void workerQuery_DoWork(object sender, DoWorkEventArgs e)
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "workerQuery_DoWork");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "workerQuery_DoWork");
 
 			try
 			{
@@ -218,7 +218,7 @@ namespace Console.Dialogs
 					_threads = new List<Thread>(targetCount);
 					_threads.Clear();
 					ManualResetEvent[] doneEvents = new ManualResetEvent[targetCount];
-					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.All, "Creating {0} threads to process {1} queries", targetCount, targets.Count);
+					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.Everything, "Creating {0} threads to process {1} queries", targetCount, targets.Count);
 					for (int i = 0; i < targetCount; ++i)
 					{
 						Thread thisThread = new Thread(QueryThread);
@@ -229,7 +229,7 @@ namespace Console.Dialogs
 						thisThread.Start(doneEvents[i]);
 					}
 
-					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.All, "Waiting for all threads to complete");
+					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.Everything, "Waiting for all threads to complete");
 					// Blocks this worker thread until every query thread has signalled. Each
 					// thread sets its event in a finally block, so a thread that throws still
 					// releases this wait.
@@ -246,7 +246,7 @@ namespace Console.Dialogs
 
 		private void QueryThread(object parm)
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "QueryThread()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "QueryThread()");
 
 			ManualResetEvent signal = (ManualResetEvent)parm;
 			try
@@ -293,7 +293,7 @@ namespace Console.Dialogs
 
 		private bool ProcessQueuedItem()
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "ProcessQueuedItem()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "ProcessQueuedItem()");
 
 			// Once cancel is set, threads take no more targets. Targets still queued keep Complete
 			// false and are marked cancelled in workerQuery_RunWorkerCompleted.
@@ -474,7 +474,7 @@ namespace Console.Dialogs
 				return;
 			}
 
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "workerQuery_RunWorkerCompleted()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "workerQuery_RunWorkerCompleted()");
 			timerRunning.Stop();
 			itemAnimated.Animate = false;
 			itemAnimated.Image = Resources.check;

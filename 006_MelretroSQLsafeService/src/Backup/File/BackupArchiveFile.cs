@@ -22,7 +22,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
         /// Defaults to disk until a restore open records the configured storage type.
         /// DeleteBackupArchiveFiles reads this per archive.
         /// </summary>
-        private StorageDevice storageType = StorageDevice.File;
+        private StorageDevice storageType = StorageDevice.Disk;
         private readonly string filename;
         private BackupArchiveStream baseStream;
         private bool newBackupArchive;
@@ -225,7 +225,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                 backupArchive.Stream.Close();
                             // Only disk files are deleted; archives on other storage types are
                             // closed but kept.
-                            if (backupArchive.storageType == StorageDevice.File)
+                            if (backupArchive.storageType == StorageDevice.Disk)
                                 System.IO.File.Delete(backupArchive.Filename);
                         }
                         else if (backupArchive.Stream != null)
@@ -476,7 +476,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     // If the storage check below throws, the finally block receives an array of
                     // nulls, which CloseBackupArchives skips.
                     backupArchives = new BackupArchiveFile[restoreOperationConfig.StripedBackupFiles.Count + 1];
-                    if (restoreOperationConfig.StorageType != StorageDevice.File)
+                    if (restoreOperationConfig.StorageType != StorageDevice.Disk)
                         throw new SQLsafeException("Striped backup archive files cannot be specified for a non-disk storage device.");
                     backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.MasterStripeFile, restoreOperationConfig.BackupSetIndex);
                     for (int i = 1; i < restoreOperationConfig.StripedBackupFiles.Count + 1; i++)
@@ -819,7 +819,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             storageType = parentOperation.Config.OperationConfig.StorageType;
             // Every non-disk storage type, not only tape, goes through the tape path, which gets
             // its metadata from the storage provider.
-            if (storageType != StorageDevice.File)
+            if (storageType != StorageDevice.Disk)
             {
                 OpenForRestoreFromTape(parentOperation);
             }

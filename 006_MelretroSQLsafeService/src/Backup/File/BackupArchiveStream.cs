@@ -321,7 +321,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             this.SwitchGuard();
             // Flush on file storage does not flush the active stream; it only collects retry
             // messages from the overlapped handler.
-            if (this.operationConfig.StorageType != StorageDevice.File)
+            if (this.operationConfig.StorageType != StorageDevice.Disk)
                 this.activeStream.Flush();
 
             if(ioHandler != null)
@@ -757,7 +757,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                 // write the backup set info if available
                                 BackupArchiveScribe.WriteBackupSetHeader(
                                     this.baseStream,
-                                    operationConfig.StorageType == StorageDevice.File,
+                                    operationConfig.StorageType == StorageDevice.Disk,
                                     this.archiveFile.BackupSetHeader,
                                     extendedBackupSetHeaderData,
                                     this.metadataInfoLocations);

@@ -178,7 +178,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
             // operations.
             if (!((config is BackupOperationConfig) && ((BackupOperationConfig)config).BackupLogTruncateOnly))
             {
-                if (config.StorageType == StorageDevice.File)
+                if (config.StorageType == StorageDevice.Disk)
                 {
                     if (string.IsNullOrEmpty(config.BackupFilename))
                         throw new SQLsafeException(string.Format("{0} cannot be null or empty.", "BackupFilename"));
@@ -348,7 +348,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                 restoreConfig.KeepReplication = false;
             }
 
-            if (restoreConfig.StorageType == StorageDevice.File)
+            if (restoreConfig.StorageType == StorageDevice.Disk)
             {
                 if (restoreConfig.BackupFilename == null || restoreConfig.BackupFilename.Length == 0)
                 {

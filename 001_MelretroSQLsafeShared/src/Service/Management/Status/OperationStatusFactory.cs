@@ -54,7 +54,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                 case OperationStatusType.Progress2:
                     // Progress and Progress2 differ only in their status code.
                     ProgressOperationStatus progressStatus = new ProgressOperationStatus(engineConfig.ServiceConfig.ProgressStatusInterval);
-                    progressStatus.StatusCode = statusType == OperationStatusType.Progress2 ? OperationStatusCode.Progress2Ok : OperationStatusCode.ProgressOk;
+                    progressStatus.StatusCode = statusType == OperationStatusType.Progress2 ? OperationStatusCode.Processing2 : OperationStatusCode.Processing;
                     progressStatus.OperationGuid = engineConfig.OperationGuid;
                     // Unlike the other branches, this one does not need OperationConfig to be set.
                     progressStatus.RecoveryMode = engineConfig.OperationConfig != null ? engineConfig.OperationConfig.RecoveryMode : RecoveryMode.None;
@@ -83,7 +83,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                         {
                             endStatus.MirroredBackupFiles.AddRange(backupConfig.MirrorBackupFiles);
 
-                            if (opConfig.StorageType == StorageDevice.File ||
+                            if (opConfig.StorageType == StorageDevice.Disk ||
                                 opConfig.StorageType == StorageDevice.Cloud ||
                                 opConfig.StorageType == StorageDevice.Azure)
                             {
@@ -182,7 +182,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
             }
             else
             {
-                if (opConfig.StorageType == StorageDevice.File ||
+                if (opConfig.StorageType == StorageDevice.Disk ||
                     opConfig.StorageType == StorageDevice.Cloud ||
                     opConfig.StorageType == StorageDevice.Azure)
                 {

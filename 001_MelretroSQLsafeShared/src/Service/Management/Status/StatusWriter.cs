@@ -335,7 +335,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                 queryTimeout,
                 "ms_UpdateActionProgress",
                 SqlServerHelper.NewParameter("@action_guid", SqlDbType.UniqueIdentifier, status.OperationGuid),
-                SqlServerHelper.NewParameter("@action_status", SqlDbType.TinyInt, (status.OperationType == OperationType.VirtualDatabase ? (status.RecoveryMode == RecoveryMode.Standby ? (status.StatusCode = OperationStatusCode.InProgress) : status.StatusCode) : status.StatusCode)),
+                SqlServerHelper.NewParameter("@action_status", SqlDbType.TinyInt, (status.OperationType == OperationType.VirtualDatabase ? (status.RecoveryMode == RecoveryMode.Standby ? (status.StatusCode = OperationStatusCode.Processing) : status.StatusCode) : status.StatusCode)),
                 SqlServerHelper.NewParameter("@uncompressed_kb", SqlDbType.BigInt, status.UncompressedKB),
                 SqlServerHelper.NewParameter("@compressed_kb", SqlDbType.BigInt, status.CompressedKB),
                 SqlServerHelper.NewParameter("@uncompressed_percentage", SqlDbType.SmallInt, status.UncompressedPercentage)
