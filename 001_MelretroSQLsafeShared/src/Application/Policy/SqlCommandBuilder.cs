@@ -60,7 +60,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
             if(param == Guid.Empty && direction == ParameterDirection.Input)
                 return null;
 
-            return AddParam(param, paramName, DbType.Boolean, direction);
+            return AddParam(param, paramName, DbType.Guid, direction);
         }
 
         public SqlParameter AddParam(Boolean param, string paramName) {
