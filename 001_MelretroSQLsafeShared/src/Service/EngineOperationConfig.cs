@@ -33,7 +33,6 @@ namespace Melretro.SQLsafe.Shared.Service
         private bool skipBackupOperation;
         private bool isDependentOperation;
         private bool useFilter;
-        private bool isNativeOperation;
         private bool multipleVirtualDevicesSingleBackupArchive;
         private int numberOfWorkerThreads;
         private int numberOfVirtualDevices;
@@ -261,16 +260,6 @@ namespace Melretro.SQLsafe.Shared.Service
         {
             get { return useFilter; }
             set { useFilter = value; }
-        }
-
-        /// <summary>
-        /// Gets or sets whether the backup set being restored was written by SQL Server's own
-        /// backup rather than by SQL safe.
-        /// </summary>
-        public bool IsNativeOperation
-        {
-            get { return isNativeOperation; }
-            set { isNativeOperation = value; }
         }
 
         public bool MultipleVirtualDevicesSingleBackupArchive
