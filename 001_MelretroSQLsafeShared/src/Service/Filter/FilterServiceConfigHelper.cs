@@ -20,11 +20,11 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 
 		/// <summary>
 		/// Enables (start on demand) or disables an installed service or driver, through its Start
-		/// value under the services key of the registry.
+		/// value under the services key of the registry. A service that is not installed has no
+		/// such value and is left for the service controller to report.
 		/// </summary>
 		/// <param name="serviceName">Name of the service or driver.</param>
 		/// <param name="enable"><c>true</c> to enable it; <c>false</c> to disable it.</param>
-		/// <exception cref="InvalidOperationException">The service is not installed.</exception>
 		public static void ChangeStartType(string serviceName, bool enable)
 		{
 			ArgumentHelper.AssertNotNullOrEmpty(serviceName, "serviceName");
@@ -33,7 +33,8 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 			{
 				if (key == null)
 				{
-					throw new InvalidOperationException(String.Format("Service {0} is not installed.", serviceName));
+					Logger.DebugFormat("Service {0} is not installed; its start type is not changed.", serviceName);
+					return;
 				}
 
 				key.SetValue("Start", enable ? StartDemand : StartDisabled, RegistryValueKind.DWord);
