@@ -41,6 +41,10 @@ namespace Melretro.SQLsafe.Shared {
 		Undocumented28 = 1 << 27,
 		Undocumented29 = 1 << 28,
 		Undocumented30 = 1 << 29,
-		CleanlyShutdown = 1 << 30
+		CleanlyShutdown = 1 << 30,
+		/// <summary>
+		/// Set when the status could not be read; no other bit is set with it.
+		/// </summary>
+		DATABASE_UNKNOWN = 1 << 31
 	}
 }

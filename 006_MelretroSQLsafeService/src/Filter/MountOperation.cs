@@ -243,7 +243,7 @@ namespace Melretro.SQLsafe.Service.Filter
 							#region Send first status (size metrics)
 
 							ProgressOperationStatus status = new ProgressOperationStatus(engineConfig.ServiceConfig.ProgressStatusInterval);
-							status.StatusCode = OperationStatusCode.Running;
+							status.StatusCode = OperationStatusCode.Processing;
 							status.OperationGuid = operationConfig.RestoreOperationGuid;
 							status.UncompressedKB = status.CompressedKB = restoredSizeKB;
 							ReceiveStatus(status, true);
@@ -307,7 +307,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				lock (this.syncRoot)
 				{
-					if (operationConfig.StatusCode.Value == OperationStatusCode.NA)
+					if (operationConfig.StatusCode.Value == OperationStatusCode.None)
 					{
 						this.MarkOperationStart();
 
@@ -369,13 +369,13 @@ namespace Melretro.SQLsafe.Service.Filter
 		{
 			lock (this.syncRoot)
 			{
-				if (operationConfig.StatusCode.Value == OperationStatusCode.NA)
+				if (operationConfig.StatusCode.Value == OperationStatusCode.None)
 				{
 					Cancel();
                     Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
 					if (!this.stoppedEvent.WaitOne(30000)) throw new SQLsafeException("A timeout occured while waiting for hydration to stop.");
 				}
-				else if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+				else if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 				{
 					this.shutdown = true;
 
@@ -420,11 +420,11 @@ namespace Melretro.SQLsafe.Service.Filter
 					{
 						this.MarkOperationEnd(OperationStatusCode.Cancelled);
 
-						if (currentStatus == OperationStatusCode.NA && activeRestoreCommand != null)
+						if (currentStatus == OperationStatusCode.None && activeRestoreCommand != null)
 						{
 							activeRestoreCommand.Cancel();
 						}
-						else if (currentStatus == OperationStatusCode.Running)
+						else if (currentStatus == OperationStatusCode.Processing)
 						{
 							SqlServerConnectionInfo conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
 
@@ -449,7 +449,7 @@ namespace Melretro.SQLsafe.Service.Filter
                 Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
 				if (!this.stoppedEvent.WaitOne(30000)) 
 				{
-					if (currentStatus == OperationStatusCode.Running)
+					if (currentStatus == OperationStatusCode.Processing)
 					{
 						KillXBladeThread();
 					}
@@ -691,9 +691,9 @@ namespace Melretro.SQLsafe.Service.Filter
 
 							lock (this.operationConfig.StatusCode.SyncRoot)
 							{
-								operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+								operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 								operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
-								operationConfig.XBResult.Value = XBResults.OK;
+								operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 							}
 
 							this.SendEndStatus();
@@ -797,9 +797,9 @@ namespace Melretro.SQLsafe.Service.Filter
 					{
 						// Being cancelled would be StatusCode.Cancelled, which would end 
 						//   the loop
-						if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+						if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 						{
-							XBResults xbcRes = XBResults.OK;
+							XBResults xbcRes = XBResults.XBLADE_SUCCESSFUL;
 
 							// The task may complete OK or in Error
 							if (XBWrapper.OnlineProcessingDone(xbKeyName, out xbcRes))
@@ -814,7 +814,7 @@ namespace Melretro.SQLsafe.Service.Filter
 									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Succeeded;
 
 								this.MarkOperationEnd(operationConfig.DatabaseWasDeleted ?
-									OperationStatusCode.Cancelled : OperationStatusCode.Succeeded);
+									OperationStatusCode.Cancelled : OperationStatusCode.Success);
 
 								this.SendEndStatus();
 
@@ -833,9 +833,9 @@ namespace Melretro.SQLsafe.Service.Filter
 
 									lock (this.operationConfig.StatusCode.SyncRoot)
 									{
-										operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+										operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
-										operationConfig.XBResult.Value = XBResults.OK;
+										operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 									}
 
 									this.SendEndStatus();
@@ -859,7 +859,7 @@ namespace Melretro.SQLsafe.Service.Filter
 									
 									lock (this.operationConfig.StatusCode.SyncRoot)
 									{
-										operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+										operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 
 										// Keep track of the latest InstantRestore state for visibility in the Virtual Databases grid
 										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
@@ -1062,7 +1062,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				operation.error = e;
 				operation.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.XBFailure;
-				operation.MarkOperationEnd(OperationStatusCode.Failed);
+				operation.MarkOperationEnd(OperationStatusCode.Error);
 			}
 
 			operation.SendEndStatus();
@@ -1098,7 +1098,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				this.error = e;
 				operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
-				MarkOperationEnd(OperationStatusCode.Failed);
+				MarkOperationEnd(OperationStatusCode.Error);
 
 				this.SendEndStatus();
 
@@ -1206,7 +1206,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				if (operationConfig.SentStartStatus)
 				{
-					if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+					if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 					{
 						Guid operationGuid = OperationGuid;
 
@@ -1215,7 +1215,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 						ProgressOperationStatus status = new ProgressOperationStatus(progressInterval);
 
-						status.StatusCode = OperationStatusCode.Running;
+						status.StatusCode = OperationStatusCode.Processing;
 						status.OperationGuid = operationGuid;
 						ReceiveStatus(status, true);
 					}
@@ -1278,7 +1278,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						//   error status (FAILED or CANCELLED).
 						if (this.xbKeyName != null)
 						{
-							XBWrapper.Remove(this.xbKeyName, StatusCode == OperationStatusCode.Failed || StatusCode == OperationStatusCode.Cancelled);
+							XBWrapper.Remove(this.xbKeyName, StatusCode == OperationStatusCode.Error || StatusCode == OperationStatusCode.Cancelled);
 						}
 					}
 				}
@@ -1310,7 +1310,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					operationConfig.StartTime = DateTime.Now;
 				}
 
-				operationConfig.StatusCode.SyncValue = OperationStatusCode.Running;
+				operationConfig.StatusCode.SyncValue = OperationStatusCode.Processing;
 			}
 		}
 
@@ -1374,20 +1374,20 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			switch (endStatus.StatusCode)
 			{
-				case OperationStatusCode.Running:
+				case OperationStatusCode.Processing:
 					vdbStatusText = "RUNNING";
 					break;
-				case OperationStatusCode.Succeeded:
-				case OperationStatusCode.SucceededWithWarnings:
+				case OperationStatusCode.Success:
+				case OperationStatusCode.SuccessWithWarning:
 					vdbStatusText = "SUCCEEDED";
 					break;
-				case OperationStatusCode.Failed:
+				case OperationStatusCode.Error:
 					vdbStatusText = "FAILED";
 					break;
 				case OperationStatusCode.Cancelled:
 					vdbStatusText = "CANCELLED";
 					break;
-				case OperationStatusCode.HaltedServiceShutdown:
+				case OperationStatusCode.Halted:
 					vdbStatusText = "HALTED";
 					break;
 				default:
@@ -1399,7 +1399,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			// The end status of the mount is only reported once the Start message 
 			//   was sent and the operation is no longer running.
-			if (operationConfig.SentStartStatus && endStatus.StatusCode != OperationStatusCode.Running)
+			if (operationConfig.SentStartStatus && endStatus.StatusCode != OperationStatusCode.Processing)
 			{
 				endStatus.OperationGuid = operationConfig.OperationGuid;
 				endStatus.OperationType = OperationType.InstantRestore;
@@ -1407,7 +1407,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 				switch (endStatus.StatusCode)
 				{
-					case OperationStatusCode.Failed:
+					case OperationStatusCode.Error:
 						endStatus.ResultText = "An error occured mounting the DB";
 						break;
 					case OperationStatusCode.Cancelled:
@@ -1427,7 +1427,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
             endStatus.ResultText = GetVirtualDatabaseMountResultText();
 
-			if (endStatus.StatusCode == OperationStatusCode.Running)
+			if (endStatus.StatusCode == OperationStatusCode.Processing)
 			{
 				endStatus.StatusCode = OperationStatusCode.SucceededOnline;
 			}
@@ -1447,9 +1447,9 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
                 switch (operationConfig.StatusCode.Value)
                 {
-				    case OperationStatusCode.Running:
-				    case OperationStatusCode.Succeeded:
-				    case OperationStatusCode.SucceededWithWarnings:
+				    case OperationStatusCode.Processing:
+				    case OperationStatusCode.Success:
+				    case OperationStatusCode.SuccessWithWarning:
                     { // Block declaration to eliminate a compiler warning
 
                         if (endTime > DateTime.MinValue)
@@ -1492,7 +1492,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
                         break;
                     }
-				    case OperationStatusCode.Failed:
+				    case OperationStatusCode.Error:
 					    sw.WriteLine("An error was encountered while performing InstantRestore of database '{0}'.", operationConfig.DatabaseName);
 
 					    if (this.error != null)
@@ -1509,7 +1509,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					    else
 						    sw.WriteLine("Operation cancelled by user.");
                         break;
-				    case OperationStatusCode.HaltedServiceShutdown:
+				    case OperationStatusCode.Halted:
 
 					    if(FilterServer.Instance.Stopping || this.shutdown)
 						    sw.WriteLine(this.ShutDownFilterServiceMessage);

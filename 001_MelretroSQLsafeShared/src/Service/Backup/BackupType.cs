@@ -25,8 +25,9 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         //     File backup operation.
         File,
         /// <summary>
-        /// None is last with value 4, so default(BackupType) is Full, not None.
+        /// None has value 4, so default(BackupType) is Full, not None.
         /// </summary>
         None,
+        DifferentialTransaction,
     }
 }

@@ -40,6 +40,12 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         [Description("Virtual Database")]
         VirtualDatabase,
         [Description("Object Level Recovery")]
-        ObjectLevelRecovery
+        ObjectLevelRecovery,
+        None,
+        Details,
+        CleanupOld,
+        Tail,
+        ModifyOperationBackup,
+        FileOrFilegroupRestore
     }
 }

@@ -79,7 +79,8 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         EstimatedObjectSize,
         PasswordGenerate,
         TcpServerAddress,
-        TcpPort
+        TcpPort,
+        TSMOPT_USE_DEFAULT_ON_FAILURE
     }
 
     public enum TsmDeleteType

@@ -171,7 +171,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         Console.WriteLine(exception.Message);
                         return false;
                     }
-                    else if (accessResult == TestFileAccessResult.FileNotValid)
+                    else if (accessResult == TestFileAccessResult.FileNotSpecified)
                     {
                         exception = new InvalidOperationException(
                             String.Format(Resources.Error_FileNotValid_1, backupFilename));
@@ -179,7 +179,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         Console.WriteLine(exception.Message);
                         return false;
                     }
-                    else if (accessResult == TestFileAccessResult.UserInsufficientRights)
+                    else if (accessResult == TestFileAccessResult.UnauthorizedAccess)
                     {
                         Console.WriteLine();
                         Console.WriteLine(Resources.Error_UserInsufficentRights_2,
@@ -187,7 +187,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
                         requireAuthentication = true;
                     }
-                    else if (accessResult == TestFileAccessResult.UserCouldNotAuthenticate)
+                    else if (accessResult == TestFileAccessResult.SecurityError)
                     {
                         Console.WriteLine();
                         Console.WriteLine(Resources.Error_UserCouldNotAuthenticate_1, username ?? currentUserName);
@@ -381,12 +381,12 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 case OperationStatusCode.None:
                 case OperationStatusCode.Queued:
                     return Resources.Info_Queued;
-                case OperationStatusCode.Failure:
-                case OperationStatusCode.Abort:
+                case OperationStatusCode.Error:
+                case OperationStatusCode.Cancelled:
                     return Resources.Info_Failure;
                 case OperationStatusCode.Skipped:
                     return Resources.Info_Skipped;
-                case OperationStatusCode.CompleteWithWarning:
+                case OperationStatusCode.SuccessWithWarning:
                     return Resources.Info_SuccessWithWarning;
                 default:
                     return Resources.Info_Success;
@@ -464,8 +464,8 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 // The tape archive is reported as node name, a backslash, then archive name. For
                 // example, node "N1" and archive "A" give "N1\A". A storage type that is neither
                 // disk nor tape leaves BackupFilename unset.
-                startStatus.BackupFilename = operationConfig.StorageConfigOptions[TSMOption.NODE_NAME] + "\\" +
-                    operationConfig.StorageConfigOptions[TSMOption.ARCHIVE_NAME];
+                startStatus.BackupFilename = operationConfig.StorageConfigOptions[TSMOption.HighLevel] + "\\" +
+                    operationConfig.StorageConfigOptions[TSMOption.LowLevel];
             }
 
             foreach (string file in operationConfig.StripedBackupFiles)
@@ -508,7 +508,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
             endStatus.MailTo.AddRange(operationConfig.MailTo);
 
-            endStatus.StatusCode = OperationStatusCode.Failure;
+            endStatus.StatusCode = OperationStatusCode.Error;
 
             endStatus.OperationGuid = operationGuid;
             endStatus.EndTime = DateTime.UtcNow;
@@ -614,48 +614,48 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
             // Checks run in order, and the first unsupported feature sets error and returns true.
             // Only that one message is reported.
-            if (test.IsFeatureNotSupported(ProductFeature.Alerting, "alerting",
+            if (test.IsFeatureNotSupported(ProductFeature.Notifications, "alerting",
                 out error, CliOption.MailTo))
             {
                 return true;
             }
-            if (test.IsFeatureNotSupported(ProductFeature.NetworkRetryWrites, "network retry",
+            if (test.IsFeatureNotSupported(ProductFeature.BackupNetworkRetry, "network retry",
                 out error, CliOption.RetryWrites))
             {
                 return true;
             }
 
-            if (test.IsFeatureNotSupported(ProductFeature.NetworkRetryReads, "network retry",
+            if (test.IsFeatureNotSupported(ProductFeature.RestoreNetworkRetry, "network retry",
                 out error, CliOption.RetryReads))
             {
                 return true;
             }
             if (CliOption.BackupAction.IsMatch(actionArg.Name))
             {
-                if (test.IsFeatureNotSupported(ProductFeature.GroomingMirrorBackups, 
+                if (test.IsFeatureNotSupported(ProductFeature.AncillaryFileGrooming, 
                     "grooming of mirror backup archives", out error, CliOption.DeleteMirror))
                 {
                     return true;
                 }
                 // Deletion counts as striped grooming only when a backup file or additional backup
                 // file option is also present.
-                if (test.IsFeatureNotSupported(ProductFeature.GroomingMirrorBackups,
+                if (test.IsFeatureNotSupported(ProductFeature.AncillaryFileGrooming,
                     "grooming of striped backup archives", out error, CliOption.Delete, CliOption.BackupFile, CliOption.AdditionalBackupFile))
                 {
                     return true;
                 }
-                if (test.IsFeatureNotSupported(ProductFeature.MirroredBackups,
+                if (test.IsFeatureNotSupported(ProductFeature.Mirroring,
                     "mirroring backup archives", out error, CliOption.MirrorFile))
                 {
                     return true;
                 }
 
-                if (test.IsFeatureNotSupported(ProductFeature.VdbGeneration,
+                if (test.IsFeatureNotSupported(ProductFeature.VirtualDatabase_,
                     "SQL virtual database metadata generation", out error, CliOption.VDB))
                 {
                     return true;
                 }
-                if (test.IsFeatureNotSupported(ProductFeature.LogRecoveryMode,
+                if (test.IsFeatureNotSupported(ProductFeature.BackupLogWithStandyOrNoRecovery,
                     "recovery mode option for log backups", out error, CliOption.RecoveryMode))
                 {
                     return true;
@@ -664,7 +664,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
             if (CliOption.RestoreAction.IsMatch(actionArg.Name) || CliOption.RestoreLastAction.IsMatch(actionArg.Name))
             {
-                if (test.IsFeatureNotSupported(ProductFeature.KeepReplication,
+                if (test.IsFeatureNotSupported(ProductFeature.KeepReplicationSettings,
                     "the keep replication option for restores", out error, CliOption.KeepReplication))
                 {
                     return true;
@@ -676,7 +676,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     return true;
                 }
 
-                if (test.IsFeatureNotSupported(ProductFeature.VirtualDatabases, 
+                if (test.IsFeatureNotSupported(ProductFeature.VirtualDatabase, 
                     "Virtual Database", out error, CliOption.Virtual))
                 {
                     return true;
@@ -826,7 +826,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     // and returned through error.
                     moveArgs.ProcessAll(CliOption.Move, delegate(CommandLineArgument arg)
                     {
-                        DatabaseFileType moveByType = DatabaseFileType.None;
+                        DatabaseFileType moveByType = DatabaseFileType.Unknown;
                         bool isMoveByAll = false;
 
                         // The all macro is tested before the data and log macros, so it wins if
@@ -845,7 +845,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         }
 
                         // File moves by macro
-                        if (moveByType != DatabaseFileType.None || isMoveByAll)
+                        if (moveByType != DatabaseFileType.Unknown || isMoveByAll)
                         {
                             // Performance Note: A dictionary will have better find performance
                             Dictionary<string, int> defaultFileTracker = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
@@ -907,7 +907,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                                         switch (allBackupSetHeaders[0].BackupType)
                                         {
                                             case BackupType.Full:
-                                            case BackupType.Incremental:
+                                            case BackupType.Differential:
 
                                                 // For full and incremental backups, only files the
                                                 // header reports as new are added to the restore
@@ -919,7 +919,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
                                                 ((restoreConfig)).DatabaseFiles.Add(file);
                                                 break;
-                                            case BackupType.Transaction:
+                                            case BackupType.Log:
                                             case BackupType.DifferentialTransaction:
                                             default:
 

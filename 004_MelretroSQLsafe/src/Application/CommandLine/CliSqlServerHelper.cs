@@ -138,7 +138,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
             // left restoring) gets a placeholder file built from the name, because its file list
             // cannot be queried.
             if (operationType == OperationType.Restore ||
-                operationType == OperationType.VerifyRestore ||
+                operationType == OperationType.Verify ||
                 operationType == OperationType.Details)
             {
                 if (!databaseIsAccessible)

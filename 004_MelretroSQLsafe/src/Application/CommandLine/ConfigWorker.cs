@@ -421,7 +421,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                             {
                                 // Only the first transaction log file of master is used, so the
                                 // default metadata location is the folder that holds master's log.
-                                if (file.Type == DatabaseFileType.Transaction)
+                                if (file.Type == DatabaseFileType.Log)
                                 {
                                     metadataLocation = Path.GetDirectoryName(file.PhysicalFilename);
 

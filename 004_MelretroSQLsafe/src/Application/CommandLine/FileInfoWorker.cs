@@ -98,7 +98,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 sb.AppendFormat("StripeFileCount: {0}\n", (header.NumberOfStripeChildren + 1));
                 sb.AppendFormat("StripeSeqNo: {0}\n", (header.StripeFileNumber + 1));
                 sb.AppendFormat("DataSet: {0}\n", header.SetHeader.BackupSetIndex);
-                sb.AppendFormat("PasswordRequired: {0}\n", header.SetHeader.EncryptionTypeUsed != EncryptionType.NoEncryption);
+                sb.AppendFormat("PasswordRequired: {0}\n", header.SetHeader.EncryptionTypeUsed != EncryptionType.None);
                 sb.AppendFormat("MissingMaps: {0}\n", !header.SetHeader.MapsExist);
                 sb.AppendFormat("MissingConfigInfo: {0}\n", (configInfo == null));
                 sb.AppendFormat("BackupSetType: {0}\n", header.SetHeader.BackupType);

@@ -89,7 +89,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 // paths are fixed, because a tape name is not a disk path.
                 if(ArgumentHelper.AnyMatch(config.BackupFilename, CliOption.Tsm))
                 {
-                    config.StorageType = StorageDevice.TAPE;
+                    config.StorageType = StorageDevice.Tape;
                     config.StorageProvider = StorageDeviceProvider.TSM;
                     // The tape branch always overrides any requested set index with 1, since it
                     // builds a list holding exactly one header.
@@ -236,7 +236,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     foreach (DatabaseFile file in header.DatabaseFiles)
                     {
                         Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}", header.Database,
-                                          file.Type != DatabaseFileType.NONE
+                                          file.Type != DatabaseFileType.Unknown
                                               ? ((char) file.Type).ToString()
                                               : header.BackupType.ToString(),
                                           file.LogicalFilegroup ?? Resources.Info_NullOutput,
@@ -279,7 +279,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         {
                             Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}",
                                               file.LogicalFilename, file.PhysicalFilename,
-                                              file.Type != DatabaseFileType.NONE
+                                              file.Type != DatabaseFileType.Unknown
                                                   ? ((char) file.Type).ToString()
                                                   : Resources.Info_NullOutput,
                                               file.LogicalFilegroup,
@@ -418,16 +418,16 @@ namespace Melretro.SQLsafe.Application.CommandLine
         {
             switch (backupType)
             {
-                case BackupType.DATABASE:
+                case BackupType.Full:
                     return 1;
 
-                case BackupType.DIFFERENTIAL:
+                case BackupType.Differential:
                     return 5;
 
-                case BackupType.FILE:
+                case BackupType.File:
                     return 2;
 
-                case BackupType.TRANSACTIONLOG:
+                case BackupType.Log:
                     return 4;
 
                 default:

@@ -38,8 +38,8 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                 Logger.DebugFormat("{0} operation will connect to SQL Server {1} via {2} authentication as user {3}",
                                 operationConfig.OperationType,
                                 operationConfig.SqlServerName,
-                                ((operationConfig.SecurityModel == SecurityModel.Windows) ? "Windows" : "SQL Server"),
-                                ((operationConfig.SecurityModel == SecurityModel.Windows) ? Thread.CurrentPrincipal.Identity.Name : operationConfig.SqlServerUsername));
+                                ((operationConfig.SecurityModel == SecurityModel.Integrated) ? "Windows" : "SQL Server"),
+                                ((operationConfig.SecurityModel == SecurityModel.Integrated) ? Thread.CurrentPrincipal.Identity.Name : operationConfig.SqlServerUsername));
 
                 using (SqlConnection dbConn = ConnectionManager.OpenDBConnection(
                         operationConfig.SqlServerName,
@@ -226,34 +226,34 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
 
             // The status flags are checked in this order and the first match returns, so only one
             // state message is added.
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.DBO_USE_ONLY, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.DboUseOnly, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.AUTO_CLOSE, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.AutoClose, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SINGLE_USER, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SingleUser, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SUSPECT, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.Suspect, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.OFFLINE, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.Offline, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.EMERGENCY, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.EmergencyMode, messages))
             {
                 return true;
             }
 
             // On servers older than Version9, the checksum options only add a warning and the
             // backup goes on, while copy-only and read-write partial backups are skipped.
-            if (((int)engineConfig.SqlServerVersionMajor < (int)SqlServerVersionMajor.Version9))
+            if (((int)engineConfig.SqlServerVersionMajor < (int)SqlServerVersionMajor.Sql2005))
             {
                 if (backupConfig.SqlChecksum || backupConfig.SqlContinueAfterError)
                 {

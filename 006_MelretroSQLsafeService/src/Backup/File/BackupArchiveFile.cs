@@ -207,7 +207,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             if (backupArchives == null)
                 return;
             // TSM storage is left untouched: nothing is closed, deleted or rolled back.
-            if (storageType == StorageDevice.Tsm)
+            if (storageType == StorageDevice.Tape)
                 return;
             for (int i = 0; i < backupArchives.Length; i++)
             {
@@ -612,7 +612,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                             throw new SQLsafeException(
                                 "At least one full backup is needed to run an Instant Restore.");
                     }
-                    else if (backupType == BackupType.Diff)
+                    else if (backupType == BackupType.Differential)
                     {
                         // As with the full set, every diff file lands in one group, so a second
                         // diff backup fails the count check in ValidateBackupSet.
@@ -620,7 +620,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                                         {
                                                             return
                                                                 file.backupSetHeader.BackupType ==
-                                                                BackupType.Diff;
+                                                                BackupType.Differential;
                                                         });
                         if (backupSet.Count == 0)
                         {
@@ -694,7 +694,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                                         });
                         if (backupSet.Count > 0)
                             throw new SQLsafeException("Only one full backup can be used for Instant Restore.");
-                        backupType = BackupType.Diff;
+                        backupType = BackupType.Differential;
                     }
                     else
                     {
@@ -744,9 +744,9 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         CloseBackupArchives(backupSet.ToArray());
                         leftover.RemoveAll(delegate(BackupArchiveFile file) { return backupSet.Contains(file); });
                         // Look for newer backups of the type we're lookings for
-                        if (backupType == BackupType.Diff)
+                        if (backupType == BackupType.Differential)
                         {
-                            backupSet = leftover.FindAll(delegate(BackupArchiveFile file) { return file.backupSetHeader.BackupType == BackupType.Diff; });
+                            backupSet = leftover.FindAll(delegate(BackupArchiveFile file) { return file.backupSetHeader.BackupType == BackupType.Differential; });
                             if (backupSet.Count > 0)
                                 throw new SQLsafeException("Only one diff backup can be used for Instant Restore.");
                             leftover.Sort(delegate(BackupArchiveFile x, BackupArchiveFile y) { return DateTime.Compare(x.backupSetHeader.StartTimeUtc, y.backupSetHeader.StartTimeUtc); });

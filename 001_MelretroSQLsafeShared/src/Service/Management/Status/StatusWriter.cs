@@ -610,7 +610,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                 sourceInstance.IsCaseSensitive = (status.OriginalConfig.SqlServerCaseSensitive.HasValue && status.OriginalConfig.SqlServerCaseSensitive.Value);
                 // Windows security uses integrated credentials. Every other model sends the stored
                 // user name and password as a SQL login.
-                sourceInstance.AuthToken = (status.OriginalConfig.SecurityModel == SecurityModel.Windows) ? SqlServerAuthToken.DefaultIntegrated :
+                sourceInstance.AuthToken = (status.OriginalConfig.SecurityModel == SecurityModel.Integrated) ? SqlServerAuthToken.DefaultIntegrated :
                     new SqlServerAuthToken(status.OriginalConfig.SqlServerUsername,status.OriginalConfig.SqlServerPassword,SecurityModel.User);
 
                 BackupOperationConfig config = policyFullOperation.CreateConfig(sourceInstance, policyGuid, policyName,

@@ -52,7 +52,7 @@ namespace Console.Controls.Views
             imagesVDBState.Images.Add(MountedDatabaseStatusCode.DROPPED_BY_USER.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
             imagesVDBState.Images.Add(MountedDatabaseStatusCode.DROPPING.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
             imagesVDBState.Images.Add(MountedDatabaseStatusCode.DELETING.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.STATUS_UNKNOWN.ToString(), global::Console.Properties.Resources._16_state_database_unknown);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Unknown.ToString(), global::Console.Properties.Resources._16_state_database_unknown);
             imagesVDBState.Images.Add(MountedDatabaseStatusCode.ATTACHING.ToString(), global::Console.Properties.Resources._16_state_database_down);
             imagesVDBState.Images.Add(MountedDatabaseStatusCode.CONFIG_NOT_FOUND_IN_SQLSECURE_DB.ToString(),
                                       global::Console.Properties.Resources._16_state_database_unknown);
