@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Melretro.SQLsafe.Shared.Enums;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using log4net;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using SQLSafeCloud.Cloud;
@@ -24,13 +23,13 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
             {
                 foreach (DataFile datafile in filegroup.Files)
                 {
-                    fileList.Add(new DatabaseFile(filegroup.Name, datafile.Name, datafile.FileName, DatabaseFileType.DataFile));
+                    fileList.Add(new DatabaseFile(filegroup.Name, datafile.Name, datafile.FileName, DatabaseFileType.Data));
                 }
             }
             foreach (LogFile logfile in database.LogFiles)
             {
                 // Log files belong to no filegroup, so the group name is left empty.
-                fileList.Add(new DatabaseFile(String.Empty, logfile.Name, logfile.FileName, DatabaseFileType.LogFile));
+                fileList.Add(new DatabaseFile(String.Empty, logfile.Name, logfile.FileName, DatabaseFileType.Log));
             }
             return fileList;
         }
@@ -206,7 +205,7 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
         protected virtual bool IsLocalFileSystem(OperationConfig config)
         {
             // Mirrored, striped and data-domain destinations also count as local disk.
-            return config.BackupDestinationType == BackupDestinationType.Filesystem ||
+            return config.BackupDestinationType == BackupDestinationType.FilesystemSingle ||
                    config.BackupDestinationType == BackupDestinationType.FilesystemDataDomain ||
                    config.BackupDestinationType == BackupDestinationType.FilesystemMirrored ||
                    config.BackupDestinationType == BackupDestinationType.FilesystemStriped;

@@ -2450,7 +2450,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// <param name="builder">CommandLine builder used for appending options once base commandline is generated.</param>
         /// <returns> true for TDE enabled and false ir TDE disabled.</returns>
         internal static bool IsTdeEnabled(OperationConfig config,CommandLineBuilder builder) {
-            using ( var cmd = new SqlCommand () ) {
+            using ( var cmd = new Microsoft.Data.SqlClient.SqlCommand () ) {
 				bool isTDE = false;
 				// The SQL login is used only when a user name is set; otherwise the connection
 				// uses the Server defaults.
@@ -2488,7 +2488,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                         sqlServer.ConnectionContext.SqlConnectionObject.Open();
 				    }
 					
-					cmd.Connection = (SqlConnection)sqlServer.ConnectionContext.SqlConnectionObject;
+					cmd.Connection = sqlServer.ConnectionContext.SqlConnectionObject;
                     //For Each Database enabled for TDE in databases list, set IsTDEEnabled attribute to true in backupconfig.
                     foreach ( var databaseName in databases ) {
 						//backup command timeout

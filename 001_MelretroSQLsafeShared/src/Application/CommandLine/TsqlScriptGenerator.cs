@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel;
-using Melretro.SQLsafe.Shared.Diagnostics;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Settings;
 
 namespace Melretro.SQLsafe.Shared.Application.CommandLine
 {

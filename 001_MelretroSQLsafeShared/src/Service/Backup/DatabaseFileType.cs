@@ -25,5 +25,6 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         // Summary:
         //     Database fulltext file type.
         FullTextCatalog = 70, // 'F'
+        Filestream = 83, // 'S'
     }
 }

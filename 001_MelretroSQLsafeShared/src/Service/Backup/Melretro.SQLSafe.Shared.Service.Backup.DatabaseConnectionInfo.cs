@@ -1,4 +1,3 @@
-using Melretro.SQLsafe.Shared.Utility;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {

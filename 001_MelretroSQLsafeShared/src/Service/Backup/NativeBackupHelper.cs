@@ -28,7 +28,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             {
                 {"D", DatabaseFileType.Data},
                 {"L", DatabaseFileType.Log},
-                {"F", DatabaseFileType.Fulltext},
+                {"F", DatabaseFileType.FullTextCatalog},
                 {"S", DatabaseFileType.Filestream},
             };
 
@@ -170,7 +170,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         /// <param name="password"></param>
         /// <param name="securityModel"></param>
         /// <returns></returns>
-        public static IList<BackupSetHeaderWithArchive> GetNativeBackupSetHeader(string serveName, string file, AzureConfig azureConfig, string instanceName = null, string userName = null, string password = null, SecurityModel securityModel = SecurityModel.Windows)
+        public static IList<BackupSetHeaderWithArchive> GetNativeBackupSetHeader(string serveName, string file, AzureConfig azureConfig, string instanceName = null, string userName = null, string password = null, SecurityModel securityModel = SecurityModel.Integrated)
         {
             // If serveName already holds "\", it is treated as a complete instance name and
             // instanceName is ignored.
