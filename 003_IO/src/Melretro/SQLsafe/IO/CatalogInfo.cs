@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-
+using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 
 namespace Melretro.SQLsafe.IO
 {
@@ -63,6 +63,65 @@ namespace Melretro.SQLsafe.IO
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// Gathers a catalog stream of iLen bytes over the transfers it spans (iAvailable bytes are
+        /// at p in this one), then splits it into its records, each an SQL_HEADER and its data: the
+        /// config info (SCIN), whose backup type byte is kept, the filegroup infos by group id and
+        /// the file infos by file number.
+        /// </summary>
+        public unsafe void ProcessMQCI(void* p, uint iLen, uint iAvailable)
+        {
+            if (this.accumulator == null || this.accumulator.Length != iLen || this.accumulated >= this.accumulator.Length)
+            {
+                this.accumulator = new byte[iLen];
+                this.accumulated = 0;
+            }
+            int count = (int)Math.Min(iAvailable, iLen - (uint)this.accumulated);
+            Marshal.Copy(new IntPtr(p), this.accumulator, this.accumulated, count);
+            this.accumulated += count;
+            if (this.accumulated < this.accumulator.Length)
+            {
+                return;
+            }
+
+            int pos = 0;
+            while (pos + SQL_HEADER.Length <= this.accumulator.Length)
+            {
+                uint type = BitConverter.ToUInt32(this.accumulator, pos);
+                int size = (int)BitConverter.ToUInt32(this.accumulator, pos + 4);
+                if (size < SQL_HEADER.Length || pos + size > this.accumulator.Length)
+                {
+                    break;
+                }
+                byte[] record = new byte[size];
+                Buffer.BlockCopy(this.accumulator, pos, record, 0, size);
+                switch ((BlockTypes)type)
+                {
+                    case BlockTypes.SqlConfigInfo:
+                        this.SCIN = record;
+                        // The backup type follows the header, six ints, four LSNs and three dates.
+                        if (size > 87)
+                        {
+                            this.BackupType = record[87];
+                        }
+                        break;
+                    case BlockTypes.SqlFilegroupInfo:
+                        if (size >= 14)
+                        {
+                            this.Set(this.GroupIndexes, BitConverter.ToUInt16(record, 12), record);
+                        }
+                        break;
+                    case BlockTypes.SqlFileInfo:
+                        if (size >= 24)
+                        {
+                            this.Set(this.ItemIndexes, (int)BitConverter.ToUInt32(record, 20), record);
+                        }
+                        break;
+                }
+                pos += size;
+            }
         }
 
         /// <summary>
