@@ -117,9 +117,6 @@ namespace Melretro.SQLsafe.IO
 
             BackupArchiveHeader archive = new BackupArchiveHeader(serverVersion);
             archive.IsNative = true;
-            archive.StripeFileNumber = 1;
-            archive.NumberOfStripeChildren = 1;
-            archive.BackupArchiveTypeUsed = BackupArchiveHeader.BackupArchiveType.SingleDevice;
             foreach (long position in positions)
             {
                 archive.BackupSetPositions.Add(position);
