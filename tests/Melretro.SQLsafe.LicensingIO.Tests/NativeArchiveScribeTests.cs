@@ -54,10 +54,10 @@ namespace Melretro.SQLsafe.LicensingIO.Tests
             DatabaseFile log = (DatabaseFile)header.DatabaseFiles[1];
             Assert.Equal("Sales_Data", data.LogicalFilename);
             Assert.Equal(@"C:\Data\Sales.mdf", data.PhysicalFilename);
-            Assert.Equal(DatabaseFileType.Data, data.FileType);
-            Assert.Equal("PRIMARY", data.FilegroupName);
+            Assert.Equal(DatabaseFileType.Data, data.Type);
+            Assert.Equal("PRIMARY", data.LogicalFilegroup);
             Assert.Equal("Sales_Log", log.LogicalFilename);
-            Assert.Equal(DatabaseFileType.Log, log.FileType);
+            Assert.Equal(DatabaseFileType.Log, log.Type);
         }
 
         [Fact]
