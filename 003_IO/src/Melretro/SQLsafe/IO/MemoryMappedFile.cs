@@ -21,7 +21,7 @@ namespace Melretro.SQLsafe.IO {
             granularity         = 0u;
             Extend(initialSize);
 
-            if (Melretro.SQLsafe.Shared.Logger.IsEnabled(Melretro.SQLsafe.Shared.DebugFlag.BackupServiceIO))
+            if (Melretro.SQLsafe.Shared.Logger.IsEnabled(Melretro.SQLsafe.Shared.DebugFlag.Backup_Destination))
                 Melretro.SQLsafe.Shared.Logger.DebugFormat("MemoryMappedFile(initialSize={0})", initialSize);
         }
 

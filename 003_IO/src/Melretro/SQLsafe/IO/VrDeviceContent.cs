@@ -410,7 +410,7 @@ namespace Melretro.SQLsafe.IO
 
                                     if (false == this.contentMapper.MappingDisabled)
                                     {
-                                        if (Logger.IsEnabled(DebugFlag.MapGeneration))
+                                        if (Logger.IsEnabled(DebugFlag.DEBUG_CM))
                                         {
                                             byte pageType = *(byte*)pageData;
                                             // The 32-bit page id at offset 31 and the file id at
@@ -510,7 +510,7 @@ namespace Melretro.SQLsafe.IO
                             {
                                  // move to the bytes that comprise the filename
                                 string filename = ReadString((char*)(((byte*)header) + 60), (this.blockEndOffset - this.currentOffset - 60) / 2);
-                                if (Logger.IsEnabled(DebugFlag.MapGeneration))
+                                if (Logger.IsEnabled(DebugFlag.DEBUG_CM))
                                 {
                                     Logger.DebugFormat("FILESTREAM filename = {0}", filename);
                                 }
