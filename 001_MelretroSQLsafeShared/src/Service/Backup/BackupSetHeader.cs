@@ -500,7 +500,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                         {
                             throw new InvalidOperationException("Native SQL Server backups are not supported.");
                         }
-                        ReadNativeHeaders(stream, backupsetIndex, ref archiveHeader, out backupsetHeader);
+                        ReadNativeHeaders(stream, backupsetIndex, out archiveHeader, out backupsetHeader);
                         break;
                     default:
                         int bytesPerSector;
@@ -571,7 +571,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                         {
                             throw new InvalidOperationException("Native SQL Server backups are not supported.");
                         }
-                        ReadNativeHeaders(stream, backupsetIndex, ref archiveHeader, out backupsetHeader);
+                        ReadNativeHeaders(stream, backupsetIndex, out archiveHeader, out backupsetHeader);
                         break;
                     default:
                         // Cloud streams have no volume to query, so 512 bytes per sector is

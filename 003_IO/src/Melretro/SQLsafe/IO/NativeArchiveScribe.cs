@@ -43,7 +43,7 @@ namespace Melretro.SQLsafe.IO
         /// <summary>
         /// Reads the archive header and the header of the backup set at backupsetIndex (1-based).
         /// </summary>
-        public static void ReadHeaders(Stream stream, int backupsetIndex, ref BackupArchiveHeader archive, out BackupSetHeader backupSet)
+        public static void ReadHeaders(Stream stream, int backupsetIndex, out BackupArchiveHeader archive, out BackupSetHeader backupSet)
         {
             archive = ReadArchiveHeader(stream);
             if (backupsetIndex < 1 || archive.BackupSetPositions.Count < backupsetIndex)
