@@ -1,7 +1,7 @@
 // Stand-in for SQL Server for the project's jobs and tests; it is not a SQL engine.
 // This file holds the catalog of databases kept in memory and the few statement shapes the jobs send,
-// matched with regular expressions: USE, CREATE / RESTORE / DROP / ALTER DATABASE, WAITFOR DELAY,
-// IF [NOT] EXISTS, and SELECT over sys.databases, sys.master_files, sys.database_files (and their old
+// matched with regular expressions: USE, CREATE / RESTORE / DROP / ALTER DATABASE, WAITFOR DELAY
+// and SELECT over sys.databases, sys.master_files, sys.database_files (and their old
 // sysdatabases / sysaltfiles / sysfiles names) or over no table, with DB_ID, DB_NAME, SERVERPROPERTY,
 // DATABASEPROPERTYEX, IS_SRVROLEMEMBER, @@VERSION, @@SERVERNAME and a few more. Any other statement
 // completes with no rows.
@@ -28,9 +28,8 @@ namespace SqlServerStandIn
         public List<string> Columns;
         public List<object[]> Rows = new List<object[]>();
         public List<string> Messages = new List<string>();
-        public string Error;
+        public string Error, NewDatabase;
         public int ErrorNumber;
-        public string NewDatabase;
         public TimeSpan Wait;
 
         public static Result Fail(int number, string format, params object[] args)
@@ -45,8 +44,7 @@ namespace SqlServerStandIn
         public int Id;
         public int State;           // 0 ONLINE, 1 RESTORING, 5 EMERGENCY, 6 OFFLINE
         public int UserAccess;      // 0 MULTI_USER, 1 SINGLE_USER, 2 RESTRICTED_USER
-        public bool ReadOnly;
-        public bool Standby;
+        public bool ReadOnly, Standby;
         public string Recovery = "FULL";
         public DateTime Created = DateTime.Now;
         public List<DatabaseFile> Files = new List<DatabaseFile>();
@@ -56,8 +54,7 @@ namespace SqlServerStandIn
     {
         public int Id;
         public bool Log;
-        public string Name;
-        public string Path;
+        public string Name, Path;
     }
 
     internal static class Catalog
@@ -66,6 +63,7 @@ namespace SqlServerStandIn
 
         private const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private const string Name = @"(\[(?:[^\]]|\]\])+\]|""[^""]+""|N?'(?:[^']|'')*'|[^\s;,()'""\[\]]+)";
+        private const string Quoted = @"'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|""[^""]*""";
         private const string Literal = @"(N?'(?:[^']|'')*')";
         private const string DataFolder = @"C:\Program Files\Microsoft SQL Server\MSSQL15.MSSQLSERVER\MSSQL\DATA\";
         private const string ProductVersion = "15.0.2000.5";
@@ -105,50 +103,10 @@ namespace SqlServerStandIn
         /// <summary>Cuts a batch into statements at top-level semicolons and GO lines; comments are dropped.</summary>
         internal static List<string> Split(string sql)
         {
-            char[] clean = sql.ToCharArray();
-            char close = '\0';
-            for (int i = 0; i < clean.Length; i++)
-            {
-                char c = clean[i];
-                char next = i + 1 < clean.Length ? clean[i + 1] : '\0';
-                if (close != '\0')
-                {
-                    close = c == close ? '\0' : close;
-                }
-                else if (c == '\'' || c == '"' || c == '[')
-                {
-                    close = c == '[' ? ']' : c;
-                }
-                else if ((c == '-' && next == '-') || (c == '/' && next == '*'))
-                {
-                    string end = c == '-' ? "\n" : "*/";
-                    int stop = sql.IndexOf(end, i + 2, StringComparison.Ordinal);
-                    stop = stop < 0 ? clean.Length : stop + (c == '-' ? 0 : 2);
-                    for (; i < stop; i++)
-                    {
-                        clean[i] = ' ';
-                    }
-                    i--;
-                }
-            }
-
-            string text = new string(clean);
-            string mask = Regex.Replace(Mask(text), @"^[ \t]*GO[ \t]*\d*[ \t]*\r?$", m => new string(';', m.Length), RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            List<string> statements = new List<string>();
-            int start = 0;
-            for (int i = 0; i <= text.Length; i++)
-            {
-                if (i == text.Length || mask[i] == ';')
-                {
-                    string statement = Regex.Replace(text.Substring(start, i - start), @"\s+GO\s*$", "", Opt).Trim();
-                    if (statement.Length > 0)
-                    {
-                        statements.Add(statement);
-                    }
-                    start = i + 1;
-                }
-            }
-            return statements;
+            string text = Regex.Replace(sql, Quoted + @"|--[^\n]*|/\*.*?\*/",
+                m => m.Value.StartsWith("--") || m.Value.StartsWith("/*") ? new string(' ', m.Length) : m.Value, RegexOptions.Singleline);
+            text = Regex.Replace(text, @"^[ \t]*GO[ \t]*\d*[ \t]*\r?$", ";", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            return SplitTop(text, ";").Select(t => Regex.Replace(t, @"\s+GO\s*$", "", Opt).Trim()).Where(t => t.Length > 0).ToList();
         }
 
         internal static Result Execute(string statement, Session session, Dictionary<string, object> parameters)
@@ -184,12 +142,6 @@ namespace SqlServerStandIn
             if ((m = Regex.Match(s, @"^WAITFOR\s+DELAY\s+N?'(\d+):(\d+):(\d+)(?:\.(\d+))?'", Opt)).Success)
             {
                 return new Result { Wait = new TimeSpan(0, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), m.Groups[4].Success ? int.Parse(m.Groups[4].Value.PadRight(3, '0').Substring(0, 3)) : 0) };
-            }
-            if ((m = Top(@"^IF\s+((?:NOT\s+)?EXISTS\s*\(_*\)|\(_*\)|.+?\s+IS\s+(?:NOT\s+)?NULL)\s+(.+?)(?:\s+ELSE\s+(.+))?$", s)).Success)
-            {
-                string branch = Condition(Text(s, m.Groups[1]), c) ? Text(s, m.Groups[2]) : Text(s, m.Groups[3]);
-                branch = Regex.Replace(branch, @"^BEGIN\s+(.*?)\s*END$", "$1", Opt);
-                return branch.Length > 0 ? Run(branch, c) : new Result();
             }
             if ((m = Regex.Match(s, @"^CREATE\s+DATABASE\s+" + Name + @"(.*)$", Opt)).Success)
             {
@@ -296,11 +248,6 @@ namespace SqlServerStandIn
             {
                 return Result.Fail(5011, "User does not have permission to alter database '{0}', the database does not exist, or the database is not in a state that allows access checks.", name);
             }
-            Match rename = Regex.Match(options, @"^NAME\s*=\s*" + Name, Opt);
-            if (rename.Success)
-            {
-                d.Name = Unquote(rename.Groups[1].Value);
-            }
             foreach (Match word in Regex.Matches(options, @"\b(ONLINE|OFFLINE|EMERGENCY|MULTI_USER|SINGLE_USER|RESTRICTED_USER|READ_ONLY|READ_WRITE|FULL|SIMPLE|BULK_LOGGED)\b", Opt))
             {
                 string w = word.Value.ToUpperInvariant();
@@ -355,8 +302,7 @@ namespace SqlServerStandIn
         {
             public Session Session;
             public Dictionary<string, object> Parameters;
-            public Dictionary<string, object> Db;
-            public Dictionary<string, object> File;
+            public Dictionary<string, object> Db, File;
             public List<Context> Group;
             public Dictionary<string, char> Aliases = new Dictionary<string, char>(StringComparer.OrdinalIgnoreCase);
 
@@ -407,11 +353,7 @@ namespace SqlServerStandIn
                     string table = parts[parts.Length - 1].ToLowerInvariant();
                     char kind = table == "databases" || table == "sysdatabases" ? 'D'
                         : table == "master_files" || table == "sysaltfiles" ? 'F'
-                        : table == "database_files" || table == "sysfiles" ? 'f' : 'O';
-                    if (kind == 'f' && parts.Length >= 3 && parts[0].Length > 0)
-                    {
-                        c.Session = new Session { Spid = outer.Session.Spid, Login = outer.Session.Login, Database = parts[0] };
-                    }
+                        : table == "database_files" || table == "sysfiles" ? 'f' : table == "filegroups" || table == "data_spaces" ? 'G' : 'O';
                     c.Aliases[table] = kind;
                     if (t.Groups["alias"].Success)
                     {
@@ -432,9 +374,12 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            if (where != null)
+            rows = where == null ? rows : rows.Where(r => Condition(where, r)).ToList();
+            Match order = part("ORDER BY") == null ? Match.Empty : Regex.Match(SplitTop(part("ORDER BY"), ",")[0], @"^\s*(.*?)(\s+DESC)?\s*$", Opt);
+            if (order.Success)
             {
-                rows = rows.Where(r => Condition(where, r)).ToList();
+                rows = rows.OrderBy(r => Evaluate(order.Groups[1].Value, r), Comparer<object>.Create(Compare)).ToList();
+                rows.Reverse(0, order.Groups[2].Success ? rows.Count : 0);
             }
 
             #endregion
@@ -444,7 +389,7 @@ namespace SqlServerStandIn
             List<string> items = SplitTop(list, ",");
             Result result = new Result { Columns = new List<string>() };
             List<string> expressions = new List<string>();
-            foreach (string item in items)
+            foreach (string item in items.Select(i => i.Trim()))
             {
                 string itemMask = Mask(item);
                 Match star = Regex.Match(item, @"^(?:(\w+)\s*\.\s*)?\*$");
@@ -564,27 +509,25 @@ namespace SqlServerStandIn
                     return Convert.ToString(a) + Convert.ToString(b);
                 }
                 long la = Convert.ToInt64(a), lb = Convert.ToInt64(b);
+                double da = Convert.ToDouble(a), db = Convert.ToDouble(b);
+                bool whole = IsWhole(a) && IsWhole(b);
                 switch (x.Groups[2].Value)
                 {
-                    case "+": return IsWhole(a) && IsWhole(b) ? (object)(la + lb) : Convert.ToDouble(a) + Convert.ToDouble(b);
+                    case "+": return whole ? (object)(la + lb) : da + db;
                     case "&": return (int)(la & lb);
                     case "|": return (int)(la | lb);
-                    case "*": return IsWhole(a) && IsWhole(b) ? (object)(la * lb) : Convert.ToDouble(a) * Convert.ToDouble(b);
-                    default: return Convert.ToDouble(a) / Convert.ToDouble(b);
+                    case "*": return whole ? (object)(la * lb) : da * db;
+                    default: return whole ? (object)(la / lb) : da / db;
                 }
             }
             if (Regex.IsMatch(e, @"^NULL$", Opt))
             {
                 return DBNull.Value;
             }
-            if (Regex.IsMatch(e, @"^-?\d+$"))
+            if (Regex.IsMatch(e, @"^-?\d+$|^-?\d*\.\d+$"))
             {
-                long n = long.Parse(e, CultureInfo.InvariantCulture);
-                return n >= int.MinValue && n <= int.MaxValue ? (object)(int)n : n;
-            }
-            if (Regex.IsMatch(e, @"^-?\d*\.\d+$"))
-            {
-                return double.Parse(e, CultureInfo.InvariantCulture);
+                double n = double.Parse(e, CultureInfo.InvariantCulture);
+                return e.Contains(".") ? n : n >= int.MinValue && n <= int.MaxValue ? (object)(int)n : (long)n;
             }
             if (Regex.IsMatch(m, @"^N?'_*'$", Opt))
             {
@@ -613,17 +556,14 @@ namespace SqlServerStandIn
                     kind = '?';
                 }
                 object value;
+                if (kind == 'G')
+                {
+                    // sys.filegroups joined to the files: data files are in PRIMARY, the log in none.
+                    return c.File != null && !c.File["type"].Equals((byte)1) && column.Equals("name", StringComparison.OrdinalIgnoreCase) ? "PRIMARY" : (object)DBNull.Value;
+                }
                 if ((kind != 'D' && kind != 'O' && c.File != null && c.File.TryGetValue(column, out value)) || (kind != 'O' && c.Db != null && c.Db.TryGetValue(column, out value)))
                 {
                     return value;
-                }
-                if (column.Equals("CURRENT_TIMESTAMP", StringComparison.OrdinalIgnoreCase))
-                {
-                    return DateTime.Now;
-                }
-                if (column.Equals("SYSTEM_USER", StringComparison.OrdinalIgnoreCase))
-                {
-                    return c.Session.Login;
                 }
             }
             return DBNull.Value;
@@ -636,16 +576,11 @@ namespace SqlServerStandIn
             Func<int, Database> database = i => i < args.Count ? Find(text(i)) : Find(c.Session.Database);
             switch (function)
             {
-                case "CAST":
-                case "TRY_CAST":
+                case "CAST": case "TRY_CAST":
                     Match cast = Top(@"^(.+)\s+AS\s+(.+)$", inner);
                     return ConvertTo(Evaluate(Text(inner, cast.Groups[1]), c), Text(inner, cast.Groups[2]));
-                case "CONVERT":
-                case "TRY_CONVERT":
-                    return ConvertTo(Evaluate(args[1], c), args[0]);
-                case "ISNULL":
-                case "COALESCE":
-                    return args.Select(a => Evaluate(a, c)).FirstOrDefault(v => !(v is DBNull)) ?? DBNull.Value;
+                case "CONVERT": case "TRY_CONVERT": return ConvertTo(Evaluate(args[1], c), args[0]);
+                case "ISNULL": case "COALESCE": return args.Select(a => Evaluate(a, c)).FirstOrDefault(v => !(v is DBNull)) ?? DBNull.Value;
                 case "DB_ID":
                     Database byName = database(0);
                     return byName == null ? (object)DBNull.Value : byName.Id;
@@ -653,61 +588,31 @@ namespace SqlServerStandIn
                     Database byId = args.Count == 0 ? Find(c.Session.Database) : databases.FirstOrDefault(d => d.Id.ToString() == text(0));
                     return byId == null ? (object)DBNull.Value : byId.Name;
                 case "SERVERPROPERTY":
-                    return ServerProperty(text(0).ToLowerInvariant());
-                case "DATABASEPROPERTYEX":
-                case "DATABASEPROPERTY":
+                    object property;
+                    return ServerProperties.TryGetValue(text(0).ToLowerInvariant(), out property) ? property : DBNull.Value;
+                case "DATABASEPROPERTYEX": case "DATABASEPROPERTY":
                     Database d = database(0);
-                    return d == null ? DBNull.Value : DatabaseProperty(d, text(1).ToLowerInvariant());
-                case "IS_SRVROLEMEMBER":
-                case "IS_MEMBER":
-                case "IS_ROLEMEMBER":
-                case "HAS_PERMS_BY_NAME":
-                    return 1;
+                    Func<Database, object> read;
+                    return d != null && DatabaseProperties.TryGetValue(text(1).ToLowerInvariant(), out read) ? read(d) : DBNull.Value;
+                case "IS_SRVROLEMEMBER": case "IS_MEMBER": case "IS_ROLEMEMBER": case "HAS_PERMS_BY_NAME": return 1;
                 case "HAS_DBACCESS":
                     Database access = database(0);
                     return access == null ? (object)DBNull.Value : access.State == 0 ? 1 : 0;
-                case "SUSER_SNAME":
-                case "SUSER_NAME":
-                case "ORIGINAL_LOGIN":
-                    return c.Session.Login;
-                case "USER_NAME":
-                    return "dbo";
-                case "GETDATE":
-                case "SYSDATETIME":
-                    return DateTime.Now;
-                case "GETUTCDATE":
-                case "SYSUTCDATETIME":
-                    return DateTime.UtcNow;
-                case "UPPER":
-                    return text(0).ToUpperInvariant();
-                case "LOWER":
-                    return text(0).ToLowerInvariant();
-                case "LEN":
-                    return text(0).TrimEnd().Length;
-                case "COUNT":
-                case "SUM":
-                case "MAX":
-                case "MIN":
-                case "AVG":
+                case "SUSER_SNAME": case "SUSER_NAME": case "ORIGINAL_LOGIN": return c.Session.Login;
+                case "USER_NAME": return "dbo";
+                case "GETDATE": case "SYSDATETIME": return DateTime.Now;
+                case "GETUTCDATE": case "SYSUTCDATETIME": return DateTime.UtcNow;
+                case "COUNT": case "SUM": case "MAX": case "MIN": case "AVG":
                     List<Context> group = c.Group ?? new List<Context> { c };
                     if (function == "COUNT")
                     {
                         return inner.Trim() == "*" ? group.Count : group.Count(r => !(Evaluate(inner, r) is DBNull));
                     }
-                    List<object> values = group.Select(r => Evaluate(inner, r)).Where(v => !(v is DBNull)).ToList();
-                    if (values.Count == 0)
-                    {
-                        return DBNull.Value;
-                    }
-                    if (function == "MAX" || function == "MIN")
-                    {
-                        values.Sort(Compare);
-                        return function == "MAX" ? values.Last() : values.First();
-                    }
+                    List<object> values = group.Select(r => Evaluate(inner, r)).Where(v => !(v is DBNull)).OrderBy(v => v, Comparer<object>.Create(Compare)).ToList();
                     double sum = values.Sum(v => Convert.ToDouble(v));
-                    return function == "AVG" ? sum / values.Count : values.All(IsWhole) ? (object)(long)sum : sum;
-                default:
-                    return DBNull.Value;
+                    return values.Count == 0 ? DBNull.Value : function == "MAX" ? values.Last() : function == "MIN" ? values.First()
+                        : function == "AVG" ? sum / values.Count : values.All(IsWhole) ? (object)(long)sum : sum;
+                default: return DBNull.Value;
             }
         }
 
@@ -715,116 +620,59 @@ namespace SqlServerStandIn
         {
             switch (name)
             {
-                case "VERSION":
-                    return "Microsoft SQL Server 2019 (RTM) - " + ProductVersion + " (X64) \n\tDeveloper Edition (64-bit) on a stand-in for the project's jobs (not a SQL engine)\n";
+                case "VERSION": return "Microsoft SQL Server 2019 (RTM) - " + ProductVersion + " (X64) \n\tDeveloper Edition (64-bit) on a stand-in for the project's jobs (not a SQL engine)\n";
                 case "SERVERNAME": return Environment.MachineName;
                 case "SERVICENAME": return "MSSQLSERVER";
                 case "SPID": return (short)c.Session.Spid;
                 case "LANGUAGE": return "us_english";
                 case "MICROSOFTVERSION": return (15 << 24) | 2000;
-                case "TRANCOUNT":
-                case "ROWCOUNT":
-                case "ERROR":
-                    return 0;
+                case "TRANCOUNT": case "ROWCOUNT": case "ERROR": return 0;
                 default: return DBNull.Value;
             }
         }
 
-        private static object ServerProperty(string name)
+        /// <summary>SERVERPROPERTY values (lower-case names); a name not listed, InstanceName among them, gives NULL.</summary>
+        private static readonly Dictionary<string, object> ServerProperties = new Dictionary<string, object>
         {
-            switch (name)
-            {
-                case "productversion": return ProductVersion;
-                case "productlevel": return "RTM";
-                case "productmajorversion": return "15";
-                case "productminorversion": return "0";
-                case "productbuild": return "2000";
-                case "edition": return "Developer Edition (64-bit)";
-                case "engineedition": return 3;
-                case "editionid": return -2117995310;
-                case "machinename":
-                case "servername":
-                case "computernamephysicalnetbios":
-                    return Environment.MachineName;
-                case "isclustered":
-                case "ishadrenabled":
-                case "isintegratedsecurityonly":
-                case "issingleuser":
-                case "isfulltextinstalled":
-                    return 0;
-                case "collation": return CollationName;
-                case "lcid": return 1033;
-                case "sqlcharset": return 1;
-                case "sqlsortorder": return 52;
-                case "processid": return Process.GetCurrentProcess().Id;
-                case "buildclrversion": return "v4.0.30319";
-                case "resourceversion": return "15.00.2000";
-                default: return DBNull.Value;     // InstanceName is NULL for the default instance
-            }
-        }
+            { "productversion", ProductVersion }, { "productlevel", "RTM" }, { "productmajorversion", "15" }, { "productminorversion", "0" },
+            { "productbuild", "2000" }, { "edition", "Developer Edition (64-bit)" }, { "engineedition", 3 }, { "editionid", -2117995310 },
+            { "machinename", Environment.MachineName }, { "servername", Environment.MachineName }, { "computernamephysicalnetbios", Environment.MachineName },
+            { "isclustered", 0 }, { "ishadrenabled", 0 }, { "isintegratedsecurityonly", 0 }, { "issingleuser", 0 }, { "isfulltextinstalled", 0 },
+            { "collation", CollationName }, { "lcid", 1033 }, { "sqlcharset", 1 }, { "sqlsortorder", 52 }, { "processid", Process.GetCurrentProcess().Id },
+            { "buildclrversion", "v4.0.30319" }, { "resourceversion", "15.00.2000" }
+        };
 
-        private static object DatabaseProperty(Database d, string name)
+        /// <summary>DATABASEPROPERTYEX and DATABASEPROPERTY values (lower-case names); a name not listed gives NULL.</summary>
+        private static readonly Dictionary<string, Func<Database, object>> DatabaseProperties = new Dictionary<string, Func<Database, object>>
         {
-            switch (name)
-            {
-                case "status": return StateNames[d.State];
-                case "updateability": return d.ReadOnly ? "READ_ONLY" : "READ_WRITE";
-                case "useraccess": return AccessNames[d.UserAccess];
-                case "recovery": return d.Recovery;
-                case "collation": return CollationName;
-                case "version": return 904;
-                case "isinstandby": return d.Standby ? 1 : 0;
-                case "istrunclog": return d.Recovery == "SIMPLE" ? 1 : 0;
-                case "isoffline": return d.State == 6 ? 1 : 0;
-                case "isinload":
-                case "isinrecovery":
-                    return d.State == 1 ? 1 : 0;
-                case "isreadonly": return d.ReadOnly ? 1 : 0;
-                case "issingleuser": return d.UserAccess == 1 ? 1 : 0;
-                case "isdboonly": return d.UserAccess == 2 ? 1 : 0;
-                case "isemergencymode": return d.State == 5 ? 1 : 0;
-                case "isautoclose":
-                case "isautoshrink":
-                case "isfulltextenabled":
-                case "issuspect":
-                case "isshutdown":
-                    return 0;
-                default: return DBNull.Value;
-            }
-        }
+            { "status", d => StateNames[d.State] }, { "updateability", d => d.ReadOnly ? "READ_ONLY" : "READ_WRITE" },
+            { "useraccess", d => AccessNames[d.UserAccess] }, { "recovery", d => d.Recovery }, { "collation", d => CollationName }, { "version", d => 904 },
+            { "isinstandby", d => d.Standby ? 1 : 0 }, { "istrunclog", d => d.Recovery == "SIMPLE" ? 1 : 0 }, { "isoffline", d => d.State == 6 ? 1 : 0 },
+            { "isinload", d => d.State == 1 ? 1 : 0 }, { "isinrecovery", d => d.State == 1 ? 1 : 0 }, { "isreadonly", d => d.ReadOnly ? 1 : 0 },
+            { "issingleuser", d => d.UserAccess == 1 ? 1 : 0 }, { "isdboonly", d => d.UserAccess == 2 ? 1 : 0 }, { "isemergencymode", d => d.State == 5 ? 1 : 0 },
+            { "isautoclose", d => 0 }, { "isautoshrink", d => 0 }, { "isfulltextenabled", d => 0 }, { "issuspect", d => 0 }, { "isshutdown", d => 0 }
+        };
+
+        /// <summary>CAST / CONVERT targets by type name; any other type converts to text.</summary>
+        private static readonly Dictionary<string, Func<object, object>> Conversions = new Dictionary<string, Func<object, object>>
+        {
+            { "bit", v => v is string ? (object)((string)v == "1" || ((string)v).Equals("true", StringComparison.OrdinalIgnoreCase)) : Convert.ToBoolean(v) },
+            { "tinyint", v => Convert.ToByte(v) }, { "smallint", v => Convert.ToInt16(v) }, { "int", v => Convert.ToInt32(v) }, { "bigint", v => Convert.ToInt64(v) },
+            { "numeric", v => Convert.ToDecimal(v) }, { "decimal", v => Convert.ToDecimal(v) }, { "money", v => Convert.ToDecimal(v) },
+            { "float", v => Convert.ToDouble(v) }, { "real", v => Convert.ToDouble(v) }, { "datetime", v => Convert.ToDateTime(v) },
+            { "datetime2", v => Convert.ToDateTime(v) }, { "date", v => Convert.ToDateTime(v) }, { "smalldatetime", v => Convert.ToDateTime(v) },
+            { "uniqueidentifier", v => v is Guid ? v : new Guid(Convert.ToString(v)) }, { "sql_variant", v => v },
+            { "varbinary", v => v as byte[] ?? System.Text.Encoding.Unicode.GetBytes(Convert.ToString(v)) }
+        };
 
         private static object ConvertTo(object value, string type)
         {
+            Func<object, object> conversion;
             if (value is DBNull)
             {
                 return value;
             }
-            switch (Regex.Replace(type.Trim().ToLowerInvariant(), @"\s*\(.*$", ""))
-            {
-                case "bit": return value is string ? (object)((string)value == "1" || ((string)value).Equals("true", StringComparison.OrdinalIgnoreCase)) : Convert.ToBoolean(value);
-                case "tinyint": return Convert.ToByte(value);
-                case "smallint": return Convert.ToInt16(value);
-                case "int": return Convert.ToInt32(value);
-                case "bigint": return Convert.ToInt64(value);
-                case "numeric":
-                case "decimal":
-                case "money":
-                    return Convert.ToDecimal(value);
-                case "float":
-                case "real":
-                    return Convert.ToDouble(value);
-                case "datetime":
-                case "datetime2":
-                case "date":
-                case "smalldatetime":
-                    return Convert.ToDateTime(value);
-                case "uniqueidentifier": return value is Guid ? value : new Guid(Convert.ToString(value));
-                case "sql_variant": return value;
-                case "varbinary":
-                case "binary":
-                    return value as byte[] ?? System.Text.Encoding.Unicode.GetBytes(Convert.ToString(value));
-                default: return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
+            return Conversions.TryGetValue(Regex.Replace(type.Trim().ToLowerInvariant(), @"\s*\(.*$", ""), out conversion) ? conversion(value) : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static bool Condition(string e, Context c)
@@ -866,11 +714,6 @@ namespace SqlServerStandIn
                     ? Select(list.Trim(), c).Rows.Select(r => r[0])
                     : SplitTop(list, ",").Select(i => Evaluate(i, c));
                 return candidates.Any(v => Compare(value, v) == 0 && !(v is DBNull) && !(value is DBNull)) != x.Groups[2].Success;
-            }
-            if ((x = Top(@"^(.+?)\s+(NOT\s+)?LIKE\s+(.+)$", e)).Success)
-            {
-                string pattern = "^" + Regex.Escape(Convert.ToString(Evaluate(Text(e, x.Groups[3]), c))).Replace("%", ".*").Replace("_", ".") + "$";
-                return Regex.IsMatch(Convert.ToString(Evaluate(Text(e, x.Groups[1]), c)), pattern, Opt) != x.Groups[2].Success;
             }
             if ((x = Top(@"^(.+?)\s*(<>|!=|>=|<=|=|<|>)\s*(.+)$", e)).Success)
             {
@@ -929,48 +772,13 @@ namespace SqlServerStandIn
         /// </summary>
         private static string Mask(string s)
         {
-            char[] m = s.ToCharArray();
-            int depth = 0;
-            char close = '\0';
-            for (int i = 0; i < s.Length; i++)
+            char[] m = Regex.Replace(s, Quoted, q => q.Value[0] + new string('_', q.Length - 2) + q.Value[q.Length - 1]).ToCharArray();
+            for (int i = 0, depth = 0; i < m.Length; i++)
             {
-                char c = s[i];
-                bool inner = depth > 0;
-                if (close != '\0')
-                {
-                    if (c == close && i + 1 < s.Length && s[i + 1] == close)
-                    {
-                        m[i] = m[i + 1] = '_';
-                        i++;
-                    }
-                    else if (c == close)
-                    {
-                        close = '\0';
-                        m[i] = inner ? '_' : c;
-                    }
-                    else
-                    {
-                        m[i] = '_';
-                    }
-                    continue;
-                }
-                if (c == '\'' || c == '"' || c == '[')
-                {
-                    close = c == '[' ? ']' : c;
-                }
-                else if (c == '(')
-                {
-                    depth++;
-                }
-                else if (c == ')')
-                {
-                    depth--;
-                    inner = depth > 0;
-                }
-                if (inner)
-                {
-                    m[i] = '_';
-                }
+                bool open = m[i] == '(';
+                depth -= m[i] == ')' ? 1 : 0;
+                m[i] = depth > 0 ? '_' : m[i];
+                depth += open ? 1 : 0;
             }
             return new string(m);
         }

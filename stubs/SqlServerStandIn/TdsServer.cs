@@ -49,6 +49,7 @@ namespace SqlServerStandIn
 
         private readonly TcpClient client;
         private readonly NetworkStream stream;
+        private readonly BinaryReader reader;
         private readonly Session session;
         private int packetSize = 4096;
         private byte packetId = 1;
@@ -59,6 +60,7 @@ namespace SqlServerStandIn
         {
             this.client = client;
             this.stream = client.GetStream();
+            this.reader = new BinaryReader(stream);
             this.session = new Session { Spid = spid };
         }
 
@@ -78,7 +80,6 @@ namespace SqlServerStandIn
                         case 0x10: Login(message); break;
                         case 0x01: Batch(message); break;
                         case 0x03: Rpc(message); break;
-                        case 0x0E: Transaction(message); break;
                         case 0x06:
                             TokenWriter attention = new TokenWriter();
                             attention.Done(0xFD, 0x20, 0);
@@ -93,15 +94,12 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException)
-            {
-            }
-            catch (SocketException)
-            {
-            }
             catch (Exception e)
             {
-                Console.Error.WriteLine("SqlServerStandIn: connection {0} closed: {1}", session.Spid, e);
+                if (!(e is IOException || e is SocketException))
+                {
+                    Console.Error.WriteLine("SqlServerStandIn: connection {0} closed: {1}", session.Spid, e);
+                }
             }
             finally
             {
@@ -112,43 +110,22 @@ namespace SqlServerStandIn
         /// <summary>Reads packets up to the one marked end-of-message; null when the client has gone.</summary>
         private byte[] ReadMessage(out byte type)
         {
-            type = 0;
             MemoryStream body = new MemoryStream();
-            byte[] header = new byte[8];
-            while (true)
+            byte[] header;
+            do
             {
-                if (!ReadFully(header, 8))
+                header = reader.ReadBytes(8);
+                byte[] data = header.Length < 8 ? new byte[0] : reader.ReadBytes(((header[2] << 8) | header[3]) - 8);
+                if (header.Length < 8 || data.Length < ((header[2] << 8) | header[3]) - 8)
                 {
-                    return null;
-                }
-                type = header[0];
-                int length = (header[2] << 8) | header[3];
-                byte[] data = new byte[length - 8];
-                if (!ReadFully(data, data.Length))
-                {
+                    type = 0;
                     return null;
                 }
                 body.Write(data, 0, data.Length);
-                if ((header[1] & 0x01) != 0)
-                {
-                    return body.ToArray();
-                }
             }
-        }
-
-        private bool ReadFully(byte[] buffer, int count)
-        {
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                {
-                    return false;
-                }
-                read += n;
-            }
-            return true;
+            while ((header[1] & 0x01) == 0);
+            type = header[0];
+            return body.ToArray();
         }
 
         /// <summary>
@@ -194,27 +171,11 @@ namespace SqlServerStandIn
 
         #region Login
 
+        /// <summary>Options VERSION (15.0.2000), ENCRYPTION (2 = ENCRYPT_NOT_SUP), INSTOPT and MARS, each as token, offset, length.</summary>
         private static TokenWriter PreLoginResponse()
         {
-            // VERSION, ENCRYPTION (2 = ENCRYPT_NOT_SUP), INSTOPT, MARS; then the terminator.
-            byte[] tokens = { 0, 1, 2, 4 };
-            byte[][] options = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[] { 0 } };
             TokenWriter w = new TokenWriter();
-            int offset = options.Length * 5 + 1;
-            for (int i = 0; i < options.Length; i++)
-            {
-                w.Byte(tokens[i]);
-                w.Byte((byte)(offset >> 8));
-                w.Byte((byte)offset);
-                w.Byte((byte)(options[i].Length >> 8));
-                w.Byte((byte)options[i].Length);
-                offset += options[i].Length;
-            }
-            w.Byte(0xFF);
-            foreach (byte[] option in options)
-            {
-                w.Bytes(option);
-            }
+            w.Bytes(new byte[] { 0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 2, 0, 0 });
             return w;
         }
 
@@ -291,16 +252,7 @@ namespace SqlServerStandIn
         {
             TdsReader r = new TdsReader(m, BitConverter.ToInt32(m, 0));
             int nameLength = r.UShort();
-            string procedure;
-            if (nameLength == 0xFFFF)
-            {
-                int id = r.UShort();
-                procedure = id == 10 ? "sp_executesql" : "procedure#" + id;
-            }
-            else
-            {
-                procedure = r.Unicode(nameLength);
-            }
+            string procedure = nameLength == 0xFFFF ? (r.UShort() == 10 ? "sp_executesql" : "") : r.Unicode(nameLength);
             r.UShort();     // option flags
 
             List<object> values = new List<object>();
@@ -329,24 +281,6 @@ namespace SqlServerStandIn
                 w.Int(0);
                 w.Done(0xFE, 0, 0);
             }
-            Send(w);
-        }
-
-        /// <summary>Transaction manager requests: begin hands out a descriptor, commit and rollback end it.</summary>
-        private void Transaction(byte[] m)
-        {
-            int request = BitConverter.ToUInt16(m, BitConverter.ToInt32(m, 0));
-            TokenWriter w = new TokenWriter();
-            byte[] descriptor = BitConverter.GetBytes((long)session.Spid);
-            if (request == 5)
-            {
-                w.EnvChange(8, descriptor, new byte[0]);
-            }
-            else if (request == 7 || request == 8)
-            {
-                w.EnvChange((byte)(request == 7 ? 9 : 10), new byte[0], descriptor);
-            }
-            w.Done(0xFD, 0, 0);
             Send(w);
         }
 
@@ -422,13 +356,9 @@ namespace SqlServerStandIn
         }
 
         internal bool End { get { return p >= b.Length; } }
-
         internal int Peek { get { return b[p]; } }
-
         internal byte Byte() { return b[p++]; }
-
         internal int UShort() { p += 2; return BitConverter.ToUInt16(b, p - 2); }
-
         internal int Int() { p += 4; return BitConverter.ToInt32(b, p - 4); }
 
         internal byte[] Bytes(int n)
@@ -441,34 +371,13 @@ namespace SqlServerStandIn
 
         internal string Unicode(int chars) { return Encoding.Unicode.GetString(Bytes(chars * 2)); }
 
-        private static long Little(byte[] bytes, int from, int count)
-        {
-            long value = 0;
-            for (int i = count - 1; i >= 0; i--)
-            {
-                value = (value << 8) | bytes[from + i];
-            }
-            return value;
-        }
-
+        /// <summary>The nullable types, strings and binaries that SqlClient sends for parameters.</summary>
         internal object TypedValue()
         {
             byte type = Byte();
             switch (type)
             {
-                case 0x1F: return DBNull.Value;
-                case 0x30: return Byte();
-                case 0x32: return Byte() != 0;
-                case 0x34: return (short)UShort();
-                case 0x38: return Int();
-                case 0x7F: return BitConverter.ToInt64(Bytes(8), 0);
-                case 0x3B: return (double)BitConverter.ToSingle(Bytes(4), 0);
-                case 0x3E: return BitConverter.ToDouble(Bytes(8), 0);
-                case 0x3D: return Fixed(0x6F, 8);
-                case 0x3A: return Fixed(0x6F, 4);
-                case 0x3C: return Fixed(0x6E, 8);
-                case 0x7A: return Fixed(0x6E, 4);
-                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
+                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6F:
                     Byte();
                     int length = Byte();
                     return length == 0 ? DBNull.Value : Fixed(type, length);
@@ -486,24 +395,6 @@ namespace SqlServerStandIn
                         byte[] m = new byte[16];
                         Buffer.BlockCopy(Bytes(n - 1), 0, m, 0, n - 1);
                         return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), !positive, (byte)scale);
-                    }
-                case 0x28: case 0x29: case 0x2A: case 0x2B:
-                    {
-                        int scale = type == 0x28 ? 0 : Byte();
-                        int n = Byte();
-                        if (n == 0)
-                        {
-                            return DBNull.Value;
-                        }
-                        byte[] v = Bytes(n);
-                        int timeBytes = type == 0x28 ? 0 : (scale <= 2 ? 3 : scale <= 4 ? 4 : 5);
-                        long ticks = type == 0x28 ? 0 : Little(v, 0, timeBytes) * (long)Math.Pow(10, 7 - scale);
-                        if (type == 0x29)
-                        {
-                            return new TimeSpan(ticks);
-                        }
-                        DateTime date = new DateTime(1, 1, 1).AddDays(Little(v, timeBytes, 3)).AddTicks(ticks);
-                        return type == 0x2B ? (object)new DateTimeOffset(date, TimeSpan.Zero) : date;
                     }
                 case 0xA5: case 0xA7: case 0xAD: case 0xAF: case 0xE7: case 0xEF:
                     {
@@ -523,16 +414,6 @@ namespace SqlServerStandIn
                             data = n == 0xFFFF ? null : Bytes(n);
                         }
                         return Text(type, data);
-                    }
-                case 0x22: case 0x23: case 0x63:
-                    {
-                        Int();
-                        if (type != 0x22)
-                        {
-                            Bytes(5);
-                        }
-                        int n = Int();
-                        return Text(type, n < 0 ? null : Bytes(n));
                     }
                 default:
                     throw new NotSupportedException("The stand-in does not read parameters of TDS type 0x" + type.ToString("X2") + ".");
@@ -561,15 +442,7 @@ namespace SqlServerStandIn
             {
                 return DBNull.Value;
             }
-            if (type == 0xE7 || type == 0xEF || type == 0x63)
-            {
-                return Encoding.Unicode.GetString(data);
-            }
-            if (type == 0xA7 || type == 0xAF || type == 0x23)
-            {
-                return Encoding.GetEncoding(1252).GetString(data);
-            }
-            return data;
+            return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(data) : type == 0xA7 || type == 0xAF ? (object)Encoding.GetEncoding(1252).GetString(data) : data;
         }
 
         private object Fixed(byte type, int length)
@@ -580,15 +453,7 @@ namespace SqlServerStandIn
                 case 0x24: return new Guid(v);
                 case 0x68: return v[0] != 0;
                 case 0x6D: return length == 4 ? BitConverter.ToSingle(v, 0) : BitConverter.ToDouble(v, 0);
-                case 0x6E:
-                    long money = length == 4 ? BitConverter.ToInt32(v, 0) : ((long)BitConverter.ToInt32(v, 0) << 32) | BitConverter.ToUInt32(v, 4);
-                    return money / 10000m;
-                case 0x6F:
-                    if (length == 4)
-                    {
-                        return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(v, 0)).AddMinutes(BitConverter.ToUInt16(v, 2));
-                    }
-                    return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(v, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(v, 4) * 10 / 3.0));
+                case 0x6F: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(v, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(v, 4) * 10 / 3.0));
                 default:
                     return length == 1 ? (object)v[0] : length == 2 ? (object)BitConverter.ToInt16(v, 0) : length == 4 ? (object)BitConverter.ToInt32(v, 0) : BitConverter.ToInt64(v, 0);
             }
@@ -601,30 +466,15 @@ namespace SqlServerStandIn
         private readonly MemoryStream buffer = new MemoryStream();
 
         internal int Length { get { return (int)buffer.Length; } }
-
         internal byte[] ToArray() { return buffer.ToArray(); }
-
         internal void Clear() { buffer.SetLength(0); }
-
         internal void Byte(byte value) { buffer.WriteByte(value); }
-
         internal void Bytes(byte[] value) { buffer.Write(value, 0, value.Length); }
-
         internal void UShort(int value) { Bytes(BitConverter.GetBytes((ushort)value)); }
-
         internal void Int(int value) { Bytes(BitConverter.GetBytes(value)); }
 
-        internal void BVarChar(string value)
-        {
-            Byte((byte)value.Length);
-            Bytes(Encoding.Unicode.GetBytes(value));
-        }
-
-        internal void UsVarChar(string value)
-        {
-            UShort(value.Length);
-            Bytes(Encoding.Unicode.GetBytes(value));
-        }
+        internal void BVarChar(string value) { Byte((byte)value.Length); Bytes(Encoding.Unicode.GetBytes(value)); }
+        internal void UsVarChar(string value) { UShort(value.Length); Bytes(Encoding.Unicode.GetBytes(value)); }
 
         internal void Done(byte token, ushort status, long rowCount)
         {
@@ -643,16 +493,14 @@ namespace SqlServerStandIn
             BVarChar(oldValue);
         }
 
-        internal void EnvChange(byte type, byte[] newValue, byte[] oldValue = null)
+        internal void EnvChange(byte type, byte[] newValue)
         {
-            oldValue = oldValue ?? new byte[0];
             Byte(0xE3);
-            UShort(3 + newValue.Length + oldValue.Length);
+            UShort(3 + newValue.Length);
             Byte(type);
             Byte((byte)newValue.Length);
             Bytes(newValue);
-            Byte((byte)oldValue.Length);
-            Bytes(oldValue);
+            Byte(0);
         }
 
         /// <summary>An ERROR (0xAA) or INFO (0xAB) token.</summary>
@@ -759,12 +607,9 @@ namespace SqlServerStandIn
 
             if (t == typeof(string) || t == typeof(byte[]))
             {
-                byte[] data = isNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes(((string)value).Length > 4000 ? ((string)value).Substring(0, 4000) : (string)value);
+                byte[] data = isNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes((string)value);
                 UShort(data == null ? 0xFFFF : Math.Min(data.Length, 8000));
-                if (data != null)
-                {
-                    buffer.Write(data, 0, Math.Min(data.Length, 8000));
-                }
+                buffer.Write(data ?? new byte[0], 0, data == null ? 0 : Math.Min(data.Length, 8000));
                 return;
             }
             if (isNull)
