@@ -511,14 +511,8 @@ namespace SqlServerStandIn
                 long la = Convert.ToInt64(a), lb = Convert.ToInt64(b);
                 double da = Convert.ToDouble(a), db = Convert.ToDouble(b);
                 bool whole = IsWhole(a) && IsWhole(b);
-                switch (x.Groups[2].Value)
-                {
-                    case "+": return whole ? (object)(la + lb) : da + db;
-                    case "&": return (int)(la & lb);
-                    case "|": return (int)(la | lb);
-                    case "*": return whole ? (object)(la * lb) : da * db;
-                    default: return whole ? (object)(la / lb) : da / db;
-                }
+                string op = x.Groups[2].Value;
+                return op == "&" ? (int)(la & lb) : op == "|" ? (int)(la | lb) : whole ? (object)(op == "+" ? la + lb : op == "*" ? la * lb : la / lb) : op == "+" ? da + db : op == "*" ? da * db : da / db;
             }
             if (Regex.IsMatch(e, @"^NULL$", Opt))
             {
@@ -723,16 +717,8 @@ namespace SqlServerStandIn
                     return false;
                 }
                 int order = Compare(a, b);
-                switch (x.Groups[2].Value)
-                {
-                    case "=": return order == 0;
-                    case "<>":
-                    case "!=": return order != 0;
-                    case ">=": return order >= 0;
-                    case "<=": return order <= 0;
-                    case "<": return order < 0;
-                    default: return order > 0;
-                }
+                string op = x.Groups[2].Value;
+                return op == "=" ? order == 0 : op == "<>" || op == "!=" ? order != 0 : op == ">=" ? order >= 0 : op == "<=" ? order <= 0 : op == "<" ? order < 0 : order > 0;
             }
             return true;
         }
