@@ -22,6 +22,20 @@ namespace Melretro.SQLsafe.Shared
         }
 
         /// <summary>
+        /// The first item of type <typeparamref name="T"/> that matches, from an untyped or
+        /// differently typed sequence; other items are passed over.
+        /// </summary>
+        public static T Find<T>(System.Collections.IEnumerable items, Predicate<T> match)
+        {
+            foreach (object item in items)
+            {
+                if (item is T && match((T)item))
+                    return (T)item;
+            }
+            return default(T);
+        }
+
+        /// <summary>
         /// True when any item matches.
         /// </summary>
         public static bool Exists<T>(IEnumerable<T> items, Predicate<T> match)

@@ -68,7 +68,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
         {
             this.configType = configType;
             // Static, so it reflects the debug setting read when the last worker was built.
-            showExecute = ((RegistrySettings.DebugMode & DebugFlags.Executions) == DebugFlags.Executions);
+            showExecute = ((RegistrySettings.DebugMode & DebugFlag.ClusterExeShowCommand) == DebugFlag.ClusterExeShowCommand);
         }
         #endregion
 

@@ -23,7 +23,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
         /// Read once when the type is first used. A change to the product type during the process
         /// run is not reflected in the help.
         /// </summary>
-        private static readonly bool isLite = RegistrySettings.BackupService.ProductType == ProductType.SQLsafeLite;
+        private static readonly bool isLite = RegistrySettings.BackupService.ProductType == Melretro.SQLsafe.Shared.Licensing.SQLsafeProductType.Lite;
         /// <summary>
         /// Case-insensitive keys let lookups by user-typed action names such as "create" or
         /// "CREATE" hit the same entry.
@@ -73,7 +73,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 //
                 // Process positional argument
                 //
-                args.ProcessFirst<CommandLineArgument>(CliOption.HelpAction, arg => WriteUsage(Console.Out, arg.Value, false, true));
+                args.ProcessFirst(CliOption.HelpAction, arg => WriteUsage(Console.Out, arg.Value, false, true));
             }
 
             return CliResult.Success;
@@ -658,8 +658,9 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     try
                     {
                         // When output is redirected, reading Console.WindowWidth can throw
-                        // IOException. The fallback is then the print width.
-                        lineWrapWidth = Console.WindowWidth;
+                        // IOException (or, under Mono, gives 0). The fallback is then the print width.
+                        if (!Console.IsOutputRedirected)
+                            lineWrapWidth = Console.WindowWidth;
                     }
                     catch (IOException)
                     {

@@ -69,7 +69,7 @@ namespace Melretro.SQLsafe.Application.CommandLine
             // Index 0 means "no set chosen": backup set listings then print every set, while file
             // listings later turn 0 into 1.
             config.BackupSetIndex = 0;
-            config.StorageConfigOptions[TSM.TSMOption.TSMOPT_USE_DEFAULT_ON_FAILURE] = RegistrySettings.BackupService.TsmDefaultConfigFile;
+            config.StorageConfigOptions[Melretro.SQLsafe.Shared.Tape.TSM.TSMOption.TSMOPT_USE_DEFAULT_ON_FAILURE] = RegistrySettings.BackupService.TsmDefaultConfigFile;
             
             args.ProcessFirst(CliOption.BackupSet, 
                 argument =>

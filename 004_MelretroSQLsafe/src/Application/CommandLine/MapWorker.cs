@@ -4,7 +4,6 @@ using System.IO;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 using Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel;
-using Melretro.SQLsafe.Shared.InterProcessCommunication;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using System.Security.Principal;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
