@@ -6,7 +6,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Xunit;
 
-namespace Melretro.SQLsafe.LicensingIO.Tests
+namespace Melretro.SQLsafe.Tests
 {
     public class NativeArchiveScribeTests : IDisposable
     {
