@@ -21,7 +21,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
         #region IRestartableOperation Members
 
-        public Shared.Service.Backup.DatabaseCookie GetCookie()
+        public DatabaseCookie GetCookie()
         {
             return null;
         }

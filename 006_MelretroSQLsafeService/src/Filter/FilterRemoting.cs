@@ -209,6 +209,19 @@ namespace Melretro.SQLsafe.Service.Filter
         }
 
         /// <summary>
+        /// The same cleanup as the backup remoting endpoint's.
+        /// </summary>
+        public bool Cleanup(RestoreOperationConfig restoreOperationConfig, out string output)
+        {
+            return new BackupRemotable().Cleanup(restoreOperationConfig, out output);
+        }
+
+        public bool VDBCleanup(RestoreOperationConfig restoreOperationConfig, out string output)
+        {
+            return new BackupRemotable().VDBCleanup(restoreOperationConfig, out output);
+        }
+
+        /// <summary>
         /// Builds the list in three passes: clone every mount config, refresh the live status of
         /// mounted ones per server, then drop mounts whose database is gone. Cached failures are
         /// appended last.

@@ -3,7 +3,6 @@ using System.ServiceProcess;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Filter;
-using Melretro.SQLsafe.Shared.Trace;
 
 namespace Melretro.SQLsafe.Service.Filter
 {

@@ -693,7 +693,7 @@ namespace Melretro.SQLsafe.Service.Filter
 							{
 								operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
 								operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
-								operationConfig.XBResult.Value = XBResults.OK;
+								operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 							}
 
 							this.SendEndStatus();
@@ -799,7 +799,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						//   the loop
 						if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
 						{
-							XBResults xbcRes = XBResults.OK;
+							XBResults xbcRes = XBResults.XBLADE_SUCCESSFUL;
 
 							// The task may complete OK or in Error
 							if (XBWrapper.OnlineProcessingDone(xbKeyName, out xbcRes))
@@ -808,7 +808,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 								Logger.DebugFormat("{0} completed successfully.", XBladeOperation());
 
-								operationConfig.DatabaseWasDeleted = (xbcRes == XBResults.XBCompleteDeleted);
+								operationConfig.DatabaseWasDeleted = (xbcRes == XBResults.DATABASE_WAS_DELETED);
 
 								operationConfig.MountStatusCode.Value = operationConfig.DatabaseWasDeleted ?
 									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Succeeded;
@@ -835,7 +835,7 @@ namespace Melretro.SQLsafe.Service.Filter
 									{
 										operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
 										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
-										operationConfig.XBResult.Value = XBResults.OK;
+										operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 									}
 
 									this.SendEndStatus();

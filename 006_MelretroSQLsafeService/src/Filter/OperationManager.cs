@@ -6,17 +6,12 @@ using System.Runtime.Remoting;
 using System.Threading;
 
 using Melretro.SQLsafe.Service.Filter.Helpers;
-using Melretro.SQLsafe.Service.Filter.Jobs;
 using Melretro.SQLsafe.Service.Filter.XBlade;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Shared.Main.Enums;
-using MObj = Melretro.SQLsafe.Shared.MarshalObjects;
 using ManualResetEventSlim = Melretro.SQLsafe.Shared.ManualResetEventSlim;
-using Melretro.SQLsafe.Shared.Agent;
 
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management;
-using Melretro.SQLsafe.Shared.Service.Bind.SASControlUtility;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
 using Melretro.SQLsafe.Shared.Service.Filter;
 

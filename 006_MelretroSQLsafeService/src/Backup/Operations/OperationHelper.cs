@@ -5,16 +5,12 @@ using System.Text;
 using System.Collections.Generic;
 using Melretro.SQLsafe.IO;
 using Melretro.SQLsafe.Service.Backup.File;
-using Melretro.SQLsafe.Service.Backup.Media;
-using Melretro.SQLsafe.Service.Backup.Logic;
-using Melretro.SQLsafe.Service.Backup.IO;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
-using Melretro.SQLsafe.Service.Backup.Security;
 
 namespace Melretro.SQLsafe.Service.Backup.Operations
 {

@@ -4,7 +4,6 @@ using System.Text;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Filter;
-using Melretro.SQLsafe.Shared.Service.Helpers;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.Service.Filter.XBlade {

@@ -243,41 +243,41 @@ namespace Melretro.SQLsafe.Service.Filter.XBlade
             {
                 switch ( result )
                 {
-                    case XBResults.ERR_READ_FAILED:
-                    case XBResults.ERR_ARCHIVESET_READ_FAILED:
-                    case XBResults.ERR_TRANSMIT_FAILED:
-                    case XBResults.ERR_MIRROR_READ_FAILED:
-                    case XBResults.ERR_VERIFY_READ_FAILED:
-                    case XBResults.ERR_VDBIDERA_READ_FAILED:
-                    case XBResults.ERR_ARCHIVE_READ_SERVICE_SHUTDOWN:
-                    case XBResults.ERR_CLOUD_FAILED:
+                    case XBResults.XBLADE_INVALID_BACKUP_HANDLE:
+                    case XBResults.XBLADE_IO_TRUNCATED_HEADER_READ_FAILURE:
+                    case XBResults.XBLADE_IO_BACKUP_READ_SFWB_FAILURE:
+                    case XBResults.XBLADE_IO_BACKUP_READ_SFWB_GOR_FAILURE:
+                    case XBResults.XBLADE_IO_BACKUP_READ_HEADER_FAILURE:
+                    case XBResults.BACKUP_FILE_NOT_FOUND:
+                    case XBResults.BACKUP_PATH_NOT_FOUND:
+                    case XBResults.BACKUP_FILE_HANDLE_BECAME_INVALID:
                         sw.Write( "network errors were encountered while reading the backup" );
                         break;
                     // Block and decompression failures can come from a corrupt file or from a bad
                     // network read, so this reason names both causes.
-                    case XBResults.ERR_INVALID_ARCHIVE_BLOCK:
-                    case XBResults.ERR_ARCHIVE_INVALID_BLOCK_HEADER:
-                    case XBResults.ERR_ARCHIVE_INVALID_BLOCK_END:
-                    case XBResults.ERR_ARCHIVE_DECOMPRESS_FAILED:
-                    case XBResults.ERR_MELRETRO_ENCRYPTION_CLOSE_FAILED:
+                    case XBResults.XBLADE_IO_CORRUPTED_SAFE_BLOCK_HEADER:
+                    case XBResults.XBLADE_IO_TRUNCATED_SFWB_READ_FAILURE:
+                    case XBResults.XBLADE_IO_DECOMP_SIZE_GT_FAILURE:
+                    case XBResults.XBLADE_IO_DECOMP_SIZE_LT_FAILURE:
+                    case XBResults.XBLADE_IO_NOT_A_SAFE_BLOCK_HEADER:
                         sw.Write( "the backup may be corrupt or network errors were encountered while reading the backup" );
                         break;
-                    case XBResults.ERR_FLUSH_WRITE_ACCESS_DENIED:
+                    case XBResults.BACKUP_ACCESS_DENIED:
                         sw.Write( "access was denied to read the backup" );
                         break;
-                    case XBResults.ERR_FREE_SPACE:
-                    case XBResults.ERR_MALLOC_FAILED:
-                    case XBResults.ERR_NEW_FAILED:
-                    case XBResults.ERR_INSUFFICIENT_RESOURCES:
+                    case XBResults.XBLADE_IO_BUFFER_ALLOC_FAILURE:
+                    case XBResults.XBLADE_IO_DECOMP_BUFFER_ALLOC_FAILURE:
+                    case XBResults.XBLADE_IO_SAFEFILE_CREATE_EVENT_FAILURE:
+                    case XBResults.XBLADE_IO_SAFEFILE_BUFFER_ALLOC_FAILURE:
                         sw.Write( "of failure to get resources on the machine" );
                         break;
-                    case XBResults.ERR_FLUSH_WRITE_SHARING:
+                    case XBResults.BACKUP_SHARING_VIOLATION:
                         sw.Write( "the backups are opened exclusively by another application" );
                         break;
-                    case XBResults.ERR_KEK_INVALID:
+                    case XBResults.INVALID_OR_MISSING_PASSWORD:
                         sw.Write( "this backup requires a password and no valid password was provided" );
                         break;
-                    case Melretro.SQLsafe.Shared.Service.Filter.XBResults.ERR_NOT_XB_ARCHIVE:
+                    case Melretro.SQLsafe.Shared.Service.Filter.XBResults.BACKUP_NOT_SUPPORTED:
                         sw.Write( "this backup is not supported" );
                         break;
                     default:
