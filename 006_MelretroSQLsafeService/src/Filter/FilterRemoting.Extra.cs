@@ -9,6 +9,8 @@ using Melretro.SQLSafe.Licensing;
 
 namespace Melretro.SQLsafe.Service.Filter
 {
+	using LicenseInfo = Melretro.SQLSafe.Licensing.LicenseInfo;
+
 	/// <summary>
 	/// Non IFilterRemoting interface implementation.
 	/// </summary>
@@ -33,7 +35,7 @@ namespace Melretro.SQLsafe.Service.Filter
             // The refresh runs before the properties are read, so a fresh query returns current
             // values instead of cached ones.
             if (fRefresh)
-                LicenseHelper.RefreshNow();
+                Melretro.SQLsafe.Service.Filter.Licensing.LicenseHelper.RefreshNow();
 
             return new CombinedLicenseInfo()
             {

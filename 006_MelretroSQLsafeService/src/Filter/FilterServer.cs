@@ -153,7 +153,7 @@ namespace Melretro.SQLsafe.Service.Filter
                  System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(Melretro.SQLsafe.Service.Filter.BackupRemotable), "Melretro.SQLsafe.Shared.Service.Backup.IBackupRemotable+Open", System.Runtime.Remoting.WellKnownObjectMode.SingleCall);
                  System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(Melretro.SQLsafe.Service.Filter.BackupRemotable), "Melretro.SQLsafe.Shared.Service.Backup.IBackupServiceManager", System.Runtime.Remoting.WellKnownObjectMode.SingleCall);
                  System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(Melretro.SQLsafe.Service.Filter.BackupRemotable), "Melretro.SQLsafe.Shared.Service.Backup.IBackupServiceManager+Open", System.Runtime.Remoting.WellKnownObjectMode.SingleCall);
-                 LicenseHelper.Initialize();
+                 Melretro.SQLsafe.Service.Filter.Licensing.LicenseHelper.Initialize();
                  Logger.InfoEventFormat(Logger.EventID.Filter_ServiceStart, "Service started at {0}", DateTime.Now);
            }
             catch (Exception ex)
@@ -171,7 +171,7 @@ namespace Melretro.SQLsafe.Service.Filter
             // channels and operations below are torn down. It is volatile so other threads see the
             // change without taking a lock.
             stopping = true;
-            LicenseHelper.Cleanup();
+            Melretro.SQLsafe.Service.Filter.Licensing.LicenseHelper.Cleanup();
             Melretro.SQLsafe.Shared.Service.ServiceHelper.UnregisterServerChannel(Melretro.SQLsafe.Shared.SharedConstants.FilterServerRemotingName);
             BackupServiceHelper.UnregisterClientRemotingChannel();
             // Operations are halted only after the server channel is unregistered, so no new
