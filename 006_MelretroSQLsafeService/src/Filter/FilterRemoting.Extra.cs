@@ -9,8 +9,6 @@ using Melretro.SQLSafe.Licensing;
 
 namespace Melretro.SQLsafe.Service.Filter
 {
-	using LicenseInfo = Melretro.SQLSafe.Licensing.LicenseInfo;
-
 	/// <summary>
 	/// Non IFilterRemoting interface implementation.
 	/// </summary>

@@ -9,6 +9,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Licensing;
 using Melretro.SQLsafe.Shared.Licensing.VDB;
 using Melretro.SQLsafe.Shared.Service.Filter;
+using Melretro.SQLSafe.Licensing;
 
 namespace Melretro.SQLsafe.Service.Filter
 {

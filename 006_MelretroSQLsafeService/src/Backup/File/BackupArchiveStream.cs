@@ -8,6 +8,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
+using Melretro.SQLsafe.Service.Backup.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace Melretro.SQLsafe.Service.Backup.File
@@ -505,8 +506,8 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     finally
                     {
                         // close the active stream first to force a flush of its data
-                        activeStream.CloseStream();
-                        baseStream.CloseStream();
+                        ArgumentHelper.CloseStream(activeStream);
+                        ArgumentHelper.CloseStream(baseStream);
 
                         // close events
                         if (newHandleEvent != null)
@@ -1121,7 +1122,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
 
                 try
                 {
-                    cache.Stream.CopyStream(this.activeStream);
+                    ArgumentHelper.CopyStream(cache.Stream, this.activeStream);
                 }
                 finally
                 {

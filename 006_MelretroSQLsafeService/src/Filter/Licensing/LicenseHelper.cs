@@ -15,8 +15,6 @@ using Melretro.SQLSafe.Licensing;
 
 
 namespace Melretro.SQLsafe.Service.Filter.Licensing {
-    using LicenseInfo = Melretro.SQLSafe.Licensing.LicenseInfo;
-    using LicenseInfo_s = Melretro.SQLSafe.Licensing.LicenseInfo_s;
 
     /// <summary>
     /// Keeps the licence state in LicenseInfo and takes mounted virtual databases offline or online
