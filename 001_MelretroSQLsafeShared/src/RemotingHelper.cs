@@ -47,14 +47,8 @@ namespace Melretro.SQLsafe.Shared
         /// </remarks>
         public static void TurnOffCustomErrors()
         {
-            Assembly assembly = Assembly.GetAssembly(typeof(RemotingConfiguration));
-            Type remotingCfgType = assembly.GetType("System.Runtime.Remoting.RemotingConfigHandler");
-            Type errorModesType = assembly.GetType("System.Runtime.Remoting.CustomErrorsModes");
-
-            FieldInfo errorModeField = remotingCfgType.GetField("_errorMode", BindingFlags.NonPublic | BindingFlags.Static);
-            FieldInfo offModeField = errorModesType.GetField("Off");
             //setting the error mode to off
-            errorModeField.SetValue(null, offModeField.GetValue(null));
+            RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off;
         }
         /// <summary>
         /// Registers a named client chanel.
@@ -88,7 +82,6 @@ namespace Melretro.SQLsafe.Shared
             channelProps["tokenImpersonationLevel"] = TokenImpersonationLevel.Impersonation;
             IpcClientChannel ipcClientChannel = new IpcClientChannel(channelProps,
                 new BinaryClientFormatterSinkProvider() );
-            ipcClientChannel.IsSecured = true;
             //register the ipc channel
             channel.Add(@"^ipc:\/\/.*$", ipcClientChannel);
 
@@ -108,7 +101,6 @@ namespace Melretro.SQLsafe.Shared
             channelProps["protectionLevel"] = ProtectionLevel.EncryptAndSign;
             channelProps["tokenImpersonationLevel"] = TokenImpersonationLevel.Impersonation;
             TcpClientChannel tcpChannel = new TcpClientChannel(channelProps, new BinaryClientFormatterSinkProvider());
-            tcpChannel.IsSecured = true;
             //register the tcp channel
             channel.Add(@"^tcp:\/\/.*(?<!\+Open)$", tcpChannel);
 

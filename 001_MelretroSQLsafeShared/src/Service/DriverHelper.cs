@@ -32,6 +32,11 @@ namespace Melretro.SQLsafe.Shared.Service
 
                 service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
             }
+            catch (NotImplementedException)
+            {
+                // Mono has no service control manager or WMI: the driver there is the XBlade stand-in library, started by XBHelper.
+                Logger.Info("No service control manager on this host; " + SharedConstants.FilterDriverName + " is not started as a service.");
+            }
             catch (Exception ex)
             {
                 throw new Exception(string.Format("Error enabling or starting {0}: {1}", SharedConstants.FilterDriverName, ex));

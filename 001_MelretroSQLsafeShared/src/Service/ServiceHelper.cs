@@ -38,8 +38,8 @@ namespace Melretro.SQLsafe.Shared.Service
 			channelProps["secure"] = true;
 			channelProps["protectionLevel"] = ProtectionLevel.EncryptAndSign;
 
-			var server = new IpcServerChannel(channelProps, formatter, (CommonSecurityDescriptor)null);
-			ChannelServices.RegisterChannel(server, true);
+			var server = new IpcServerChannel(channelProps, formatter);
+			ChannelServices.RegisterChannel(server, false);
 
 			if (port > 0)
 			{
