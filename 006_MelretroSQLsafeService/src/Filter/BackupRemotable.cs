@@ -60,7 +60,7 @@ namespace Melretro.SQLsafe.Service.Filter {
                 }
             } catch(Exception e) {
                 output = e.Message;
-                statusCode = OperationStatusCode.Aborted;
+                statusCode = OperationStatusCode.Error;
                 return false;
             }
             // Reached for null, non-instant configs, or instant configs that are not virtual

@@ -41,7 +41,7 @@ namespace Melretro.SQLsafe.Service.Filter
             }
             catch (Exception ex)
             {
-                Logger.DebugFormat(DebugFlag.xdbdetails, "Error occurred while deleting metadata file \"{0}\".  {1}", FullName, ex.Message);
+                Logger.DebugFormat(DebugFlag.MapGeneration, "Error occurred while deleting metadata file \"{0}\".  {1}", FullName, ex.Message);
             }
         }
 
@@ -82,7 +82,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
         public OperationStatusCode StatusCode
         {
-            get { return OperationStatusCode.NotStarted; }
+            get { return OperationStatusCode.None; }
             set { }
         }
 
@@ -107,7 +107,7 @@ namespace Melretro.SQLsafe.Service.Filter
         {
             // The completion cookie carries a null database cookie and the empty GUID, with status
             // NotStarted.
-            return new CompletionCookie(DateTime.UtcNow, GetCookie(), new Guid(), OperationStatusCode.NotStarted, null, null);
+            return new CompletionCookie(DateTime.UtcNow, GetCookie(), new Guid(), OperationStatusCode.None, null, null);
         }
 
         public virtual void SendProgressStatus(int progressInterval)

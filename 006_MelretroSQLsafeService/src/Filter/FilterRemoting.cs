@@ -56,7 +56,7 @@ namespace Melretro.SQLsafe.Service.Filter
                 // in progress when fastReturn is set, counts as success, and callers read
                 // statusCode for detail.
                 return statusCode != OperationStatusCode.InsufficientSpaceInDestinationFolder &&
-                    statusCode != OperationStatusCode.Failed &&
+                    statusCode != OperationStatusCode.Error &&
                     statusCode != OperationStatusCode.LicenseExpired;
             }
             catch (Exception ex)
@@ -88,7 +88,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
                 MountOperation.StartMountSafe(restoreConfig, engineConfig, fastReturn, out output, out statusCode);
                 return statusCode != OperationStatusCode.InsufficientSpaceInDestinationFolder &&
-                    statusCode != OperationStatusCode.Failed &&
+                    statusCode != OperationStatusCode.Error &&
                     statusCode != OperationStatusCode.LicenseExpired;
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch (Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while attempting to cancel an operation: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -144,7 +144,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch (Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while attempting to cancel an operation: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -164,7 +164,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch(Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while waiting for hydration operation to complete: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -244,7 +244,7 @@ namespace Melretro.SQLsafe.Service.Filter
                     // returned, whatever its status.
                     switch (config.MountStatusCode.Value)
                     {
-                        case MountedDatabaseStatusCode.Mounted:
+                        case MountedDatabaseStatusCode.Online:
                             // stash it...
                             if (!servers.ContainsKey(config.InstanceName))
                                 servers[config.InstanceName] = new List<MountOperationConfig>();
@@ -317,7 +317,7 @@ namespace Melretro.SQLsafe.Service.Filter
                     {
                         Logger.DebugFormat("Adding failed operation: {0}, Status = {1}", config.DatabaseName, config.StatusCode);
                         // BUG 39327: only show those operations that are failures.  Other completion types should not be shown...
-                        if (config.StatusCode.Value == OperationStatusCode.Failed)
+                        if (config.StatusCode.Value == OperationStatusCode.Error)
                         {
                             // BUG 42266: duplicates can show up because cached completion failures aren't cleared when the database is recovered.
                             // the engine gets created on subsequent failures.  To stop the UI from getting confused with the duplicates, we need

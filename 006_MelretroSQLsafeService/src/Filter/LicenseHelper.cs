@@ -113,12 +113,12 @@ namespace Melretro.SQLsafe.Service.Filter
                     }
 
                     // set it after we've called the SetDatabaseOnline method. 
-                    operation.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.LicenseVersionMismatch;                    
+                    operation.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.LicenseExpired;                    
                     continue;
                 }
                 else
                 {
-                    if ((MountedDatabaseStatusCode)operation.OperationConfig.MountStatusCode == MountedDatabaseStatusCode.LicenseVersionMismatch)
+                    if ((MountedDatabaseStatusCode)operation.OperationConfig.MountStatusCode == MountedDatabaseStatusCode.LicenseExpired)
                     {
                        
                         // the license is valid again.

@@ -224,7 +224,7 @@ namespace Melretro.SQLsafe.Service.Filter
 				// This call will block until the database is mounted
 				string[] restoreCommands = this.InitializeXBlade(false);
 
-                this.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.SqlRestoreStmtCreated;
+                this.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Creating;
 
 				conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
 
@@ -243,7 +243,7 @@ namespace Melretro.SQLsafe.Service.Filter
 							#region Send first status (size metrics)
 
 							ProgressOperationStatus status = new ProgressOperationStatus(engineConfig.ServiceConfig.ProgressStatusInterval);
-							status.StatusCode = OperationStatusCode.Running;
+							status.StatusCode = OperationStatusCode.Processing;
 							status.OperationGuid = operationConfig.RestoreOperationGuid;
 							status.UncompressedKB = status.CompressedKB = restoredSizeKB;
 							ReceiveStatus(status, true);
@@ -307,7 +307,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				lock (this.syncRoot)
 				{
-					if (operationConfig.StatusCode.Value == OperationStatusCode.NA)
+					if (operationConfig.StatusCode.Value == OperationStatusCode.None)
 					{
 						this.MarkOperationStart();
 
@@ -323,11 +323,11 @@ namespace Melretro.SQLsafe.Service.Filter
 					else
 					{
 						this.SendEndStatus();
-                        Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                        Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 						this.stoppedEvent.Set(); // So that Cancel() won't choke on a timeout
 					}
 				}
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE stoppedEvent");
 			}
 			catch (Exception e)
 			{
@@ -339,7 +339,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				output = this.output;
 				statusCode = this.StatusCode;
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 			}
 		}
@@ -358,10 +358,10 @@ namespace Melretro.SQLsafe.Service.Filter
 			}
 			catch (Exception)
 			{
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 			}
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) startedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) startedEvent");
 			if (!this.startedEvent.WaitOne(30000)) throw new SQLsafeException("A timeout occured while waiting for background thread to begin.");
 		}
 
@@ -369,13 +369,13 @@ namespace Melretro.SQLsafe.Service.Filter
 		{
 			lock (this.syncRoot)
 			{
-				if (operationConfig.StatusCode.Value == OperationStatusCode.NA)
+				if (operationConfig.StatusCode.Value == OperationStatusCode.None)
 				{
 					Cancel();
-                    Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
+                    Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) stoppedEvent");
 					if (!this.stoppedEvent.WaitOne(30000)) throw new SQLsafeException("A timeout occured while waiting for hydration to stop.");
 				}
-				else if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+				else if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 				{
 					this.shutdown = true;
 
@@ -420,11 +420,11 @@ namespace Melretro.SQLsafe.Service.Filter
 					{
 						this.MarkOperationEnd(OperationStatusCode.Cancelled);
 
-						if (currentStatus == OperationStatusCode.NA && activeRestoreCommand != null)
+						if (currentStatus == OperationStatusCode.None && activeRestoreCommand != null)
 						{
 							activeRestoreCommand.Cancel();
 						}
-						else if (currentStatus == OperationStatusCode.Running)
+						else if (currentStatus == OperationStatusCode.Processing)
 						{
 							SqlServerConnectionInfo conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
 
@@ -446,10 +446,10 @@ namespace Melretro.SQLsafe.Service.Filter
 					Monitor.Exit(this.syncRoot);
 				}
 
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) stoppedEvent");
 				if (!this.stoppedEvent.WaitOne(30000)) 
 				{
-					if (currentStatus == OperationStatusCode.Running)
+					if (currentStatus == OperationStatusCode.Processing)
 					{
 						KillXBladeThread();
 					}
@@ -582,7 +582,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			Logger.DebugFormat("Started {0} thread for database \"{1}\" on {2}.", 
 				XBladeOperation(), operationConfig.DatabaseName, operationConfig.InstanceNameCanonical);
 
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "SET startedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "SET startedEvent");
 			this.startedEvent.Set();
 
 			bool saveBak = false;
@@ -691,7 +691,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 							lock (this.operationConfig.StatusCode.SyncRoot)
 							{
-								operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+								operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 								operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
 								operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 							}
@@ -755,7 +755,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						catch (Exception e2)
 						{
 							Logger.DebugFormat("SQLsafe could not connect to the SQL Server {0} during restart.  {1}  This message is for informational purposes only.  No further user action is required."
-								, operationConfig.InstanceNameCanonical, Logger.IsEnabled(DebugFlag.SINGLE_THREADED) ? e2.ToString() : e2.Message);
+								, operationConfig.InstanceNameCanonical, Logger.IsEnabled(DebugFlag.ServiceLevel2) ? e2.ToString() : e2.Message);
 
 							// We're in the coldStart loop, but encountered an exception which may be because a transient
 							// error relating to the SQL Server restart, so exit this loop for reasons other than coldstart
@@ -785,7 +785,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 					Logger.DebugFormat("Starting {0}.", XBladeOperation());
 
-					operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Succeeded;
+					operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Online;
 
 					string _XbKeyName = this.xbKeyName;
 					string _OperationMetadataFilename = OperationManager.GetMetadataFilename(this);
@@ -797,7 +797,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					{
 						// Being cancelled would be StatusCode.Cancelled, which would end 
 						//   the loop
-						if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+						if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 						{
 							XBResults xbcRes = XBResults.XBLADE_SUCCESSFUL;
 
@@ -811,10 +811,10 @@ namespace Melretro.SQLsafe.Service.Filter
 								operationConfig.DatabaseWasDeleted = (xbcRes == XBResults.DATABASE_WAS_DELETED);
 
 								operationConfig.MountStatusCode.Value = operationConfig.DatabaseWasDeleted ?
-									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Succeeded;
+									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Online;
 
 								this.MarkOperationEnd(operationConfig.DatabaseWasDeleted ?
-									OperationStatusCode.Cancelled : OperationStatusCode.Succeeded);
+									OperationStatusCode.Cancelled : OperationStatusCode.Success);
 
 								this.SendEndStatus();
 
@@ -833,7 +833,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 									lock (this.operationConfig.StatusCode.SyncRoot)
 									{
-										operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+										operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Interrupted;
 										operationConfig.XBResult.Value = XBResults.XBLADE_SUCCESSFUL;
 									}
@@ -859,10 +859,10 @@ namespace Melretro.SQLsafe.Service.Filter
 									
 									lock (this.operationConfig.StatusCode.SyncRoot)
 									{
-										operationConfig.StatusCode.Value = OperationStatusCode.HaltedServiceShutdown;
+										operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 
 										// Keep track of the latest InstantRestore state for visibility in the Virtual Databases grid
-										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
+										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Unknown;
 										operationConfig.XBResult.Value = xbcRes;
 									}
 
@@ -897,7 +897,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			}
 			finally
 			{
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 
 				if (!saveBak)
@@ -926,7 +926,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					// Begin the process of making the database available to XBlade
 					using (XBMountInfo xbMountInfo = new XBMountInfo(operationConfig, databaseDrive))
 					{
-						operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.WrapMountStarted;
+						operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.CreatingContentMap;
 
 						if (restart)
 						{
@@ -1061,13 +1061,13 @@ namespace Melretro.SQLsafe.Service.Filter
 			if (operation.StatusCode != OperationStatusCode.Cancelled)
 			{
 				operation.error = e;
-				operation.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.XBFailure;
-				operation.MarkOperationEnd(OperationStatusCode.Failed);
+				operation.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.CreateFailed;
+				operation.MarkOperationEnd(OperationStatusCode.Error);
 			}
 
 			operation.SendEndStatus();
 
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 			operation.stoppedEvent.Set();
 
 			if (bCleanDriverAndRepository)
@@ -1077,7 +1077,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			if (operation.StatusCode != OperationStatusCode.Cancelled)
 			{
-                string exceptionLog = Logger.IsEnabled(DebugFlag.SINGLE_THREADED) ? e.ToString() : e.Message;
+                string exceptionLog = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? e.ToString() : e.Message;
 
                 Logger.ErrorFormat("An error occured while creating Virtual Database {0}{2}.  {1}",
 					operation.operationConfig.DatabaseName,
@@ -1097,8 +1097,8 @@ namespace Melretro.SQLsafe.Service.Filter
 			if (!(e is ThreadAbortException))
 			{
 				this.error = e;
-				operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
-				MarkOperationEnd(OperationStatusCode.Failed);
+				operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Unknown;
+				MarkOperationEnd(OperationStatusCode.Error);
 
 				this.SendEndStatus();
 
@@ -1206,7 +1206,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				if (operationConfig.SentStartStatus)
 				{
-					if (operationConfig.StatusCode.Value == OperationStatusCode.Running)
+					if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
 					{
 						Guid operationGuid = OperationGuid;
 
@@ -1215,7 +1215,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 						ProgressOperationStatus status = new ProgressOperationStatus(progressInterval);
 
-						status.StatusCode = OperationStatusCode.Running;
+						status.StatusCode = OperationStatusCode.Processing;
 						status.OperationGuid = operationGuid;
 						ReceiveStatus(status, true);
 					}
@@ -1278,7 +1278,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						//   error status (FAILED or CANCELLED).
 						if (this.xbKeyName != null)
 						{
-							XBWrapper.Remove(this.xbKeyName, StatusCode == OperationStatusCode.Failed || StatusCode == OperationStatusCode.Cancelled);
+							XBWrapper.Remove(this.xbKeyName, StatusCode == OperationStatusCode.Error || StatusCode == OperationStatusCode.Cancelled);
 						}
 					}
 				}
@@ -1310,7 +1310,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					operationConfig.StartTime = DateTime.Now;
 				}
 
-				operationConfig.StatusCode.SyncValue = OperationStatusCode.Running;
+				operationConfig.StatusCode.SyncValue = OperationStatusCode.Processing;
 			}
 		}
 
@@ -1374,20 +1374,20 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			switch (endStatus.StatusCode)
 			{
-				case OperationStatusCode.Running:
+				case OperationStatusCode.Processing:
 					vdbStatusText = "RUNNING";
 					break;
-				case OperationStatusCode.Succeeded:
-				case OperationStatusCode.SucceededWithWarnings:
+				case OperationStatusCode.Success:
+				case OperationStatusCode.SuccessWithWarning:
 					vdbStatusText = "SUCCEEDED";
 					break;
-				case OperationStatusCode.Failed:
+				case OperationStatusCode.Error:
 					vdbStatusText = "FAILED";
 					break;
 				case OperationStatusCode.Cancelled:
 					vdbStatusText = "CANCELLED";
 					break;
-				case OperationStatusCode.HaltedServiceShutdown:
+				case OperationStatusCode.Halted:
 					vdbStatusText = "HALTED";
 					break;
 				default:
@@ -1399,7 +1399,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			// The end status of the mount is only reported once the Start message 
 			//   was sent and the operation is no longer running.
-			if (operationConfig.SentStartStatus && endStatus.StatusCode != OperationStatusCode.Running)
+			if (operationConfig.SentStartStatus && endStatus.StatusCode != OperationStatusCode.Processing)
 			{
 				endStatus.OperationGuid = operationConfig.OperationGuid;
 				endStatus.OperationType = OperationType.InstantRestore;
@@ -1407,7 +1407,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 				switch (endStatus.StatusCode)
 				{
-					case OperationStatusCode.Failed:
+					case OperationStatusCode.Error:
 						endStatus.ResultText = "An error occured mounting the DB";
 						break;
 					case OperationStatusCode.Cancelled:
@@ -1427,9 +1427,9 @@ namespace Melretro.SQLsafe.Service.Filter
 
             endStatus.ResultText = GetVirtualDatabaseMountResultText();
 
-			if (endStatus.StatusCode == OperationStatusCode.Running)
+			if (endStatus.StatusCode == OperationStatusCode.Processing)
 			{
-				endStatus.StatusCode = OperationStatusCode.SucceededOnline;
+				endStatus.StatusCode = OperationStatusCode.Success;
 			}
 
             // Restore status updates have to be overridden by the cancel message
@@ -1447,9 +1447,9 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
                 switch (operationConfig.StatusCode.Value)
                 {
-				    case OperationStatusCode.Running:
-				    case OperationStatusCode.Succeeded:
-				    case OperationStatusCode.SucceededWithWarnings:
+				    case OperationStatusCode.Processing:
+				    case OperationStatusCode.Success:
+				    case OperationStatusCode.SuccessWithWarning:
                     { // Block declaration to eliminate a compiler warning
 
                         if (endTime > DateTime.MinValue)
@@ -1492,7 +1492,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
                         break;
                     }
-				    case OperationStatusCode.Failed:
+				    case OperationStatusCode.Error:
 					    sw.WriteLine("An error was encountered while performing InstantRestore of database '{0}'.", operationConfig.DatabaseName);
 
 					    if (this.error != null)
@@ -1509,7 +1509,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					    else
 						    sw.WriteLine("Operation cancelled by user.");
                         break;
-				    case OperationStatusCode.HaltedServiceShutdown:
+				    case OperationStatusCode.Halted:
 
 					    if(FilterServer.Instance.Stopping || this.shutdown)
 						    sw.WriteLine(this.ShutDownFilterServiceMessage);

@@ -166,7 +166,7 @@ namespace Melretro.SQLsafe.Service.Filter
       bool bHasOperation;
 
       output = string.Empty;
-      statusCode = OperationStatusCode.NONE;
+      statusCode = OperationStatusCode.None;
 
       // First, check in-progress operations
       bHasOperation = false;
@@ -569,7 +569,7 @@ namespace Melretro.SQLsafe.Service.Filter
         {
 
         // Only delete the metadata file if the backup job succeeded
-        if (operation.StatusCode != OperationStatusCode.FAILED)
+        if (operation.StatusCode != OperationStatusCode.Error)
           {
           // Falls back to the ".completed" name when the plain metadata file is gone; only one of
           // the two is deleted per call.

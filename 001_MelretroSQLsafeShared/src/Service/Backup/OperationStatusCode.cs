@@ -55,6 +55,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         /// Takes the implicit value 9, after Processing2 at 8. The native engine mirrors these
         /// numbers, so add new members only at the end and add them there too.
         /// </summary>
-        Halted
+        Halted,
+        InsufficientSpaceInDestinationFolder,
+        LicenseExpired
     }
 }

@@ -40,6 +40,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         [Description("Virtual Database")]
         VirtualDatabase,
         [Description("Object Level Recovery")]
-        ObjectLevelRecovery
+        ObjectLevelRecovery,
+        CleanupOld,
+        FileOrFilegroupRestore,
+        Tail,
+        ModifyOperationBackup
     }
 }

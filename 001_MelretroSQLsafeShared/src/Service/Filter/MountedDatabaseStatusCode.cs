@@ -20,6 +20,11 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
         CreateFailed = 202,
         LicenseExpired = 203,
         Detached = 204,
+        Interrupted = 205,
+        CancelledOrDbWasDeleted = 206,
+        FilterDriverLostBetweenOperations = 207,
+        Unmounted = 208,
+        FilterDriverInvalidDatabase = 209,
         Unknown = 255
     }
 }

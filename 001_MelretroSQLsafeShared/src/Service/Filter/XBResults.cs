@@ -33,9 +33,10 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
         MOUNT_KEY_NOT_FOUND = 26,
         INVALID_OR_MISSING_PASSWORD = 27,
         BACKUP_NOT_SUPPORTED = 28,
+        serviceHalted = 29,
         /// <summary>
         /// Keep this one above the largest real code when adding new results.
         /// </summary>
-        MAX_XBRESULTS = 29
+        MAX_XBRESULTS = 30
     }
 }

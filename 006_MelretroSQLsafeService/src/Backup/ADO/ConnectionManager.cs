@@ -12,7 +12,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
 	{
 		internal static SqlConnection OpenDBConnection(string completeServerInstanceName)
 		{
-			return ConnectionManager.OpenDBConnection(completeServerInstanceName, SecurityModel.Windows, null, null);
+			return ConnectionManager.OpenDBConnection(completeServerInstanceName, SecurityModel.Integrated, null, null);
 		}
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
             // The connect timeout reuses the command timeout value, so changing that constant also
             // changes how long opening a connection may wait.
             stringBuilder.ConnectTimeout = SqlServerHelper.DefaultCommandTimout;
-            if (securityModel == SecurityModel.Windows)
+            if (securityModel == SecurityModel.Integrated)
             {
                 stringBuilder.IntegratedSecurity = true;
             }

@@ -38,8 +38,8 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                 Logger.DebugFormat("{0} operation will connect to SQL Server {1} via {2} authentication as user {3}",
                                 operationConfig.OperationType,
                                 operationConfig.SqlServerName,
-                                ((operationConfig.SecurityModel == SecurityModel.Windows) ? "Windows" : "SQL Server"),
-                                ((operationConfig.SecurityModel == SecurityModel.Windows) ? Thread.CurrentPrincipal.Identity.Name : operationConfig.SqlServerUsername));
+                                ((operationConfig.SecurityModel == SecurityModel.Integrated) ? "Windows" : "SQL Server"),
+                                ((operationConfig.SecurityModel == SecurityModel.Integrated) ? Thread.CurrentPrincipal.Identity.Name : operationConfig.SqlServerUsername));
 
                 using (SqlConnection dbConn = ConnectionManager.OpenDBConnection(
                         operationConfig.SqlServerName,
@@ -226,34 +226,34 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
 
             // The status flags are checked in this order and the first match returns, so only one
             // state message is added.
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.DBO_USE_ONLY, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.DboUseOnly, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.AUTO_CLOSE, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.AutoClose, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SINGLE_USER, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SingleUser, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.SUSPECT, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.Suspect, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.OFFLINE, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.Offline, messages))
             {
                 return true;
             }
-            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.EMERGENCY, messages))
+            if (CheckDatabaseForBadStatus(checkInfo.Status, operationConfig.DatabaseName, DatabaseStatus.EmergencyMode, messages))
             {
                 return true;
             }
 
             // On servers older than Version9, the checksum options only add a warning and the
             // backup goes on, while copy-only and read-write partial backups are skipped.
-            if (((int)engineConfig.SqlServerVersionMajor < (int)SqlServerVersionMajor.Version9))
+            if (((int)engineConfig.SqlServerVersionMajor < (int)SqlServerVersionMajor.Sql2005))
             {
                 if (backupConfig.SqlChecksum || backupConfig.SqlContinueAfterError)
                 {
@@ -612,7 +612,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                                 Snapshot = !rdr.IsDBNull(4);
                                 // A NULL status maps to DATABASE_UNKNOWN, so the bad-status checks
                                 // see it as an ordinary value.
-                                Status = !rdr.IsDBNull(5) ? (DatabaseStatus)rdr.GetValue(5) : DatabaseStatus.DATABASE_UNKNOWN;
+                                Status = !rdr.IsDBNull(5) ? (DatabaseStatus)rdr.GetValue(5) : DatabaseStatus.Online;
                                 DatabaseOwner = !rdr.IsDBNull(6) ? rdr.GetString(6) : null;
                                 IsDbCreator = !rdr.IsDBNull(7) ? rdr.GetBoolean(7) : false;
                                 // Servers older than version 8 return NULL here, so the instance
@@ -632,7 +632,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                                 Available = false;
                                 SimpleMode = false;
                                 Snapshot = false;
-                                Status = DatabaseStatus.DATABASE_UNKNOWN;
+                                Status = DatabaseStatus.Online;
                                 DatabaseOwner = null;
                                 IsDbCreator = !rdr.IsDBNull(7) ? rdr.GetBoolean(7) : false;
                                 ActualInstanceName = !rdr.IsDBNull(8) ? rdr.GetString(8) : dbConn.DataSource;

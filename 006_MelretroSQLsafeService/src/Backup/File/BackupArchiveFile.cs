@@ -22,7 +22,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
         /// Defaults to disk until a restore open records the configured storage type.
         /// DeleteBackupArchiveFiles reads this per archive.
         /// </summary>
-        private StorageDevice storageType = StorageDevice.File;
+        private StorageDevice storageType = StorageDevice.Disk;
         private readonly string filename;
         private BackupArchiveStream baseStream;
         private bool newBackupArchive;
@@ -207,7 +207,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             if (backupArchives == null)
                 return;
             // TSM storage is left untouched: nothing is closed, deleted or rolled back.
-            if (storageType == StorageDevice.Tsm)
+            if (storageType == StorageDevice.Tape)
                 return;
             for (int i = 0; i < backupArchives.Length; i++)
             {
@@ -225,7 +225,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                 backupArchive.Stream.Close();
                             // Only disk files are deleted; archives on other storage types are
                             // closed but kept.
-                            if (backupArchive.storageType == StorageDevice.File)
+                            if (backupArchive.storageType == StorageDevice.Disk)
                                 System.IO.File.Delete(backupArchive.Filename);
                         }
                         else if (backupArchive.Stream != null)
@@ -476,7 +476,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     // If the storage check below throws, the finally block receives an array of
                     // nulls, which CloseBackupArchives skips.
                     backupArchives = new BackupArchiveFile[restoreOperationConfig.StripedBackupFiles.Count + 1];
-                    if (restoreOperationConfig.StorageType != StorageDevice.File)
+                    if (restoreOperationConfig.StorageType != StorageDevice.Disk)
                         throw new SQLsafeException("Striped backup archive files cannot be specified for a non-disk storage device.");
                     backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.MasterStripeFile, restoreOperationConfig.BackupSetIndex);
                     for (int i = 1; i < restoreOperationConfig.StripedBackupFiles.Count + 1; i++)
@@ -612,7 +612,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                             throw new SQLsafeException(
                                 "At least one full backup is needed to run an Instant Restore.");
                     }
-                    else if (backupType == BackupType.Diff)
+                    else if (backupType == BackupType.Differential)
                     {
                         // As with the full set, every diff file lands in one group, so a second
                         // diff backup fails the count check in ValidateBackupSet.
@@ -620,7 +620,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                                         {
                                                             return
                                                                 file.backupSetHeader.BackupType ==
-                                                                BackupType.Diff;
+                                                                BackupType.Differential;
                                                         });
                         if (backupSet.Count == 0)
                         {
@@ -694,7 +694,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                                         });
                         if (backupSet.Count > 0)
                             throw new SQLsafeException("Only one full backup can be used for Instant Restore.");
-                        backupType = BackupType.Diff;
+                        backupType = BackupType.Differential;
                     }
                     else
                     {
@@ -744,9 +744,9 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         CloseBackupArchives(backupSet.ToArray());
                         leftover.RemoveAll(delegate(BackupArchiveFile file) { return backupSet.Contains(file); });
                         // Look for newer backups of the type we're lookings for
-                        if (backupType == BackupType.Diff)
+                        if (backupType == BackupType.Differential)
                         {
-                            backupSet = leftover.FindAll(delegate(BackupArchiveFile file) { return file.backupSetHeader.BackupType == BackupType.Diff; });
+                            backupSet = leftover.FindAll(delegate(BackupArchiveFile file) { return file.backupSetHeader.BackupType == BackupType.Differential; });
                             if (backupSet.Count > 0)
                                 throw new SQLsafeException("Only one diff backup can be used for Instant Restore.");
                             leftover.Sort(delegate(BackupArchiveFile x, BackupArchiveFile y) { return DateTime.Compare(x.backupSetHeader.StartTimeUtc, y.backupSetHeader.StartTimeUtc); });
@@ -819,7 +819,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             storageType = parentOperation.Config.OperationConfig.StorageType;
             // Every non-disk storage type, not only tape, goes through the tape path, which gets
             // its metadata from the storage provider.
-            if (storageType != StorageDevice.File)
+            if (storageType != StorageDevice.Disk)
             {
                 OpenForRestoreFromTape(parentOperation);
             }

@@ -8,7 +8,6 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Service.Backup.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace Melretro.SQLsafe.Service.Backup.File
@@ -322,7 +321,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             this.SwitchGuard();
             // Flush on file storage does not flush the active stream; it only collects retry
             // messages from the overlapped handler.
-            if (this.operationConfig.StorageType != StorageDevice.File)
+            if (this.operationConfig.StorageType != StorageDevice.Disk)
                 this.activeStream.Flush();
 
             if(ioHandler != null)
@@ -682,7 +681,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     foreach (string message in ioHandler.RetryMessages)
                         engineConfig.RetryMessages.Add(message);
                     ioHandler.RetryMessages.Clear();
-                    throw new IOException("Error was encountered while writing to disk. " + NativeMethods.GetWin32ErrorDescription(stat), stat);
+                    throw new IOException("Error was encountered while writing to disk. " + Win32.NativeMethods.GetWin32ErrorDescription(stat), stat);
                 }
 
                 // The handler can replace the handle after a network retry, and the base stream
@@ -698,7 +697,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                 // The cache is left positioned at its end so the whole one- or two-sector block
                 // gets written back.
                 cache.Stream.Seek(sectorsAmount, SeekOrigin.Begin);
-                if (Logger.IsEnabled(DebugFlag.ArchiveData, DebugFlag.MaximumDetail))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO, DebugFlag.ServiceLevel2))
                 {
                     Logger.DebugFormat("Updated {0} SFMI: Offset={1}", type.ToString(), this.metadataInfoLocations[type].InfoLocation);
                 }
@@ -758,7 +757,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                                 // write the backup set info if available
                                 BackupArchiveScribe.WriteBackupSetHeader(
                                     this.baseStream,
-                                    operationConfig.StorageType == StorageDevice.File,
+                                    operationConfig.StorageType == StorageDevice.Disk,
                                     this.archiveFile.BackupSetHeader,
                                     extendedBackupSetHeaderData,
                                     this.metadataInfoLocations);
@@ -911,7 +910,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         content.BkpFileOffset += (ulong)offset_adjust;
                         // The logged absolute offset adds the 28-byte file header; the stored
                         // offsets do not include it.
-                        if (Logger.IsEnabled(DebugFlag.ArchiveData, DebugFlag.MaximumDetail))
+                        if (Logger.IsEnabled(DebugFlag.BackupServiceIO, DebugFlag.ServiceLevel2))
                         {
                             // 28 bytes of file header
                             Logger.DebugFormat("FIXUP: {0} will be at offset {1}. (RelOffset={2})",
@@ -1020,7 +1019,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         }
                     }
 
-                    if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                    if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                         Logger.DebugFormat("Extending file by: {0:#,0}", grow);
                     // fileGrowSize advances only when sizing succeeds, so a failed attempt keeps
                     // the old target.
@@ -1039,7 +1038,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     }
                 }
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Writing cache #{0} to file pos {1:#,0}...", cache.CacheID, 
                         (cache.WritePos == -1) ? this.overlapFilePosition : cache.WritePos);
 
@@ -1075,7 +1074,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                 else
                     tmpOverlapFilePosition = cache.WritePos;
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData, DebugFlag.MaximumDetail) && cache.Stream.Length == this.engineConfig.BytesPerSector)
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO, DebugFlag.ServiceLevel2) && cache.Stream.Length == this.engineConfig.BytesPerSector)
                     Logger.DebugFormat("cache.Pointer[0]...[16] = {0:x} {1:x} {2:x} {3:x} {4:x} {5:x} {6:x} {7:x} {8:x} {9:x} {10:x} {11:x} {12:x} {13:x} {14:x} {15:x} {16:x}",
                         cache.Pointer[0], cache.Pointer[1], cache.Pointer[2], cache.Pointer[3], cache.Pointer[4],
                         cache.Pointer[5], cache.Pointer[6], cache.Pointer[7], cache.Pointer[8], cache.Pointer[9],
@@ -1094,7 +1093,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     foreach (string message in ioHandler.RetryMessages)
                         engineConfig.RetryMessages.Add(message);
                     ioHandler.RetryMessages.Clear();
-                    throw new IOException("Error was encountered while writing to disk. " + NativeMethods.GetWin32ErrorDescription(errorCode), errorCode);
+                    throw new IOException("Error was encountered while writing to disk. " + Win32.NativeMethods.GetWin32ErrorDescription(errorCode), errorCode);
                 }
 
                 if (!ohandle.Equals(hFileWrite))
@@ -1107,12 +1106,12 @@ namespace Melretro.SQLsafe.Service.Backup.File
                 if (cache.WritePos == -1)
                     Interlocked.Exchange(ref overlapFilePosition, tmpOverlapFilePosition);
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Finished writing cache #{0} result={1}.", cache.CacheID, errorCode);
             }
             else
             {
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Writing cache #{0} synchronously...", cache.CacheID);
                 // do not need to read into the cache at this point, so restore cache position
                 long originalPos = cache.Stream.Position;
@@ -1131,7 +1130,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     // EndWriteCache never waits forever.
                     cache.Written = true;
                     this.synchWriteEvents[cache.CacheID].Set();
-                    if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                    if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     {
                         Logger.DebugFormat("Finished writing cache #{0}.", cache.CacheID);
                     }
@@ -1156,7 +1155,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
             {
                 int writeStatus = 0;
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Getting write status for cache #{0}...compthread = {1} releaseCache={2}", cache.CacheID,
                         (compressionThread ? "true" : "false"), releaseCache);
 
@@ -1175,7 +1174,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         // callers, such as disposal, go on without waiting.
                         if(compressionThread)
                         {
-                            if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                            if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                                 Logger.Debug("not signaled - waiting");
 
                             // only compression thread should blindly barge in there while destructors run in main thread
@@ -1195,7 +1194,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
 
                 if (waitResult == 0)
                 {
-                    if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                    if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                         Logger.Debug("signaled");
 
                     IntPtr ohandle = IntPtr.Zero;
@@ -1216,7 +1215,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     // But if the handle has been closed, we need to wait for it to be recreated
                     while (writeStatus == -1 && compressionThread != false /* thread will continue anyways in this case */)
                     {
-                        if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                        if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                             Logger.Debug("waiting for new handle event");
 
                         this.newHandleEvent.WaitOne();
@@ -1241,7 +1240,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         foreach (string message in ioHandler.RetryMessages)
                             engineConfig.RetryMessages.Add(message);
                         ioHandler.RetryMessages.Clear();
-                        throw new IOException("Error was encountered while writing to disk. " + NativeMethods.GetWin32ErrorDescription(writeStatus), writeStatus);
+                        throw new IOException("Error was encountered while writing to disk. " + Win32.NativeMethods.GetWin32ErrorDescription(writeStatus), writeStatus);
                     }
 
                     if (!ohandle.Equals(hFileWrite))
@@ -1250,12 +1249,12 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     }
                 }
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Got write status for cache #{0}: {1}", cache.CacheID, writeStatus);
             }
             else
             {
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Getting write status for cache #{0}...compthread = {1} releaseCache={2}", cache.CacheID,
                         (compressionThread ? "true" : "false"), releaseCache);
 
@@ -1267,7 +1266,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                 if (releaseCache)
                     this.synchWriteEvents[cache.CacheID].Reset();
 
-                if (Logger.IsEnabled(DebugFlag.ArchiveData))
+                if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                     Logger.DebugFormat("Got write status for cache #{0}.", cache.CacheID);
             }
 

@@ -174,7 +174,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
             // operations.
             if (!((config is BackupOperationConfig) && ((BackupOperationConfig)config).BackupLogTruncateOnly))
             {
-                if (config.StorageType == StorageDevice.File)
+                if (config.StorageType == StorageDevice.Disk)
                 {
                     if (string.IsNullOrEmpty(config.BackupFilename))
                         throw new SQLsafeException(string.Format("{0} cannot be null or empty.", "BackupFilename"));
@@ -338,13 +338,13 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                 throw new SQLsafeException("Instant Restore is not supported on Windows 2000, Windows XP prior to SP2, or Windows 2003 prior to SP1.");
             }
 
-            if (engineConfig.SourceSqlServerVersionMajor == SqlServerVersionMajor.SqlServer7)
+            if (engineConfig.SourceSqlServerVersionMajor == SqlServerVersionMajor.Sql7)
             {
                 // Replication is never kept when the source is SQL Server 7.
                 restoreConfig.KeepReplication = false;
             }
 
-            if (restoreConfig.StorageType == StorageDevice.File)
+            if (restoreConfig.StorageType == StorageDevice.Disk)
             {
                 if (restoreConfig.BackupFilename == null || restoreConfig.BackupFilename.Length == 0)
                 {
@@ -384,7 +384,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
             {
                 if ((restoreConfig.BackupType == BackupType.Log) ||
                      restoreConfig.BackupType == BackupType.File ||
-                     restoreConfig.BackupType == BackupType.Diff)
+                     restoreConfig.BackupType == BackupType.Differential)
                 {
                     throw new SQLsafeException("Only full backups can be specified for Restore Policy operations.");
                 }
@@ -418,7 +418,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                 {
                     // On SQL Server 2000 and earlier, existing files are only queried when the
                     // database is accessible.
-                    if (engineConfig.SqlServerVersionMajor > SqlServerVersionMajor.SqlServer2000 ||
+                    if (engineConfig.SqlServerVersionMajor > SqlServerVersionMajor.Sql2000 ||
                         SqlServerHelper.IsDatabaseAccessible(ci, restoreConfig.DatabaseName))
                     {
                         List<DatabaseFile> existingDatabaseFiles = SqlServerHelper.GetDatabaseFiles(ci, restoreConfig.DatabaseName);

@@ -116,8 +116,8 @@ namespace Melretro.SQLsafe.Service.Filter.Licensing {
                     }
 
                     // Mark the database as offline due to license.
-                    oper.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.OfflineLicense;
-                } else if(MountedDatabaseStatusCode.OfflineLicense == oper.OperationConfig.MountStatusCode) {
+                    oper.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.LicenseExpired;
+                } else if(MountedDatabaseStatusCode.LicenseExpired == oper.OperationConfig.MountStatusCode) {
                     // The status is set to Online before the SQL call, so a failed call is not
                     // retried on later passes.
                     oper.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Online;
