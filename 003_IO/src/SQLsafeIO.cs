@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics;
 
-public unsafe class SQLsafeIO : IDisposable
+public unsafe partial class SQLsafeIO : IDisposable
 {
 	[DllImport("kernel32.dll", SetLastError = true)]
 	static extern bool CloseHandle(IntPtr handle);

@@ -478,14 +478,14 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     backupArchives = new BackupArchiveFile[restoreOperationConfig.StripedBackupFiles.Count + 1];
                     if (restoreOperationConfig.StorageType != StorageDevice.Disk)
                         throw new SQLsafeException("Striped backup archive files cannot be specified for a non-disk storage device.");
-                    backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.MasterStripeFile, restoreOperationConfig.BackupSetIndex);
+                    backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.StripeMaster, restoreOperationConfig.BackupSetIndex);
                     for (int i = 1; i < restoreOperationConfig.StripedBackupFiles.Count + 1; i++)
-                        backupArchives[i] = new BackupArchiveFile(restoreOperationConfig.StripedBackupFiles[i - 1], i, BackupArchiveHeader.BackupArchiveType.StripeFile, restoreOperationConfig.BackupSetIndex);
+                        backupArchives[i] = new BackupArchiveFile(restoreOperationConfig.StripedBackupFiles[i - 1], i, BackupArchiveHeader.BackupArchiveType.StripeChild, restoreOperationConfig.BackupSetIndex);
                 }
                 else
                 {
                     backupArchives = new BackupArchiveFile[1];
-                    backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.WholeBackupFile, restoreOperationConfig.BackupSetIndex);
+                    backupArchives[0] = new BackupArchiveFile(restoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.SingleDevice, restoreOperationConfig.BackupSetIndex);
                 }
                 for (int iCtrl = 0; iCtrl < backupArchives.Length; iCtrl++)
                 {
@@ -557,7 +557,7 @@ namespace Melretro.SQLsafe.Service.Backup.File
                 }
                 backupArchives = new BackupArchiveFile[numBackupSets];
 
-                backupArchives[0] = new BackupArchiveFile(instantRestoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.MasterStripeFile, instantRestoreOperationConfig.BackupSetIndex);
+                backupArchives[0] = new BackupArchiveFile(instantRestoreOperationConfig.BackupFilename, 0, BackupArchiveHeader.BackupArchiveType.StripeMaster, instantRestoreOperationConfig.BackupSetIndex);
                 int index = 1;
                 // Add all opened Backup Archive Files to a list
                 foreach (string filename in instantRestoreOperationConfig.StripedBackupFiles)
@@ -566,13 +566,13 @@ namespace Melretro.SQLsafe.Service.Backup.File
                     // device number are the same value. The device number and archive type are
                     // only placeholders; OpenForRestore replaces them with the values from the
                     // file header.
-                    backupArchives[index] = new BackupArchiveFile(filename, index++, BackupArchiveHeader.BackupArchiveType.StripeFile, instantRestoreOperationConfig.BackupSetIndex);
+                    backupArchives[index] = new BackupArchiveFile(filename, index++, BackupArchiveHeader.BackupArchiveType.StripeChild, instantRestoreOperationConfig.BackupSetIndex);
                 }
                 foreach (MediaSetInfo mediaSetInfo in instantRestoreOperationConfig.AdditionalMediaSets)
                 {
                     foreach (string filename in mediaSetInfo.AllBackupFiles)
                     {
-                        backupArchives[index] = new BackupArchiveFile(filename, index++, BackupArchiveHeader.BackupArchiveType.StripeFile, mediaSetInfo.BackupSetIndex);
+                        backupArchives[index] = new BackupArchiveFile(filename, index++, BackupArchiveHeader.BackupArchiveType.StripeChild, mediaSetInfo.BackupSetIndex);
                     }
                 }
                 for (int i = 0; i < backupArchives.Length; i++)
