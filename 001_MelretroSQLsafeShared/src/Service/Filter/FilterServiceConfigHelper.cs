@@ -1,30 +1,43 @@
 using System;
-using System.Management;
+using Microsoft.Win32;
 
 namespace Melretro.SQLsafe.Shared.Service.Filter
 {
-    /// <summary>
-    /// Configures the filter driver's Windows service entry.
-    /// </summary>
-    public static class FilterServiceConfigHelper
-    {
-        /// <summary>
-        /// Sets the start type of a driver service through WMI: Manual when enabled, so that it can be
-        /// started on demand, or Disabled. Throws when the driver is not installed or WMI refuses.
-        /// </summary>
-        /// <param name="serviceName">The driver's service name.</param>
-        /// <param name="enable">True to enable the driver, false to disable it.</param>
-        public static void ChangeStartType(string serviceName, bool enable)
-        {
-            using (ManagementObject driver = new ManagementObject(string.Format("Win32_SystemDriver.Name='{0}'", serviceName)))
-            {
-                uint result = (uint)driver.InvokeMethod("ChangeStartMode", new object[] { enable ? "Manual" : "Disabled" });
+	/// <summary>
+	/// Service settings the Filter Service changes on itself and its driver.
+	/// </summary>
+	public static class FilterServiceConfigHelper
+	{
+		/// <summary>
+		/// Service start value for a service started on demand.
+		/// </summary>
+		private const int StartDemand = 3;
 
-                if (result != 0)
-                {
-                    throw new InvalidOperationException(string.Format("Could not change the start type of {0}: WMI result {1}.", serviceName, result));
-                }
-            }
-        }
-    }
+		/// <summary>
+		/// Service start value for a disabled service.
+		/// </summary>
+		private const int StartDisabled = 4;
+
+		/// <summary>
+		/// Enables (start on demand) or disables an installed service or driver, through its Start
+		/// value under the services key of the registry.
+		/// </summary>
+		/// <param name="serviceName">Name of the service or driver.</param>
+		/// <param name="enable"><c>true</c> to enable it; <c>false</c> to disable it.</param>
+		/// <exception cref="InvalidOperationException">The service is not installed.</exception>
+		public static void ChangeStartType(string serviceName, bool enable)
+		{
+			ArgumentHelper.AssertNotNullOrEmpty(serviceName, "serviceName");
+
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName, true))
+			{
+				if (key == null)
+				{
+					throw new InvalidOperationException(String.Format("Service {0} is not installed.", serviceName));
+				}
+
+				key.SetValue("Start", enable ? StartDemand : StartDisabled, RegistryValueKind.DWord);
+			}
+		}
+	}
 }
