@@ -302,6 +302,11 @@ namespace Melretro.SQLsafe.Shared.Service
         }
 
         /// <summary>
+        /// Gets or sets whether the backup set was written by SQL Server's native backup.
+        /// </summary>
+        public bool IsNativeOperation { get; set; }
+
+        /// <summary>
         /// Gets the messages of IO operations that were retried.
         /// </summary>
         public List<string> RetryMessages

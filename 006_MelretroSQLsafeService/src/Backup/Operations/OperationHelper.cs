@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using Melretro.SQLsafe.IO;
 using Melretro.SQLsafe.Service.Backup.File;
 using Melretro.SQLsafe.Shared;
@@ -452,7 +453,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                                     if (string.Compare(mediaSet.BackupFilename, archive.Filename, true) == 0)
                                     {
                                         ArrayList archiveFiles = archive.BackupSetHeader.DatabaseFiles;
-                                        if (ListHelper.Exists<DatabaseFile>(archiveFiles, delegate(DatabaseFile dbf) { return dbf != null && dbf.LogicalFilename.Equals(dbFile.LogicalFilename, StringComparison.CurrentCultureIgnoreCase); }))
+                                        if (ListHelper.Exists<DatabaseFile>(archiveFiles.Cast<DatabaseFile>(), delegate(DatabaseFile dbf) { return dbf != null && dbf.LogicalFilename.Equals(dbFile.LogicalFilename, StringComparison.CurrentCultureIgnoreCase); }))
                                         {
                                             dbFile.MovePhysicalFilename = dbFile.PhysicalFilename;
                                             mediaSet.DatabaseFiles.Add(dbFile);
