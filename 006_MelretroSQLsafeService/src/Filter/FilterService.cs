@@ -25,11 +25,12 @@ namespace Melretro.SQLsafe.Service.Filter
 
         private static void Main()
         {
-            bool isInteractive = Environment.UserInteractive;
+            bool isInteractive = Environment.UserInteractive || !Console.IsInputRedirected;
 
             using (FilterService service = new FilterService())
             {
-                // Environment.UserInteractive is true when launched from a console or debugger.
+                // Environment.UserInteractive is true when launched from a console or debugger (under Mono,
+                // where it is always false, a console is told by its input not being redirected).
                 // ServiceBase.Run only works under the service control manager.
                 if (isInteractive)
                 {

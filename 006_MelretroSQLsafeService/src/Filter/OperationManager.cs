@@ -351,7 +351,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
         // GetFiles recurses into subdirectories, which is required because the default layout
         // appends a per-instance folder beneath the base path.
-        foreach (FileSystemEnumerator.FileSystemItem item in GetFiles(metadataBaseLocation, string.Concat("*.", operationTypeName)))
+        foreach (FileInfo item in GetFiles(metadataBaseLocation, string.Concat("*.", operationTypeName)))
           {
           op = new T();
           try
@@ -448,17 +448,17 @@ namespace Melretro.SQLsafe.Service.Filter
 
 
     // This internal iterator enumerates files anywhere under basePath matching the given searchPattern.
-    static private IEnumerable<FileSystemEnumerator.FileSystemItem> GetFiles(string basePath, string searchPattern)
+    static private IEnumerable<FileInfo> GetFiles(string basePath, string searchPattern)
       {
       // Subdirectories are yielded before files of the current directory, so deeper metadata is
       // loaded first.
-      foreach (string subdir in FileSystemEnumerator.GetDirectoryNames(Path.Combine(basePath, "*")))
+      foreach (string subdir in Directory.GetDirectories(basePath))
         foreach (var item in GetFiles(Path.Combine(basePath, subdir), searchPattern))
           {
           yield return item;
           }
 
-      foreach (var item in FileSystemEnumerator.GetFiles(Path.Combine(basePath, searchPattern)))
+      foreach (var item in new DirectoryInfo(basePath).GetFiles(searchPattern))
         {
         yield return item;
         }
