@@ -41,9 +41,11 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         VirtualDatabase,
         [Description("Object Level Recovery")]
         ObjectLevelRecovery,
+        None,
+        Details,
         CleanupOld,
-        FileOrFilegroupRestore,
         Tail,
-        ModifyOperationBackup
+        ModifyOperationBackup,
+        FileOrFilegroupRestore
     }
 }
