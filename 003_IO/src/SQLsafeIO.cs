@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics;
 
-public unsafe partial class SQLsafeIO : IDisposable
+public unsafe class SQLsafeIO : IDisposable
 {
 	[DllImport("kernel32.dll", SetLastError = true)]
 	static extern bool CloseHandle(IntPtr handle);
