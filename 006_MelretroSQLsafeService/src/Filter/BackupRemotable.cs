@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Shared.Extensions;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Filter;
@@ -89,6 +88,28 @@ namespace Melretro.SQLsafe.Service.Filter {
                 return true;
             }
             throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Same as Cleanup.
+        /// </summary>
+        public bool VDBCleanup(RestoreOperationConfig restoreOperationConfig, out string output) {
+            return Cleanup(restoreOperationConfig, out output);
+        }
+
+        public TestFileAccessResult TestDirectoryAccess(OperationType operationTypeUsed, string testFilename, StorageDevice storageDevice, string windowsUsername, string windowsPassword, int ordinal, string databaseName, string instanceName) {
+            Shared.Service.ServiceHelper.NameRemotingThread(MethodBase.GetCurrentMethod().Name);
+            return BackupServiceHelper.TestDirectoryAccess(operationTypeUsed, testFilename, storageDevice, windowsUsername, windowsPassword, ordinal, databaseName, instanceName);
+        }
+
+        public IList<Shared.FileSystem.SharedFileSystemEntry> GetRemoteFileSystem(string root, IList<string> filter, string userName = null, string password = null) {
+            Shared.Service.ServiceHelper.NameRemotingThread(MethodBase.GetCurrentMethod().Name);
+            return Shared.FileSystem.SharedFileSystemWorker.GetFolderListWithFiles(root, filter, userName, password);
+        }
+
+        public int GetFileCount(string root, IList<string> filter) {
+            Shared.Service.ServiceHelper.NameRemotingThread(MethodBase.GetCurrentMethod().Name);
+            return Shared.FileSystem.SharedFileSystemWorker.GetFileCount(root, filter);
         }
 
         public TestFileAccessResult TestFileAccess(
@@ -283,6 +304,10 @@ namespace Melretro.SQLsafe.Service.Filter {
 
         public void Remove(string serverName, string sqlServerName, string databaseName, bool disconnectUsers) {
             throw new NotSupportedException();
+        }
+
+        public void SetVdbDescription(string serverName, Guid operationId, string desc) {
+            new FilterRemoting().SetVdbDescription(operationId, desc);
         }
         #endregion
 

@@ -21,7 +21,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
         #region IRestartableOperation Members
 
-        public Shared.Service.Backup.DatabaseCookie GetCookie()
+        public DatabaseCookie GetCookie()
         {
             return null;
         }
@@ -41,7 +41,7 @@ namespace Melretro.SQLsafe.Service.Filter
             }
             catch (Exception ex)
             {
-                Logger.DebugFormat(DebugFlag.xdbdetails, "Error occurred while deleting metadata file \"{0}\".  {1}", FullName, ex.Message);
+                Logger.DebugFormat(DebugFlag.MapGeneration, "Error occurred while deleting metadata file \"{0}\".  {1}", FullName, ex.Message);
             }
         }
 

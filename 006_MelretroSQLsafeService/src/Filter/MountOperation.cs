@@ -224,7 +224,7 @@ namespace Melretro.SQLsafe.Service.Filter
 				// This call will block until the database is mounted
 				string[] restoreCommands = this.InitializeXBlade(false);
 
-                this.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.SqlRestoreStmtCreated;
+                this.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Creating;
 
 				conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
 
@@ -323,11 +323,11 @@ namespace Melretro.SQLsafe.Service.Filter
 					else
 					{
 						this.SendEndStatus();
-                        Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                        Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 						this.stoppedEvent.Set(); // So that Cancel() won't choke on a timeout
 					}
 				}
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE stoppedEvent");
 			}
 			catch (Exception e)
 			{
@@ -339,7 +339,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			{
 				output = this.output;
 				statusCode = this.StatusCode;
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 			}
 		}
@@ -358,10 +358,10 @@ namespace Melretro.SQLsafe.Service.Filter
 			}
 			catch (Exception)
 			{
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 			}
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) startedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) startedEvent");
 			if (!this.startedEvent.WaitOne(30000)) throw new SQLsafeException("A timeout occured while waiting for background thread to begin.");
 		}
 
@@ -372,7 +372,7 @@ namespace Melretro.SQLsafe.Service.Filter
 				if (operationConfig.StatusCode.Value == OperationStatusCode.None)
 				{
 					Cancel();
-                    Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
+                    Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) stoppedEvent");
 					if (!this.stoppedEvent.WaitOne(30000)) throw new SQLsafeException("A timeout occured while waiting for hydration to stop.");
 				}
 				else if (operationConfig.StatusCode.Value == OperationStatusCode.Processing)
@@ -446,7 +446,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					Monitor.Exit(this.syncRoot);
 				}
 
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "WAITONE(30) stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "WAITONE(30) stoppedEvent");
 				if (!this.stoppedEvent.WaitOne(30000)) 
 				{
 					if (currentStatus == OperationStatusCode.Processing)
@@ -582,7 +582,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			Logger.DebugFormat("Started {0} thread for database \"{1}\" on {2}.", 
 				XBladeOperation(), operationConfig.DatabaseName, operationConfig.InstanceNameCanonical);
 
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "SET startedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "SET startedEvent");
 			this.startedEvent.Set();
 
 			bool saveBak = false;
@@ -755,7 +755,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						catch (Exception e2)
 						{
 							Logger.DebugFormat("SQLsafe could not connect to the SQL Server {0} during restart.  {1}  This message is for informational purposes only.  No further user action is required."
-								, operationConfig.InstanceNameCanonical, Logger.IsEnabled(DebugFlag.SINGLE_THREADED) ? e2.ToString() : e2.Message);
+								, operationConfig.InstanceNameCanonical, Logger.IsEnabled(DebugFlag.ServiceLevel2) ? e2.ToString() : e2.Message);
 
 							// We're in the coldStart loop, but encountered an exception which may be because a transient
 							// error relating to the SQL Server restart, so exit this loop for reasons other than coldstart
@@ -785,7 +785,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 					Logger.DebugFormat("Starting {0}.", XBladeOperation());
 
-					operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Succeeded;
+					operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Online;
 
 					string _XbKeyName = this.xbKeyName;
 					string _OperationMetadataFilename = OperationManager.GetMetadataFilename(this);
@@ -808,10 +808,10 @@ namespace Melretro.SQLsafe.Service.Filter
 
 								Logger.DebugFormat("{0} completed successfully.", XBladeOperation());
 
-								operationConfig.DatabaseWasDeleted = (xbcRes == XBResults.XBCompleteDeleted);
+								operationConfig.DatabaseWasDeleted = (xbcRes == XBResults.DATABASE_WAS_DELETED);
 
 								operationConfig.MountStatusCode.Value = operationConfig.DatabaseWasDeleted ?
-									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Succeeded;
+									MountedDatabaseStatusCode.CancelledOrDbWasDeleted : MountedDatabaseStatusCode.Online;
 
 								this.MarkOperationEnd(operationConfig.DatabaseWasDeleted ?
 									OperationStatusCode.Cancelled : OperationStatusCode.Success);
@@ -862,7 +862,7 @@ namespace Melretro.SQLsafe.Service.Filter
 										operationConfig.StatusCode.Value = OperationStatusCode.Halted;
 
 										// Keep track of the latest InstantRestore state for visibility in the Virtual Databases grid
-										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
+										operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Unknown;
 										operationConfig.XBResult.Value = xbcRes;
 									}
 
@@ -897,7 +897,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			}
 			finally
 			{
-                Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+                Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 				this.stoppedEvent.Set();
 
 				if (!saveBak)
@@ -926,7 +926,7 @@ namespace Melretro.SQLsafe.Service.Filter
 					// Begin the process of making the database available to XBlade
 					using (XBMountInfo xbMountInfo = new XBMountInfo(operationConfig, databaseDrive))
 					{
-						operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.WrapMountStarted;
+						operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.CreatingContentMap;
 
 						if (restart)
 						{
@@ -1067,7 +1067,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			operation.SendEndStatus();
 
-            Logger.Debug(DebugFlag.SINGLE_THREADED, "SET stoppedEvent");
+            Logger.Debug(DebugFlag.ServiceLevel2, "SET stoppedEvent");
 			operation.stoppedEvent.Set();
 
 			if (bCleanDriverAndRepository)
@@ -1077,7 +1077,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			if (operation.StatusCode != OperationStatusCode.Cancelled)
 			{
-                string exceptionLog = Logger.IsEnabled(DebugFlag.SINGLE_THREADED) ? e.ToString() : e.Message;
+                string exceptionLog = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? e.ToString() : e.Message;
 
                 Logger.ErrorFormat("An error occured while creating Virtual Database {0}{2}.  {1}",
 					operation.operationConfig.DatabaseName,
@@ -1429,7 +1429,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
 			if (endStatus.StatusCode == OperationStatusCode.Processing)
 			{
-				endStatus.StatusCode = OperationStatusCode.SucceededOnline;
+				endStatus.StatusCode = OperationStatusCode.Success;
 			}
 
             // Restore status updates have to be overridden by the cancel message
