@@ -33,7 +33,7 @@ namespace Melretro.SQLsafe.Service.Filter
             // The refresh runs before the properties are read, so a fresh query returns current
             // values instead of cached ones.
             if (fRefresh)
-                LicenseHelper.RefreshNow();
+                Melretro.SQLsafe.Service.Filter.Licensing.LicenseHelper.RefreshNow();
 
             return new CombinedLicenseInfo()
             {

@@ -120,7 +120,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch (Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while attempting to cancel an operation: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -144,7 +144,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch (Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while attempting to cancel an operation: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -164,7 +164,7 @@ namespace Melretro.SQLsafe.Service.Filter
             catch(Exception ex)
             {
                 // log it...
-                string message = Logger.IsEnabled(DebugFlag.Exception) ? ex.ToString() : ex.Message;
+                string message = Logger.IsEnabled(DebugFlag.ServiceLevel2) ? ex.ToString() : ex.Message;
 
                 Logger.DebugFormat("An error occurred while waiting for hydration operation to complete: {0}", message);
                 // rethrow it... it's supposed to be thrown...
@@ -209,6 +209,19 @@ namespace Melretro.SQLsafe.Service.Filter
         }
 
         /// <summary>
+        /// The same cleanup as the backup remoting endpoint's.
+        /// </summary>
+        public bool Cleanup(RestoreOperationConfig restoreOperationConfig, out string output)
+        {
+            return new BackupRemotable().Cleanup(restoreOperationConfig, out output);
+        }
+
+        public bool VDBCleanup(RestoreOperationConfig restoreOperationConfig, out string output)
+        {
+            return new BackupRemotable().VDBCleanup(restoreOperationConfig, out output);
+        }
+
+        /// <summary>
         /// Builds the list in three passes: clone every mount config, refresh the live status of
         /// mounted ones per server, then drop mounts whose database is gone. Cached failures are
         /// appended last.
@@ -231,7 +244,7 @@ namespace Melretro.SQLsafe.Service.Filter
                     // returned, whatever its status.
                     switch (config.MountStatusCode.Value)
                     {
-                        case MountedDatabaseStatusCode.Mounted:
+                        case MountedDatabaseStatusCode.Online:
                             // stash it...
                             if (!servers.ContainsKey(config.InstanceName))
                                 servers[config.InstanceName] = new List<MountOperationConfig>();

@@ -9,6 +9,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Licensing;
 using Melretro.SQLsafe.Shared.Licensing.VDB;
 using Melretro.SQLsafe.Shared.Service.Filter;
+using Melretro.SQLSafe.Licensing;
 
 namespace Melretro.SQLsafe.Service.Filter
 {
@@ -112,12 +113,12 @@ namespace Melretro.SQLsafe.Service.Filter
                     }
 
                     // set it after we've called the SetDatabaseOnline method. 
-                    operation.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.LicenseVersionMismatch;                    
+                    operation.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.LicenseExpired;                    
                     continue;
                 }
                 else
                 {
-                    if ((MountedDatabaseStatusCode)operation.OperationConfig.MountStatusCode == MountedDatabaseStatusCode.LicenseVersionMismatch)
+                    if ((MountedDatabaseStatusCode)operation.OperationConfig.MountStatusCode == MountedDatabaseStatusCode.LicenseExpired)
                     {
                        
                         // the license is valid again.

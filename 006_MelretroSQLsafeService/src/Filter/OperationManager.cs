@@ -6,17 +6,12 @@ using System.Runtime.Remoting;
 using System.Threading;
 
 using Melretro.SQLsafe.Service.Filter.Helpers;
-using Melretro.SQLsafe.Service.Filter.Jobs;
 using Melretro.SQLsafe.Service.Filter.XBlade;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Shared.Main.Enums;
-using MObj = Melretro.SQLsafe.Shared.MarshalObjects;
 using ManualResetEventSlim = Melretro.SQLsafe.Shared.ManualResetEventSlim;
-using Melretro.SQLsafe.Shared.Agent;
 
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management;
-using Melretro.SQLsafe.Shared.Service.Bind.SASControlUtility;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
 using Melretro.SQLsafe.Shared.Service.Filter;
 
@@ -356,7 +351,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
         // GetFiles recurses into subdirectories, which is required because the default layout
         // appends a per-instance folder beneath the base path.
-        foreach (FileSystemEnumerator.FileSystemItem item in GetFiles(metadataBaseLocation, string.Concat("*.", operationTypeName)))
+        foreach (FileInfo item in GetFiles(metadataBaseLocation, string.Concat("*.", operationTypeName)))
           {
           op = new T();
           try
@@ -453,17 +448,17 @@ namespace Melretro.SQLsafe.Service.Filter
 
 
     // This internal iterator enumerates files anywhere under basePath matching the given searchPattern.
-    static private IEnumerable<FileSystemEnumerator.FileSystemItem> GetFiles(string basePath, string searchPattern)
+    static private IEnumerable<FileInfo> GetFiles(string basePath, string searchPattern)
       {
       // Subdirectories are yielded before files of the current directory, so deeper metadata is
       // loaded first.
-      foreach (string subdir in FileSystemEnumerator.GetDirectoryNames(Path.Combine(basePath, "*")))
+      foreach (string subdir in Directory.GetDirectories(basePath))
         foreach (var item in GetFiles(Path.Combine(basePath, subdir), searchPattern))
           {
           yield return item;
           }
 
-      foreach (var item in FileSystemEnumerator.GetFiles(Path.Combine(basePath, searchPattern)))
+      foreach (var item in new DirectoryInfo(basePath).GetFiles(searchPattern))
         {
         yield return item;
         }
