@@ -13,9 +13,8 @@
  * backup file (or in the map folder when SetUseMapDir/SetMapDir are set); the tuning setters
  * store their values, which XBStandInGetSetting / XBStandInDescribe give back for tests.
  *
- * Result codes follow XBResults: OK = XBLADE_SUCCESSFUL (0), XBCompleteDeleted =
- * DATABASE_WAS_DELETED (19); serviceHalted has no existing member, it is 29 here (override
- * with -DXB_SERVICE_HALTED=n if the enum gives it another value).
+ * Result codes follow XBResults: XBLADE_SUCCESSFUL (0), DATABASE_WAS_DELETED (19),
+ * serviceHalted (29).
  */
 #define _GNU_SOURCE
 #include <errno.h>

@@ -33,31 +33,10 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
         MOUNT_KEY_NOT_FOUND = 26,
         INVALID_OR_MISSING_PASSWORD = 27,
         BACKUP_NOT_SUPPORTED = 28,
-        ERR_READ_FAILED = 29,
-        ERR_ARCHIVESET_READ_FAILED = 30,
-        ERR_TRANSMIT_FAILED = 31,
-        ERR_MIRROR_READ_FAILED = 32,
-        ERR_VERIFY_READ_FAILED = 33,
-        ERR_ARCHIVE_DECOMPRESS_FAILED = 34,
-        ERR_ARCHIVE_INVALID_BLOCK_END = 35,
-        ERR_ARCHIVE_INVALID_BLOCK_HEADER = 36,
-        ERR_ARCHIVE_READ_SERVICE_SHUTDOWN = 37,
-        ERR_CLOUD_FAILED = 38,
-        ERR_FLUSH_WRITE_ACCESS_DENIED = 39,
-        ERR_FLUSH_WRITE_SHARING = 40,
-        ERR_FREE_SPACE = 41,
-        ERR_INSUFFICIENT_RESOURCES = 42,
-        ERR_INVALID_ARCHIVE_BLOCK = 43,
-        ERR_KEK_INVALID = 44,
-        ERR_MALLOC_FAILED = 45,
-        ERR_MELRETRO_ENCRYPTION_CLOSE_FAILED = 46,
-        ERR_NEW_FAILED = 47,
-        ERR_NOT_XB_ARCHIVE = 48,
-        XBCompleteDeleted = 49,
-        serviceHalted = 50,
+        serviceHalted = 29,
         /// <summary>
         /// Keep this one above the largest real code when adding new results.
         /// </summary>
-        MAX_XBRESULTS = 51
+        MAX_XBRESULTS = 30
     }
 }
