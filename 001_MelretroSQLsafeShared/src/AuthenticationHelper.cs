@@ -149,10 +149,11 @@ namespace Melretro.SQLsafe.Shared
             }
 
             // Prefers the thread principal's Windows identity and falls back to the process
-            // identity. Neither is cached.
+            // identity (GetCurrent() rather than GetCurrent(false), which Mono lacks). Neither is
+            // cached.
             WindowsIdentity windid = Thread.CurrentPrincipal.Identity as WindowsIdentity;
             if (windid == null)
-                windid = WindowsIdentity.GetCurrent(false);
+                windid = WindowsIdentity.GetCurrent();
             return windid;
         }
 
