@@ -6,14 +6,11 @@ namespace Console.Dialogs
     using System.Windows.Forms;
 
     using Melretro.SQLsafe.Shared;
-    using Melretro.SQLsafe.Shared.Controls;
-    using Melretro.SQLsafe.Shared.DatabaseBrowser;
-    using Melretro.SQLsafe.Shared.TreeViews;
     using Console.Controls;
     using Core.BackupInfo;
     using Console.Helpers;
 
-    public partial class CreateVirtualDatabaseDialog : Console.Controls.BaseForm
+    public partial class CreateVirtualDatabaseDialog : global::Console.Controls.BaseForm
     {
         private bool _modified;
         

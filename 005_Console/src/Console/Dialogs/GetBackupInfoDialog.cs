@@ -6,11 +6,11 @@ using System.Windows.Forms;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Microsoft.Win32;
-using Console.Core;
-using Console.Core.BackupInfo;
-using Console.Core.Exceptions;
+using Core;
+using Core.BackupInfo;
+using Core.Exceptions;
 using Console.Properties;
-using Console.Core.Service;
+using Core.Service;
 
 namespace Console.Dialogs
 {

@@ -11,14 +11,12 @@ namespace Console.Dialogs
 	using System.Windows.Forms;
 	using Console.Controls.ToolstripItems;
 	using Console.Controls.Views;
-	using Console.Core.BackupInfo;
-	using Console.Core.SQL;
-	using Console.Core.SQL.QueryHelpers;
+	using Core.BackupInfo;
+	using Core.SQL;
+	using Core.SQL.QueryHelpers;
 	using Console.Helpers;
 	using Console.Properties;
 	using Core;
-	using Melretro.SQLsafe.Shared.Logic;
-	using Melretro.SQLsafe.UI.Controls;
 
 	public partial class QueryDatabaseDialog : BaseForm
 	{

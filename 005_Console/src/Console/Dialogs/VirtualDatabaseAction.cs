@@ -1,13 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Core.Drawing;
-using Core.Collections;
-using Core.Crypto;
-using Core.Data;
-using Core.Thread;
-using Core.Registry;
-using Core.SQLSafe;
-using SQLvdbConsole.db;
 using Core.Win32;
 using Core.Exceptions;
 

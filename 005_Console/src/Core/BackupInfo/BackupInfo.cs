@@ -1,8 +1,6 @@
 #region Imports
 using System;
 using System.IO;
-using Core.Collections;
-using Core.IO;
 #endregion
 
 namespace Core.BackupInfo

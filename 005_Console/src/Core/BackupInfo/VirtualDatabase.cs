@@ -6,13 +6,10 @@ using System.Runtime.InteropServices;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Service.Compression;
 using Melretro.SQLsafe.Shared.Service.Filter;
 
 using Core.Service;
-using Core.Configuration;
 using Core.Exceptions;
-using Core.Management;
 using Core.SQL;
 
 

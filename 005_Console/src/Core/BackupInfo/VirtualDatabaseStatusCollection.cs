@@ -7,8 +7,6 @@ using Melretro.SQLsafe.Shared.Service.Filter;
 using Melretro.SQLsafe.Shared.Service;
 using System.ServiceProcess;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Shared.Service.Config;
-using Melretro.SQLsafe.Shared.Service.Data;
 using System.Runtime.Serialization;
 
 namespace Core.BackupInfo
