@@ -9,6 +9,7 @@ namespace Console.Dialogs
     using Console.Controls;
     using Core.BackupInfo;
     using Console.Helpers;
+    using Core.Win32;
 
     public partial class CreateVirtualDatabaseDialog : global::Console.Controls.BaseForm
     {
@@ -40,7 +41,7 @@ namespace Console.Dialogs
 
         private void BatchCreate()
         {
-            Logger.Debug(DebugFlag.Uninteresting, "BatchCreate()");
+            Logger.Debug(DebugFlag.ServiceLevel2, "BatchCreate()");
 
             if (!ValidateInput())
             {
@@ -181,7 +182,7 @@ namespace Console.Dialogs
         {
             try
             {
-                Logger.Debug(DebugFlag.Uninteresting, "CreateVirtualDatabase()");
+                Logger.Debug(DebugFlag.ServiceLevel2, "CreateVirtualDatabase()");
 
                 if (null == vdb)
                 {
@@ -224,7 +225,7 @@ namespace Console.Dialogs
 
         private void btnCreate_Click(object sender, EventArgs e)
         {
-            Logger.Debug(DebugFlag.Uninteresting, "btnCreate_Click()");
+            Logger.Debug(DebugFlag.ServiceLevel2, "btnCreate_Click()");
 
             if (!ValidateInput())
             {

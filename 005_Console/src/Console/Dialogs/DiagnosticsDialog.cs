@@ -36,7 +36,7 @@ namespace Console.Dialogs
             logSizeLimit = RegistrySettings.LogfileSizeLimitMB;
 
             // Advanced is usable only while debug mode is checked.
-            cbDebugMode.Checked = btnAdvanced.Enabled = debugFlag != DebugFlag.Off;
+            cbDebugMode.Checked = btnAdvanced.Enabled = debugFlag != DebugFlag.Disabled;
         }
 
         private void btnCancel_Click(object sender, EventArgs e) { }
@@ -72,7 +72,7 @@ namespace Console.Dialogs
                 {
                     // Unchecked always stores Off. Checked keeps the stored or Advanced-chosen
                     // flag, but Off becomes On, so checking the box always turns debug mode on.
-                    RegistrySettings.DebugMode = cbDebugMode.Checked ? (debugFlag == DebugFlag.Off ? DebugFlag.On : debugFlag) : DebugFlag.Off;
+                    RegistrySettings.DebugMode = cbDebugMode.Checked ? (debugFlag == DebugFlag.Disabled ? DebugFlag.ServiceLevel1 : debugFlag) : DebugFlag.Disabled;
                     RegistrySettings.LogfileRecycleLimit = logRecycleLimit;
                     RegistrySettings.LogfileSizeLimitMB = logSizeLimit;
                 }

@@ -45,7 +45,7 @@ namespace Console.Dialogs
 	        if (_vdbs != null)
 	        {
 	            // This removes entries from the caller's collection itself, not from a copy.
-	            _vdbs.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Available );
+	            _vdbs.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Online );
 	        }
 
 			InitializeComponent();
@@ -66,7 +66,7 @@ namespace Console.Dialogs
 			cbSelectedDatabase.Items.Add("Please select a database");
             if (vdbsSelected != null)
 		    {
-                vdbsSelected.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Available);
+                vdbsSelected.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Online);
                 if (1 == vdbsSelected.Count)
                 {
                     selected = vdbsSelected[0];
@@ -174,7 +174,7 @@ namespace Console.Dialogs
 
 		private void workerQuery_DoWork(object sender, DoWorkEventArgs e)
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "workerQuery_DoWork");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "workerQuery_DoWork");
 
 			try
 			{
@@ -216,7 +216,7 @@ namespace Console.Dialogs
 					_threads = new List<Thread>(targetCount);
 					_threads.Clear();
 					ManualResetEvent[] doneEvents = new ManualResetEvent[targetCount];
-					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.All, "Creating {0} threads to process {1} queries", targetCount, targets.Count);
+					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.Everything, "Creating {0} threads to process {1} queries", targetCount, targets.Count);
 					for (int i = 0; i < targetCount; ++i)
 					{
 						Thread thisThread = new Thread(QueryThread);
@@ -227,7 +227,7 @@ namespace Console.Dialogs
 						thisThread.Start(doneEvents[i]);
 					}
 
-					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.All, "Waiting for all threads to complete");
+					Melretro.SQLsafe.Shared.Logger.DebugFormat(Melretro.SQLsafe.Shared.DebugFlag.Everything, "Waiting for all threads to complete");
 					// Blocks this worker thread until every query thread has signalled. Each
 					// thread sets its event in a finally block, so a thread that throws still
 					// releases this wait.
@@ -244,7 +244,7 @@ namespace Console.Dialogs
 
 		private void QueryThread(object parm)
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "QueryThread()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "QueryThread()");
 
 			ManualResetEvent signal = (ManualResetEvent)parm;
 			try
@@ -291,7 +291,7 @@ namespace Console.Dialogs
 
 		private bool ProcessQueuedItem()
 		{
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "ProcessQueuedItem()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "ProcessQueuedItem()");
 
 			// Once cancel is set, threads take no more targets. Targets still queued keep Complete
 			// false and are marked cancelled in workerQuery_RunWorkerCompleted.
@@ -472,7 +472,7 @@ namespace Console.Dialogs
 				return;
 			}
 
-			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.All, "workerQuery_RunWorkerCompleted()");
+			Melretro.SQLsafe.Shared.Logger.Debug(Melretro.SQLsafe.Shared.DebugFlag.Everything, "workerQuery_RunWorkerCompleted()");
 			timerRunning.Stop();
 			itemAnimated.Animate = false;
 			itemAnimated.Image = Resources.check;

@@ -27,6 +27,7 @@ using Console.Helpers.Html;
 
 using Core.BackupInfo;
 using Core.Service;
+using Core.Win32;
 
 #endregion // using Directives
 
@@ -757,7 +758,7 @@ namespace Console.Wizards
                     vDb.PointInTimeDate = pitView.SelectedPointInTimeDate;
                     vDb.PointInTimeType = pitView.SelectedPointInTimeType;
                     vDb.PointInTimeLSN = pitView.SelectedPointInTimeLSN;
-                    using (VirtualDatabaseActionDialog dlg = new VirtualDatabaseActionDialog(vDb.IsCreated? VirtualDatabaseAction.Edit : VirtualDatabaseAction.Create, vDb))
+                    using (VirtualDatabaseActionDialog dlg = new VirtualDatabaseActionDialog(vDb.IsCreated? VirtualDatabaseAction.Update : VirtualDatabaseAction.Create, vDb))
                     {
                         if (DialogResult.OK != dlg.ShowDialog( this ))
                         {

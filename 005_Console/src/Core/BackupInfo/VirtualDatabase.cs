@@ -34,7 +34,7 @@ namespace Core.BackupInfo
         private string _sqlInstance = string.Empty;
         private string _name = string.Empty;
         private string _description = string.Empty;
-        private MountedDatabaseStatusCode _status = MountedDatabaseStatusCode.NoKey;
+        private MountedDatabaseStatusCode _status = MountedDatabaseStatusCode.Unknown;
         private DateTime _pointInTimeDate = DateTime.MinValue;
         private DateTime _pointInTimeAfter = DateTime.MinValue;
         private SqlLSN _pointInTimeLSN = SqlLSN.Null;
@@ -70,7 +70,7 @@ namespace Core.BackupInfo
             _status = (MountedDatabaseStatusCode)config.MountStatusCode;
             // _isCreated is derived from the status only here and in the Status setter; a later
             // status other than Created does not clear it.
-            _isCreated = (_status == MountedDatabaseStatusCode.Created);
+            _isCreated = (_status == MountedDatabaseStatusCode.Online);
 
             // build the information
             foreach (string s in config.WithKeywords)        
@@ -155,7 +155,7 @@ namespace Core.BackupInfo
             _isCreated = false;
             _createCancelled = false;
             _dbid = 0;
-            _status = MountedDatabaseStatusCode.NoKey;
+            _status = MountedDatabaseStatusCode.Unknown;
         }
 
         public void InitForEdit()
@@ -217,7 +217,7 @@ namespace Core.BackupInfo
                 _status = value;
                 switch (_status)
                 {
-                    case MountedDatabaseStatusCode.Created:
+                    case MountedDatabaseStatusCode.Online:
                         _isCreated = true;
                         break;
                     default:

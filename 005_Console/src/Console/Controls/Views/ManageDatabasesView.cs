@@ -41,20 +41,20 @@ namespace Console.Controls.Views
             this.tsRetry.Renderer = renderer;
             // Image keys are status names, the same strings UpdateStatus assigns to ImageKey; a
             // status without an entry here shows no icon.
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.SERVICE_ERROR.ToString(), global::Console.Properties.Resources._16_state_database_down);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.CREATE_MOUNTING_DATABASES.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.CREATE_INITIALIZING.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.REMOUNT_NOT_YET_ARRIVED_ERROR.ToString(), global::Console.Properties.Resources._16_state_database_down);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.REMOUNT_NOT_YET_ARRIVED.ToString(), global::Console.Properties.Resources._16_state_database_down);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.REMOUNT_ATTACHING.ToString(), global::Console.Properties.Resources._16_state_database_down);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.CreateFailed.ToString(), global::Console.Properties.Resources._16_state_database_down);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Creating.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.CreatingContentMap.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.ServerOffline.ToString(), global::Console.Properties.Resources._16_state_database_down);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.RecoveryPending.ToString(), global::Console.Properties.Resources._16_state_database_down);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Recovering.ToString(), global::Console.Properties.Resources._16_state_database_down);
 
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.READY.ToString(), global::Console.Properties.Resources._16_state_database_ok);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.DROPPED_BY_USER.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.DROPPING.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.DELETING.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.STATUS_UNKNOWN.ToString(), global::Console.Properties.Resources._16_state_database_unknown);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.ATTACHING.ToString(), global::Console.Properties.Resources._16_state_database_down);
-            imagesVDBState.Images.Add(MountedDatabaseStatusCode.CONFIG_NOT_FOUND_IN_SQLSECURE_DB.ToString(),
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Online.ToString(), global::Console.Properties.Resources._16_state_database_ok);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Offline.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Restoring.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Emergency.ToString(), global::Console.Properties.Resources._16_state_database_restoring);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Unknown.ToString(), global::Console.Properties.Resources._16_state_database_unknown);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.LicenseExpired.ToString(), global::Console.Properties.Resources._16_state_database_down);
+            imagesVDBState.Images.Add(MountedDatabaseStatusCode.Suspect.ToString(),
                                       global::Console.Properties.Resources._16_state_database_unknown);
             
             this.lblCount.Text = "Count: " + 0;
@@ -272,7 +272,7 @@ namespace Console.Controls.Views
                 // uses the item's style.
                 item.UseItemStyleForSubItems = false;
 
-                if (vdb.Status == MountedDatabaseStatusCode.READY)
+                if (vdb.Status == MountedDatabaseStatusCode.Online)
                 {
                     item.SubItems[colStatus.Index].ForeColor = Color.Green;
                     item.SubItems[colStatus.Index].Tag = null;
@@ -286,10 +286,10 @@ namespace Console.Controls.Views
                     // default drawing. Only the two creation phases get one.
                     switch (vdb.Status)
                     {
-                    case MountedDatabaseStatusCode.CREATE_INITIALIZING:
+                    case MountedDatabaseStatusCode.CreatingContentMap:
                         item.SubItems[colStatus.Index].Tag = 20;
                         break;
-                    case MountedDatabaseStatusCode.CREATE_MOUNTING_DATABASES:
+                    case MountedDatabaseStatusCode.Creating:
                         item.SubItems[colStatus.Index].Tag = 50;
                         break;
                     }
@@ -317,11 +317,11 @@ namespace Console.Controls.Views
             // The error link, error image and Retry item show only for SERVICE_ERROR, Attach only
             // for CREATE_HAD_ERROR. Editing needs READY and an unexpired license; removal only
             // needs a selection.
-            imageError.Visible = vdb != null && ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status);
-            linkError.Visible = vdb != null && ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status);
-            menuRetry.Visible = vdb != null && ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status);
-            menuAttachVirtualDatabase.Visible = vdb != null && ((int)MountedDatabaseStatusCode.CREATE_HAD_ERROR == (int)vdb.Status);
-            tbEditVirtualDatabase.Enabled = vdb != null && vdb.Status == MountedDatabaseStatusCode.READY && (!_licenseExpired);
+            imageError.Visible = vdb != null && ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status);
+            linkError.Visible = vdb != null && ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status);
+            menuRetry.Visible = vdb != null && ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status);
+            menuAttachVirtualDatabase.Visible = vdb != null && ((int)MountedDatabaseStatusCode.Detached == (int)vdb.Status);
+            tbEditVirtualDatabase.Enabled = vdb != null && vdb.Status == MountedDatabaseStatusCode.Online && (!_licenseExpired);
             tbRemoveVirtualDatabase.Enabled = (vdb != null);
 
             if (vdb == null)
@@ -426,7 +426,7 @@ namespace Console.Controls.Views
             }
             else
             {
-                tsRetry.Visible = ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdbs.Status);
+                tsRetry.Visible = ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdbs.Status);
             }
 
             if (tsCommands.Visible == tsRetry.Visible)
@@ -477,7 +477,7 @@ namespace Console.Controls.Views
                     return;
                 }
 
-                if ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status)
+                if ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status)
                 {
                     if (DialogResult.Retry ==
                         Dialogs.ApplicationMessageBox.ShowQuestion(this, "The creation of the virtual database has failed.\n\nWould you like to retry the creation of the virtual database?", MessageBoxButtons.RetryCancel))
@@ -485,7 +485,7 @@ namespace Console.Controls.Views
                         RetryCreation(vdb);
                     }
                 }
-                else if (vdb.IsCreated && vdb.Status == MountedDatabaseStatusCode.READY)
+                else if (vdb.IsCreated && vdb.Status == MountedDatabaseStatusCode.Online)
                 {
                     using (Wizards.VirtualDatabaseWizard vdw = new Wizards.VirtualDatabaseWizard(vdb))
                     {
@@ -880,7 +880,7 @@ namespace Console.Controls.Views
 
                                 // A change into SERVICE_ERROR forces a full refresh afterwards
                                 // rather than just a new icon.
-                                if ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status)
+                                if ((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status)
                                 {
                                     needRefresh = true;
                                 }
@@ -910,9 +910,9 @@ namespace Console.Controls.Views
                 // REMOUNT_NOT_YET_ARRIVED_ERROR stay; rows with an empty key always go. Only list
                 // rows are removed; _databases keeps these entries until the next full refresh.
                 if ((vdb.Key == Guid.Empty) ||
-                          ((int)MountedDatabaseStatusCode.SERVICE_ERROR != (int)vdb.Status &&
-                          (int)MountedDatabaseStatusCode.CREATE_HAD_ERROR != (int)vdb.Status &&
-                          (int)MountedDatabaseStatusCode.REMOUNT_NOT_YET_ARRIVED_ERROR != (int)vdb.Status))
+                          ((int)MountedDatabaseStatusCode.CreateFailed != (int)vdb.Status &&
+                          (int)MountedDatabaseStatusCode.Detached != (int)vdb.Status &&
+                          (int)MountedDatabaseStatusCode.ServerOffline != (int)vdb.Status))
                 {
                     lvDatabases.Items.Remove(item);
                 }
@@ -1066,9 +1066,9 @@ namespace Console.Controls.Views
                             // failed creation stays listed until the user removes or retries it.
                             newDatabases.AddRange(currentDatabases.FindAll(delegate(Backup.VirtualDatabase v)
                                 { 
-                                    if ((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)v.Status ||
-                                        (int)MountedDatabaseStatusCode.CREATE_HAD_ERROR == (int)v.Status ||
-                                        (int)MountedDatabaseStatusCode.REMOUNT_NOT_YET_ARRIVED_ERROR == (int)v.Status)
+                                    if ((int)MountedDatabaseStatusCode.CreateFailed == (int)v.Status ||
+                                        (int)MountedDatabaseStatusCode.Detached == (int)v.Status ||
+                                        (int)MountedDatabaseStatusCode.ServerOffline == (int)v.Status)
                                     {
                                         return (!newDatabases.Exists(delegate(Backup.VirtualDatabase n) { return n.SqlInstance.Equals(v.SqlInstance) && n.Name.Equals(v.Name); }));
                                     }
@@ -1305,7 +1305,7 @@ namespace Console.Controls.Views
             if (vdb != null)
             {
                 // Retry is allowed only from SERVICE_ERROR.
-                if (!((int)MountedDatabaseStatusCode.SERVICE_ERROR == (int)vdb.Status))
+                if (!((int)MountedDatabaseStatusCode.CreateFailed == (int)vdb.Status))
                 {
                     Dialogs.ApplicationMessageBox.ShowError(this, "To retry the creation of the virtual database, the status must be 'Create Failed'.");
                 }
