@@ -3,7 +3,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-namespace Console.Controls
+namespace Console.Controls.Panels
 {
 	/// <summary>
 	/// Panel of two arrow buttons. Each button's ButtonClicked is raised again as ScrollUp or

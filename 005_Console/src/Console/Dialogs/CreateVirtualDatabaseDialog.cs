@@ -9,9 +9,10 @@ namespace Console.Dialogs
     using Console.Controls;
     using Core.BackupInfo;
     using Console.Helpers;
-    using Core.Win32;
+    using Console = global::Console;
+    using NativeMethods = Core.Win32.NativeMethods;
 
-    public partial class CreateVirtualDatabaseDialog : global::Console.Controls.BaseForm
+    public partial class CreateVirtualDatabaseDialog : Console.Controls.BaseForm
     {
         private bool _modified;
         

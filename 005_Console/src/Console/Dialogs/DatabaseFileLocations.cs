@@ -6,7 +6,7 @@ using System.IO;
 using System.Windows.Forms;
 
 using Core.BackupInfo;
-using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared;
 
 namespace Console.Dialogs
 {

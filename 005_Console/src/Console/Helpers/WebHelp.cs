@@ -4,6 +4,7 @@ using System.Reflection;
 using Melretro.SQLsafe.Shared;
 using Melretro.WebHelp;
 using Core.Win32;
+using NativeMethods = Core.Win32.NativeMethods;
 
 namespace Console.Helpers
 {

@@ -27,7 +27,7 @@ using Console.Helpers.Html;
 
 using Core.BackupInfo;
 using Core.Service;
-using Core.Win32;
+using NativeMethods = Core.Win32.NativeMethods;
 
 #endregion // using Directives
 

@@ -497,7 +497,7 @@ namespace Core.BackupInfo
                     _fileSetCollection[i].DataSet,
                     _fileSetCollection[i].DataSets[0].File,
                     stripedFiles, new List<DatabaseFile>(),
-                    ((BackupType)(_fileSetCollection[i].BackupType - 1)),
+                    ((Melretro.SQLsafe.Shared.Service.Backup.BackupType)(_fileSetCollection[i].BackupType - 1)),
                     _fileSetCollection[i].Password, 0));
 
             }
@@ -560,7 +560,7 @@ namespace Core.BackupInfo
 
             string error=null;
             OperationStatusCode operationStatus = default(OperationStatusCode);
-            filterRemoting.CreateVirtualDatabaseMount(config, null, true, ref error, ref operationStatus);
+            filterRemoting.CreateVirtualDatabaseMount(config, null, true, out error, out operationStatus);
 
             if (_key == Guid.Empty)
                 throw new ApplicationException("No virtual database key exists!");

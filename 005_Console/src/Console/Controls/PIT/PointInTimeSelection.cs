@@ -7,6 +7,7 @@ using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
+using Console.Helpers.Classes;
 using Console.Helpers.UI;
 
 namespace Console.Controls.PIT {
