@@ -81,7 +81,7 @@ namespace Console.Dialogs
             {
                 // Where the network browse is not available the name can still be typed in.
                 Logger.Debug("AllSqlInstancesDialog: ", e.Error);
-                _lblStatus.Text = "The network could not be searched; enter the instance name.";
+                _lblStatus.Text = "Network search failed; type the name below.";
                 return;
             }
 

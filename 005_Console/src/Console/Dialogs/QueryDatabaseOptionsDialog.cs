@@ -33,10 +33,10 @@ namespace Console.Dialogs
             this.StartPosition = FormStartPosition.CenterParent;
             this.ClientSize = new Size(360, 320);
 
-            _numTimeout = AddNumber("Command timeout (seconds, 0 = none):", Settings.Default.QueryCommandTimeOut);
-            _numMaxRows = AddNumber("Maximum rows returned (0 = all):", Settings.Default.QueryMaxRowCount);
-            _numMaxText = AddNumber("Maximum text size (KB, 0 = default):", Settings.Default.QueryMaxTextSize);
-            _numThreads = AddNumber("Targets queried at once (1 - 100):", Settings.Default.QueryThreadCount);
+            _numTimeout = AddNumber("Command timeout (s, 0 = none):", Settings.Default.QueryCommandTimeOut);
+            _numMaxRows = AddNumber("Maximum rows (0 = all):", Settings.Default.QueryMaxRowCount);
+            _numMaxText = AddNumber("Maximum text size (KB):", Settings.Default.QueryMaxTextSize);
+            _numThreads = AddNumber("Targets queried at once:", Settings.Default.QueryThreadCount);
             _numThreads.Minimum = 1;
             _numThreads.Maximum = 100;
 
