@@ -61,6 +61,7 @@ namespace Console.Dialogs
                 TextBox txtDetails = new TextBox();
                 txtDetails.Multiline = true;
                 txtDetails.ReadOnly = true;
+                txtDetails.TabStop = false;
                 txtDetails.ScrollBars = ScrollBars.Vertical;
                 txtDetails.Text = details;
                 txtDetails.SetBounds(56, top, 400, 100);
