@@ -42,7 +42,7 @@ namespace Console.Dialogs
 
         private void BatchCreate()
         {
-            Logger.Debug(DebugFlag.ServiceLevel2, "BatchCreate()");
+            Logger.Debug(DebugFlag.Uninteresting, "BatchCreate()");
 
             if (!ValidateInput())
             {
@@ -183,7 +183,7 @@ namespace Console.Dialogs
         {
             try
             {
-                Logger.Debug(DebugFlag.ServiceLevel2, "CreateVirtualDatabase()");
+                Logger.Debug(DebugFlag.Uninteresting, "CreateVirtualDatabase()");
 
                 if (null == vdb)
                 {
@@ -226,7 +226,7 @@ namespace Console.Dialogs
 
         private void btnCreate_Click(object sender, EventArgs e)
         {
-            Logger.Debug(DebugFlag.ServiceLevel2, "btnCreate_Click()");
+            Logger.Debug(DebugFlag.Uninteresting, "btnCreate_Click()");
 
             if (!ValidateInput())
             {

@@ -16,7 +16,7 @@ namespace Core.Win32
 
         public static void SetButtonShield(IntPtr hButton, bool showShield)
         {
-            Logger.DebugFormat(DebugFlag.ServiceLevel2, "SetButtonShield({0}, {1})", hButton, showShield);
+            Logger.DebugFormat(DebugFlag.Methods, "SetButtonShield({0}, {1})", hButton, showShield);
             // BCM_SETSHIELD reads the flag from lParam; true is sent as -1 cast to uint, which
             // sets all bits, and false as zero.
             NativeMethods.SendMessage(hButton, NativeMethods.BCM_SETSHIELD, 0, (uint)(showShield ? -1 : 0));
