@@ -16,13 +16,51 @@ namespace Core.Win32
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern IntPtr SendMessage(IntPtr hWnd, uint msg, uint wParam, uint lParam);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        private static extern bool NativeShowWindow(IntPtr hWnd, int nCmdShow);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool SetForegroundWindow(IntPtr hWnd);
+        private static extern bool NativeSetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// Shows the window as asked; false where the system has no user32 window calls.
+        /// </summary>
+        public static bool ShowWindow(IntPtr hWnd, int nCmdShow)
+        {
+            try
+            {
+                return NativeShowWindow(hWnd, nCmdShow);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return false;
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Brings the window to the front; false where the system has no user32 window calls.
+        /// </summary>
+        public static bool SetForegroundWindow(IntPtr hWnd)
+        {
+            try
+            {
+                return NativeSetForegroundWindow(hWnd);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return false;
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
+            }
+        }
 
         /// <summary>
         /// The input with every path on a mapped drive replaced by its UNC path, so the service,
