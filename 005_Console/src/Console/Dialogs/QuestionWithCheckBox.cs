@@ -20,27 +20,27 @@ namespace Console.Dialogs
             this.MinimizeBox = false;
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterParent;
-            this.ClientSize = new Size(440, 150);
+            this.ClientSize = new Size(500, 150);
 
             PictureBox icon = new PictureBox();
             icon.SetBounds(12, 12, 32, 32);
             icon.Image = SystemIcons.Question.ToBitmap();
 
             _lblMessage = new Label();
-            _lblMessage.SetBounds(56, 12, 372, 60);
+            _lblMessage.SetBounds(56, 12, 432, 60);
 
             _checkBox = new CheckBox();
-            _checkBox.SetBounds(56, 76, 372, 24);
+            _checkBox.SetBounds(56, 76, 432, 24);
 
             Button btnYes = new Button();
             btnYes.Text = "&Yes";
             btnYes.DialogResult = DialogResult.Yes;
-            btnYes.SetBounds(272, 112, 75, 23);
+            btnYes.SetBounds(332, 112, 75, 23);
 
             Button btnNo = new Button();
             btnNo.Text = "&No";
             btnNo.DialogResult = DialogResult.No;
-            btnNo.SetBounds(353, 112, 75, 23);
+            btnNo.SetBounds(413, 112, 75, 23);
 
             this.Controls.AddRange(new Control[] { icon, _lblMessage, _checkBox, btnYes, btnNo });
             this.AcceptButton = btnYes;
