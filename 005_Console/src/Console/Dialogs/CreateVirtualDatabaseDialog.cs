@@ -6,12 +6,11 @@ namespace Console.Dialogs
     using System.Windows.Forms;
 
     using Melretro.SQLsafe.Shared;
-    using Melretro.SQLsafe.Shared.Controls;
-    using Melretro.SQLsafe.Shared.DatabaseBrowser;
-    using Melretro.SQLsafe.Shared.TreeViews;
     using Console.Controls;
     using Core.BackupInfo;
     using Console.Helpers;
+    using Console = global::Console;
+    using NativeMethods = Core.Win32.NativeMethods;
 
     public partial class CreateVirtualDatabaseDialog : Console.Controls.BaseForm
     {

@@ -11,14 +11,12 @@ namespace Console.Dialogs
 	using System.Windows.Forms;
 	using Console.Controls.ToolstripItems;
 	using Console.Controls.Views;
-	using Console.Core.BackupInfo;
-	using Console.Core.SQL;
-	using Console.Core.SQL.QueryHelpers;
+	using Core.BackupInfo;
+	using Core.SQL;
+	using Core.SQL.QueryHelpers;
 	using Console.Helpers;
 	using Console.Properties;
 	using Core;
-	using Melretro.SQLsafe.Shared.Logic;
-	using Melretro.SQLsafe.UI.Controls;
 
 	public partial class QueryDatabaseDialog : BaseForm
 	{
@@ -47,7 +45,7 @@ namespace Console.Dialogs
 	        if (_vdbs != null)
 	        {
 	            // This removes entries from the caller's collection itself, not from a copy.
-	            _vdbs.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Available );
+	            _vdbs.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Online );
 	        }
 
 			InitializeComponent();
@@ -68,7 +66,7 @@ namespace Console.Dialogs
 			cbSelectedDatabase.Items.Add("Please select a database");
             if (vdbsSelected != null)
 		    {
-                vdbsSelected.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Available);
+                vdbsSelected.RemoveAll(vdb => vdb.Status != Melretro.SQLsafe.Shared.Service.Filter.MountedDatabaseStatusCode.Online);
                 if (1 == vdbsSelected.Count)
                 {
                     selected = vdbsSelected[0];

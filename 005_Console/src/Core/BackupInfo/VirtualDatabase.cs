@@ -6,13 +6,10 @@ using System.Runtime.InteropServices;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Service.Compression;
 using Melretro.SQLsafe.Shared.Service.Filter;
 
 using Core.Service;
-using Core.Configuration;
 using Core.Exceptions;
-using Core.Management;
 using Core.SQL;
 
 
@@ -37,7 +34,7 @@ namespace Core.BackupInfo
         private string _sqlInstance = string.Empty;
         private string _name = string.Empty;
         private string _description = string.Empty;
-        private MountedDatabaseStatusCode _status = MountedDatabaseStatusCode.NoKey;
+        private MountedDatabaseStatusCode _status = MountedDatabaseStatusCode.Unknown;
         private DateTime _pointInTimeDate = DateTime.MinValue;
         private DateTime _pointInTimeAfter = DateTime.MinValue;
         private SqlLSN _pointInTimeLSN = SqlLSN.Null;
@@ -73,7 +70,7 @@ namespace Core.BackupInfo
             _status = (MountedDatabaseStatusCode)config.MountStatusCode;
             // _isCreated is derived from the status only here and in the Status setter; a later
             // status other than Created does not clear it.
-            _isCreated = (_status == MountedDatabaseStatusCode.Created);
+            _isCreated = (_status == MountedDatabaseStatusCode.Online);
 
             // build the information
             foreach (string s in config.WithKeywords)        
@@ -158,7 +155,7 @@ namespace Core.BackupInfo
             _isCreated = false;
             _createCancelled = false;
             _dbid = 0;
-            _status = MountedDatabaseStatusCode.NoKey;
+            _status = MountedDatabaseStatusCode.Unknown;
         }
 
         public void InitForEdit()
@@ -220,7 +217,7 @@ namespace Core.BackupInfo
                 _status = value;
                 switch (_status)
                 {
-                    case MountedDatabaseStatusCode.Created:
+                    case MountedDatabaseStatusCode.Online:
                         _isCreated = true;
                         break;
                     default:
@@ -500,7 +497,7 @@ namespace Core.BackupInfo
                     _fileSetCollection[i].DataSet,
                     _fileSetCollection[i].DataSets[0].File,
                     stripedFiles, new List<DatabaseFile>(),
-                    ((BackupType)(_fileSetCollection[i].BackupType - 1)),
+                    ((Melretro.SQLsafe.Shared.Service.Backup.BackupType)(_fileSetCollection[i].BackupType - 1)),
                     _fileSetCollection[i].Password, 0));
 
             }
@@ -563,7 +560,7 @@ namespace Core.BackupInfo
 
             string error=null;
             OperationStatusCode operationStatus = default(OperationStatusCode);
-            filterRemoting.CreateVirtualDatabaseMount(config, null, true, ref error, ref operationStatus);
+            filterRemoting.CreateVirtualDatabaseMount(config, null, true, out error, out operationStatus);
 
             if (_key == Guid.Empty)
                 throw new ApplicationException("No virtual database key exists!");
