@@ -447,7 +447,7 @@ namespace Melretro.SQLsafe.Shared
 
 		/// <summary>
 		/// Reads the state of each mounted database of one server into its config: the database
-		/// state (online, restoring, offline ...), <see cref="MountedDatabaseStatusCode.Detached"/>
+		/// state (online, restoring, offline ...), <see cref="MountedDatabaseStatusCode.Unmounted"/>
 		/// for a database the server no longer has, or <see cref="MountedDatabaseStatusCode.ServerOffline"/>
 		/// when the server cannot be reached.
 		/// </summary>
@@ -476,7 +476,7 @@ namespace Melretro.SQLsafe.Shared
 				{
 					object state = ExecuteScalar(connection, "SELECT state FROM sys.databases WHERE name = @database", DatabaseParameter(config.DatabaseName));
 					config.MountStatusCode.Value = (state == null || state is DBNull)
-						? MountedDatabaseStatusCode.Detached
+						? MountedDatabaseStatusCode.Unmounted
 						: (MountedDatabaseStatusCode)Convert.ToInt32(state);
 				}
 			}

@@ -81,8 +81,7 @@ namespace Melretro.SQLsafe.Shared
         /// </summary>
         private readonly DateTime timeStamp;
         /// <summary>
-        /// Built as the LAN group, a backslash and the NetBIOS computer name, not from
-        /// Environment.MachineName. It is an empty string if NetWkstaGetInfo fails.
+        /// Built as the user's domain, a backslash and Environment.MachineName.
         /// </summary>
         private readonly string machineName;
 
@@ -221,26 +220,17 @@ namespace Melretro.SQLsafe.Shared
             {
                 Process process = System.Diagnostics.Process.GetCurrentProcess();
                 StringBuilder adHocUserName = new StringBuilder();
-                IntPtr buff = IntPtr.Zero;
-                // Passing IntPtr.Zero as the server name queries the local machine. Zero is
-                // NERR_Success; any other code leaves machineName empty.
-                int NERR_Success = NetWkstaGetInfo(IntPtr.Zero, 100, ref buff);
-                if (NERR_Success == 0 && buff != IntPtr.Zero)
-                {
-                    WKSTA_INFO_100 wksta_info_100 = (WKSTA_INFO_100)Marshal.PtrToStructure(buff, typeof(WKSTA_INFO_100));
-                    adHocUserName.Append(wksta_info_100.wki100_langroup);
-                    adHocUserName.Append(@"\");
-                    adHocUserName.Append(wksta_info_100.wki100_computername);
-                    // The buffer is freed only after the strings have been copied out by
-                    // PtrToStructure. If an exception is thrown between the allocation and this
-                    // call, the buffer is not freed.
-                    NetApiBufferFree(buff);
-                }
+                // The domain and computer name come from Environment, which Mono has; it has no
+                // netapi32 for NetWkstaGetInfo.
+                adHocUserName.Append(Environment.UserDomainName).Append(@"\").Append(Environment.MachineName);
                 MEMORYSTATUSEX memStatus = new MEMORYSTATUSEX();
-                // The native call requires dwLength to hold the struct size. Marshal.SizeOf
-                // returns the marshalled size, which is 64 bytes for this layout.
-                memStatus.Length = Marshal.SizeOf(memStatus);
-                GlobalMemoryStatusEx(ref memStatus);
+                // The memory figures come from ComputerInfo, which Mono has; it has no kernel32 for
+                // GlobalMemoryStatusEx.
+                Microsoft.VisualBasic.Devices.ComputerInfo computer = new Microsoft.VisualBasic.Devices.ComputerInfo();
+                memStatus.TotalPhysical = computer.TotalPhysicalMemory;
+                memStatus.AvailablePhysical = computer.AvailablePhysicalMemory;
+                memStatus.TotalVirtual = computer.TotalVirtualMemory;
+                memStatus.AvailableVirtual = computer.AvailableVirtualMemory;
 
                 this.clrVersion = Environment.Version;
                 // 4 for a 32-bit process and 8 for a 64-bit one. CLRMetrics uses this to derive

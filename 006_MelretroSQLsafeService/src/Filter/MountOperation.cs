@@ -226,7 +226,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
                 this.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Creating;
 
-				conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
+				conn = operationConfig.GetConnectionInfo();
 
 				SqlServerHelper.ExecuteAsSingleUser(conn, operationConfig.DatabaseName, config.DisconnectBeforeRestore, delegate(SqlConnection connection)
 				{
@@ -426,7 +426,7 @@ namespace Melretro.SQLsafe.Service.Filter
 						}
 						else if (currentStatus == OperationStatusCode.Processing)
 						{
-							SqlServerConnectionInfo conn = new SqlServerConnectionInfo(operationConfig.InstanceName, "master");
+							SqlServerConnectionInfo conn = operationConfig.GetConnectionInfo();
 
 							Logger.DebugFormat("Boot users from {0} on {1}", operationConfig.DatabaseName, operationConfig.InstanceName);
 
@@ -643,7 +643,7 @@ namespace Melretro.SQLsafe.Service.Filter
 
                             try
                             {
-                                noDB = !SqlServerHelper.DatabaseExists(new SqlServerConnectionInfo(operationConfig.InstanceName, "master"), operationConfig.DatabaseName);
+                                noDB = !SqlServerHelper.DatabaseExists(operationConfig.GetConnectionInfo(), operationConfig.DatabaseName);
                             }
                             catch(Exception ex)
                             {
@@ -971,7 +971,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			// Close all sessions so the recovery phase runs alone
 			bool success = true;
 
-			using (SqlConnection conn = SqlServerHelper.OpenConnection(new SqlServerConnectionInfo(operationConfig.InstanceName, "master")))
+			using (SqlConnection conn = SqlServerHelper.OpenConnection(operationConfig.GetConnectionInfo()))
 			{
 				if (!XBWrapper.AllDataFilesOpened(xbKeyName) || !SqlServerHelper.IsDatabaseOnline(conn, operationConfig.DatabaseName))
 				{
@@ -1127,7 +1127,7 @@ namespace Melretro.SQLsafe.Service.Filter
 		private bool SetDatabaseReadOnly(bool isreadonly)
 		{
 			using (SqlConnection conn = SqlServerHelper.OpenConnection(
-				new SqlServerConnectionInfo(operationConfig.InstanceName, "master")))
+				operationConfig.GetConnectionInfo()))
 			{
 				for (int i = 0; i < 5; i++)
 				{

@@ -27,6 +27,9 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 		protected string description;
 		protected string windowsUsername;
 		protected string windowsPassword;
+		protected SecurityModel securityModel;
+		protected string sqlServerUsername;
+		protected string sqlServerPassword;
 		protected DateTime startTime;
 		protected Int32 utcOffset;
 		protected Int32 sqlServerDatabaseId;
@@ -61,6 +64,11 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 			// Assigned through the property so the stored field holds the QuickEncrypt form, never
 			// the plain text.
 			this.WindowsPassword = config.WindowsPassword;
+			// The SQL Server login the mount was requested with; the password is kept encrypted
+			// as the Windows one is.
+			this.securityModel = config.SecurityModel;
+			this.sqlServerUsername = config.SqlServerUsername;
+			this.sqlServerPassword = Encryption.EncryptionHelper.QuickEncrypt(config.SqlServerPassword, true);
 			this.policyGuid = config.PolicyGuid;
 			this.mailTo.AddRange(config.MailTo);
 			this.instanceNameCanonical = engineConfig.SqlServerNameCanonical;
@@ -169,6 +177,15 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 		{
 			get { return Encryption.EncryptionHelper.QuickDecrypt(this.windowsPassword); }
 			set { this.windowsPassword = Encryption.EncryptionHelper.QuickEncrypt(value, true); }
+		}
+
+		/// <summary>
+		/// Gets the connection to master on the mount's instance, with the login the mount was
+		/// requested with.
+		/// </summary>
+		public SqlServerConnectionInfo GetConnectionInfo()
+		{
+			return new SqlServerConnectionInfo(this.instanceName, "master", this.securityModel, this.sqlServerUsername, Encryption.EncryptionHelper.QuickDecrypt(this.sqlServerPassword));
 		}
 
 		public DateTime StartTime

@@ -107,7 +107,7 @@ namespace Melretro.SQLsafe.Service.Filter.Licensing {
                     // Brought offline as a result of expired license.  (We need to bring the database online when the license is renewed.)
                     if(oper.OperationConfig.MountStatusCode == MountedDatabaseStatusCode.Online) {
                         try {
-                            using(SqlConnection distConn = SqlServerHelper.OpenConnection(new SqlServerConnectionInfo(oper.OperationConfig.InstanceName, "master"))) {
+                            using(SqlConnection distConn = SqlServerHelper.OpenConnection(oper.OperationConfig.GetConnectionInfo())) {
                                 oper.SetDatabaseOnline(distConn, false);
                             }
                         } catch(Exception e) {
@@ -122,7 +122,7 @@ namespace Melretro.SQLsafe.Service.Filter.Licensing {
                     // retried on later passes.
                     oper.OperationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Online;
                     try {
-                        SqlServerConnectionInfo connInfo = new SqlServerConnectionInfo(oper.OperationConfig.InstanceName, "master");
+                        SqlServerConnectionInfo connInfo = oper.OperationConfig.GetConnectionInfo();
                         using(SqlConnection distConn = SqlServerHelper.OpenConnection(connInfo)) {
 
                             oper.SetDatabaseOnline(distConn, true);

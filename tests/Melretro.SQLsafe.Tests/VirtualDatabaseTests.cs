@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Filter;
+using Xunit;
+
+namespace Melretro.SQLsafe.Tests
+{
+    /// <summary>
+    /// Virtual databases created and removed through the running filter service, on the SQL Server
+    /// stand-in started on a free loopback port, with a SQL login.
+    /// </summary>
+    public class VirtualDatabaseTests : IDisposable
+    {
+        private readonly Process sqlServer;
+        private readonly string port;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "sqlvdb-vdb-" + Guid.NewGuid().ToString("N"));
+
+        public VirtualDatabaseTests()
+        {
+            Directory.CreateDirectory(folder);
+            sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.BinFolder, "SqlServerStandIn.exe") + "\" 0")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            port = sqlServer.StandardOutput.ReadLine().Split(':').Last();
+        }
+
+        public void Dispose()
+        {
+            sqlServer.Kill();
+            sqlServer.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        #region Helpers
+
+        private string Instance
+        {
+            get { return "127.0.0.1," + port; }
+        }
+
+        /// <summary>The options that point the command line at the stand-in with a SQL login.</summary>
+        private string[] Target
+        {
+            get { return new[] { "-Server", "127.0.0.1", "-InstanceName", port, "-SecurityModel", "Sql", "-SqlUsername", "sa", "-SqlPassword", "x" }; }
+        }
+
+        private string Archive(string database)
+        {
+            string path = Path.Combine(folder, database + ".safe");
+            ArchiveBuilder.Write(path, database);
+            return path;
+        }
+
+        private static IFilterRemoting FilterService()
+        {
+            // As RemotingManager does; the service's remoting name is the one the SQLvdb programs agree on.
+            RemotingHelper.TurnOffCustomErrors();
+            BackupServiceHelper.RegisterClientRemotingChannel();
+            return RemotingHelper.GetRemotingObject<IFilterRemoting>(SharedConstants.SQLsafeOLRRemotingName, ".", 0, "Melretro.SQLsafe.Shared.Service.Filter.IFilterRemoting", true);
+        }
+
+        private InstantRestoreOperationConfig Config(string database, string instance = null)
+        {
+            var config = new InstantRestoreOperationConfig(true)
+            {
+                HostName = "127.0.0.1", InstanceName = instance ?? port, DatabaseName = database, BackupFilename = Archive(database),
+                SecurityModel = SecurityModel.User, SqlServerUsername = "sa", SqlServerPassword = "x"
+            };
+            return config;
+        }
+
+        private OperationStatusCode Create(IFilterRemoting service, InstantRestoreOperationConfig config, bool fastReturn = false)
+        {
+            string output;
+            OperationStatusCode statusCode;
+            Assert.True(service.CreateVirtualDatabaseMountSafe(config, null, fastReturn, out output, out statusCode), output);
+            return statusCode;
+        }
+
+        private static List<string> Mounted(IFilterRemoting service)
+        {
+            return service.GetMountOperationConfigs().Select(m => m.DatabaseName).ToList();
+        }
+
+        private bool InCatalog(string database)
+        {
+            using (var connection = new SqlConnection("Data Source=" + Instance + ";User ID=sa;Password=x;Connect Timeout=5"))
+            using (var command = new SqlCommand("SELECT DB_ID(@database)", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("@database", database);
+                return !(command.ExecuteScalar() is DBNull);
+            }
+        }
+
+        private void Unmount(string database)
+        {
+            string output;
+            Assert.True(Programs.Run("SQLvdbCmd.exe", out output, new[] { "UnmountVDB", database }.Concat(Target).ToArray()) == 0, output);
+        }
+
+        #endregion
+
+        [Fact]
+        public void MountVdbIsRefusedByTheLicenceCheck()
+        {
+            string output;
+            using (Programs.StartService())
+            {
+                Assert.Equal(1, Programs.Run("SQLvdbCmd.exe", out output, new[] { "MountVDB", "Sales", Archive("Sales") }.Concat(Target).ToArray()));
+            }
+            Assert.Contains("Creating virtual database Sales", output);
+            Assert.Contains("The product license has expired. No new virtual databases can be created!", output);
+            Assert.False(InCatalog("Sales"));
+        }
+
+        [Fact]
+        public void CreateMountsTwoArchivesAndRefusesAnExistingName()
+        {
+            using (Programs.StartService())
+            {
+                IFilterRemoting service = FilterService();
+                Assert.Equal(OperationStatusCode.Success, Create(service, Config("Sales")));
+                Assert.Equal(OperationStatusCode.Success, Create(service, Config("Stock")));
+                Assert.True(InCatalog("Sales") && InCatalog("Stock"));
+                Assert.Equal(new[] { "Sales", "Stock" }, Mounted(service).OrderBy(n => n));
+
+                var e = Assert.ThrowsAny<Exception>(() => Create(service, Config("Sales")));
+                Assert.Contains("already exists", e.Message);
+                Assert.Equal(2, Mounted(service).Count);
+
+                Unmount("Sales");
+                Unmount("Stock");
+            }
+        }
+    }
+}
