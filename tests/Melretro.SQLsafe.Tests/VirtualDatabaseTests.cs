@@ -42,6 +42,11 @@ namespace Melretro.SQLsafe.Tests
             sqlServer.Kill();
             sqlServer.Dispose();
             Directory.Delete(folder, true);
+            // A mount a failed test left behind is not reloaded by the next service start.
+            foreach (string file in Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*.VirtualDatabase*", SearchOption.AllDirectories))
+            {
+                File.Delete(file);
+            }
         }
 
         #region Helpers
@@ -106,10 +111,14 @@ namespace Melretro.SQLsafe.Tests
             }
         }
 
-        private void Unmount(string database)
+        private int Unmount(string database, out string output)
         {
-            string output;
-            Assert.True(Programs.Run("SQLvdbCmd.exe", out output, new[] { "UnmountVDB", database }.Concat(Target).ToArray()) == 0, output);
+            return Programs.Run("SQLvdbCmd.exe", out output, new[] { "UnmountVDB", database }.Concat(Target).ToArray());
+        }
+
+        private static string[] MetadataFiles(string database)
+        {
+            return Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*_" + database + "_*", SearchOption.AllDirectories);
         }
 
         #endregion
@@ -133,8 +142,8 @@ namespace Melretro.SQLsafe.Tests
             using (Programs.StartService())
             {
                 IFilterRemoting service = FilterService();
-                Assert.Equal(OperationStatusCode.Success, Create(service, Config("Sales")));
-                Assert.Equal(OperationStatusCode.Success, Create(service, Config("Stock")));
+                Assert.Equal(OperationStatusCode.Processing, Create(service, Config("Sales")));
+                Assert.Equal(OperationStatusCode.Processing, Create(service, Config("Stock")));
                 Assert.True(InCatalog("Sales") && InCatalog("Stock"));
                 Assert.Equal(new[] { "Sales", "Stock" }, Mounted(service).OrderBy(n => n));
 
@@ -142,8 +151,31 @@ namespace Melretro.SQLsafe.Tests
                 Assert.Contains("already exists", e.Message);
                 Assert.Equal(2, Mounted(service).Count);
 
-                Unmount("Sales");
-                Unmount("Stock");
+                string output;
+                Assert.Equal(0, Unmount("Sales", out output));
+                Assert.Equal(0, Unmount("Stock", out output));
+                Assert.Empty(Mounted(service));
+            }
+        }
+
+        [Fact]
+        public void UnmountVdbDropsTheDatabaseAndTheServiceLetsTheMountGo()
+        {
+            using (Programs.StartService())
+            {
+                IFilterRemoting service = FilterService();
+                Create(service, Config("Sales"));
+                Assert.Single(MetadataFiles("Sales"));
+
+                string output;
+                Assert.Equal(0, Unmount("Sales", out output));
+                Assert.Contains("SUCCESS", output);
+                Assert.False(InCatalog("Sales"));
+                Assert.Empty(Mounted(service));
+                Assert.Empty(MetadataFiles("Sales"));
+
+                Assert.Equal(1, Unmount("Sales", out output));
+                Assert.Contains("Cannot drop the database 'Sales', because it does not exist or you do not have permission.", output);
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Melretro.SQLsafe.Shared.Encryption
       internal static extern int QCryptDecryptFIPS (byte[] inBuffer, int inSize, byte[] outBuffer, int outSize, byte[] key, bool encrypt);
 
       /// <summary>
-      /// Delegate to <see cref="QCryptDecryptFIPS"/> or a managed version of the same function for systems older than Windows XP.
+      /// Delegate to <see cref="QCryptDecryptFIPS"/> or a managed version of the same function for systems older than Windows XP and for Mono on Unix, which has no native library.
       /// </summary>
       /// <param name="inBuffer">The encrypted data.</param>
       /// <param name="inSize">The size in bytes of the encrypted data.</param>
@@ -40,7 +40,7 @@ namespace Melretro.SQLsafe.Shared.Encryption
       static EncryptionHelper()
          {
          ApiCryptDecrypt = QCryptDecryptFIPS;
-         if (Environment.OSVersion.Version < new Version (5, 1))
+         if (Environment.OSVersion.Version < new Version (5, 1) || Environment.OSVersion.Platform == PlatformID.Unix)
             {
             ApiCryptDecrypt = QCryptDecryptNET;
             }

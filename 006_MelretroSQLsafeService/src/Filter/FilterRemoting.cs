@@ -261,7 +261,7 @@ namespace Melretro.SQLsafe.Service.Filter
             {
                 // NOTE: can't use EnumerateMountedDatabases because that uses sp_configure for hosted databases...
                 // so... we have our own method...
-                SqlServerHelper.UpdateMountedDatabaseStatus(new SqlServerConnectionInfo(server, SqlServerAuthToken.DefaultIntegrated), servers[server]);
+                SqlServerHelper.UpdateMountedDatabaseStatus(servers[server][0].GetConnectionInfo(), servers[server]);
             }
 
             // Bug 64276: If db was deleted via MMC, the filter service must delete it...
@@ -278,7 +278,7 @@ namespace Melretro.SQLsafe.Service.Filter
                 {
                     // Uses a fresh connection to master for each config, and reaches this check
                     // only for the three states above.
-                    if (!SqlServerHelper.DatabaseExists(new SqlServerConnectionInfo(m.InstanceName, "master"), m.DatabaseName))
+                    if (!SqlServerHelper.DatabaseExists(m.GetConnectionInfo(), m.DatabaseName))
 					{
 						try
                         {

@@ -68,7 +68,7 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 			// as the Windows one is.
 			this.securityModel = config.SecurityModel;
 			this.sqlServerUsername = config.SqlServerUsername;
-			this.sqlServerPassword = Encryption.EncryptionHelper.QuickEncrypt(config.SqlServerPassword, true);
+			this.sqlServerPassword = Encryption.EncryptionHelper.QuickEncrypt(config.SqlServerPassword);
 			this.policyGuid = config.PolicyGuid;
 			this.mailTo.AddRange(config.MailTo);
 			this.instanceNameCanonical = engineConfig.SqlServerNameCanonical;

@@ -68,8 +68,6 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         return CliResult.Error;
                     }
 
-                    // The database is gone; the service clears what it still holds for it.
-                    FilterServiceHelper.GetFilterRemotingObject().Remove(config.SqlServerName, config.DatabaseName, config.DisconnectBeforeRestore);
                     Console.WriteLine(Resources.Info_Success);
                     return CliResult.Success;
                 }

@@ -348,8 +348,8 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                 }
             }
             else if ((operationConfig.OperationType == OperationType.Restore) ||
-                (operationConfig.OperationType == OperationType.Tail) ||
-                (operationConfig.OperationType == OperationType.ModifyOperationBackup))
+                (operationConfig.OperationType == OperationType.InstantRestore) ||
+                (operationConfig.OperationType == OperationType.VirtualDatabase))
             {
                 // For restore-type operations, a database that is not available is treated as a
                 // new one, so only the dbcreator role is checked.

@@ -105,8 +105,8 @@ namespace Melretro.SQLsafe.Service.Filter.XBlade
             var mountKey = new StringBuilder(1024); // initial size for builder specifically set to 1024 so you could read in 3 part name
             var tmpPath = RepositoryPath;
             // Drops the last path segment, so "C:\Repo\db" becomes "C:\Repo". A path with no
-            // backslash, or only a leading one, is used whole.
-            var idx = tmpPath.LastIndexOf('\\');
+            // separator, or only a leading one, is used whole.
+            var idx = tmpPath.LastIndexOf(Path.DirectorySeparatorChar);
             if (idx > 0)
                 tmpPath = tmpPath.Remove(idx);
             if (!Directory.Exists(tmpPath))
