@@ -13,6 +13,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Filter;
 using Xunit;
+using ManualResetEventSlim = System.Threading.ManualResetEventSlim;
 
 namespace Melretro.SQLsafe.Tests
 {
@@ -121,6 +122,64 @@ namespace Melretro.SQLsafe.Tests
             return Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*_" + database + "_*", SearchOption.AllDirectories);
         }
 
+        /// <summary>
+        /// Forwards a free loopback port to the stand-in, but keeps back the first RESTORE DATABASE
+        /// batch (so the create stays pending), meanwhile sends the client packets that change
+        /// nothing, and answers its ATTENTION with a DONE that acknowledges it, as a server does
+        /// when it cancels a batch.
+        /// </summary>
+        private string StartHoldingRelay(ManualResetEventSlim restoreHeld)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    NetworkStream client = listener.AcceptTcpClient().GetStream();
+                    NetworkStream server = new TcpClient("127.0.0.1", int.Parse(port)).GetStream();
+                    Pump(server, client, null);
+                    Pump(client, server, restoreHeld);
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        }
+
+        private static void Pump(NetworkStream from, NetworkStream to, ManualResetEventSlim restoreHeld)
+        {
+            new Thread(() =>
+            {
+                var buffer = new byte[65536];
+                int n;
+                try
+                {
+                    while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        if (restoreHeld != null && !restoreHeld.IsSet && Encoding.Unicode.GetString(buffer, 0, n).Contains("RESTORE DATABASE"))
+                        {
+                            restoreHeld.Set();
+                            // Mono's SqlClient sends its ATTENTION only after it has read a packet.
+                            byte[] language = new byte[] { 0x04, 0x00, 0, 54, 0, 0, 1, 0, 0xE3, 43, 0, 2, 10 }
+                                .Concat(Encoding.Unicode.GetBytes("us_english")).Concat(new byte[] { 10 }).Concat(Encoding.Unicode.GetBytes("us_english")).ToArray();
+                            while (!from.DataAvailable)
+                            {
+                                from.Write(language, 0, language.Length);
+                                Thread.Sleep(200);
+                            }
+                            from.Read(buffer, 0, buffer.Length);
+                            byte[] attentionDone = { 0x04, 0x01, 0, 21, 0, 0, 1, 0, 0xFD, 0x20, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 };
+                            from.Write(attentionDone, 0, attentionDone.Length);
+                            continue;
+                        }
+                        to.Write(buffer, 0, n);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         #endregion
 
         [Fact]
@@ -176,6 +235,64 @@ namespace Melretro.SQLsafe.Tests
 
                 Assert.Equal(1, Unmount("Sales", out output));
                 Assert.Contains("Cannot drop the database 'Sales', because it does not exist or you do not have permission.", output);
+            }
+        }
+
+        [Fact]
+        public void AbortOperationCancelsAPendingCreate()
+        {
+            var restoreHeld = new ManualResetEventSlim();
+            InstantRestoreOperationConfig config = Config("Sales", StartHoldingRelay(restoreHeld));
+            using (Programs.StartService())
+            {
+                IFilterRemoting service = FilterService();
+                Task<OperationStatusCode> create = Task.Run(() => Create(service, config));
+                Assert.True(restoreHeld.Wait(60000));
+
+                service.AbortOperation(config.OperationConfigGuid);
+                Assert.Equal(OperationStatusCode.Cancelled, create.Result);
+                Assert.Empty(Mounted(service));
+                Assert.Empty(MetadataFiles("Sales"));
+            }
+            Assert.False(InCatalog("Sales"));
+        }
+
+        [Fact]
+        public void StatusListLetsGoOfADatabaseDroppedOutsideTheService()
+        {
+            using (Programs.StartService())
+            {
+                IFilterRemoting service = FilterService();
+                Create(service, Config("Sales"));
+                using (var connection = new SqlConnection("Data Source=" + Instance + ";User ID=sa;Password=x"))
+                using (var command = new SqlCommand("DROP DATABASE [Sales]", connection))
+                {
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+
+                Assert.Empty(Mounted(service));
+                Assert.Empty(MetadataFiles("Sales"));
+            }
+        }
+
+        [Fact]
+        public void RestartReloadsAPersistedMount()
+        {
+            using (Programs.StartService())
+            {
+                Create(FilterService(), Config("Sales"));
+            }
+            Assert.Single(MetadataFiles("Sales"));
+
+            using (Programs.StartService())
+            {
+                IFilterRemoting service = FilterService();
+                Assert.Equal(new[] { "Sales" }, Mounted(service));
+
+                string output;
+                Assert.Equal(0, Unmount("Sales", out output));
+                Assert.Empty(Mounted(service));
             }
         }
     }
