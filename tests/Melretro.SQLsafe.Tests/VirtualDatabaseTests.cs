@@ -112,6 +112,17 @@ namespace Melretro.SQLsafe.Tests
             }
         }
 
+        private string DatabaseState(string database)
+        {
+            using (var connection = new SqlConnection("Data Source=" + Instance + ";User ID=sa;Password=x;Connect Timeout=5"))
+            using (var command = new SqlCommand("SELECT state_desc FROM sys.databases WHERE name = @database", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("@database", database);
+                return (string)command.ExecuteScalar();
+            }
+        }
+
         private int Unmount(string database, out string output)
         {
             return Programs.Run("SQLvdbCmd.exe", out output, new[] { "UnmountVDB", database }.Concat(Target).ToArray());
@@ -279,20 +290,22 @@ namespace Melretro.SQLsafe.Tests
         [Fact]
         public void RestartReloadsAPersistedMount()
         {
-            using (Programs.StartService())
+            // The service ends without halting the mount (a clean stop halts it and lets it go).
+            using (Programs.RunningService first = Programs.StartService())
             {
                 Create(FilterService(), Config("Sales"));
+                first.Kill();
             }
             Assert.Single(MetadataFiles("Sales"));
 
             using (Programs.StartService())
             {
                 IFilterRemoting service = FilterService();
-                Assert.Equal(new[] { "Sales" }, Mounted(service));
-
-                string output;
-                Assert.Equal(0, Unmount("Sales", out output));
-                Assert.Empty(Mounted(service));
+                MountOperationConfig mount = service.GetMountOperationConfigs().Single();
+                Assert.Equal("Sales", mount.DatabaseName);
+                // The licence check stays in force on the reloaded mount: its database goes offline.
+                Assert.Equal(MountedDatabaseStatusCode.LicenseExpired, mount.MountStatusCode.Value);
+                Assert.Equal("OFFLINE", DatabaseState("Sales"));
             }
         }
     }
