@@ -44,8 +44,6 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         None,
         Details,
         CleanupOld,
-        Tail,
-        ModifyOperationBackup,
         FileOrFilegroupRestore
     }
 }
