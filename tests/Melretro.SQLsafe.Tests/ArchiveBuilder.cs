@@ -14,7 +14,7 @@ namespace Melretro.SQLsafe.Tests
     /// </summary>
     internal static class ArchiveBuilder
     {
-        internal static void Write(string path, string database)
+        internal static void Write(string path, string database, DateTime taken = default(DateTime))
         {
             using (var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
             {
@@ -24,7 +24,7 @@ namespace Melretro.SQLsafe.Tests
                 var set = new BackupSetHeader
                 {
                     Database = database, BackupType = BackupType.Full, BackupSetIndex = 1,
-                    BytesPerSector = 512, BackupSetGuid = Guid.NewGuid()
+                    BytesPerSector = 512, BackupSetGuid = Guid.NewGuid(), ServerInstanceName = "SRV1", StartTime = taken
                 };
                 set.DatabaseFiles.Add(new DatabaseFile("PRIMARY", database, @"C:\Data\" + database + ".mdf", DatabaseFileType.Data));
                 set.DatabaseFiles.Add(new DatabaseFile(null, database + "_log", @"C:\Data\" + database + "_log.ldf", DatabaseFileType.Log));

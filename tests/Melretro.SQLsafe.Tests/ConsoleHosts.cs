@@ -85,6 +85,13 @@ namespace Melretro.SQLsafe.Tests
             return Wait(() => Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible), seconds);
         }
 
+        /// <summary>Clicks a button of a form as the user does; a dialog it opens stays open.</summary>
+        internal static void Click(Control form, string button)
+        {
+            Button control = Get<Button>(form, button);
+            Post(() => control.PerformClick());
+        }
+
         internal static void Close(Form form, DialogResult result)
         {
             Run(() => form.DialogResult = result);
@@ -149,12 +156,25 @@ namespace Melretro.SQLsafe.Tests
         }
 
         /// <summary>An archive of one full backup of the database, in the test's folder.</summary>
-        internal string Archive(string database)
+        internal string Archive(string file, string database, int daysAgo = 1)
         {
-            string path = Path.Combine(Folder, database + ".bak");
+            string path = Path.Combine(Folder, file + ".bak");
             if (!File.Exists(path))
-                ArchiveBuilder.Write(path, database);
+                ArchiveBuilder.Write(path, database, DateTime.Today.AddDays(-daysAgo).AddHours(22));
             return path;
+        }
+
+        /// <summary>Closes the dialogs a test left open, the innermost first.</summary>
+        internal static void CloseDialogs()
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                Form open = Ui.Run(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Ui.Main && f.Visible));
+                if (open == null)
+                    return;
+                Ui.Run(() => open.DialogResult = DialogResult.Cancel);
+                System.Threading.Thread.Sleep(300);
+            }
         }
 
         /// <summary>A virtual database on the stand-in, created by the service behind the licence check.</summary>
@@ -164,7 +184,7 @@ namespace Melretro.SQLsafe.Tests
             config.DatabaseName = name;
             config.HostName = SqlServerHelper.GetHostName(Instance);
             config.InstanceName = SqlServerHelper.GetInstanceName(Instance);
-            ((OperationConfig)config).BackupFilename = Archive(name + "_src");
+            ((OperationConfig)config).BackupFilename = Archive(name, name + "_src");
             config.BackupSetIndex = 1;
             config.DatabaseFiles.Add(new DatabaseFile("PRIMARY", name + "_src", @"C:\Data\" + name + "_src.mdf", Path.Combine(Folder, name + ".mdf"), DatabaseFileType.Data));
             config.DatabaseFiles.Add(new DatabaseFile(null, name + "_src_log", @"C:\Data\" + name + "_src_log.ldf", Path.Combine(Folder, name + "_log.ldf"), DatabaseFileType.Log));
@@ -175,6 +195,7 @@ namespace Melretro.SQLsafe.Tests
 
         public void Dispose()
         {
+            CloseDialogs();
             service.Dispose();
             sqlServer.Kill();
             sqlServer.Dispose();

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using Console.Controls;
 using Console.Controls.Views;
+using Console.Dialogs;
+using Console.Wizards;
 using Xunit;
 
 namespace Melretro.SQLsafe.Tests
@@ -10,7 +13,7 @@ namespace Melretro.SQLsafe.Tests
     /// The console's main window and its jobs, driven through the real forms' controls and
     /// handlers, with the SQL Server stand-in and the filter service running.
     /// </summary>
-    public class ConsoleTests : IClassFixture<ConsoleHosts>
+    public class ConsoleTests : IClassFixture<ConsoleHosts>, IDisposable
     {
         private readonly ConsoleHosts hosts;
         private readonly ManageDatabasesView view;
@@ -19,6 +22,11 @@ namespace Melretro.SQLsafe.Tests
         {
             this.hosts = hosts;
             view = Ui.Get<ManageDatabasesView>(Ui.Main, "view");
+        }
+
+        public void Dispose()
+        {
+            ConsoleHosts.CloseDialogs();
         }
 
         private ListView List
@@ -45,6 +53,55 @@ namespace Melretro.SQLsafe.Tests
             Ui.Until(() => List.Items.Count == view.DatabaseCount && Ui.Get<Label>(view, "lblCount").Text == "Count: " + view.DatabaseCount);
             Assert.Contains("Connected", Ui.Texts(Ui.Get<StatusStrip>(Ui.Main, "statusStrip")));
             Ui.Shot("main-window");
+        }
+
+        [Fact]
+        public void CreateWizardReadsTwoBackupsAndShowsTheServicesLicenceRefusal()
+        {
+            Ui.Post(() => Ui.Call(Ui.Main, "tbCreate_Click", null, EventArgs.Empty));
+            var wizard = Ui.Dialog<VirtualDatabaseWizard>();
+            Ui.Shot("wizard-welcome");
+            Ui.Click(wizard, "btnNext");
+
+            Ui.Run(() => Ui.Get<FileNameTextBox>(wizard, "fileName").txtInput.Text = hosts.Archive("Sales1", "Sales", 2) + "|" + hosts.Archive("Sales2", "Sales"));
+            Ui.Click(wizard, "btnAddFile");
+            Ui.Dialog<GetBackupInfoDialog>();
+            Ui.Shot("wizard-backup-info");
+            Ui.Until(() => Ui.Get<ListView>(wizard, "lvDataSets").Items.Count == 2 || Application.OpenForms.OfType<ApplicationMessageBox>().Any());
+            Ui.Shot("wizard-backup-files");
+            Assert.Equal(2, Ui.Run(() => Ui.Get<ListView>(wizard, "lvDataSets").Items.Count));
+
+            Ui.Click(wizard, "btnNext");
+            Ui.Until(() => Ui.Get<Control>(wizard, "pagePIT").Visible);
+            Ui.Shot("wizard-point-in-time");
+            Ui.Click(wizard, "btnNext");
+            Ui.Until(() => Ui.Get<Control>(wizard, "pageTargetDatabase").Visible);
+            Ui.Run(() =>
+            {
+                Ui.Get<ServerNameTextBox>(wizard, "txtServerName").txtInput.Text = hosts.Instance;
+                Ui.Get<TextBox>(wizard, "txtDatabase").Text = " ";
+            });
+            Ui.Click(wizard, "btnNext");
+            var refusal = Ui.Dialog<ApplicationMessageBox>();
+            Assert.Contains("The database name is required", Ui.Texts(refusal));
+            Ui.Shot("wizard-empty-name");
+            Ui.Close(refusal, DialogResult.OK);
+
+            Ui.Run(() => Ui.Get<TextBox>(wizard, "txtDatabase").Text = "SalesCopy");
+            Ui.Click(wizard, "button1");
+            var locations = Ui.Dialog<DatabaseFileLocations>();
+            Ui.Shot("wizard-file-locations");
+            Assert.Equal(2, Ui.Run(() => Ui.Get<DataGridView>(locations, "_grid").Rows.Count));
+            Ui.Close(locations, DialogResult.OK);
+            Ui.Click(wizard, "btnNext");
+            Ui.Until(() => Ui.Get<Control>(wizard, "pageSummary").Visible);
+            Ui.Shot("wizard-summary");
+
+            Ui.Click(wizard, "btnFinish");
+            var action = Ui.Dialog<VirtualDatabaseActionDialog>();
+            var message = Ui.Dialog<ApplicationMessageBox>(60);
+            Ui.Shot("wizard-licence-refusal");
+            Assert.Contains("The product license has expired. No new virtual databases can be created!", Ui.Texts(message));
         }
     }
 

@@ -48,14 +48,14 @@ namespace Console.Dialogs
             icon.Image = GetIcon(type).ToBitmap();
 
             Label lblMessage = new Label();
-            lblMessage.AutoSize = true;
-            lblMessage.MaximumSize = new Size(400, 0);
             lblMessage.Location = new Point(56, 12);
             lblMessage.Text = message;
+            // Sized to the wrapped text: an auto-sized label keeps one line where the toolkit does not wrap it.
+            lblMessage.Size = TextRenderer.MeasureText(message, lblMessage.Font, new Size(400, 0), TextFormatFlags.WordBreak);
             this.Controls.Add(icon);
             this.Controls.Add(lblMessage);
 
-            int top = Math.Max(icon.Bottom, lblMessage.Location.Y + lblMessage.PreferredHeight) + 12;
+            int top = Math.Max(icon.Bottom, lblMessage.Bottom) + 12;
             if (!string.IsNullOrEmpty(details))
             {
                 TextBox txtDetails = new TextBox();
