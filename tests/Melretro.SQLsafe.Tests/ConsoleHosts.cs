@@ -182,21 +182,25 @@ namespace Melretro.SQLsafe.Tests
         {
             var config = new InstantRestoreOperationConfig(true);
             config.DatabaseName = name;
-            config.HostName = SqlServerHelper.GetHostName(Instance);
-            config.InstanceName = SqlServerHelper.GetInstanceName(Instance);
+            config.HostName = "127.0.0.1";
+            config.InstanceName = Instance.Split(',')[1];
             ((OperationConfig)config).BackupFilename = Archive(name, name + "_src");
             config.BackupSetIndex = 1;
             config.DatabaseFiles.Add(new DatabaseFile("PRIMARY", name + "_src", @"C:\Data\" + name + "_src.mdf", Path.Combine(Folder, name + ".mdf"), DatabaseFileType.Data));
             config.DatabaseFiles.Add(new DatabaseFile(null, name + "_src_log", @"C:\Data\" + name + "_src_log.ldf", Path.Combine(Folder, name + "_log.ldf"), DatabaseFileType.Log));
             string output;
             OperationStatusCode status;
-            Assert.True(Core.Service.ServiceInterface.FilterService.CreateVirtualDatabaseMountSafe(config, null, true, out output, out status), output);
+            Assert.True(Core.Service.ServiceInterface.FilterService.CreateVirtualDatabaseMountSafe(config, null, false, out output, out status), output);
         }
 
         public void Dispose()
         {
             CloseDialogs();
             service.Dispose();
+            // A mount left behind would be reloaded by the next service start.
+            foreach (string file in Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*.VirtualDatabase*", SearchOption.AllDirectories))
+                File.Delete(file);
+            Directory.Delete(Folder, true);
             sqlServer.Kill();
             sqlServer.Dispose();
         }

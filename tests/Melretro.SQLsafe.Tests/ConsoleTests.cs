@@ -51,7 +51,7 @@ namespace Melretro.SQLsafe.Tests
             hosts.CreateDatabase("Listed");
             RefreshUntil("Listed", true);
             Ui.Until(() => List.Items.Count == view.DatabaseCount && Ui.Get<Label>(view, "lblCount").Text == "Count: " + view.DatabaseCount);
-            Assert.Contains("Connected", Ui.Texts(Ui.Get<StatusStrip>(Ui.Main, "statusStrip")));
+            Assert.Equal("Connected to the SQLvdb Filter Service.", Ui.Run(() => Ui.Get<ToolStripStatusLabel>(Ui.Main, "lblStatus").Text));
             Ui.Shot("main-window");
         }
 
