@@ -116,6 +116,12 @@ namespace Melretro.SQLsafe.Tests
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
+        /// <summary>The control and its children of that type, at any depth.</summary>
+        internal static T[] All<T>(Control control) where T : Control
+        {
+            return control.Controls.Cast<Control>().SelectMany(c => (c is T ? new[] { (T)c } : new T[0]).Concat(All<T>(c))).ToArray();
+        }
+
         /// <summary>All texts a control and its children show.</summary>
         internal static string Texts(Control control)
         {
@@ -148,6 +154,7 @@ namespace Melretro.SQLsafe.Tests
         public ConsoleHosts()
         {
             Ui.Run(() => 0);
+            RemoveMounts();
             sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.BinFolder, "SqlServerStandIn.exe") + "\" 0")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             Instance = "127.0.0.1," + sqlServer.StandardOutput.ReadLine().Split(':').Last();
@@ -164,13 +171,13 @@ namespace Melretro.SQLsafe.Tests
             return path;
         }
 
-        /// <summary>Closes the dialogs a test left open, the innermost first.</summary>
-        internal static void CloseDialogs()
+        /// <summary>Closes the dialogs a test left open, the innermost first, down to the one kept.</summary>
+        internal static void CloseDialogs(Form keep = null)
         {
             for (int i = 0; i < 10; i++)
             {
                 Form open = Ui.Run(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Ui.Main && f.Visible));
-                if (open == null)
+                if (open == null || open == keep)
                     return;
                 Ui.Run(() => open.DialogResult = DialogResult.Cancel);
                 System.Threading.Thread.Sleep(300);
@@ -193,13 +200,20 @@ namespace Melretro.SQLsafe.Tests
             Assert.True(Core.Service.ServiceInterface.FilterService.CreateVirtualDatabaseMountSafe(config, null, false, out output, out status), output);
         }
 
+        /// <summary>A mount left behind would be reloaded by the next service start.</summary>
+        private static void RemoveMounts()
+        {
+            string folder = Path.Combine(Programs.BinFolder, "FilterMetaData");
+            if (Directory.Exists(folder))
+                foreach (string file in Directory.GetFiles(folder, "*.VirtualDatabase*", SearchOption.AllDirectories))
+                    File.Delete(file);
+        }
+
         public void Dispose()
         {
             CloseDialogs();
             service.Dispose();
-            // A mount left behind would be reloaded by the next service start.
-            foreach (string file in Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*.VirtualDatabase*", SearchOption.AllDirectories))
-                File.Delete(file);
+            RemoveMounts();
             Directory.Delete(Folder, true);
             sqlServer.Kill();
             sqlServer.Dispose();

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Console.Controls;
@@ -26,6 +27,7 @@ namespace Melretro.SQLsafe.Tests
 
         public void Dispose()
         {
+            Ui.Shot("last");
             ConsoleHosts.CloseDialogs();
         }
 
@@ -43,6 +45,27 @@ namespace Melretro.SQLsafe.Tests
                 System.Threading.Thread.Sleep(1000);
             }
             Assert.Equal(listed, Ui.Run(() => List.Items.Cast<ListViewItem>().Any(item => item.Text == database)));
+        }
+
+        private const string LicenceRefusal = "The product license has expired. No new virtual databases can be created!";
+
+        /// <summary>A database on the stand-in, listed and selected in the main window.</summary>
+        private void Select(string database)
+        {
+            hosts.CreateDatabase(database);
+            RefreshUntil(database, true);
+            Ui.Run(() =>
+            {
+                foreach (ListViewItem item in List.Items)
+                    item.Selected = item.Text == database;
+            });
+        }
+
+        private static string Message(int seconds = 60)
+        {
+            var box = Ui.Dialog<ApplicationMessageBox>(seconds);
+            string text = Ui.Texts(box);
+            return text;
         }
 
         [Fact]
@@ -98,10 +121,169 @@ namespace Melretro.SQLsafe.Tests
             Ui.Shot("wizard-summary");
 
             Ui.Click(wizard, "btnFinish");
-            var action = Ui.Dialog<VirtualDatabaseActionDialog>();
-            var message = Ui.Dialog<ApplicationMessageBox>(60);
+            Ui.Dialog<VirtualDatabaseActionDialog>();
+            Assert.Contains(LicenceRefusal, Message());
             Ui.Shot("wizard-licence-refusal");
-            Assert.Contains("The product license has expired. No new virtual databases can be created!", Ui.Texts(message));
+        }
+
+        [Fact]
+        public void QuickCreateRefusesAnEmptyNameThenShowsTheLicenceRefusal()
+        {
+            Ui.Post(() => Ui.Call(Ui.Main, "tbQuickCreate_Click", null, EventArgs.Empty));
+            var dialog = Ui.Dialog<CreateVirtualDatabaseDialog>();
+            Ui.Run(() =>
+            {
+                Ui.Get<FileNameTextBox>(dialog, "fileName").txtInput.Text = hosts.Archive("Quick1", "Quick");
+                Ui.Get<ServerNameTextBox>(dialog, "txtServerName").txtInput.Text = hosts.Instance;
+                Ui.Get<TextBox>(dialog, "txtDatabase").Text = "";
+            });
+            Ui.Click(dialog, "btnCreate");
+            Assert.Contains("The database name is required", Message());
+            ConsoleHosts.CloseDialogs(dialog);
+
+            Ui.Run(() => Ui.Get<TextBox>(dialog, "txtDatabase").Text = "Quick");
+            Ui.Shot("quick-create");
+            Ui.Click(dialog, "btnCreate");
+            Ui.Dialog<VirtualDatabaseActionDialog>();
+            Assert.Contains(LicenceRefusal, Message());
+            Ui.Shot("quick-create-licence-refusal");
+        }
+
+        [Fact]
+        public void EditOptionsOfAnExistingDatabaseRunsItsUpdateIntoTheLicenceRefusal()
+        {
+            Select("Edited");
+            Ui.Post(() => view.EditSelection());
+            var wizard = Ui.Dialog<VirtualDatabaseWizard>();
+            Assert.Equal("Edit Virtual Database Options", Ui.Run(() => wizard.Text));
+            Assert.False(Ui.Run(() => Ui.Get<TextBox>(wizard, "txtDatabase").Enabled));
+            Ui.Shot("edit-wizard");
+            Ui.Run(() => Ui.Get<TextBox>(wizard, "txtDescription").Text = "edited");
+            Ui.Click(wizard, "btnFinish");
+            Ui.Dialog<VirtualDatabaseActionDialog>();
+            Assert.Contains(LicenceRefusal, Message());
+            Ui.Shot("edit-licence-refusal");
+        }
+
+        [Fact]
+        public void RetryAndAttachAnswerAsTheCodeHasIt()
+        {
+            Select("Attached");
+            Ui.Post(() => Ui.Call(view, "tbRetry_Click", null, EventArgs.Empty));
+            Assert.Contains("the status must be 'Create Failed'", Message());
+            ConsoleHosts.CloseDialogs();
+            Ui.Post(() => Ui.Call(view, "menuAttachVirtualDatabase_Click", null, EventArgs.Empty));
+            Ui.Dialog<VirtualDatabaseActionDialog>();
+            Assert.Contains("Could not reattach the virtual database!", Message());
+            Ui.Shot("attach");
+        }
+
+        [Fact]
+        public void RemoveWithAndWithoutClosingConnectionsTakesTheDatabaseOffTheList()
+        {
+            foreach (bool close in new[] { true, false })
+            {
+                string name = close ? "RemovedClosing" : "Removed";
+                Select(name);
+                Ui.Post(() => view.RemoveSelection());
+                var dialog = Ui.Dialog<RemoveVirtualDatabaseDialog>();
+                Ui.Run(() => Ui.Get<CheckBox>(dialog, "chkCloseConnections").Checked = close);
+                if (close)
+                    Ui.Shot("remove");
+                Ui.Click(dialog, "btnRemove");
+                Ui.Until(() => !dialog.Visible, 60);
+                Assert.DoesNotContain(name, Ui.Run(() => List.Items.Cast<ListViewItem>().Select(i => i.Text).ToList()));
+                RefreshUntil(name, false);
+                Assert.False(Core.SQL.SQLHelper.DatabaseExists(hosts.Instance, name));
+            }
+        }
+
+        [Fact]
+        public void QueryFallsBackToItsOwnToolAndShowsTheBatchsResultGrid()
+        {
+            Select("Queried");
+            Ui.Run(() => Console.Properties.Settings.Default.OpenQueryTool = 0);
+            Ui.Post(() => view.QuerySelection());
+            var question = Ui.Dialog<QuestionWithCheckBox>();
+            Ui.Shot("query-tool-fallback");
+            Ui.Close(question, DialogResult.Yes);
+            var query = Ui.Dialog<QueryDatabaseDialog>();
+            Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "SELECT name, database_id FROM sys.databases");
+            Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+            var grid = Ui.Wait(() => Ui.All<DataGridView>(query).FirstOrDefault(g => g.Rows.Count > 0));
+            Ui.Shot("query-result");
+            Assert.Contains("Queried", Ui.Run(() => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToList()));
+
+            var targets = Ui.Get<ToolStripComboBox>(query, "cbSelectedDatabase");
+            Ui.Post(() => targets.SelectedItem = targets.Items.OfType<BrowseForTarget>().First());
+            var targetsDialog = Ui.Dialog<QueryTargetsDialog>();
+            Ui.Run(() => Ui.Get<TextBox>(targetsDialog, "txtInstance").Text = hosts.Instance);
+            Ui.Click(targetsDialog, "btnAdd");
+            Ui.Until(() => Ui.Get<ListView>(targetsDialog, "lvTargets").Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == "master"));
+            Ui.Shot("query-targets");
+            Ui.Close(targetsDialog, DialogResult.Cancel);
+        }
+
+        [Fact]
+        public void DiagnosticsWriteTheDebugLoggingSettingsToTheRegistry()
+        {
+            Ui.Post(() => Ui.Call(Ui.Main, "tbDiagnostics_Click", null, EventArgs.Empty));
+            var dialog = Ui.Dialog<DiagnosticsDialog>();
+            Ui.Run(() => Ui.Get<CheckBox>(dialog, "cbDebugMode").Checked = true);
+            Ui.Click(dialog, "btnAdvanced");
+            var advanced = Ui.Dialog<AdvancedLogSettingsDialog>();
+            Ui.Run(() =>
+            {
+                var flags = Ui.Get<CheckedListBox>(advanced, "_lstFlags");
+                for (int i = 0; i < flags.Items.Count; i++)
+                    flags.SetItemChecked(i, i < 2);
+                Ui.Get<NumericUpDown>(advanced, "_numRecycle").Value = 7;
+                Ui.Get<NumericUpDown>(advanced, "_numSize").Value = 12 * 1024 * 1024;
+            });
+            Ui.Shot("diagnostics-advanced");
+            Ui.Close(advanced, DialogResult.OK);
+            Ui.Close(dialog, DialogResult.OK);
+
+            Assert.Equal(Melretro.SQLsafe.Shared.DebugFlag.ServiceLevel1 | Melretro.SQLsafe.Shared.DebugFlag.ServiceLevel2, Melretro.SQLsafe.Shared.RegistrySettings.DebugMode);
+            Assert.Equal(7, Melretro.SQLsafe.Shared.RegistrySettings.LogfileRecycleLimit);
+            Assert.Equal(12L * 1024 * 1024, (long)Melretro.SQLsafe.Shared.RegistrySettings.LogfileSizeLimitMB);
+            Ui.Post(() => Ui.Call(Ui.Main, "tbDiagnostics_Click", null, EventArgs.Empty));
+            dialog = Ui.Dialog<DiagnosticsDialog>();
+            Assert.True(Ui.Run(() => Ui.Get<CheckBox>(dialog, "cbDebugMode").Checked));
+            Ui.Run(() => Ui.Get<CheckBox>(dialog, "cbDebugMode").Checked = false);
+            Ui.Close(dialog, DialogResult.OK);
+            Assert.Equal(Melretro.SQLsafe.Shared.DebugFlag.Disabled, Melretro.SQLsafe.Shared.RegistrySettings.DebugMode);
+        }
+
+        [Fact]
+        public void CredentialsDescriptionAndBackupFilesDialogsShowTheDatabase()
+        {
+            Select("Described");
+            Ui.Post(() => Ui.Call(view, "linkDescription_LinkClicked", null, null));
+            var description = Ui.Dialog<VirtualDatabaseDescriptionDialog>();
+            Ui.Shot("description");
+            Ui.Close(description, DialogResult.Cancel);
+            Ui.Post(() => Ui.Call(view, "linkBackupFiles_LinkClicked", null, null));
+            var files = Ui.Dialog<VirtualDatabaseFilesDialog>();
+            Assert.Equal("Described.bak", Ui.Run(() => Ui.All<ListView>(files)[0].Items[0].SubItems[2].Text));
+            Ui.Shot("backup-files");
+            Ui.Close(files, DialogResult.Cancel);
+
+            var vdb = Ui.Run(() => view.GetAllSelections()[0]);
+            Ui.Post(() => new EditCredentialsDialog(vdb).ShowDialog(Ui.Main));
+            var credentials = Ui.Dialog<EditCredentialsDialog>();
+            Ui.Shot("credentials");
+            Ui.Close(credentials, DialogResult.Cancel);
+        }
+
+        [Fact]
+        public void HelpOpensItsAddress()
+        {
+            Ui.Run(() => Ui.Call(Ui.Main, "tbHelp_Click", null, EventArgs.Empty));
+            var help = Ui.Dialog<WebHelpDialog>();
+            Ui.Shot("help");
+            Assert.Contains("http://www.help.example/Help/SQLvdb/", Ui.Run(() => help.Text));
+            Ui.Run(() => help.Visible = false);
         }
     }
 

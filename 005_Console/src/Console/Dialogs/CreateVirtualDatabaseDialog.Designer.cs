@@ -128,7 +128,6 @@ namespace Console.Dialogs {
             // btnCreate
             // 
             btnCreate.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            btnCreate.DialogResult = System.Windows.Forms.DialogResult.OK;
             btnCreate.Location = new System.Drawing.Point(418, 12);
             btnCreate.Name = "btnCreate";
             btnCreate.Size = new System.Drawing.Size(75, 23);

@@ -131,9 +131,8 @@ namespace Console.Dialogs
         {
             List<string> validationFailed = new List<string>();
 
-            // The Create button has DialogResult.OK, which the form takes on before the Click
-            // handler runs. Resetting it here keeps the dialog open whenever validation or a later
-            // step returns early.
+            // The Create button carries no DialogResult (under Mono a modal form closes as soon as
+            // one is set), so only a successful create sets OK; an early return keeps the dialog open.
             DialogResult = DialogResult.None;
 
             if (string.IsNullOrEmpty(fileName.txtInput.Text))
