@@ -27,7 +27,6 @@ namespace Melretro.SQLsafe.Tests
 
         public void Dispose()
         {
-            Ui.Shot("last");
             ConsoleHosts.CloseDialogs();
         }
 
