@@ -62,9 +62,7 @@ namespace Melretro.SQLsafe.Tests
 
         private static string Message(int seconds = 60)
         {
-            var box = Ui.Dialog<ApplicationMessageBox>(seconds);
-            string text = Ui.Texts(box);
-            return text;
+            return Ui.Texts(Ui.Dialog<ApplicationMessageBox>(seconds));
         }
 
         [Fact]
