@@ -171,7 +171,6 @@ namespace Melretro.SQLsafe.Tests
                 Ui.Post(() => view.RemoveSelection());
                 var dialog = Ui.Dialog<RemoveVirtualDatabaseDialog>();
                 Ui.Run(() => Ui.Get<CheckBox>(dialog, "chkCloseConnections").Checked = close);
-                if (close)
                 Ui.Click(dialog, "btnRemove");
                 Ui.Until(() => !dialog.Visible, 60);
                 Assert.DoesNotContain(name, Ui.Run(() => List.Items.Cast<ListViewItem>().Select(i => i.Text).ToList()));
