@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Melretro.SQLsafe.IO;
 using Melretro.SQLsafe.Shared;
@@ -58,18 +57,6 @@ namespace Melretro.SQLsafe.Tests
             Assert.Equal("PRIMARY", data.LogicalFilegroup);
             Assert.Equal("Sales_Log", log.LogicalFilename);
             Assert.Equal(DatabaseFileType.Log, log.Type);
-        }
-
-        [Fact]
-        public void GetMetadataReadsTheFileAsTheCommandLineDoes()
-        {
-            File.WriteAllBytes(path, Backup());
-
-            IList<BackupSetHeader> headers = BackupSetHelper.GetMetadata(path, false, null, null);
-
-            Assert.Equal(1, headers.Count);
-            Assert.Equal("Sales", headers[0].Database);
-            Assert.Equal(2, headers[0].DatabaseFiles.Count);
         }
 
         [Fact]

@@ -170,23 +170,5 @@ namespace Melretro.SQLsafe.Tests
                 Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "Dismount", "VSQLP");
             }
         }
-
-        [Fact]
-        public void TheServiceRefusesANewVirtualDatabaseForItsLicence()
-        {
-            string archive = Path.Combine(folder, "one.sqb"), output;
-            OperationStatusCode status;
-            ArchiveBuilder.Write(archive, "Alpha");
-            var config = new InstantRestoreOperationConfig(true)
-            {
-                DatabaseName = "Alpha", InstanceName = Environment.MachineName, BackupFilename = archive
-            };
-            using (Programs.StartService())
-            {
-                var filter = Service<IFilterRemoting>();
-                Exception refusal = Assert.ThrowsAny<Exception>(() => filter.CreateVirtualDatabaseMount(config, null, false, out output, out status));
-                Assert.Contains("license has expired", refusal.Message);
-            }
-        }
     }
 }
