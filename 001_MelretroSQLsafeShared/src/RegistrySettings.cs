@@ -714,6 +714,14 @@ namespace Melretro.SQLsafe.Shared
 
             private void ThreadLoop()
             {
+                // Mono has no advapi32: its registry keeps each key as a folder holding a
+                // values.xml file, so a change to the key is watched as a change to that folder.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    ThreadLoopMono();
+                    return;
+                }
+
                 IntPtr registryKey;
                 // Only the rights needed to query and receive notifications are requested. Failure
                 // to open throws and is reported through Error.
@@ -762,6 +770,41 @@ namespace Melretro.SQLsafe.Shared
                     // thrown.
                     if (registryKey != IntPtr.Zero)
                         RegCloseKey(registryKey);
+                }
+            }
+
+            /// <summary>
+            /// Raises RegChanged when a file of the key's folder in Mono's registry store changes;
+            /// Mono lowers key names on disk. Only the local machine and current user hives are
+            /// kept there.
+            /// </summary>
+            private void ThreadLoopMono()
+            {
+                string root = _registryHive == HKEY_CURRENT_USER
+                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono/registry/CurrentUser")
+                    : Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine");
+                string folder = Path.Combine(root, _registrySubName.Replace('\\', '/').ToLowerInvariant());
+                if (!Directory.Exists(folder))
+                    throw new DirectoryNotFoundException(folder);
+
+                using (var eventNotify = new AutoResetEvent(false))
+                using (var watcher = new FileSystemWatcher(folder))
+                {
+                    FileSystemEventHandler changed = delegate { eventNotify.Set(); };
+                    watcher.IncludeSubdirectories = _includeSubTree;
+                    watcher.Changed += changed;
+                    watcher.Created += changed;
+                    watcher.Deleted += changed;
+                    watcher.EnableRaisingEvents = true;
+
+                    var waitHandles = new WaitHandle[] { eventNotify, _eventTerminate };
+                    while (WaitHandle.WaitAny(waitHandles) == 0)
+                    {
+                        if (!_paused)
+                        {
+                            OnRegChanged();
+                        }
+                    }
                 }
             }
 
