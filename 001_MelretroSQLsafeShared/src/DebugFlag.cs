@@ -25,16 +25,11 @@ namespace Melretro.SQLsafe.Shared
 
 		DriverTrace = 0x00040000,
 
-		ArchiveData = 0x00000004,
-		MaximumDetail = 0x00000008,
 		Backup_Destination = 0x00000010,
 		ClusterExeShowCommand = 0x00000020,
 		DEBUG_CM = 0x00000040,
-		Exception = 0x00000080,
 		Methods = 0x00000100,
-		SINGLE_THREADED = 0x00000200,
 		Uninteresting = 0x00000400,
-		xdbdetails = 0x00000800,
 
 		/// <summary>
 		/// Service flags live in the low 16 bits, XBlade and driver flags above.
@@ -43,7 +38,7 @@ namespace Melretro.SQLsafe.Shared
 		MASK_XBLADE_AND_DRIVER = 0xFFFF0000, //usemask for masking dll, driver
 
 		Everything = (ServiceLevel1 | ServiceLevel2 | BackupServiceEngine | BackupServiceIO | MapGeneration | XBladeLevel1 | XBladeLevel2 | XBladeLevel3 | DriverTrace |
-		              ArchiveData | MaximumDetail | Backup_Destination | ClusterExeShowCommand | DEBUG_CM | Exception | Methods | SINGLE_THREADED | Uninteresting | xdbdetails)
+		              Backup_Destination | ClusterExeShowCommand | DEBUG_CM | Methods | Uninteresting)
 
 	}
 }

@@ -56,7 +56,6 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         /// numbers, so add new members only at the end and add them there too.
         /// </summary>
         Halted,
-        SucceededOnline,
         InsufficientSpaceInDestinationFolder,
         LicenseExpired
     }

@@ -612,7 +612,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                                 Snapshot = !rdr.IsDBNull(4);
                                 // A NULL status maps to DATABASE_UNKNOWN, so the bad-status checks
                                 // see it as an ordinary value.
-                                Status = !rdr.IsDBNull(5) ? (DatabaseStatus)rdr.GetValue(5) : DatabaseStatus.Online;
+                                Status = !rdr.IsDBNull(5) ? (DatabaseStatus)rdr.GetValue(5) : DatabaseStatus.DATABASE_UNKNOWN;
                                 DatabaseOwner = !rdr.IsDBNull(6) ? rdr.GetString(6) : null;
                                 IsDbCreator = !rdr.IsDBNull(7) ? rdr.GetBoolean(7) : false;
                                 // Servers older than version 8 return NULL here, so the instance
