@@ -11,7 +11,7 @@
  * OnlineProcessing blocks until Remove for that key (or UninitializeForExit, or the MOVE
  * target files it saw vanish); GenerateBackupMaps writes <backup>.xcm/.xdm/.xbm beside each
  * backup file (or in the map folder when SetUseMapDir/SetMapDir are set); the tuning setters
- * store their values, which XBStandInGetSetting / XBStandInDescribe give back for tests.
+ * store their values, which XBStandInGetSetting gives back for tests.
  *
  * Result codes follow XBResults: XBLADE_SUCCESSFUL (0), DATABASE_WAS_DELETED (19),
  * serviceHalted (29).
@@ -193,7 +193,7 @@ enum { ACTIVE, REMOVED, REMOVED_CLEAN, DELETED };
 
 typedef struct mount
 {
-    char *key, *desc, *error, *repository_file;
+    char *key, *error, *repository_file;
     int state, online, paused;
     long long total_bytes, start_time;
     strlist targets;
@@ -505,16 +505,6 @@ EXPORT int WrapMount(void *h, wch *keyOut, int keySize)
             if (t)
                 push(&m->targets, t);
         }
-    int files = 0;
-    for (int i = 0; i < mi->nsets; i++)
-        files += mi->sets[i].files.n;
-    free(m->desc);
-    m->desc = fmt("key=%s;instance=%s;database=%s;guid=%s;filterDrive=%s;repository=%s;account=%s;vdbMode=%d;restart=%d;"
-                  "workerThreads=%d;ioRetry=%d,%d,%d,%d;sets=%d;files=%d",
-        m->key, mi->instance ? mi->instance : "", mi->database, mi->guid ? mi->guid : "",
-        mi->filter_drive ? mi->filter_drive : "", mi->repository ? mi->repository : "", mi->user ? mi->user : "",
-        mi->vdb_mode, mi->restart, mi->worker_threads, mi->retry_enable, mi->retry_delay, mi->retry_fail,
-        mi->retry_total, mi->nsets, files);
     pthread_mutex_unlock(&lock);
 
     trace("WrapMount %s", m->key);
@@ -534,19 +524,6 @@ EXPORT void GetSQL(void *h, int i, wch *out, int len)
 {
     mountinfo *mi = h;
     to16(i >= 0 && i < mi->sql.n ? mi->sql.v[i] : "", out, len);
-}
-
-/* Not an XBlade entry point: what was recorded for a mount key ("" when unknown), for tests. */
-EXPORT void XBStandInDescribe(const wch *key, wch *out, int len)
-{
-    pthread_mutex_lock(&lock);
-    mount *m = find(key);
-    char *t = m ? fmt("%s;state=%d;online=%d;repositoryFile=%s;startTime=%lld", m->desc, m->state, m->online,
-                      m->repository_file ? m->repository_file : "", m->start_time)
-                : strdup("");
-    pthread_mutex_unlock(&lock);
-    to16(t, out, len);
-    free(t);
 }
 
 /* ---- a mounted database --------------------------------------------------------------------- */
