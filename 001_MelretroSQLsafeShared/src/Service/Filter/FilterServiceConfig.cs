@@ -160,64 +160,67 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
 		/// </summary>
 		internal void CheckAndCorrect()
 		{
+			// The defaults are those of a new configuration.
+			var defaults = new FilterServiceConfig();
+
 			if (progressStatusInterval < 1)
 			{
-				Logger.DebugFormat("Progress status interval must be at least {0} second; using default value {1}.", 1, 5);
-				progressStatusInterval = 5;
+				Logger.DebugFormat("Progress status interval must be at least {0} second; using default value {1}.", 1, defaults.progressStatusInterval);
+				progressStatusInterval = defaults.progressStatusInterval;
 			}
 
 			if (sqlQueryTimeout < 0)
 			{
-				Logger.DebugFormat("SQL Server query timeout must not be negative; using default value {0}.", 120);
-				sqlQueryTimeout = 120;
+				Logger.DebugFormat("SQL Server query timeout must not be negative; using default value {0}.", defaults.sqlQueryTimeout);
+				sqlQueryTimeout = defaults.sqlQueryTimeout;
 			}
 
 			if (String.IsNullOrEmpty(managementServer))
 			{
-				Logger.DebugFormat("Management server must not be empty; using default value {0}.", "localhost");
-				managementServer = @"localhost";
+				Logger.DebugFormat("Management server must not be empty; using default value {0}.", defaults.managementServer);
+				managementServer = defaults.managementServer;
 			}
 
 			if (maxActiveHydrations < 1)
 			{
-				Logger.DebugFormat("Maximum active hydrations must be at least {0}; using default value {1}.", 1, 1000);
-				maxActiveHydrations = 1000;
+				Logger.DebugFormat("Maximum active hydrations must be at least {0}; using default value {1}.", 1, defaults.maxActiveHydrations);
+				maxActiveHydrations = defaults.maxActiveHydrations;
 			}
 
 			if (numAsyncDriverThreads < 1)
 			{
-				Logger.DebugFormat("Number of asynchronous driver threads must be at least {0}; using default value {1}.", 1, 1);
-				numAsyncDriverThreads = 1;
+				Logger.DebugFormat("Number of asynchronous driver threads must be at least {0}; using default value {1}.", 1, defaults.numAsyncDriverThreads);
+				numAsyncDriverThreads = defaults.numAsyncDriverThreads;
 			}
 
 			if (decompressedCacheSize < 1)
 			{
-				Logger.DebugFormat("Decompressed cache size must be at least {0}; using default value {1}.", 1, 12);
-				decompressedCacheSize = 12;
+				Logger.DebugFormat("Decompressed cache size must be at least {0}; using default value {1}.", 1, defaults.decompressedCacheSize);
+				decompressedCacheSize = defaults.decompressedCacheSize;
 			}
 
 			if (activeIOTrackedByDriver < 1)
 			{
-				Logger.DebugFormat("Active IO tracked by driver must be at least {0}; using default value {1}.", 1, 20);
-				activeIOTrackedByDriver = 20;
+				Logger.DebugFormat("Active IO tracked by driver must be at least {0}; using default value {1}.", 1, defaults.activeIOTrackedByDriver);
+				activeIOTrackedByDriver = defaults.activeIOTrackedByDriver;
 			}
 
 			if (numLiveIOThreads < 0)
 			{
-				Logger.DebugFormat("Number of live IO threads must not be negative; using default value {0}.", 0);
-				numLiveIOThreads = 0;
+				Logger.DebugFormat("Number of live IO threads must not be negative; using default value {0}.", defaults.numLiveIOThreads);
+				numLiveIOThreads = defaults.numLiveIOThreads;
 			}
 
 			if (nonSparseLogFile != 0 && nonSparseLogFile != 1)
 			{
-				Logger.DebugFormat("Non-sparse log file must be 0 or 1; using default value {0}.", 0);
-				nonSparseLogFile = 0;
+				Logger.DebugFormat("Non-sparse log file must be 0 or 1; using default value {0}.", defaults.nonSparseLogFile);
+				nonSparseLogFile = defaults.nonSparseLogFile;
 			}
 
 			if (xBladeTraceMode < 0 || xBladeTraceMode > 3)
 			{
-				Logger.DebugFormat("XBlade trace mode must be between {0} and {1}; using default value {2}.", 0, 3, 0);
-				xBladeTraceMode = 0;
+				Logger.DebugFormat("XBlade trace mode must be between {0} and {1}; using default value {2}.", 0, 3, defaults.xBladeTraceMode);
+				xBladeTraceMode = defaults.xBladeTraceMode;
 			}
 		}
 
