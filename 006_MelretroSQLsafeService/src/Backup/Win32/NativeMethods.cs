@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 
 namespace Melretro.SQLsafe.Service.Backup.Win32
 {
@@ -18,7 +17,7 @@ namespace Melretro.SQLsafe.Service.Backup.Win32
         /// </summary>
         public static string GetWin32ErrorDescription(int errorCode)
         {
-            return new Win32Exception(errorCode).Message;
+            return Melretro.SQLsafe.Shared.NativeMethods.GetErrorMessage(errorCode);
         }
     }
 }
