@@ -58,13 +58,7 @@ namespace Core.SQL
         /// </summary>
         public static bool DatabaseExists(string instance, string database)
         {
-            using (SqlConnection connection = GetConnection(instance, "master"))
-            using (SqlCommand command = new SqlCommand("SELECT DB_ID(@name)", connection))
-            {
-                command.Parameters.AddWithValue("@name", database);
-                object result = command.ExecuteScalar();
-                return (result != null && result != DBNull.Value);
-            }
+            return SqlServerHelper.DatabaseExists(new SqlServerConnectionInfo(instance, "master"), database);
         }
 
         /// <summary>
