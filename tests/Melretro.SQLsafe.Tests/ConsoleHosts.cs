@@ -145,10 +145,10 @@ namespace Melretro.SQLsafe.Tests
         public ConsoleHosts()
         {
             Ui.Run(() => 0);
-            RemoveMounts();
-            sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.BinFolder, "SqlServerStandIn.exe") + "\" 0")
-                { UseShellExecute = false, RedirectStandardOutput = true });
-            Instance = "127.0.0.1," + sqlServer.StandardOutput.ReadLine().Split(':').Last();
+            Programs.RemoveMounts();
+            string port;
+            sqlServer = Programs.StartSqlServer(out port);
+            Instance = "127.0.0.1," + port;
             service = Programs.StartService();
             Ui.Run(() => Console.Properties.Settings.Default.PreviousHostInstance = Instance);
         }
@@ -191,20 +191,11 @@ namespace Melretro.SQLsafe.Tests
             Assert.True(Core.Service.ServiceInterface.FilterService.CreateVirtualDatabaseMountSafe(config, null, false, out output, out status), output);
         }
 
-        /// <summary>A mount left behind would be reloaded by the next service start.</summary>
-        private static void RemoveMounts()
-        {
-            string folder = Path.Combine(Programs.BinFolder, "FilterMetaData");
-            if (Directory.Exists(folder))
-                foreach (string file in Directory.GetFiles(folder, "*.VirtualDatabase*", SearchOption.AllDirectories))
-                    File.Delete(file);
-        }
-
         public void Dispose()
         {
             CloseDialogs();
             service.Dispose();
-            RemoveMounts();
+            Programs.RemoveMounts();
             Directory.Delete(Folder, true);
             sqlServer.Kill();
             sqlServer.Dispose();

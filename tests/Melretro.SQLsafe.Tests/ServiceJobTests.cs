@@ -28,18 +28,6 @@ namespace Melretro.SQLsafe.Tests
             Directory.Delete(folder, true);
         }
 
-        /// <summary>
-        /// A proxy as FilterServiceHelper makes it, under the remoting name the SQLvdb programs
-        /// pick (this test host's own name would pick another), over the client channel that
-        /// SQLvdbCmd's RemotingManager registers.
-        /// </summary>
-        private static T Service<T>() where T : class
-        {
-            RemotingHelper.TurnOffCustomErrors();
-            BackupServiceHelper.RegisterClientRemotingChannel();
-            return RemotingHelper.GetRemotingObject<T>(SharedConstants.SQLsafeOLRRemotingName, ".", 0, typeof(T).FullName, true);
-        }
-
         [Fact]
         public void FileInfoPrintsTheBackupSetsOfTwoArchivesThroughTheService()
         {
@@ -62,7 +50,7 @@ namespace Melretro.SQLsafe.Tests
             string output;
             using (Programs.StartService())
             {
-                var filter = Service<IFilterRemoting>();
+                var filter = Programs.Service<IFilterRemoting>();
                 string folderDefault = filter.GetMetadataFolder("VSQLM");
 
                 Assert.Equal(0, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "Mount", "VSQLM", folder));
@@ -98,7 +86,7 @@ namespace Melretro.SQLsafe.Tests
             {
                 Assert.Equal(0, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "MaxHydrations", "7"));
                 Assert.Equal(0, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "ActiveIOTrackedByDriver", "0"));
-                config = Service<IBackupServiceManager>().GetFilterServiceConfig();
+                config = Programs.Service<IBackupServiceManager>().GetFilterServiceConfig();
             }
             Assert.Equal(7, config.MaxActiveHydrations);
             // 0 is below the range, so CheckAndCorrect put back the default.

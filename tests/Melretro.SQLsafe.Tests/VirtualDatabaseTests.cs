@@ -30,12 +30,7 @@ namespace Melretro.SQLsafe.Tests
         public VirtualDatabaseTests()
         {
             Directory.CreateDirectory(folder);
-            sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.BinFolder, "SqlServerStandIn.exe") + "\" 0")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            port = sqlServer.StandardOutput.ReadLine().Split(':').Last();
+            sqlServer = Programs.StartSqlServer(out port);
         }
 
         public void Dispose()
@@ -43,11 +38,7 @@ namespace Melretro.SQLsafe.Tests
             sqlServer.Kill();
             sqlServer.Dispose();
             Directory.Delete(folder, true);
-            // A mount a failed test left behind is not reloaded by the next service start.
-            foreach (string file in Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*.VirtualDatabase*", SearchOption.AllDirectories))
-            {
-                File.Delete(file);
-            }
+            Programs.RemoveMounts();
         }
 
         #region Helpers
@@ -68,14 +59,6 @@ namespace Melretro.SQLsafe.Tests
             string path = Path.Combine(folder, database + ".safe");
             ArchiveBuilder.Write(path, database);
             return path;
-        }
-
-        private static IFilterRemoting FilterService()
-        {
-            // As RemotingManager does; the service's remoting name is the one the SQLvdb programs agree on.
-            RemotingHelper.TurnOffCustomErrors();
-            BackupServiceHelper.RegisterClientRemotingChannel();
-            return RemotingHelper.GetRemotingObject<IFilterRemoting>(SharedConstants.SQLsafeOLRRemotingName, ".", 0, "Melretro.SQLsafe.Shared.Service.Filter.IFilterRemoting", true);
         }
 
         private InstantRestoreOperationConfig Config(string database, string instance = null)
@@ -211,7 +194,7 @@ namespace Melretro.SQLsafe.Tests
         {
             using (Programs.StartService())
             {
-                IFilterRemoting service = FilterService();
+                IFilterRemoting service = Programs.Service<IFilterRemoting>();
                 Assert.Equal(OperationStatusCode.Processing, Create(service, Config("Sales")));
                 Assert.Equal(OperationStatusCode.Processing, Create(service, Config("Stock")));
                 Assert.True(InCatalog("Sales") && InCatalog("Stock"));
@@ -233,7 +216,7 @@ namespace Melretro.SQLsafe.Tests
         {
             using (Programs.StartService())
             {
-                IFilterRemoting service = FilterService();
+                IFilterRemoting service = Programs.Service<IFilterRemoting>();
                 Create(service, Config("Sales"));
                 Assert.Single(MetadataFiles("Sales"));
 
@@ -256,7 +239,7 @@ namespace Melretro.SQLsafe.Tests
             InstantRestoreOperationConfig config = Config("Sales", StartHoldingRelay(restoreHeld));
             using (Programs.StartService())
             {
-                IFilterRemoting service = FilterService();
+                IFilterRemoting service = Programs.Service<IFilterRemoting>();
                 Task<OperationStatusCode> create = Task.Run(() => Create(service, config));
                 Assert.True(restoreHeld.Wait(60000));
 
@@ -273,7 +256,7 @@ namespace Melretro.SQLsafe.Tests
         {
             using (Programs.StartService())
             {
-                IFilterRemoting service = FilterService();
+                IFilterRemoting service = Programs.Service<IFilterRemoting>();
                 Create(service, Config("Sales"));
                 using (var connection = new SqlConnection("Data Source=" + Instance + ";User ID=sa;Password=x"))
                 using (var command = new SqlCommand("DROP DATABASE [Sales]", connection))
@@ -293,14 +276,14 @@ namespace Melretro.SQLsafe.Tests
             // The service ends without halting the mount (a clean stop halts it and lets it go).
             using (Programs.RunningService first = Programs.StartService())
             {
-                Create(FilterService(), Config("Sales"));
+                Create(Programs.Service<IFilterRemoting>(), Config("Sales"));
                 first.Kill();
             }
             Assert.Single(MetadataFiles("Sales"));
 
             using (Programs.StartService())
             {
-                IFilterRemoting service = FilterService();
+                IFilterRemoting service = Programs.Service<IFilterRemoting>();
                 MountOperationConfig mount = service.GetMountOperationConfigs().Single();
                 Assert.Equal("Sales", mount.DatabaseName);
                 // The licence check stays in force on the reloaded mount: its database goes offline.
