@@ -175,13 +175,16 @@ namespace Melretro.SQLsafe.Tests
             }
         }
 
-        /// <summary>A virtual database on the stand-in, created by the service behind the licence check.</summary>
-        internal void CreateDatabase(string name)
+        /// <summary>
+        /// A virtual database on the stand-in, created by the service behind the licence check;
+        /// the port, when given, is that of a relay in front of it.
+        /// </summary>
+        internal void CreateDatabase(string name, string port = null)
         {
             var config = new InstantRestoreOperationConfig(true);
             config.DatabaseName = name;
             config.HostName = "127.0.0.1";
-            config.InstanceName = Instance.Split(',')[1];
+            config.InstanceName = port ?? Instance.Split(',')[1];
             ((OperationConfig)config).BackupFilename = Archive(name, name + "_src");
             config.BackupSetIndex = 1;
             config.DatabaseFiles.Add(new DatabaseFile("PRIMARY", name + "_src", @"C:\Data\" + name + "_src.mdf", Path.Combine(Folder, name + ".mdf"), DatabaseFileType.Data));

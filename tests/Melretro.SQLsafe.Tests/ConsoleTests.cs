@@ -6,6 +6,7 @@ using Console.Controls;
 using Console.Controls.Views;
 using Console.Dialogs;
 using Console.Wizards;
+using Melretro.SQLsafe.Shared.Service.Filter;
 using Xunit;
 
 namespace Melretro.SQLsafe.Tests
@@ -145,6 +146,32 @@ namespace Melretro.SQLsafe.Tests
             Assert.False(Ui.Run(() => Ui.Get<TextBox>(wizard, "txtDatabase").Enabled));
             Ui.Run(() => Ui.Get<TextBox>(wizard, "txtDescription").Text = "edited");
             Ui.Click(wizard, "btnFinish");
+            Ui.Dialog<VirtualDatabaseActionDialog>();
+            Assert.Contains(LicenceRefusal, Message());
+        }
+
+        [Fact]
+        public void AFailedCreateShowsCreateFailedWithItsErrorAndRetryRunsIntoTheLicenceRefusal()
+        {
+            // The RESTORE fails: the relay in front of the stand-in drops its connection.
+            Assert.ThrowsAny<Exception>(() => hosts.CreateDatabase("Failed", Programs.StartHoldingRelay(hosts.Instance.Split(',')[1], new System.Threading.ManualResetEventSlim(), true)));
+            MountOperationConfig mount = Core.Service.ServiceInterface.FilterService.GetMountOperationConfigs().Single(m => m.DatabaseName == "Failed");
+            Assert.Equal(MountedDatabaseStatusCode.CreateFailed, mount.MountStatusCode.Value);
+            Assert.StartsWith("An error was encountered while creating Virtual Database 'Failed'.", mount.MountException.Message);
+
+            RefreshUntil("Failed", true);
+            Ui.Run(() =>
+            {
+                foreach (ListViewItem item in List.Items)
+                    item.Selected = item.Text == "Failed";
+            });
+            Assert.Equal("CreateFailed", Ui.Run(() => List.SelectedItems[0].SubItems[Ui.Get<ColumnHeader>(view, "colStatus").Index].Text));
+            Assert.True(Ui.Run(() => Ui.Get<ToolStrip>(view, "tsRetry").Visible && Ui.Get<LinkLabel>(view, "linkError").Visible));
+            Ui.Post(() => Ui.Call(view, "linkError_LinkClicked", null, null));
+            Assert.Contains(mount.MountException.Message, Message());
+            ConsoleHosts.CloseDialogs();
+
+            Ui.Post(() => Ui.Call(view, "tbRetry_Click", null, EventArgs.Empty));
             Ui.Dialog<VirtualDatabaseActionDialog>();
             Assert.Contains(LicenceRefusal, Message());
         }

@@ -4,9 +4,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Melretro.SQLsafe.Shared;
@@ -105,64 +102,6 @@ namespace Melretro.SQLsafe.Tests
             return Directory.GetFiles(Path.Combine(Programs.BinFolder, "FilterMetaData"), "*_" + database + "_*", SearchOption.AllDirectories);
         }
 
-        /// <summary>
-        /// Forwards a free loopback port to the stand-in, but keeps back the first RESTORE DATABASE
-        /// batch (so the create stays pending), meanwhile sends the client packets that change
-        /// nothing, and answers its ATTENTION with a DONE that acknowledges it, as a server does
-        /// when it cancels a batch.
-        /// </summary>
-        private string StartHoldingRelay(ManualResetEventSlim restoreHeld)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    NetworkStream client = listener.AcceptTcpClient().GetStream();
-                    NetworkStream server = new TcpClient("127.0.0.1", int.Parse(port)).GetStream();
-                    Pump(server, client, null);
-                    Pump(client, server, restoreHeld);
-                }
-            }) { IsBackground = true }.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-        }
-
-        private static void Pump(NetworkStream from, NetworkStream to, ManualResetEventSlim restoreHeld)
-        {
-            new Thread(() =>
-            {
-                var buffer = new byte[65536];
-                int n;
-                try
-                {
-                    while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        if (restoreHeld != null && !restoreHeld.IsSet && Encoding.Unicode.GetString(buffer, 0, n).Contains("RESTORE DATABASE"))
-                        {
-                            restoreHeld.Set();
-                            // Mono's SqlClient sends its ATTENTION only after it has read a packet.
-                            byte[] language = new byte[] { 0x04, 0x00, 0, 54, 0, 0, 1, 0, 0xE3, 43, 0, 2, 10 }
-                                .Concat(Encoding.Unicode.GetBytes("us_english")).Concat(new byte[] { 10 }).Concat(Encoding.Unicode.GetBytes("us_english")).ToArray();
-                            while (!from.DataAvailable)
-                            {
-                                from.Write(language, 0, language.Length);
-                                Thread.Sleep(200);
-                            }
-                            from.Read(buffer, 0, buffer.Length);
-                            byte[] attentionDone = { 0x04, 0x01, 0, 21, 0, 0, 1, 0, 0xFD, 0x20, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 };
-                            from.Write(attentionDone, 0, attentionDone.Length);
-                            continue;
-                        }
-                        to.Write(buffer, 0, n);
-                    }
-                }
-                catch (IOException)
-                {
-                }
-            }) { IsBackground = true }.Start();
-        }
-
         #endregion
 
         [Fact]
@@ -225,7 +164,7 @@ namespace Melretro.SQLsafe.Tests
         public void AbortOperationCancelsAPendingCreate()
         {
             var restoreHeld = new ManualResetEventSlim();
-            InstantRestoreOperationConfig config = Config("Sales", StartHoldingRelay(restoreHeld));
+            InstantRestoreOperationConfig config = Config("Sales", Programs.StartHoldingRelay(port, restoreHeld));
             using (Programs.StartService())
             {
                 IFilterRemoting service = Programs.Service<IFilterRemoting>();

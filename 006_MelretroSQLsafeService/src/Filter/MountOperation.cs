@@ -1061,7 +1061,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			if (operation.StatusCode != OperationStatusCode.Cancelled)
 			{
 				operation.error = e;
-				operation.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.XBFailure;
+				operation.operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.CreateFailed;
 				operation.MarkOperationEnd(OperationStatusCode.Error);
 			}
 
@@ -1097,7 +1097,7 @@ namespace Melretro.SQLsafe.Service.Filter
 			if (!(e is ThreadAbortException))
 			{
 				this.error = e;
-				operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Other;
+				operationConfig.MountStatusCode.Value = MountedDatabaseStatusCode.Unknown;
 				MarkOperationEnd(OperationStatusCode.Error);
 
 				this.SendEndStatus();

@@ -24,9 +24,7 @@ namespace Melretro.SQLsafe.Shared.Service.Filter
         Unmounted = 304,
         Interrupted = 305,
         CancelledOrDbWasDeleted = 306,
-        XBFailure = 307,
         FilterDriverInvalidDatabase = 308,
-        FilterDriverLostBetweenOperations = 309,
-        Other = 312
+        FilterDriverLostBetweenOperations = 309
     }
 }

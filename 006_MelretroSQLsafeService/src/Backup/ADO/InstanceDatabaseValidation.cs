@@ -632,7 +632,7 @@ namespace Melretro.SQLsafe.Service.Backup.ADO
                                 Available = false;
                                 SimpleMode = false;
                                 Snapshot = false;
-                                Status = DatabaseStatus.Online;
+                                Status = DatabaseStatus.DATABASE_UNKNOWN;
                                 DatabaseOwner = null;
                                 IsDbCreator = !rdr.IsDBNull(7) ? rdr.GetBoolean(7) : false;
                                 ActualInstanceName = !rdr.IsDBNull(8) ? rdr.GetString(8) : dbConn.DataSource;
