@@ -31,6 +31,8 @@ namespace Melretro.SQLsafe.Tests
             string logon = Path.Combine(Path.GetTempPath(), "sqlvdb-ntlm-" + Process.GetCurrentProcess().Id);
             File.WriteAllText(logon, "WORKGROUP:" + Environment.UserName + ":logon\n");
             Environment.SetEnvironmentVariable("NTLM_USER_FILE", logon);
+            // The forms' font families, as the README starts the console.
+            Environment.SetEnvironmentVariable("FONTCONFIG_FILE", Path.Combine(Programs.BinFolder, "fonts.conf"));
 
             Console.MainForm main = null;
             var ready = new ManualResetEvent(false);
