@@ -1,7 +1,7 @@
 /*
  * Stand-in for tsmapi64.dll, the TSM (Tivoli Storage Manager) client API library, for running under
- * Mono on Linux (built as libtsmapi64.so, mapped from "tsmapi64.dll" by the dllmap in
- * SQLvdbCmd.exe.config). There is no server: the store is a local folder, named by the line
+ * Mono on Linux (built as libtsmapi64.so, mapped from "tsmapi64.dll" by the dllmap in each
+ * program's .config). There is no server: the store is a local folder, named by the line
  * "STANDINSTORE <folder>" of the options file that tsmInitEx is given (-TsmConfigFile), else by the
  * environment variable TSM_STANDIN_STORE. A server address in the init options is never used.
  *
