@@ -53,6 +53,12 @@ namespace Melretro.SQLsafe.Tests
         private void Select(string database)
         {
             hosts.CreateDatabase(database);
+            SelectListed(database);
+        }
+
+        /// <summary>Refreshes until the service lists the database, then selects its row.</summary>
+        private void SelectListed(string database)
+        {
             RefreshUntil(database, true);
             Ui.Run(() =>
             {
@@ -159,12 +165,7 @@ namespace Melretro.SQLsafe.Tests
             Assert.Equal(MountedDatabaseStatusCode.CreateFailed, mount.MountStatusCode.Value);
             Assert.StartsWith("An error was encountered while creating Virtual Database 'Failed'.", mount.MountException.Message);
 
-            RefreshUntil("Failed", true);
-            Ui.Run(() =>
-            {
-                foreach (ListViewItem item in List.Items)
-                    item.Selected = item.Text == "Failed";
-            });
+            SelectListed("Failed");
             Assert.Equal("CreateFailed", Ui.Run(() => List.SelectedItems[0].SubItems[Ui.Get<ColumnHeader>(view, "colStatus").Index].Text));
             Assert.True(Ui.Run(() => Ui.Get<ToolStrip>(view, "tsRetry").Visible && Ui.Get<LinkLabel>(view, "linkError").Visible));
             Ui.Post(() => Ui.Call(view, "linkError_LinkClicked", null, null));
