@@ -213,12 +213,14 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			}
 
             // Upgrade-agent arguments are added after the removal steps, so the Windows password
-            // here is written as given and is not stripped for the repository.
+            // here is written as given, and is left out for the repository.
             if ( config.IsUpgradeAgent ) {
                 builder.Arguments.Add ( CliOption.Server , new [] { config.HostName } );
                 builder.Arguments.Add ( CliOption.ManagementServer , new [] { config.ManagementServer } );
                 builder.Arguments.Add ( CliOption.WindowsUsername , new [] { config.WindowsUsername } );
-                builder.Arguments.Add ( CliOption.WindowsPassword , new [] { config.WindowsPassword } );
+                if ( !forRepository ) {
+                    builder.Arguments.Add ( CliOption.WindowsPassword , new [] { config.WindowsPassword } );
+                }
                 // The mail list goes on only when it has entries, so an empty list adds no bare
                 // option.
                 if ( config.MailTo.Count > 0 ) {
