@@ -106,16 +106,16 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                                                    // "12hours", i stops at 2, so the number is "12" and
                                                    // the unit is "hours".
                                                    for (i = 0;
+                                                        arg.Values.Count > 0 &&
                                                         i < arg.Values[0].Length && char.IsNumber(arg.Values[0][i]);
                                                         i++)
                                                    {
                                                    }
                                                    // If there are no leading digits, Substring(0, 0) is
                                                    // empty and TryParse fails, so the unit stays null
-                                                   // and an error is raised. The loop does not check
-                                                   // Values.Count, so an Age with no values would throw
-                                                   // on Values[0].
-                                                   if (int.TryParse(arg.Values[0].Substring(0, i), out time))
+                                                   // and an error is raised. An Age with no values also
+                                                   // leaves the unit null and raises the error.
+                                                   if (arg.Values.Count > 0 && int.TryParse(arg.Values[0].Substring(0, i), out time))
                                                    {
                                                        if (i < arg.Values[0].Length)
                                                            unit = arg.Values[0].Substring(i).ToLower();
@@ -197,7 +197,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                                                                                 CliOption.CompressionLevel_4));
 
                                          });
-            // Shared by Delete and DeleteMirror, so the message uses arg.Name. Unlike the Age
+            // Shared by Delete and DeleteMirror, so the message uses arg.Name. Like the Age
             // check, it guards Values.Count, so an option with no values raises the format error
             // instead of throwing.
             Action<CommandLineArgument> processDeleteAction = delegate(CommandLineArgument arg)
@@ -1087,9 +1087,9 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                                   delegate(CommandLineArgument a)
                                   {
                                       // For create, the policy name is the second value after the
-                                      // type. A create action with a single value would throw
-                                      // here.
-                                      msgs.AddRange(CheckPolicyNameLength(a.Values[1]));
+                                      // type. A create action with a single value is reported as
+                                      // an empty name.
+                                      msgs.AddRange(CheckPolicyNameLength(a.Values.Count > 1 ? a.Values[1] : null));
                                   });
             this.args.ProcessAll(CliOption.EditPolicyAction,
                                   delegate(CommandLineArgument a)
