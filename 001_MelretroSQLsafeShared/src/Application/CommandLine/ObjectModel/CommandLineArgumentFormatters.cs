@@ -26,7 +26,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
             public string FormatValue(string value)
             {
                 StringBuilder buffer = new StringBuilder();
-                bool quote = value.IndexOfAny(new [] {' ', '%', '^', '(', ')', '+', '-', '<', '>', '|', ':'}) > -1;
+                bool quote = value.IndexOfAny(new [] {' ', '%', '^', '(', ')', '+', '-', '<', '>', '|', ':', '&'}) > -1;
 
                 if(quote)
                 {
