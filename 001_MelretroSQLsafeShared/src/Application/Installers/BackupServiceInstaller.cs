@@ -20,7 +20,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         const string CMD_BACKUPSERVICE_EXECUTEEXE = "{0} /s /v\" ";
         const string CMD_BACKUPSERVICE_INSTALL_CREDENTIALS = " BACKUPSERVICEUSERNAME=\"{0}\" BACKUPSERVICEPASSWORD=\"{1}\" ENCRYPTED=1";
         const string CMD_BACKUPSERVICE_INSTALL_DIR = " INSTALLDIR=\"{0}\"";
-        const string CMD_MSIEXEC_INSTALL_LOG = "/l*v {0}\\SQLsafeInstall.log";
+        const string CMD_MSIEXEC_INSTALL_LOG = "/l*v \"{0}\\SQLsafeInstall.log\"";
         const string DEFAULT_PROFILE_FOLDER = @"C:\Users\{0}";
         const string DEFAULT_TEMP_FOLDER = @"%USERPROFILE%\AppData\Local\Temp";
         // Installer file names
@@ -354,9 +354,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     if (release != null)
                     {
                         uint processId;
-                        DetectBackupServiceTask(settings, out exception);
-                        GetBackupServiceVersionTask(settings, out exception);
-                        if (settings.BackupServiceInstalled && 
+                        if (!DetectBackupServiceTask(settings, out exception)) throw exception;
+                        if (!GetBackupServiceVersionTask(settings, out exception)) throw exception;
+                        if (settings.BackupServiceInstalled && settings.BackupServiceVersion != null &&
                             ((new Version(settings.BackupServiceVersion.Major, settings.BackupServiceVersion.Minor, settings.BackupServiceVersion.Build)) <= new Version("8.5.1")))
                         {
                             if (wmi.CreateProcess(HostName, string.Format(@"MSIEXEC /x {0} /quiet", productId.ToString("B")),out processId))
