@@ -113,6 +113,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             // A null or empty passphrase becomes an empty string, so the copy never holds null.
             encryptionPassword = string.IsNullOrEmpty(original.encryptionPassword) ? string.Empty : string.Copy(original.encryptionPassword);
             EncryptionType = original.EncryptionType;
+            EncryptionOptionType = original.EncryptionOptionType;
+            encryptionOptionName = original.encryptionOptionName;
 
             ignoreChecksumErrors = original.ignoreChecksumErrors;
             readWriteFilegroups = original.readWriteFilegroups;
