@@ -437,9 +437,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             int mondayStartNumDaysSinceYearBegan = mondayStart.DayOfYear;
 
             DateTime mondayObservation = observation.AddDays(-(int)observation.DayOfWeek);
-            // Weeks are matched by the Sunday's day of year only, so the same week number in
-            // different years also counts as a match.
-            if (mondayStartNumDaysSinceYearBegan != mondayObservation.DayOfYear)
+            // Weeks are matched by the Sunday's year and day of year.
+            if (mondayStartNumDaysSinceYearBegan != mondayObservation.DayOfYear || mondayStart.Year != mondayObservation.Year)
             {
                 return false;
             }
