@@ -23,7 +23,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
 
 		/// <summary>
 		/// A null ConnectionInfo throws. Any exception from opening the connection or from the step
-		/// is logged at Debug and not rethrown. Update, Load and Delete follow the same rule.
+		/// is logged at Debug and rethrown. Update, Load and Delete follow the same rule.
 		/// </summary>
 		public void Save() {
 
@@ -37,6 +37,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
 			}
 			catch (Exception ex) {
 				Logger.Debug("PolicyJobInfo.Save: " + ex.Message);
+				throw;
 			}
 		}
 
@@ -52,6 +53,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
 			}
 			catch (Exception ex) {
 				Logger.Debug("PolicyJobInfo.Update: " + ex.Message);
+				throw;
 			}
 		}
 
@@ -67,6 +69,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
 			}
 			catch (Exception ex) {
 				Logger.Debug("PolicyJobInfo.Load: " + ex.Message);
+				throw;
 			}
 		}
 
@@ -82,6 +85,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy {
 			}
 			catch (Exception ex) {
 				Logger.Debug("PolicyJobInfo.Delete: " + ex.Message);
+				throw;
 			}
 		}
 
