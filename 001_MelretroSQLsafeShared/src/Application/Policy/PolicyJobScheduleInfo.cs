@@ -92,8 +92,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         public bool Enabled
         {
             // True only while the flag is set and the end date and end time have not passed by the
-            // local clock. With the end date 99991231 and the end time 235959, a check at 143000
-            // compares 235959 >= 143000 and gives true. The result depends on when it is read.
+            // local clock. The end time only counts on the end date itself; with the end date 99991231
+            // any check before that day gives true. The result depends on when it is read.
             get 
             {                
                 if(enabled)
@@ -102,7 +102,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
                     // stored yyyyMMdd and HHmmss values.
                     if (activeEndDate >= Int32.Parse(DateTime.Now.ToString("yyyyMMdd")))
                     {
-                        if (activeEndTime >= Int32.Parse(DateTime.Now.ToString("HHmmss")))
+                        if (activeEndDate > Int32.Parse(DateTime.Now.ToString("yyyyMMdd")) ||
+                            activeEndTime >= Int32.Parse(DateTime.Now.ToString("HHmmss")))
                         {
                             return true;
                         }
@@ -253,7 +254,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 
             SqlCommandBuilder builder = new SqlCommandBuilder(connection);
             builder.AddParam(JobId, paramJobId);
-            builder.AddParam(name, paramName);
+            builder.AddParam(name, "schedule_name");
             using (DataTable table = builder.ExecuteStoredProc(spHelpCommand))
             {
                 if (table == null || table.Rows.Count == 0)
