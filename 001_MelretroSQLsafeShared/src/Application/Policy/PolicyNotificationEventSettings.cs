@@ -217,7 +217,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
                 SetEvent(OperationStatusCode.Success, NotificationFrequency.Always);
             if (ArgumentHelper.AnyMatch(keywords, CliOption.MailTo_OnWarning))
                 SetEvent(OperationStatusCode.SuccessWithWarning, NotificationFrequency.Always);
-            if (IsAnyEventSet())
+            if (IsAnyEventSet() || ArgumentHelper.AnyMatch(keywords, CliOption.MailTo_OnError))
                 SetEvent(OperationStatusCode.Error, NotificationFrequency.Always);
         }
 
