@@ -60,8 +60,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         protected static readonly Dictionary<SqlJobScheduleMonthlyOccurrenceOrdinal, string> monthlyOrdinals;
 
         /// <summary>
-        /// These lookup tables feed ToString and ToShortString. Only Minutes and Hours are mapped,
-        /// so formatting any other timeframe throws KeyNotFoundException.
+        /// These lookup tables feed ToString and ToShortString. Only Minutes, Hours and Days are
+        /// mapped, so formatting any other timeframe throws KeyNotFoundException.
         /// </summary>
         static PolicySchedule()
         {
@@ -75,10 +75,12 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             timeFrames = new Dictionary<SqlJobScheduleDailyFrequencyTimeframe, string>();
             timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Minutes, "minute");
             timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Hours, "hour");
+            timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Days, "day");
 
             timeFramesShort = new Dictionary<SqlJobScheduleDailyFrequencyTimeframe, string>();
             timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Minutes, "min");
             timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Hours, "hr");
+            timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Days, "day");
         }
 
         protected static readonly Dictionary<SqlJobScheduleDailyFrequencyTimeframe, string> timeFrames;
@@ -193,10 +195,10 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
             DateTime fromDate = ActiveStartDate;
             DateTime toDate = ActiveEndDate;
 
-            // The dates are compared at midnight, because the start setter can keep a time of day
-            // when the start is today.
+            // The start date is compared at midnight, because the start setter can keep a time of day
+            // when the start is today. The end date is compared as stored.
             DateTime fromDateTrimmed = fromDate.Subtract(fromDate.TimeOfDay);
-            DateTime toDateTrimmed = toDate.Subtract(toDate.TimeOfDay);
+            DateTime toDateTrimmed = toDate;
             // outage if outside of date range
             if (fromDateTrimmed > datetime || (toDateTrimmed < datetime && HasEndDate))
             {
