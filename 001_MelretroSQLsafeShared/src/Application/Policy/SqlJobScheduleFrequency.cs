@@ -91,9 +91,17 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
         }
         public override int GetHashCode()
         {
-            // Equals compares field values but the hash is reference based, so equal instances can
-            // hash differently in dictionaries or sets.
-            return base.GetHashCode();
+            // The hash is computed from the same field values that Equals compares.
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + endTime.GetHashCode();
+                hash = hash * 31 + oncePerDay.GetHashCode();
+                hash = hash * 31 + startTime.GetHashCode();
+                hash = hash * 31 + timesPerDay.GetHashCode();
+                hash = hash * 31 + timesPerDayTimeframe.GetHashCode();
+                return hash;
+            }
         }
 
         public bool Equals(SqlJobScheduleFrequency other)
