@@ -76,6 +76,8 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                 // tick tries again.
                 if (Monitor.TryEnter(ThreadSyncObject, _jobQueueProcessingThreadWaitTimeout))
                 {
+                    try
+                    {
                     // Finished tasks are removed first so they are not executed again.
                     JobQueue.RemoveAll(IsJobFinished);
 
@@ -97,7 +99,11 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                         }
                     }
 
-                    Monitor.Exit(ThreadSyncObject);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(ThreadSyncObject);
+                    }
                 }
             }
             finally
