@@ -71,6 +71,8 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
         {
             if(Monitor.TryEnter(threadSync, 3000))
             {
+                try
+                {
                 if(policyInfos == null)
                 {
                     policyInfos = new List<SqlSafeAgentPolicyInfo>();
@@ -94,8 +96,11 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
 
                     policyInfos.Add(policyInfo);
                 }
-
-                Monitor.Exit(threadSync);
+                }
+                finally
+                {
+                    Monitor.Exit(threadSync);
+                }
             }
         }
 
@@ -141,7 +146,13 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     string serverName;
                     string sqlServerName;
 
-                    foreach (SqlSafeAgentPolicyInfo policyInfo in policyInfos)
+                    List<SqlSafeAgentPolicyInfo> policySnapshot;
+                    lock (threadSync)
+                    {
+                        policySnapshot = new List<SqlSafeAgentPolicyInfo>(policyInfos);
+                    }
+
+                    foreach (SqlSafeAgentPolicyInfo policyInfo in policySnapshot)
                     {
 
                         serverName = policyInfo.ServerName;
@@ -222,7 +233,13 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     string serverName;
                     string sqlServerName;
 
-                    foreach (SqlSafeAgentPolicyInfo policyInfo in policyInfos)
+                    List<SqlSafeAgentPolicyInfo> policySnapshot;
+                    lock (threadSync)
+                    {
+                        policySnapshot = new List<SqlSafeAgentPolicyInfo>(policyInfos);
+                    }
+
+                    foreach (SqlSafeAgentPolicyInfo policyInfo in policySnapshot)
                     {
                         serverName = policyInfo.ServerName;
                         sqlServerName = policyInfo.SqlServerName;
