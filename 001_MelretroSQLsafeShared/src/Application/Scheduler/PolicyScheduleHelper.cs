@@ -19,6 +19,8 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                 ScheduleManager.Instance.Stop();
             }
 
+            try
+            {
             policyDataFileLocation = GetPolicyDataFolderPath();
 
             if (!Directory.Exists(policyDataFileLocation))
@@ -83,7 +85,20 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     return File.Exists(fileName);
                 }
             }
+            }
+            catch
+            {
+                if (ScheduleManager.Instance != null)
+                {
+                    ScheduleManager.Instance.Start();
+                }
+                throw;
+            }
 
+            if (ScheduleManager.Instance != null)
+            {
+                ScheduleManager.Instance.Start();
+            }
             return false;
         }
 
@@ -153,6 +168,10 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     }
                     return success;
                 }
+            }
+            if (ScheduleManager.Instance != null)
+            {
+                ScheduleManager.Instance.Start();
             }
             return true;
         }
@@ -313,6 +332,10 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                 if (!Directory.Exists(defaultpath))
                 {
                     Directory.CreateDirectory(defaultpath);
+                }
+                if (ScheduleManager.Instance != null)
+                {
+                    ScheduleManager.Instance.Start();
                 }
                 throw error;
             }
