@@ -130,6 +130,10 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                 {
                     case SqlJobScheduleOccurrenceType.Daily:
                         occurrenceStartDate = new DateTime(now.Year, now.Month, now.Day, schedule.Frequency.StartTime.TimeOfDay.Hours, schedule.Frequency.StartTime.TimeOfDay.Minutes, schedule.Frequency.StartTime.TimeOfDay.Seconds);
+                        if (occurrenceStartDate < nowNoSec)
+                        {
+                            occurrenceStartDate = occurrenceStartDate.AddDays(schedule.Occurrence.Every);
+                        }
                         break;
 
                     case SqlJobScheduleOccurrenceType.Weekly:
