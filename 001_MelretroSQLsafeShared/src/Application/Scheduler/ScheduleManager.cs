@@ -62,6 +62,8 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
 
             if (Monitor.TryEnter(ThreadSyncObject, _checkPolicyFolderThreadWaitTimeout))
             {
+                try
+                {
                 lastRunDate = DateTime.Now;
                 string policyNewFolderPath = PolicyScheduleHelper.GetPolicyDataFolderPath();
                 if (!policyDataFileLocation.Equals(policyNewFolderPath, StringComparison.InvariantCultureIgnoreCase))
@@ -83,7 +85,11 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                         Logger.Debug("Add policy to policymanage exception : "+ex.Message,ex);
                     }
                 }
-                Monitor.Exit(ThreadSyncObject);
+                }
+                finally
+                {
+                    Monitor.Exit(ThreadSyncObject);
+                }
             }
            
         }
@@ -91,6 +97,9 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
         {
             if (DateTime.Now.Subtract(lastRunDate).TotalSeconds > 120)
             {
+                lastRunDate = DateTime.Now;
+                scheduleManager.Stop();
+                scheduleManager.Dispose();
                 InitilizeScheduleManager();
                 scheduleManager.Start();
             }
