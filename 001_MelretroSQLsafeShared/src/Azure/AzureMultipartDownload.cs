@@ -117,6 +117,7 @@ namespace Melretro.SQLsafe.Shared.Azure
             }
 
             _bytesDownload = 0;
+            _lastException = null;
 
             List<WaitHandle> waitHandles = new List<WaitHandle>();
 
@@ -261,9 +262,15 @@ namespace Melretro.SQLsafe.Shared.Azure
             // The write lock keeps each Seek and Write pair together, since all threads share one
             // FileStream position.
             _readerWriterLock.AcquireWriterLock(-1);
-            output.Seek(start, SeekOrigin.Begin);
-            output.Write(buffer, 0, buffer.Length);
-            _readerWriterLock.ReleaseWriterLock();
+            try
+            {
+                output.Seek(start, SeekOrigin.Begin);
+                output.Write(buffer, 0, buffer.Length);
+            }
+            finally
+            {
+                _readerWriterLock.ReleaseWriterLock();
+            }
 
             return size;
         }
