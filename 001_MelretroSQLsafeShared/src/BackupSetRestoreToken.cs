@@ -91,8 +91,8 @@ namespace Melretro.SQLsafe.Shared
 			{
 				return false;
 			}
-			// Equality compares only the precomputed hashes, not the fields themselves.
-			return hashcode.Equals(((BackupSetRestoreToken)obj).hashcode);
+			// Equality compares the precomputed hashes first, then the fields themselves.
+			return Equals((BackupSetRestoreToken)obj);
 		}
 
 		public override int GetHashCode()
@@ -107,7 +107,17 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			return hashcode.Equals(other.hashcode);
+			return hashcode.Equals(other.hashcode)
+				&& BackupSetIndex == other.BackupSetIndex
+				&& string.Equals(filename, other.filename)
+				&& object.Equals(backupType, other.backupType)
+				&& object.Equals(EncryptionType, other.EncryptionType)
+				&& timestamp == other.timestamp
+				&& string.Equals(EncryptionPassword, other.EncryptionPassword)
+				&& firstLsn == other.firstLsn
+				&& lastLsn == other.lastLsn
+				&& checkpointLsn == other.checkpointLsn
+				&& databaseBackupLsn == other.databaseBackupLsn;
 		}
 	}
 }
