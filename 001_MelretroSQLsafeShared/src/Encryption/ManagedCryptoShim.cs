@@ -31,12 +31,12 @@ namespace Melretro.SQLsafe.Shared.Encryption
             case EncryptionType.AES_128_CAPI:
             case EncryptionType.AES_128_CAPI_ATLAS:
                {
-               alg = new RijndaelManaged {BlockSize = 128, KeySize = 128};
+               alg = new AesCryptoServiceProvider {BlockSize = 128, KeySize = 128};
                break;
                }
             case EncryptionType.AES_256_CAPI:
                {
-               alg = new RijndaelManaged {BlockSize = 128, KeySize = 256};
+               alg = new AesCryptoServiceProvider {BlockSize = 128, KeySize = 256};
                break;
                }
             case EncryptionType.DES_56_CAPI:
