@@ -21,6 +21,7 @@ namespace Melretro.SQLsafe.Shared.FileSystem
         /// listing call, so lookups only see servers found since the last enumeration.
         /// </summary>
         private static readonly Dictionary<string, NetworkResource> _serversDictionary = new Dictionary<string, NetworkResource>();
+        private static readonly object _serversLock = new object();
         /// <summary>
         /// Keyed by entry path; only the top-level list (empty root) is served from it, and the
         /// timer empties it.
@@ -98,26 +99,38 @@ namespace Melretro.SQLsafe.Shared.FileSystem
         /// </summary>
         public static List<SharedFileSystemEntry> GetRemoteFolderListCached(string root = null)
         {
-            _serversDictionary.Clear();
-            return GetNetworkFoldersCached(root);
+            lock (_serversLock)
+            {
+                _serversDictionary.Clear();
+                return GetNetworkFoldersCached(root);
+            }
         }
 
         public static List<SharedFileSystemEntry> GetRemoteFolderListCachedWithFiles(IList<string> filter, string root = null)
         {
-            _serversDictionary.Clear();
-            return GetNetworkFoldersCached(root, true, filter);
+            lock (_serversLock)
+            {
+                _serversDictionary.Clear();
+                return GetNetworkFoldersCached(root, true, filter);
+            }
         }
 
         public static List<SharedFileSystemEntry> GetRemoteFolderList(string root = null)
         {
-            _serversDictionary.Clear();
-            return SharedFileSystemEntries(root);
+            lock (_serversLock)
+            {
+                _serversDictionary.Clear();
+                return SharedFileSystemEntries(root);
+            }
         }
 
         public static List<SharedFileSystemEntry> GetRemoteFolderListWithFiles(IList<string> filter, string root = null, string userName = null, string password = null)
         {
-            _serversDictionary.Clear();
-            return SharedFileSystemEntries(root, true, filter, userName, password);
+            lock (_serversLock)
+            {
+                _serversDictionary.Clear();
+                return SharedFileSystemEntries(root, true, filter, userName, password);
+            }
         }
 
         /// <summary>
@@ -305,7 +318,10 @@ namespace Melretro.SQLsafe.Shared.FileSystem
             var entries = SharedFileSystemEntries(root, loadFiles, filter);
             // An existing key keeps its old value, so the first entry cached for a path wins until
             // the cache is cleared.
-            entries.ForEach(a => { NetworkPathCache.AddOrUpdate(a.Path, a, (k, v) => v); });
+            if (string.IsNullOrEmpty(root))
+            {
+                entries.ForEach(a => { NetworkPathCache.AddOrUpdate(a.Path, a, (k, v) => v); });
+            }
             return entries;
         }
 
