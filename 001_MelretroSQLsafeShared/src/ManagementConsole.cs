@@ -87,7 +87,11 @@ public static partial class RegistrySettings
                                 else
                                     config.SecurityModel = SecurityModel.Integrated;
                                // switch to string representation
-                                k.SetValue(V_SecurityModel, config.SecurityModel);
+                                try
+                                {
+                                    k.SetValue(V_SecurityModel, config.SecurityModel);
+                                }
+                                catch (UnauthorizedAccessException) { }
                             }
 
                             if (TryGetValue(k, V_SqlUsername, RegistryValueKind.String, out val))
@@ -390,6 +394,8 @@ public static partial class RegistrySettings
             int valueCount;
             using(RegistryKey key = Registry.LocalMachine.OpenSubKey(K_Root, true))
             {
+                if (key == null)
+                    return;
                 // The false argument means a missing value is not an error.
                 key.DeleteValue(V_PolicyDataFolder, false);
                 valueCount = key.ValueCount;
