@@ -39,16 +39,15 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
         /// </summary>
         public virtual void CreateBackup()
         {
-            var backup = CreateBackupFromConfig(Config);
-            backup.PercentComplete += BackupPercentComplete;
-            backup.Information += MessageEventHandler;
-            // File names are filled in only after the Backup object has been built, so the Files
-            // converter has already read the list by this point. On the first run it sees an empty
-            // list.
+            // File names are filled in before the Backup object is built, so the Files converter
+            // reads the filled list.
             if (!Config.DatabaseFiles.Any())
             {
                 Config.DatabaseFiles.AddRange(UpdateDataFileList(Config.DatabaseName));
             }
+            var backup = CreateBackupFromConfig(Config);
+            backup.PercentComplete += BackupPercentComplete;
+            backup.Information += MessageEventHandler;
 
             // The script is produced only so it can be logged. It has to be built before SqlBackup
             // runs.
@@ -118,8 +117,8 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                 .AddToPipe(Files)
                 .AddToPipe(Diff)
                 .AddToPipe(Overwrite)
-                .AddToPipe(Options)
-                .AddToPipe(MirroredLocations);
+                .AddToPipe(MirroredLocations)
+                .AddToPipe(Options);
             return backupExecutor;
         }
         /// <summary>
@@ -168,9 +167,9 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
             get
             {
                 // Runs only for local file system configs that have at least one non-empty striped
-                // path, but every entry, empty ones included, becomes a device.
+                // path, and only non-empty entries become devices.
                 return CreateConverter(cf => IsLocalFileSystem(cf) && cf.StripedBackupFiles.Any(a=>!string.IsNullOrEmpty(a))
-                    , (cf, bk) => (bk.Devices).AddRange(cf.StripedBackupFiles.Select(a => new BackupDeviceItem(a, DeviceType.File))));
+                    , (cf, bk) => (bk.Devices).AddRange(cf.StripedBackupFiles.Where(a => !string.IsNullOrEmpty(a)).Select(a => new BackupDeviceItem(a, DeviceType.File))));
             }
         }
 
@@ -248,9 +247,8 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                     (cf, bk) =>
                     {
                         var backupDeviceList = new BackupDeviceList();
-                        // Only the first mirror entry is used, and that entry may itself be the
-                        // empty one when only later entries are non-empty.
-                        var firstFile = cf.MirrorBackupFiles.First();
+                        // Only the first non-empty mirror entry is used.
+                        var firstFile = cf.MirrorBackupFiles.First(a => !string.IsNullOrEmpty(a));
                         backupDeviceList.Add(new BackupDeviceItem(firstFile, DeviceType.File));
                         bk.Mirrors = new[]{backupDeviceList};
                         // Mirrored media must be formatted. Options, which runs later, sets
