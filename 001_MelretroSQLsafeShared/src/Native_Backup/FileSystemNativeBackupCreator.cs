@@ -39,13 +39,12 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
         /// </summary>
         public virtual void CreateBackup()
         {
+            // File list is filled only when the config has none; this runs before the converters,
+            // so a file backup built from an empty list gets the filled list on this run.
+            if(!Config.DatabaseFiles.Any())  Config.DatabaseFiles.AddRange(UpdateDataFileList(Config.DatabaseName));
             Backup bp = CreateBackupFromConfig(Config);
             bp.PercentComplete += BackupPercentComplete;
             bp.Information += MessageEventHandler;
-
-            // File list is filled only when the config has none; this runs after the converters,
-            // so a file backup built from an empty list gets no DatabaseFiles on this run.
-            if(!Config.DatabaseFiles.Any())  Config.DatabaseFiles.AddRange(UpdateDataFileList(Config.DatabaseName));
             // Script is produced before BackupOnInformation is attached, so only the caller's
             // handler sees messages raised while scripting.
             string script = bp.Script(TargetServer);
@@ -96,9 +95,9 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
         {
 
             
-            // Converters run in this order, so later ones overwrite earlier ones: Options and
-            // Overwrite both set Initialize and FormatMedia after MirroredLocations does, so with
-            // InitBackupArchive false a mirrored backup ends with both false.
+            // Converters run in this order, so later ones overwrite earlier ones: Options sets
+            // Initialize and FormatMedia after MirroredLocations does, so with InitBackupArchive
+            // false a mirrored backup ends with both false.
             BackupConverter<BackupOperationConfig, Backup> converter = DbName
                 .AddToPipe(this.ActionType)
                 .AddToPipe(this.Compression)
@@ -112,8 +111,8 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                 .AddToPipe(this.Files)
                 .AddToPipe(this.Diff)
                 .AddToPipe(this.Overwrite)
-                .AddToPipe(this.Options)
-                .AddToPipe(this.MirroredLocations);
+                .AddToPipe(this.MirroredLocations)
+                .AddToPipe(this.Options);
                 
             return converter;
         }
@@ -160,10 +159,10 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
             get
             {
                 // Blank entries only block the predicate when every entry is blank; if one name is
-                // set, the blank entries are still turned into devices.
+                // set, only the non-blank entries are turned into devices.
                 return CreateConverter(
                     cf => IsLocalFileSystem(cf) && cf.StripedBackupFiles.Any(a => !string.IsNullOrEmpty(a)),
-                    (cf, bk) => bk.Devices.AddRange(cf.StripedBackupFiles.Select(a => new BackupDeviceItem(a, DeviceType.File))));
+                    (cf, bk) => bk.Devices.AddRange(cf.StripedBackupFiles.Where(a => !string.IsNullOrEmpty(a)).Select(a => new BackupDeviceItem(a, DeviceType.File))));
             }
         }
 
@@ -245,9 +244,8 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                     (cf, bk) =>
                     {
                         BackupDeviceList descs = new BackupDeviceList();
-                        // Only the first mirror path is used, even if it is blank, as long as some
-                        // entry is non-blank.
-                        var af = cf.MirrorBackupFiles.First();                            
+                        // Only the first non-blank mirror path is used.
+                        var af = cf.MirrorBackupFiles.First(a => !string.IsNullOrEmpty(a));
                         descs.Add(new BackupDeviceItem(af, DeviceType.File));
                         // One mirror set with one device; extra mirror paths are ignored.
                         bk.Mirrors = new[] { descs };
