@@ -64,10 +64,11 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                         {
                             credential.Create(config.StorageAccount, config.AccessKey);
                             var credsKey = GetCreateCredsName(server.Name, credential.Name);
-                            // The count starts at 1 only when this class created the credential
-                            // itself. A credential that was already on the server has no entry, so
-                            // ClearCredentials never drops it.
-                            CreatedCreds.AddOrUpdate(credsKey, k => 1, (k, v) => v + 1);
+                            // The count starts at 0 only when this class created the credential
+                            // itself, and UpdateCreatedCredentials below raises it to 1. A credential
+                            // that was already on the server has no entry, so ClearCredentials never
+                            // drops it.
+                            CreatedCreds.AddOrUpdate(credsKey, k => 0, (k, v) => 0);
                         }
                     }
                 }
@@ -108,35 +109,30 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                     // The name is lowercased so it matches the URL form stored in uriCreds, which
                     // line 119 uses to look the credential up again.
                     var credential = new Credential(server, uriCreds.ToLower());
+                    Credential existingCredential = null;
                     try
                     {
                         server.Credentials.Refresh();
 
-                        // Every credential on the server is dropped, not only the one for this
-                        // container, so the new token becomes the only credential left. A failed
-                        // drop leaves Count unchanged, so this loop repeats until a drop succeeds.
-                        while (server.Credentials.Count > 0)
-                        {
-                            try
-                            {
-                                var deletecred = server.Credentials[0];
-                                deletecred.Drop();
-                            }
-                            catch { }
-                        }
+                        // Only the credential for this container is looked up. If it exists it is
+                        // given the new token in place, and other credentials are left untouched.
+                        existingCredential = server.Credentials[uriCreds.ToLower()];
 
                     }
                     catch (Exception)
                     { }
                     // SQL Server expects the secret without the leading "?" that the storage
                     // library adds to the token.
-                    credential.Create("SHARED ACCESS SIGNATURE", sasToken.Replace("?", string.Empty));
+                    if (existingCredential != null)
+                        existingCredential.Alter("SHARED ACCESS SIGNATURE", sasToken.Replace("?", string.Empty));
+                    else
+                        credential.Create("SHARED ACCESS SIGNATURE", sasToken.Replace("?", string.Empty));
                     config.ContainerName = containerName;
                 }
 
                 var serverCredential = server.Credentials[locationCredential];
                 // This runs after any first-time add, so a credential created here ends at a count
-                // of 2, and each later call adds 1. Only keys that already exist are incremented.
+                // of 1, and each later call adds 1. Only keys that already exist are incremented.
                 UpdateCreatedCredentials(server.Name, serverCredential.Name);
                 return serverCredential;
             }
@@ -156,7 +152,7 @@ namespace Melretro.SQLsafe.Shared.Native_Backup
                         credential.Create(config.BucketName, config.AccessKey);
                         var credsKey = GetCreateCredsName(server.Name, credential.Name);
 
-                        CreatedCreds.AddOrUpdate(credsKey, k => 1, (k, v) => v + 1);
+                        CreatedCreds.AddOrUpdate(credsKey, k => 0, (k, v) => 0);
                     }
 
                 }
