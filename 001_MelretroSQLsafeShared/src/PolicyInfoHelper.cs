@@ -15,13 +15,13 @@ namespace Melretro.SQLsafe.Shared
         /// <param name="plicyName">The policy name to use.</param>
         public static string GetPolicyFileName(string plicyName, string sqlServerName, string serverName)
         {
-            // Spaces become underscores. In the policy name, backslash maps to "_#" and slash to
-            // "#_", so the two separators stay distinguishable. For example "Daily Full\A",
-            // "SQL1", "SRV 2" gives "Daily_Full_#A_SQL1_SRV_2". A null argument throws
-            // NullReferenceException.
+            // Spaces become underscores. In the policy and SQL server names backslash maps to "_#",
+            // and in the policy name slash to "#_", so the two separators stay distinguishable. For
+            // example "Daily Full\A", "SQL1\INST", "SRV 2" gives "Daily_Full_#A_SQL1_#INST_SRV_2". A
+            // null argument throws NullReferenceException.
             return string.Format("{0}_{1}_{2}", 
                 plicyName.Replace(' ', '_').Replace("\\", "_#").Replace("/", "#_"), 
-                sqlServerName.Replace(' ', '_'), 
+                sqlServerName.Replace(' ', '_').Replace("\\", "_#"), 
                 serverName.Replace(' ', '_') );
         }
 
