@@ -175,6 +175,7 @@ namespace Melretro.SQLsafe.Shared
             T defaultReturnValue = default(T);
             T target;
             string errMsg;
+            int openPort = port + 1;
 
             for (; ; )
             {
@@ -185,7 +186,7 @@ namespace Melretro.SQLsafe.Shared
                     remoteUri = useTcp ? isLocalHost ?
                                          string.Format(@"tcp://{0}:{1}/{2}", hostNames[0], port, wellKnownName)
                                          : useSecurePort ?
-                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostNames[0], port += 1, wellKnownName, "+Open")
+                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostNames[0], port = openPort, wellKnownName, "+Open")
                                             : string.Format(@"tcp://{0}:{1}/{2}", hostNames[0], port, wellKnownName)
                                                             : string.Format(@"ipc://{0}/{1}", ipcname, wellKnownName);
                 }
@@ -194,7 +195,7 @@ namespace Melretro.SQLsafe.Shared
                     remoteUri = useTcp ? isLocalHost ?
                                          string.Format(@"tcp://{0}:{1}/{2}", hostname, port, wellKnownName)
                                          : useSecurePort ?
-                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostname, port += 1, wellKnownName, "+Open")
+                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostname, port = openPort, wellKnownName, "+Open")
                                             : string.Format(@"tcp://{0}:{1}/{2}", hostname, port, wellKnownName)
                                                               : string.Format(@"ipc://{0}/{1}", ipcname, wellKnownName);
 
@@ -341,6 +342,7 @@ namespace Melretro.SQLsafe.Shared
             T defaultReturnValue = default(T);
             T target;
             string errMsg;
+            int openPort = port + 1;
 
             if(port != 0)
             {
@@ -356,7 +358,7 @@ namespace Melretro.SQLsafe.Shared
                     remoteUri = useTcp ? isLocalHost ?
                                          string.Format(@"tcp://{0}:{1}/{2}", hostNames[0], port, wellKnownName)
                                          : useSecurePort ?
-                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostNames[0], port += 1, wellKnownName, "+Open")
+                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostNames[0], port = openPort, wellKnownName, "+Open")
                                             : string.Format(@"tcp://{0}:{1}/{2}", hostNames[0], port, wellKnownName)
                                                             : string.Format(@"ipc://{0}/{1}", ipcname, wellKnownName);
                 }
@@ -365,7 +367,7 @@ namespace Melretro.SQLsafe.Shared
                     remoteUri = useTcp ? isLocalHost ?
                                          string.Format(@"tcp://{0}:{1}/{2}", hostname, port, wellKnownName)
                                          : useSecurePort ?
-                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostname, port += 1, wellKnownName, "+Open")
+                                            string.Format(@"tcp://{0}:{1}/{2}{3}", hostname, port = openPort, wellKnownName, "+Open")
                                             : string.Format(@"tcp://{0}:{1}/{2}", hostname, port, wellKnownName)
                                                               : string.Format(@"ipc://{0}/{1}", ipcname, wellKnownName);
 
