@@ -51,7 +51,7 @@ namespace Melretro.SQLsafe.Shared
         {
             // The list is expected oldest first. Scanning from the end finds the newest full
             // backup taken strictly before pointInTime, or the newest full when pointInTime is
-            // null. It also finds the newest differential later than that full. Logs are ignored
+            // null. It also finds the newest such differential later than that full. Logs are ignored
             // here.
             int fullIndex = -1;
             int differentialIndex = -1;
@@ -73,7 +73,7 @@ namespace Melretro.SQLsafe.Shared
                     break;
 
                 case BackupType.Differential:
-                    if (differentialIndex == -1)
+                    if (differentialIndex == -1 && (!this.pointInTime.HasValue || this.list[i].Timestamp < this.pointInTime.Value))
                     {
                         differentialIndex = i;
                     }
