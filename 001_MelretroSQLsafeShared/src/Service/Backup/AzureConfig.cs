@@ -40,9 +40,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             // The value is in MB, so 4 gives 4 * 1024 * 1024 = 4194304 bytes. Int arithmetic
             // overflows above 2047 MB.
             get { return _partSize * 1024 * 1024; }
-            // The setter takes megabytes, not bytes, so reading the value back does not return
-            // what was written.
-            set { _partSize = value; }
+            // The setter takes bytes and stores whole megabytes.
+            set { _partSize = value / (1024 * 1024); }
         }
 
         public string DownloadLocation
