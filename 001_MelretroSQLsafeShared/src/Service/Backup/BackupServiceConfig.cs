@@ -116,7 +116,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         {
             // This runs before the field copies below, so every field assigned afterwards takes
             // its value from original.
-            CopyTo(this);
+            original.CopyTo(this);
             guid = Guid.NewGuid();
             debug = original.debug;
             debugFlag = original.debugFlag;
@@ -150,6 +150,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             logfileSizeLimit = original.logfileSizeLimit;
             logfileRecycleLimit = original.logfileRecycleLimit;
             defaultVDBFileLocation = original.defaultVDBFileLocation;
+            defaultDatabaseFileLocation = original.defaultDatabaseFileLocation;
         }
 
         /// <summary>
