@@ -93,8 +93,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         }
 
         /// <summary>
-        /// Equality is decided by comparing hash codes alone, so two unequal instances whose hashes
-        /// collide are reported equal.
+        /// Equality compares the set header and the lowered archive file name, the same values the
+        /// hash code is built from.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -106,7 +106,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             if (value == null)
                 return false;
 
-            return GetHashCode().Equals(obj.GetHashCode());
+            return Equals(setHeader, value.setHeader) &&
+                   string.Equals(normalizedBackupArchiveFilename, value.normalizedBackupArchiveFilename);
         }
 
         public override int GetHashCode()
