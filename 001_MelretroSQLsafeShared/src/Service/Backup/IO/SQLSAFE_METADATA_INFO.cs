@@ -107,7 +107,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
         /// <param name="metadataLength">The length of the metadata section in bytes.</param>
         public SQLSAFE_METADATA_HEADER(byte type, ulong metadataLength)
         {
-            this.header = new SQL_HEADER(1229801043u, (uint)Length);
+            this.header = new SQL_HEADER(1145914963u, (uint)Length);
             this.type = type;
             this.metadataLength = metadataLength;
         }
