@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using Microsoft.WindowsAzure.Storage.Blob;
 using SQLSafeCloud.Cloud;
@@ -118,7 +119,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 
                     // The file lists are read only after the header reader is disposed, because
                     // the connection can run one reader at a time.
-                    result.ForEach(header => FillBackupFiles(connection, header, source));
+                    result.ForEach(header => FillBackupFiles(connection, header, string.Format("{0}{1} FILE = @position", source, source.StartsWith("URL") && source.Contains("' WITH CREDENTIAL = '") ? "," : " WITH")));
                 }
 
                 return result;
@@ -131,8 +132,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         }
 
         /// <summary>
-        /// Adds the file list to the given header. The same FROM clause is used for every header,
-        /// so every backup set gets the file list for the default position.
+        /// Adds the file list to the given header. The FROM clause names the header's position in
+        /// the parameter @position, so every backup set gets its own file list.
         /// </summary>
         private static void FillBackupFiles(SqlConnection connection, BackupSetHeader backupSetHeader, string filename)
         {
@@ -140,7 +141,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             try
             {
                 Logger.DebugFormat("FillBackupFiles: try read file list. Command: {0}", query);
-                using (var dataReader = SqlServerHelper.ExecuteQueryR(connection, 120, query))
+                using (var dataReader = SqlServerHelper.ExecuteQueryR(connection, 120, query, SqlServerHelper.NewParameter("@position", SqlDbType.Int, backupSetHeader.BackupSetIndex)))
                 {
                     while (dataReader.Read())
                     {
