@@ -185,7 +185,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                 // The collections are copied into new instances so edits on the copy do not reach
                 // the source. The List and Hashtable copy constructors throw ArgumentNullException
                 // on null, so the source's striped files, TSM low levels, database files, storage
-                // options, mail list and logins must all be non-null.
+                // options and mail list must all be non-null. Null logins are copied as null.
                 stripedBackupFiles = new List<string>(config.stripedBackupFiles);
                 tsmStripedLowLevels = new List<string>(config.TsmStripedLowLevels);
 				backupType = config.backupType;
@@ -223,11 +223,18 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 				useTempBackupFilename = config.useTempBackupFilename;
                 isLogShippingOperation = config.isLogShippingOperation;
                 isRestorePolicyOperation = config.isRestorePolicyOperation;
+                isInstantRestoreOperation = config.isInstantRestoreOperation;
+                isVirtualDatabaseOperation = config.isVirtualDatabaseOperation;
+                vdbOperationType = config.vdbOperationType;
+                vdbFileLocation = config.vdbFileLocation;
+                keepCdc = config.keepCdc;
+                sqlServerCaseSensitive = config.sqlServerCaseSensitive;
+                retrySettingsForAzureBlob = config.retrySettingsForAzureBlob;
                 logShippingFolder = config.logShippingFolder;
                 // The retry settings, cloud and Azure configs are reference assignments, so the
                 // copy and the source share those objects.
                 ioRetrySettings = config.ioRetrySettings;
-                logins = new List<LoginInfo>(config.logins);
+                logins = config.logins != null ? new List<LoginInfo>(config.logins) : null;
                 includeLogins = config.includeLogins;
                 reportTLog = config.reportTLog;
                 pointInTime = config.PointInTime;
@@ -627,6 +634,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                                         tsmOptionsBuilder.Append(TsmStripedLowLevels[i]);
                                     }
                                 }
+                                firstOption = false;
                                 continue;
                             }
                         }
