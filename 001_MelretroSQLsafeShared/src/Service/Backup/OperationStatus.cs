@@ -1340,6 +1340,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         {
         }
 
+        [OptionalField]
         private Guid backupSetGuid;
 
         /// <summary>
