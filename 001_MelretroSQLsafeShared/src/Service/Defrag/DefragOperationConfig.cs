@@ -1093,6 +1093,8 @@ namespace Melretro.SQLsafe.Shared.Service.Defrag
 				this.statisticsUpdateOccurance = idxConfig.statisticsUpdateOccurance;
 				this.statisticsUpdateType = idxConfig.statisticsUpdateType;
 				this.useTempdb = idxConfig.useTempdb;
+				this.fillFactor = idxConfig.fillFactor;
+				this.padIndex = idxConfig.padIndex;
 			}
 			else
 			{
