@@ -113,12 +113,15 @@ namespace Melretro.SQLsafe.Shared.Service.Management
 		}
 
 		/// <summary>
-		/// Both ends are inclusive and the full date is compared, so a window of 22:00 plus 240
+		/// Both ends are inclusive and only the time of day of StartTime is used, so a window of 22:00 plus 240
 		/// minutes ends at 02:00 the next day.
 		/// </summary>
 		public Boolean InsideWindow(DateTime datetime)
 		{
-			return datetime >= this.startTime && datetime <= this.startTime.AddMinutes(this.duration);
+			DateTime start = datetime.Date.Add(this.startTime.TimeOfDay);
+			if (start > datetime)
+				start = start.AddDays(-1);
+			return datetime <= start.AddMinutes(this.duration);
 		}
 
 		/// <summary>
