@@ -49,9 +49,9 @@ namespace Melretro.SQLsafe.Shared.Service.Management
 
 		private ManagementServiceConfig(ManagementServiceConfig original)
 		{
-			// CopyTo is called with this as the target, so base fields of the new instance are
-			// populated by the new instance itself, not from original.
-			CopyTo(this);
+			// CopyTo is called on original with this as the target, so base fields of the new
+			// instance are populated from original.
+			original.CopyTo(this);
 
 			this.serverInstance = original.serverInstance;
 			this.databaseName = original.databaseName;
