@@ -229,7 +229,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                     transaction,
                     queryTimeout,
                     "ms_AddStartStatus",
-                    SqlServerHelper.NewParameter("@server_name", SqlDbType.NVarChar, 128, status.ServerName ?? (status.ServerName = status.OperationConfig.SqlServerName.Substring(0, status.OperationConfig.SqlServerName.IndexOf('\\')))),
+                    SqlServerHelper.NewParameter("@server_name", SqlDbType.NVarChar, 128, status.ServerName ?? (status.ServerName = status.OperationConfig.SqlServerName.Split('\\')[0])),
                     SqlServerHelper.NewParameter("@server_os", SqlDbType.NVarChar, 256, status.ServerOS),
                     SqlServerHelper.NewParameter("@server_num_cpus", SqlDbType.Int, status.ServerNumCPUs),
                     SqlServerHelper.NewParameter("@instance_name", SqlDbType.NVarChar, 128, (status.InstanceName == null ? string.Empty : status.InstanceName.Trim(new[] { ',' }))),
@@ -279,7 +279,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
             catch (SqlException ex)
             {
                 //PK Violation. This is possible and can happen relatively often with fast back to back log backups, so it is ignored.
-                if (ex.Class != 14 && ex.Number != 2627)
+                if (ex.Class != 14 || ex.Number != 2627)
                     throw;
             }
         }
