@@ -97,9 +97,9 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			// Equality compares only the cached hash codes, so the case rules and exclusions of
-			// GenerateHashcode decide what counts as equal.
-			return this.hashcode.Equals(((SqlServerAuthToken)obj).hashcode);
+			// Equality compares the cached hash codes and then the credentials themselves, using the
+			// case rules and exclusions of GenerateHashcode to decide what counts as equal.
+			return this.hashcode.Equals(((SqlServerAuthToken)obj).hashcode) && HasSameCredentials((SqlServerAuthToken)obj);
 		}
 
 		/// <summary>
@@ -133,7 +133,13 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			return this.hashcode.Equals(other.hashcode);
+			return this.hashcode.Equals(other.hashcode) && HasSameCredentials(other);
+		}
+
+		bool HasSameCredentials(SqlServerAuthToken other)
+		{
+			return String.Equals(this.username != null ? this.username.ToLower() : String.Empty, other.username != null ? other.username.ToLower() : String.Empty, StringComparison.Ordinal)
+				&& String.Equals(this.password != null ? this.password : String.Empty, other.password != null ? other.password : String.Empty, StringComparison.Ordinal);
 		}
 
 		void GenerateHashcode()
