@@ -137,8 +137,8 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			// Equality rests only on the cached hash codes from GenerateHashcode.
-			return this.hashcode.Equals(((SqlServerDatabaseToken)obj).hashcode);
+			// Equality compares the cached hash codes and the names they are computed from.
+			return this.Equals((SqlServerDatabaseToken)obj);
 		}
 
 		/// <summary>
@@ -188,7 +188,19 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			return this.hashcode.Equals(other.hashcode);
+			return this.hashcode.Equals(other.hashcode)
+				&& string.Equals(this.NormalizedInstanceName(), other.NormalizedInstanceName())
+				&& string.Equals(this.NormalizedDatabaseName(), other.NormalizedDatabaseName());
+		}
+
+		string NormalizedInstanceName()
+		{
+			return instanceName != null ? instanceName.ToLower() : string.Empty;
+		}
+
+		string NormalizedDatabaseName()
+		{
+			return databaseName != null ? (isCaseSensitive ? databaseName : databaseName.ToLower()) : string.Empty;
 		}
 
 		//***NOTE***That this generates a case insensitive hashcode if the isCasesensitive is set to false.
