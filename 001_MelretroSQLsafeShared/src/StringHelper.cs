@@ -265,9 +265,10 @@ namespace Melretro.SQLsafe.Shared
             //If we never went to the end of the source then return false
             if (index < s.Length)
             {
-                // Unmatched trailing source is allowed only if the pattern contains '*'. '%' does
-                // not count here.
-                if (match.Contains("*") == false)
+                // Unmatched trailing source is allowed only if the pattern contains '*' and the
+                // source ends with the pattern's last literal character; a last '_' or set is not
+                // checked. '%' does not count here.
+                if (match.Contains("*") == false || (match[match.Length - 1] != ']' && match[match.Length - 1] != '_' && s[s.Length - 1] != match[match.Length - 1]))
                 {
                     return false;
                 }
