@@ -179,11 +179,10 @@ namespace Melretro.SQLsafe.Shared
                             // without dropping the whole scan.
                             try
                             {
-                                // Only subkeys that start with a digit are treated as versions, so
-                                // names such as "v4" and non-version subkeys are skipped. The
-                                // TrimStart below therefore only removes a 'v' that is not at the
-                                // start.
-                                if (versionName.Length > 0 && char.IsNumber(versionName[0]))
+                                // Only subkeys that start with a digit, optionally after a leading
+                                // 'v' such as "v4.0", are treated as versions, so non-version
+                                // subkeys are skipped. The TrimStart below removes that 'v'.
+                                if (versionName.Length > 1 && char.IsNumber(versionName[versionName[0] == 'v' ? 1 : 0]))
                                 {
                                     // version
                                     Version currentVersion = new Version(versionName.TrimStart(new char[] { 'v' }));
@@ -642,9 +641,9 @@ namespace Melretro.SQLsafe.Shared
     }
 
     /// <summary>
-    /// Adds the backup service's connection flags. Custom serialization writes the base fields,
-    /// then the management connection flag under a fixed key. The filter service and driver flags
-    /// are not written, so after a round trip they read false.
+    /// Adds the backup service's connection flags. Custom serialization writes this class's and the
+    /// base fields under their field names, so every flag round trips, then the management
+    /// connection flag again under a fixed key.
     /// </summary>
     [Serializable]
     public sealed class BackupServiceSystemMetrics : SystemMetrics, ISerializable
@@ -775,8 +774,8 @@ namespace Melretro.SQLsafe.Shared
     }
 
     /// <summary>
-    /// Adds the management service's repository and maintenance flags. Only the repository flag is
-    /// written during serialization, so IsMaintenanceRunning reads false after a round trip.
+    /// Adds the management service's repository and maintenance flags. Both flags round trip under
+    /// their field names; the repository flag is also written under a fixed key.
     /// </summary>
     [Serializable]
     public sealed class ManagementServiceSystemMetrics : SystemMetrics, ISerializable
@@ -840,8 +839,7 @@ namespace Melretro.SQLsafe.Shared
         /// <exception cref="System.ArgumentNullException"><paramref name="info"/> is <b>null</b>.</exception>
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            // Writes the base-class fields, then the repository flag. isMaintenanceRunning is not
-            // written.
+            // Writes this class's and the base-class fields, then the repository flag again.
             ArgumentHelper.SerializeBaseType(this, true, info, context);
             info.AddValue("\u0001", isRepositoryConnected);
         }
