@@ -446,9 +446,11 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                 catch (TsmSendDataException exception)
                 {
                     Logger.DebugFormat("Tape: ProviderImplementation.Write(): Caught TsmSendDataException.  Buffer size {0}, offset {1}, count {2}.  Exception: {3}", buffer.Length, offset, count, exception.Message);
-                    // A send failure ends the object and transaction, which stops later writes
-                    // because isReady becomes false.
+                    // A send failure aborts the object, ends the transaction and is passed on;
+                    // isReady becomes false, which stops later writes.
+                    this.abort = true;
                     this.Close();
+                    throw;
                 }
             }
         }
