@@ -123,8 +123,8 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         internal static extern Int16 TsmSetUp(Int32 mtFlag, ref TsmEnvSetup envSetUp);
 
         /// <summary>
-        /// The message buffer is marshalled as UTF-16. Its capacity (256 in the callers) sets the
-        /// longest message returned, even though TsmMaxRcMsgLength is larger.
+        /// The message buffer is marshalled as UTF-16. Its capacity must hold TsmMaxRcMsgLength
+        /// characters, the longest message the library can write.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmRCMsg", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
         internal static extern Int16 TsmRCMsg(UInt32 tsmHandle, Int16 tsmRC, StringBuilder msg);
@@ -439,7 +439,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
 
         internal static string GetErrorMessageNoKill(Int16 returnCode, UInt32 handle)
         {
-            var builder = new StringBuilder(256);
+            var builder = new StringBuilder(NativeMethods.TsmMaxRcMsgLength + 1);
 
             NativeMethods.TsmRCMsg(handle, returnCode, builder);
 
@@ -452,7 +452,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         /// </summary>
         internal static string GetErrorMessageKill(Int16 returnCode, UInt32 handle)
         {
-            var builder = new StringBuilder(256);
+            var builder = new StringBuilder(NativeMethods.TsmMaxRcMsgLength + 1);
 
             NativeMethods.TsmRCMsg(handle, returnCode, builder);
 
