@@ -238,7 +238,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         public System.IntPtr reserved4;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    [StructLayout(LayoutKind.Sequential, Pack = 8, CharSet = CharSet.Unicode)]
 	internal struct QueryBackupData
 	{
 		internal ushort stVersion;
