@@ -440,13 +440,13 @@ namespace Melretro.SQLsafe.Shared.Tape
               int bytesRead = 0;
               try
               {
-                // Exceptions from the copy are logged and swallowed, so bytesRead stays 0 for that
-                // attempt.
+                // Exceptions from the copy are logged and then passed on to the caller.
                 bytesRead = current.Stream.Read(readSegment, offset, Math.Min(count, streamBytesRemaining));
               }
               catch(Exception e)
               {
                 Logger.Debug(e);
+                throw;
               }
               if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                 Logger.DebugFormat("ReadBytes: {0} bytes read from cache {1} to offset {2}", bytesRead, current.CacheID,
