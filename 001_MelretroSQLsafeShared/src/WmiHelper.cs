@@ -481,9 +481,9 @@ namespace Melretro.SQLsafe.Shared
                         return returnValue;
                     }
                 }
-                // A missing source file also returns 0, so callers cannot tell it from a
-                // successful copy.
-                return 0;
+                // A missing source file is raised as an exception so callers cannot mistake it
+                // for a successful copy.
+                throw new InvalidOperationException(String.Format("WmiHelper::CopyFile - Source file not found on {0}", hostname));
             }
             catch (COMException ex)
             {
