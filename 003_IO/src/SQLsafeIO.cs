@@ -265,6 +265,8 @@ public unsafe class SQLsafeIO : IDisposable
 			}
 			// release overlaps
 			free(overlaps);
+			overlaps = null;
+			numOverlaps = 0;
 		}
 	}
 
