@@ -46,8 +46,8 @@ public class NumericTextBox : TextBox
 
 	protected override void OnKeyPress(KeyPressEventArgs e)
 	{
-		// Keycode 8 is Backspace, so editing still works.
-		if(!char.IsDigit(e.KeyChar) && e.KeyChar != 8)
+		// Control characters (Backspace and the paste, copy and cut shortcuts) pass through, so editing still works.
+		if(!char.IsDigit(e.KeyChar) && !char.IsControl(e.KeyChar))
 			e.Handled = true;
 
 		base.OnKeyPress(e);
