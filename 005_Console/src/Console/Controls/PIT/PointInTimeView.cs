@@ -306,7 +306,8 @@ namespace Console.Controls.PIT
         /// <summary>
         /// Spaces are stripped, then three forms are tried in order: decimal "#:#:#", hex 8:8:4, or
         /// a run of 16 to 25 digits. The patterns are not anchored, so only the matched part is
-        /// used. For example, "12 : 345 : 1" becomes "12:345:1". Empty text does nothing. Errors
+        /// used; the decimal one may not touch a hex digit, so a hex LSN is never cut to a decimal
+        /// part. For example, "12 : 345 : 1" becomes "12:345:1". Empty text does nothing. Errors
         /// and focus happen only when an errors list is passed.
         /// </summary>
         private void ProcessEntryLSN(bool setfocus, List<string> errors)
@@ -315,7 +316,7 @@ namespace Console.Controls.PIT
             
             if (!String.IsNullOrEmpty(entry))
             {
-                System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"\d+:\d+:\d+");
+                System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"(?<![a-fA-F0-9])\d+:\d+:\d+(?![a-fA-F0-9])");
                 System.Text.RegularExpressions.Match lsn = regex.Match(entry);
 
                 if (!lsn.Success)
