@@ -109,7 +109,7 @@ public class DataSetPanel : Panel
 		this.SuspendLayout();
 
 		foreach (QueryBatch queryBatch in target.QueryBatches) {
-			if (null==queryBatch.ResultSet)
+			if (null==queryBatch.ResultSet && null==queryBatch.Error)
 				continue;
 			if (null!=queryBatch.Error) {
 				viewCount++;
@@ -126,6 +126,9 @@ public class DataSetPanel : Panel
 				// Any batch error turns fill mode off so that the stacked layout stays visible.
 				fillFlag=false;
 			}
+
+			if (null==queryBatch.ResultSet)
+				continue;
 
 			foreach(DataTable table in queryBatch.ResultSet.Tables) {
 				viewCount++;
@@ -176,6 +179,9 @@ public class DataSetPanel : Panel
 
 		if (fillFlag) {
 		   this.AutoScroll = false;
+		}
+		else {
+		   this.AutoScroll = true;
 		}
 
 		this.ResumeLayout();
