@@ -200,7 +200,7 @@ namespace Console.Controls.ToolstripItems
 			if (_animateImage != null && _animate) 
 			{
 				e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-				RectangleF frameRect = this.Bounds;
+				RectangleF frameRect = new RectangleF(0, 0, this.Bounds.Width, this.Bounds.Height);
 
 				//We are currently animating do it!
 				if( _currentlyAnimating )
