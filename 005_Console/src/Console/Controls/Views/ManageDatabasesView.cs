@@ -369,6 +369,7 @@ namespace Console.Controls.Views
                         foreach (Backup.BackupFileSet fileSet in vdb.FileSets)
                         {
                             sbFile.AppendLine("Backup Date: " + fileSet.StartDate.ToString());
+                            if (fileSet.DataSets == null) continue;
                             foreach (Backup.DataSetInfo dataSet in fileSet.DataSets)
                             {
                                 sbFile.AppendLine("  File: " + dataSet.File);
@@ -967,7 +968,7 @@ namespace Console.Controls.Views
                             Backup.VirtualDatabase existingVdb = (null != _databases) ? _databases.Find(delegate(Core.BackupInfo.VirtualDatabase item) 
                                { return item.Key == config.OperationGuid;}) : null;
 
-                            if (existingVdb != null)
+                            if (existingVdb != null && existingVdb.FileSets != null)
                                 backupFileSets = (Backup.BackupFileSetCollection)existingVdb.FileSets.Clone();
 
                             vdbs.Add(new Backup.VirtualDatabase(config, backupFileSets));
