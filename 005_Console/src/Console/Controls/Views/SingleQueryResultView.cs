@@ -100,6 +100,8 @@ namespace Console.Controls.Views
                     // Messages stays visible.
                     if (!this.dataSetResults.BuildDataGrids(target))
                         this.tabView.TabPages.Remove(this.tabResults);
+                    else if (!this.tabView.TabPages.Contains(this.tabResults))
+                        this.tabView.TabPages.Insert(0, this.tabResults);
                 }
                 else
                 {
