@@ -39,10 +39,11 @@ namespace Console.Controls.Wizard
             Single saturation = color.GetSaturation();
             Single brightness = color.GetBrightness();
 
-            // Rotates the hue half a turn, for example 30 to 210 and 200 to 20.
+            // Rotates the hue half a turn, for example 30 to 210 and 200 to 20, and mirrors the
+            // lightness, which in HSL gives the inverse colour (255 minus each channel).
             Single h2 = hue < 180f ? hue + 180f : hue - 180f;
-            Single s2 = brightness * saturation / ((brightness * (saturation - 1)) + 1);
-            Single b2 = brightness * (saturation - 1f) + 1;
+            Single s2 = saturation;
+            Single b2 = 1f - brightness;
 
             return FromAhsb(color.A, h2, s2, b2);
         }
