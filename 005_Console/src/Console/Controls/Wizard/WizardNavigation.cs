@@ -258,6 +258,8 @@ namespace Console.Controls.Wizard
                     _background = new LinearGradientBrush(ClientRectangle, _gradientStart, _gradientEnd, LinearGradientMode.Vertical);
             }
 
+            graphics.FillRectangle(_background, ClientRectangle);
+
             // Draw the shadow line on the right
             using (Bitmap shadowBitmap = new Bitmap(this.Width, this.Height))
             {
