@@ -39,7 +39,9 @@ namespace Console.Controls.Wizard
         #region handleAddPage()
         private void handleAddPage(Object sender, EventArgs e)
         {
-            WizardBaseDialog dialog = this.Control as WizardBaseDialog;
+            WizardBaseDialog dialog = null;
+            for (System.Windows.Forms.Control c = this.Control.Parent; c != null && dialog == null; c = c.Parent)
+                dialog = c as WizardBaseDialog;
             IDesignerHost host = this.GetService(typeof(IDesignerHost)) as IDesignerHost;
             IComponentChangeService change = this.GetService(typeof(IComponentChangeService)) as IComponentChangeService;
             // The transaction groups creation, adding and activation into one undo step.
