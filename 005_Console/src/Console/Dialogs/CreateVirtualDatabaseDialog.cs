@@ -62,7 +62,7 @@ namespace Console.Dialogs
                     // distinct.
                     vdb = new VirtualDatabase();
                     vdb.SqlInstance = txtServerName.txtInput.Text;
-                    bool? fileParserSuccess = InputHelper.ParseBackupFileInput(currentFileName, vdb);
+                    bool? fileParserSuccess = InputHelper.ParseBackupFileInput(NativeMethods.GetMappedDriveUncPath(currentFileName), vdb);
 
                     // In batch mode a cancelled parse (null) and a failed parse (false) are
                     // treated alike, and that file is skipped.
