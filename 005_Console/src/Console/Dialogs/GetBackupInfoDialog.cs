@@ -215,6 +215,12 @@ namespace Console.Dialogs
                         } while (_retry);
                     }
 
+                    if (workerGetInfo.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
+
                     // Errors are fatal only when no file produced any data set. In that case the
                     // first one is shown; otherwise failed files are silently skipped.
                     if (exArray.Count > 0 && _dataSets.Count == 0)
