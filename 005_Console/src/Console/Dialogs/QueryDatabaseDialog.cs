@@ -194,6 +194,8 @@ namespace Console.Dialogs
 					// place queries into queue
 					lock ( _lockQueue )
 					{
+						// Targets a cancelled run left queued are dropped, so they do not run in this one.
+						_queryQueue.Clear();
 						foreach (QueryTarget target in targets)
 						{
 							_queryQueue.Enqueue(target);
@@ -751,6 +753,7 @@ namespace Console.Dialogs
 
 					// Closing goes ahead once cancel is requested; it does not wait for the
 					// threads to finish.
+					_cancelPending = true;
 					CancelQueries();
 				}
 			}
