@@ -479,10 +479,10 @@ namespace Console.Dialogs
 				// databases still queued are not processed. On success the next one starts, and OK
 				// is set only after the queue is empty or the run was cancelled.
 				_current++;
-				ActionResult = e.Result;
-				if (e.Result is Exception)
+				ActionResult = e.Cancelled ? null : e.Result;
+				if (ActionResult is Exception)
 				{
-					ApplicationMessageBox.ShowError(this, ((Exception)e.Result).Message);
+					ApplicationMessageBox.ShowError(this, ((Exception)ActionResult).Message);
 					DialogResult = DialogResult.Cancel;
 				}
 				else
