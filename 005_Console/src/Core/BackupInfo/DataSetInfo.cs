@@ -156,6 +156,8 @@ namespace Core.BackupInfo
             _firstLSN = info.FirstLSN;
             _lastLSN = info.LastLSN;
             _checkPointLSN = info.CheckPointLSN;
+            _differentialBaseGUID = info.DifferentialBaseGUID;
+            _differentialBaseLSN = info.DifferentialBaseLSN;
             return true;
         }
 
