@@ -187,9 +187,11 @@ namespace Core.BackupInfo
         }
         public override int GetHashCode()
         {
-            // Hash is per instance while Equals is by value, so equal LSNs can land in different
-            // hash buckets.
-            return base.GetHashCode();
+            // Hash is by value, matching Equals, so equal LSNs land in the same hash bucket.
+            unchecked
+            {
+                return ((int)_seqNo * 397 ^ (int)_blockOffset) * 397 ^ _slotId;
+            }
         }
 
         #region IComparable Members
