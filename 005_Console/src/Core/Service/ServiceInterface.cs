@@ -200,6 +200,9 @@ namespace Core.Service
                 {
                     _server = server;
                 }
+
+                backupConfig = null;
+                filterConfig = null;
             }
         }
 
