@@ -131,7 +131,7 @@ namespace Core.Win32
 
                 if (nStatus == 0)
                 {
-                    for (int i = 0; i < totalEntries; i++)
+                    for (int i = 0; i < entriesRead; i++)
                     {
                         // Entry address is the base plus i * structSize; with 8-byte pointers
                         // structSize is 16, so entry 2 starts at offset 32.
