@@ -732,7 +732,8 @@ namespace Melretro.SQLsafe.Service.Backup.File
                         // plus the files listed on the media set entry supplied for it. That entry
                         // matches by master filename ignoring case, or by an exact entry in its
                         // stripe list.
-                        backupSetDatabaseFiles.AddRange(info.DatabaseFiles);
+                        if (info != null)
+                            backupSetDatabaseFiles.AddRange(info.DatabaseFiles);
 
                         instantRestoreOperationConfig.AdditionalMediaSets.Add(new MediaSetInfo(backupSet[0].backupSetIndex, backupSet[0].filename,
                                                                                                filenames,
