@@ -24,6 +24,6 @@ namespace Melretro.SQLsafe.Service.Filter
         internal const int DefaultSqlCommandDeleteTimeout = 0; //0 seconds (non-zero value is a server timeout - null value is client timeout)
 
         //Command to create the virtual database once the virtual volume is attached to the instance
-        internal const string CreateVirtualDatabase = @"CREATE DATABASE {0} ON PRIMARY (FILENAME = '{1}') FOR ATTACH GO";
+        internal const string CreateVirtualDatabase = @"CREATE DATABASE {0} ON PRIMARY (FILENAME = '{1}') FOR ATTACH";
     }
 }
