@@ -183,7 +183,10 @@ namespace Melretro.SQLsafe.Service.Filter.XBlade
         /// <param name="disposing">Indicates whether or not to also free the managed resources.</param>
         private void Dispose(bool disposing)
         {
+            if (ptr == IntPtr.Zero)
+                return;
             XBWrapper.FreeMountInfo(ptr);
+            ptr = IntPtr.Zero;
         }
 
         #endregion
