@@ -122,6 +122,28 @@ namespace Melretro.SQLsafe.Tests
         }
 
         [Fact]
+        public void PointInTimeTakesAHexLsnWholeAndADecimalOneAsTyped()
+        {
+            Ui.Post(() => Ui.Call(Ui.Main, "tbCreate_Click", null, EventArgs.Empty));
+            var wizard = Ui.Dialog<VirtualDatabaseWizard>();
+            Ui.Click(wizard, "btnNext");
+            Ui.Run(() => Ui.Get<FileNameTextBox>(wizard, "fileName").txtInput.Text = hosts.Archive("Lsn1", "Lsn"));
+            Ui.Click(wizard, "btnAddFile");
+            Ui.Until(() => Ui.Get<ListView>(wizard, "lvDataSets").Items.Count == 1);
+            Ui.Click(wizard, "btnNext");
+            Ui.Until(() => Ui.Get<Control>(wizard, "pagePIT").Visible);
+
+            var pit = Ui.Get<Console.Controls.PIT.PointInTimeView>(wizard, "pitView");
+            Ui.Run(() => Ui.Get<ToolStripComboBox>(pit, "cbPitType").SelectedIndex = 1);
+            foreach (var entry in new[] { "00000025:00000427:000a=37:1063:10", "000000a5:00000427:0001=165:1063:1", "37 : 1063 : 10=37:1063:10" })
+            {
+                Ui.Run(() => Ui.Get<ToolStripTextBox>(pit, "tooltxtDateLsn").Text = entry.Split('=')[0]);
+                Ui.Call(pit, "tooltxtDateLsn_KeyDown", null, new KeyEventArgs(Keys.Return));
+                Assert.Equal(entry.Split('=')[1], Ui.Run(() => pit.SelectedPointInTimeLSN.ToString()));
+            }
+        }
+
+        [Fact]
         public void QuickCreateRefusesAnEmptyNameThenShowsTheLicenceRefusal()
         {
             Ui.Post(() => Ui.Call(Ui.Main, "tbQuickCreate_Click", null, EventArgs.Empty));
