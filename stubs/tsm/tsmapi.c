@@ -15,7 +15,7 @@
  * Exported are only the entry points that the read path of Tape/TSM (NativeMethods) calls, with
  * its marshalling: Cdecl, structures with Pack 8 as laid out below (the sizes and offsets are the
  * ones Mono's marshaller gives), CharSet.Unicode strings as UTF-16 (uint16_t, as wchar_t is 32-bit
- * here), QueryBackupData's owner (no CharSet) as a char pointer.
+ * here).
  *
  * Return codes that the callers know: 0 ok, 2 nothing matched (query, or an object id that is not
  * stored), 121 finished, 2200 more data. The others (9001 on) are the stand-in's own, each with
@@ -61,7 +61,7 @@ typedef struct { uint16_t stVersion; uint32_t bufferLen, numBytes; uint8_t *buff
 typedef struct { uint16_t stVersion; uint32_t numObjId; s64 *objId; void *partialObjData; } get_list;
 typedef struct { uint16_t stVersion; s64 offset, length; } partial_obj;
 typedef struct { wch fs[1025], hl[1025], ll[257]; uint8_t objType; wch dirDelimiter; } obj_name;
-typedef struct { uint16_t stVersion; obj_name *objName; const char *owner; uint8_t objState; tsm_date pitDate; } query_backup;
+typedef struct { uint16_t stVersion; obj_name *objName; const wch *owner; uint8_t objState; tsm_date pitDate; } query_backup;
 
 typedef struct
 {
