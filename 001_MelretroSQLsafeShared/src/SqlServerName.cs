@@ -25,8 +25,8 @@ namespace Melretro.SQLsafe.Shared
 			ArgumentHelper.AssertNotNullOrEmpty( sqlServerName, "sqlServerName" );
 
 			Parse( sqlServerName, out networkAddress, out instanceName, out port );
-			// The hash is taken from the lower-cased canonical name, and Equals compares only
-			// these hashes. So "HOST\A" equals "host\a", and "host,1433" equals "host , 1433",
+			// The hash is taken from the lower-cased canonical name, and Equals compares that
+			// name. So "HOST\A" equals "host\a", and "host,1433" equals "host , 1433",
 			// since both become "host, 1433".
 			hashCode = this.GetCanonicalName().ToLower().GetHashCode();
 		}
@@ -239,7 +239,7 @@ namespace Melretro.SQLsafe.Shared
 		{
 			SqlServerName san = obj as SqlServerName;
 			if ( san != null )
-				return san.hashCode.Equals( this.hashCode );
+				return san.hashCode.Equals( this.hashCode ) && string.Equals( san.GetCanonicalName().ToLower(), this.GetCanonicalName().ToLower() );
 
 			return false;
 		}
