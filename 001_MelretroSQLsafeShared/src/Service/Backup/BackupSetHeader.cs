@@ -1652,9 +1652,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             }
 
             var b = obj as BackupSetHeader;
-            // Equality rests only on the backup set GUID hash. Headers with colliding hashes
-            // compare equal.
-            return b != null && GetHashCode() == b.GetHashCode();
+            // Equality rests only on the backup set GUID.
+            return b != null && backupSetGuid == b.backupSetGuid;
         }
 
         public override int GetHashCode()
