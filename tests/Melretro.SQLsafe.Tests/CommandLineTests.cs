@@ -45,5 +45,28 @@ namespace Melretro.SQLsafe.Tests
             Assert.False(CliParsers.MountVDB.Parse(new[] { "MountVDB", "Sales" }, out args, out messages));
             Assert.Contains("MountVDB is missing 1 required value.", messages);
         }
+
+        [Fact]
+        public void AnAgeWithoutAValueIsReportedAsASyntaxError()
+        {
+            CommandLineArgumentCollection args;
+            string[] messages;
+
+            Assert.True(CliParsers.Help.Parse(new[] { "Help", "-Age" }, out args, out messages), string.Join("; ", messages));
+            Assert.False(CliValidator.Validate(args, out messages));
+            Assert.Contains(messages, m => m.StartsWith("-Age requires the format"));
+        }
+
+        [Fact]
+        public void AnArchiveNameWithAnAmpersandIsQuotedInTheScript()
+        {
+            CommandLineArgumentCollection args;
+            string[] messages;
+            Assert.True(CliParsers.MountVDB.Parse(new[] { "MountVDB", "Sales", "/backups/r&d.safe" }, out args, out messages));
+
+            OperationConfig config;
+            Assert.True(OperationConfigHelper.TryCreateConfig(args.GetFirst(CliOption.CreateAction), args, out config));
+            Assert.Contains("\"/backups/r&d.safe\"", config.GetScript());
+        }
     }
 }
