@@ -253,6 +253,43 @@ namespace Melretro.SQLsafe.Tests
         }
 
         [Fact]
+        public void ACancelledQueryRunLeavesNoTargetForTheNextRun()
+        {
+            hosts.CreateDatabase("QueuedA");
+            hosts.CreateDatabase("QueuedB");
+            RefreshUntil("QueuedA", true);
+            RefreshUntil("QueuedB", true);
+            Ui.Run(() =>
+            {
+                Console.Properties.Settings.Default.OpenQueryTool = 0;
+                Console.Properties.Settings.Default.QueryThreadCount = 1;
+                foreach (ListViewItem item in List.Items)
+                    item.Selected = item.Text == "QueuedA" || item.Text == "QueuedB";
+            });
+            try
+            {
+                Ui.Post(() => view.QuerySelection());
+                Ui.Close(Ui.Dialog<QuestionWithCheckBox>(), DialogResult.Yes);
+                var query = Ui.Dialog<QueryDatabaseDialog>();
+                var execute = Ui.Get<ToolStripButton>(query, "tbExecuteAgainstTarget");
+                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "WAITFOR DELAY '00:00:03'\nGO\nCREATE DATABASE QueuedStale");
+                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                System.Threading.Thread.Sleep(1000);
+                Ui.Run(() => Ui.Call(query, "tbCancel_Click", null, EventArgs.Empty));
+                Ui.Until(() => execute.Enabled);
+
+                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "SELECT 1");
+                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                Ui.Until(() => execute.Enabled);
+                Assert.False(Core.SQL.SQLHelper.DatabaseExists(hosts.Instance, "QueuedStale"));
+            }
+            finally
+            {
+                Ui.Run(() => Console.Properties.Settings.Default.QueryThreadCount = 10);
+            }
+        }
+
+        [Fact]
         public void DiagnosticsWriteTheDebugLoggingSettingsToTheRegistry()
         {
             Ui.Post(() => Ui.Call(Ui.Main, "tbDiagnostics_Click", null, EventArgs.Empty));
