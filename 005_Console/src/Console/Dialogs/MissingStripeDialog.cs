@@ -156,7 +156,7 @@ namespace Console.Dialogs
                     List<string> lstTemp = null;
                     foreach (string f in files)
                     {
-                        lstTemp = InputHelper.GetValidFiles(f, _virtualDatabase);
+                        lstTemp = InputHelper.GetValidFiles(Core.Win32.NativeMethods.GetMappedDriveUncPath(f), _virtualDatabase);
                         if (lstTemp != null)
                         {
                             fileList.AddRange(lstTemp);
