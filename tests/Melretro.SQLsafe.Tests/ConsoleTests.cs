@@ -122,6 +122,28 @@ namespace Melretro.SQLsafe.Tests
         }
 
         [Fact]
+        public void PointInTimeTakesAHexLsnWholeAndADecimalOneAsTyped()
+        {
+            Ui.Post(() => Ui.Call(Ui.Main, "tbCreate_Click", null, EventArgs.Empty));
+            var wizard = Ui.Dialog<VirtualDatabaseWizard>();
+            Ui.Click(wizard, "btnNext");
+            Ui.Run(() => Ui.Get<FileNameTextBox>(wizard, "fileName").txtInput.Text = hosts.Archive("Lsn1", "Lsn"));
+            Ui.Click(wizard, "btnAddFile");
+            Ui.Until(() => Ui.Get<ListView>(wizard, "lvDataSets").Items.Count == 1);
+            Ui.Click(wizard, "btnNext");
+            Ui.Until(() => Ui.Get<Control>(wizard, "pagePIT").Visible);
+
+            var pit = Ui.Get<Console.Controls.PIT.PointInTimeView>(wizard, "pitView");
+            Ui.Run(() => Ui.Get<ToolStripComboBox>(pit, "cbPitType").SelectedIndex = 1);
+            foreach (var entry in new[] { "00000025:00000427:000a=37:1063:10", "000000a5:00000427:0001=165:1063:1", "37 : 1063 : 10=37:1063:10" })
+            {
+                Ui.Run(() => Ui.Get<ToolStripTextBox>(pit, "tooltxtDateLsn").Text = entry.Split('=')[0]);
+                Ui.Call(pit, "tooltxtDateLsn_KeyDown", null, new KeyEventArgs(Keys.Return));
+                Assert.Equal(entry.Split('=')[1], Ui.Run(() => pit.SelectedPointInTimeLSN.ToString()));
+            }
+        }
+
+        [Fact]
         public void QuickCreateRefusesAnEmptyNameThenShowsTheLicenceRefusal()
         {
             Ui.Post(() => Ui.Call(Ui.Main, "tbQuickCreate_Click", null, EventArgs.Empty));
@@ -228,6 +250,43 @@ namespace Melretro.SQLsafe.Tests
             Ui.Click(targetsDialog, "btnAdd");
             Ui.Until(() => Ui.Get<ListView>(targetsDialog, "lvTargets").Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == "master"));
             Ui.Close(targetsDialog, DialogResult.Cancel);
+        }
+
+        [Fact]
+        public void ACancelledQueryRunLeavesNoTargetForTheNextRun()
+        {
+            hosts.CreateDatabase("QueuedA");
+            hosts.CreateDatabase("QueuedB");
+            RefreshUntil("QueuedA", true);
+            RefreshUntil("QueuedB", true);
+            Ui.Run(() =>
+            {
+                Console.Properties.Settings.Default.OpenQueryTool = 0;
+                Console.Properties.Settings.Default.QueryThreadCount = 1;
+                foreach (ListViewItem item in List.Items)
+                    item.Selected = item.Text == "QueuedA" || item.Text == "QueuedB";
+            });
+            try
+            {
+                Ui.Post(() => view.QuerySelection());
+                Ui.Close(Ui.Dialog<QuestionWithCheckBox>(), DialogResult.Yes);
+                var query = Ui.Dialog<QueryDatabaseDialog>();
+                var execute = Ui.Get<ToolStripButton>(query, "tbExecuteAgainstTarget");
+                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "WAITFOR DELAY '00:00:03'\nGO\nCREATE DATABASE QueuedStale");
+                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                System.Threading.Thread.Sleep(1000);
+                Ui.Run(() => Ui.Call(query, "tbCancel_Click", null, EventArgs.Empty));
+                Ui.Until(() => execute.Enabled);
+
+                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "SELECT 1");
+                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                Ui.Until(() => execute.Enabled);
+                Assert.False(Core.SQL.SQLHelper.DatabaseExists(hosts.Instance, "QueuedStale"));
+            }
+            finally
+            {
+                Ui.Run(() => Console.Properties.Settings.Default.QueryThreadCount = 10);
+            }
         }
 
         [Fact]
