@@ -370,7 +370,7 @@ namespace Melretro.SQLsafe.IO
         private static bool AlignToStream(BinaryReader reader)
         {
             Stream stream = reader.BaseStream;
-            stream.Seek((long)Module1.Align64((ulong)stream.Position, 4), SeekOrigin.Begin);
+            stream.Seek((long)AlignmentHelper.Align64((ulong)stream.Position, 4), SeekOrigin.Begin);
             if (stream.Position + DataStreamHeader.Length > stream.Length)
             {
                 return false;

@@ -179,7 +179,7 @@ namespace Melretro.SQLsafe.IO
                     case XB_SafeState_e.XB_STATE_DBLK:
                     {
                         // move to the next 4-byte alignment
-                        this.currentOffset = Module1.Align64(this.currentOffset, 4);
+                        this.currentOffset = AlignmentHelper.Align64(this.currentOffset, 4);
 
                         // the block header must lie within this transfer
                         if (!this.HeaderFits(10))
@@ -257,7 +257,7 @@ namespace Melretro.SQLsafe.IO
                     case XB_SafeState_e.XB_STATE_STREAM:
                     {
                         // move to the next 4-byte alignment
-                        this.currentOffset = Module1.Align64(this.currentOffset, 4);
+                        this.currentOffset = AlignmentHelper.Align64(this.currentOffset, 4);
 
                         // the stream header must lie within this transfer
                         if (!this.HeaderFits(16))

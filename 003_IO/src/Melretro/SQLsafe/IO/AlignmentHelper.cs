@@ -2,7 +2,7 @@ using System;
 
 namespace Melretro.SQLsafe.IO
 {
-    public static class Module1
+    public static class AlignmentHelper
     {
         /// <summary>
         /// Rounds value up to the next multiple of alignment, which must be a power of two.
