@@ -419,7 +419,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         {
             get
             {
-                return extendedInfo.Exists(i => i.Header.Type == 1229801043u && ((SQLSAFE_METADATA_INFO)i).Location != 0);
+                return extendedInfo.Exists(i => i.Header.Type == (uint)SQLSAFE_BLOCK_TYPE.METADATA_INFO && ((SQLSAFE_METADATA_INFO)i).Location != 0);
             }
         }
 
@@ -431,7 +431,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         {
             get
             {
-                var version = extendedInfo.Find(i => i.Header.Type == 1229017939u && ((SQLSAFE_ATTRIBUTE_INFO)i).Name.Equals("Engine", StringComparison.OrdinalIgnoreCase)) as SQLSAFE_ATTRIBUTE_INFO;
+                var version = extendedInfo.Find(i => i.Header.Type == (uint)SQLSAFE_BLOCK_TYPE.ATTRIBUTE_INFO && ((SQLSAFE_ATTRIBUTE_INFO)i).Name.Equals("Engine", StringComparison.OrdinalIgnoreCase)) as SQLSAFE_ATTRIBUTE_INFO;
                 if (version != null)
                 {
                     return version.Value ?? String.Empty;

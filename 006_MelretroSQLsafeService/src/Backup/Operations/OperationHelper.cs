@@ -489,7 +489,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                         SQLSAFE_CRYPT_HACK_INFO crypthack = (SQLSAFE_CRYPT_HACK_INFO)
                             ListHelper.Find<ISQL_INFO>(header.ExtendedInfo, delegate(ISQL_INFO i)
                               {
-                                  return i.Header.Type == 1212371795u;
+                                  return i.Header.Type == (uint)SQLSAFE_BLOCK_TYPE.CRYPT_HACK_INFO;
                               });
 
                         if (crypthack != null && crypthack.Data != null)
@@ -556,7 +556,7 @@ namespace Melretro.SQLsafe.Service.Backup.Operations
                 SQLSAFE_LOGIN_INFO sl = (SQLSAFE_LOGIN_INFO)
                     ListHelper.Find<ISQL_INFO>(header.ExtendedInfo, delegate(ISQL_INFO i)
                       {
-                          return i.Header.Type == 1229738835u;
+                          return i.Header.Type == (uint)SQLSAFE_BLOCK_TYPE.LOGIN_INFO;
                       });
                 if (sl != null && sl.Data != null && sl.Data.Length > 0)
                 {

@@ -53,7 +53,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                 size += (uint)Encoding.Unicode.GetByteCount(value);
             }
 
-            header = new SQL_HEADER(1229017939u, size);
+            header = new SQL_HEADER((uint)SQLSAFE_BLOCK_TYPE.ATTRIBUTE_INFO, size);
         }
 
         public string Name

@@ -40,7 +40,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
         /// <param name="location">The location of the object from the start of the tape set</param>
         public SQLSAFE_METADATA_INFO(byte type, ulong location)
         {
-            this.header = new SQL_HEADER(1229801043u, (uint)Length);
+            this.header = new SQL_HEADER((uint)SQLSAFE_BLOCK_TYPE.METADATA_INFO, (uint)Length);
             this.type = type;
             this.location = location;
         }
@@ -55,7 +55,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             header = new SQL_HEADER(reader);
             header.AssertNotEndOfStream(reader.BaseStream);
 
-            if (header.Type != 1229801043u)
+            if (header.Type != (uint)SQLSAFE_BLOCK_TYPE.METADATA_INFO)
                 throw new InvalidDataException("Underlying data does not represent the content of a SQLSAFE_METADATA_INFO.");
 
             type = reader.ReadByte();
@@ -107,7 +107,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
         /// <param name="metadataLength">The length of the metadata section in bytes.</param>
         public SQLSAFE_METADATA_HEADER(byte type, ulong metadataLength)
         {
-            this.header = new SQL_HEADER(1145914963u, (uint)Length);
+            this.header = new SQL_HEADER((uint)SQLSAFE_BLOCK_TYPE.METADATA_HEADER, (uint)Length);
             this.type = type;
             this.metadataLength = metadataLength;
         }
@@ -122,7 +122,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             header = new SQL_HEADER(reader);
             header.AssertNotEndOfStream(reader.BaseStream);
 
-            if (header.Type != 1145914963u)
+            if (header.Type != (uint)SQLSAFE_BLOCK_TYPE.METADATA_HEADER)
                 throw new InvalidDataException("Underlying data does not represent the content of a SQLSAFE_METADATA_HEADER.");
 
             type = reader.ReadByte();
