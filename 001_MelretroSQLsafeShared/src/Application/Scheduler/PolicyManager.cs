@@ -105,6 +105,18 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
         }
 
         /// <summary>
+        /// A copy of the list taken under the lock, so a walk over it is not broken by an add or
+        /// clear on another thread.
+        /// </summary>
+        private List<SqlSafeAgentPolicyInfo> SnapshotPolicyInfos()
+        {
+            lock (threadSync)
+            {
+                return new List<SqlSafeAgentPolicyInfo>(policyInfos);
+            }
+        }
+
+        /// <summary>
         /// Empties the list but keeps the list object, so later ticks see zero policies.
         /// </summary>
         public void ClearPolicyInfo()
@@ -146,13 +158,7 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     string serverName;
                     string sqlServerName;
 
-                    List<SqlSafeAgentPolicyInfo> policySnapshot;
-                    lock (threadSync)
-                    {
-                        policySnapshot = new List<SqlSafeAgentPolicyInfo>(policyInfos);
-                    }
-
-                    foreach (SqlSafeAgentPolicyInfo policyInfo in policySnapshot)
+                    foreach (SqlSafeAgentPolicyInfo policyInfo in SnapshotPolicyInfos())
                     {
 
                         serverName = policyInfo.ServerName;
@@ -233,13 +239,7 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
                     string serverName;
                     string sqlServerName;
 
-                    List<SqlSafeAgentPolicyInfo> policySnapshot;
-                    lock (threadSync)
-                    {
-                        policySnapshot = new List<SqlSafeAgentPolicyInfo>(policyInfos);
-                    }
-
-                    foreach (SqlSafeAgentPolicyInfo policyInfo in policySnapshot)
+                    foreach (SqlSafeAgentPolicyInfo policyInfo in SnapshotPolicyInfos())
                     {
                         serverName = policyInfo.ServerName;
                         sqlServerName = policyInfo.SqlServerName;

@@ -78,28 +78,20 @@ namespace Melretro.SQLsafe.Shared.Application.Scheduler
 
                     Logger.Debug(string.Format("Policy Written to : {0} : " + DateTime.Now.ToString(), fileName));
 
-                    if (ScheduleManager.Instance != null)
-                    {
-                        ScheduleManager.Instance.Start();
-                    }
                     return File.Exists(fileName);
                 }
             }
+
+            return false;
             }
-            catch
+            finally
             {
+                // The scheduler stopped above starts again on every way out, a failed write too.
                 if (ScheduleManager.Instance != null)
                 {
                     ScheduleManager.Instance.Start();
                 }
-                throw;
             }
-
-            if (ScheduleManager.Instance != null)
-            {
-                ScheduleManager.Instance.Start();
-            }
-            return false;
         }
 
         public static bool DeleteDataFromDisk(ISqlSafeAgentPolicyInfo model, string policyDataFileLocation)
