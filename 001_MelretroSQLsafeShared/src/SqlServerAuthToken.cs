@@ -99,7 +99,7 @@ namespace Melretro.SQLsafe.Shared
 
 			// Equality compares the cached hash codes and then the credentials themselves, using the
 			// case rules and exclusions of GenerateHashcode to decide what counts as equal.
-			return this.hashcode.Equals(((SqlServerAuthToken)obj).hashcode) && HasSameCredentials((SqlServerAuthToken)obj);
+			return this.Equals((SqlServerAuthToken)obj);
 		}
 
 		/// <summary>
@@ -133,13 +133,19 @@ namespace Melretro.SQLsafe.Shared
 				return false;
 			}
 
-			return this.hashcode.Equals(other.hashcode) && HasSameCredentials(other);
+			return this.hashcode.Equals(other.hashcode)
+				&& String.Equals(this.NormalizedUsername(), other.NormalizedUsername(), StringComparison.Ordinal)
+				&& String.Equals(this.NormalizedPassword(), other.NormalizedPassword(), StringComparison.Ordinal);
 		}
 
-		bool HasSameCredentials(SqlServerAuthToken other)
+		string NormalizedUsername()
 		{
-			return String.Equals(this.username != null ? this.username.ToLower() : String.Empty, other.username != null ? other.username.ToLower() : String.Empty, StringComparison.Ordinal)
-				&& String.Equals(this.password != null ? this.password : String.Empty, other.password != null ? other.password : String.Empty, StringComparison.Ordinal);
+			return this.username != null ? this.username.ToLower() : String.Empty;
+		}
+
+		string NormalizedPassword()
+		{
+			return this.password != null ? this.password : String.Empty;
 		}
 
 		void GenerateHashcode()
@@ -147,7 +153,7 @@ namespace Melretro.SQLsafe.Shared
 			// The username is lowered with the current culture and the password is used as is. The
 			// security model is not hashed, so tokens that differ only in security model compare
 			// equal.
-			this.hashcode = Shared.ArgumentHelper.GetHashCode(this.username != null ? this.username.ToLower() : String.Empty, this.password != null ? this.password : String.Empty);
+			this.hashcode = Shared.ArgumentHelper.GetHashCode(NormalizedUsername(), NormalizedPassword());
 		}
 
 		#endregion Methods

@@ -209,8 +209,7 @@ namespace Melretro.SQLsafe.Shared
 			// The instance name is always lowered, with the current culture. The flag itself is
 			// not hashed, so ("A", "sales", true) equals ("a", "Sales", false), while ("A",
 			// "Sales", true) differs from both.
-			this.hashcode = Shared.ArgumentHelper.GetHashCode(instanceName != null ? instanceName.ToLower() : string.Empty, 
-				databaseName != null ? (isCaseSensitive ? databaseName : databaseName.ToLower()) : string.Empty);
+			this.hashcode = Shared.ArgumentHelper.GetHashCode(NormalizedInstanceName(), NormalizedDatabaseName());
 		}
 
 		#endregion Methods
