@@ -67,6 +67,21 @@ namespace Melretro.SQLsafe.Tests
             });
         }
 
+        /// <summary>Queries the selection in the console's own query tool, as the question's Yes asks.</summary>
+        private QueryDatabaseDialog OpenQuery()
+        {
+            Ui.Post(() => view.QuerySelection());
+            Ui.Close(Ui.Dialog<QuestionWithCheckBox>(), DialogResult.Yes);
+            return Ui.Dialog<QueryDatabaseDialog>();
+        }
+
+        /// <summary>Runs the SQL against the dialog's targets, as its Execute button does.</summary>
+        private static void Execute(QueryDatabaseDialog query, string sql)
+        {
+            Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = sql);
+            Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+        }
+
         private static string Message(int seconds = 60)
         {
             return Ui.Texts(Ui.Dialog<ApplicationMessageBox>(seconds));
@@ -234,12 +249,8 @@ namespace Melretro.SQLsafe.Tests
         {
             Select("Queried");
             Ui.Run(() => Console.Properties.Settings.Default.OpenQueryTool = 0);
-            Ui.Post(() => view.QuerySelection());
-            var question = Ui.Dialog<QuestionWithCheckBox>();
-            Ui.Close(question, DialogResult.Yes);
-            var query = Ui.Dialog<QueryDatabaseDialog>();
-            Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "SELECT name, database_id FROM sys.databases");
-            Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+            var query = OpenQuery();
+            Execute(query, "SELECT name, database_id FROM sys.databases");
             var grid = Ui.Wait(() => Ui.All<DataGridView>(query).FirstOrDefault(g => g.Rows.Count > 0));
             Assert.Contains("Queried", Ui.Run(() => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToList()));
 
@@ -268,18 +279,14 @@ namespace Melretro.SQLsafe.Tests
             });
             try
             {
-                Ui.Post(() => view.QuerySelection());
-                Ui.Close(Ui.Dialog<QuestionWithCheckBox>(), DialogResult.Yes);
-                var query = Ui.Dialog<QueryDatabaseDialog>();
+                var query = OpenQuery();
                 var execute = Ui.Get<ToolStripButton>(query, "tbExecuteAgainstTarget");
-                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "WAITFOR DELAY '00:00:03'\nGO\nCREATE DATABASE QueuedStale");
-                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                Execute(query, "WAITFOR DELAY '00:00:03'\nGO\nCREATE DATABASE QueuedStale");
                 System.Threading.Thread.Sleep(1000);
                 Ui.Run(() => Ui.Call(query, "tbCancel_Click", null, EventArgs.Empty));
                 Ui.Until(() => execute.Enabled);
 
-                Ui.Run(() => Ui.Get<QWhale.Editor.SyntaxEdit>(query, "textSQL").Text = "SELECT 1");
-                Ui.Run(() => Ui.Call(query, "tbExecuteAgainstTarget_Click", null, EventArgs.Empty));
+                Execute(query, "SELECT 1");
                 Ui.Until(() => execute.Enabled);
                 Assert.False(Core.SQL.SQLHelper.DatabaseExists(hosts.Instance, "QueuedStale"));
             }
