@@ -157,6 +157,11 @@ namespace Melretro.SQLsafe.Tests
                 Assert.True(File.Exists(archive));
                 Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "Dismount", "VSQLP");
             }
+
+            // A folder is no archive that can be read, so the access check asks for a Windows
+            // user; with no input left to answer, Map fails instead of asking again.
+            Assert.Equal(1, Programs.Run("SQLvdbCmd.exe", out output, "Map", metadata));
+            Assert.Contains("does not have the rights to access '" + metadata + "'", output);
         }
     }
 }

@@ -36,9 +36,8 @@ namespace Melretro.SQLsafe.Application.CommandLine
         internal static string PromptUser(string promptText)
         {
             Console.Write(promptText);
-            // A null from ReadLine at end of input becomes an empty string. Callers can then call
-            // Trim on it without a null check.
-            return Console.ReadLine() ?? String.Empty;
+            // ReadLine gives null at end of input, when no one is left to answer.
+            return Console.ReadLine();
         }
 
         /// <summary>
@@ -65,12 +64,11 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
                 while (true)
                 {
-                    // Only carriage return ends input. Backspace is stored as a character like any
-                    // other. If Console.Read returns -1 at end of input, the loop never ends,
-                    // because (char)-1 is appended and -1 is never '\r'.
+                    // A carriage return or the end of input (-1) ends the password. Backspace is
+                    // stored as a character like any other.
                     int key = Console.Read();
 
-                    if (key == '\r')
+                    if (key == '\r' || key == -1)
                     {
                         break;
                     }
@@ -214,7 +212,17 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         Console.WriteLine();
                         Console.WriteLine(Resources.Info_AuthenticationRequiredToAccessFile_1, backupFilename);
 
-                        username = PromptUser(Resources.Prompt_Username);
+                        string answer = PromptUser(Resources.Prompt_Username);
+
+                        // At the end of input no new credentials can come, so the check fails
+                        // instead of asking again.
+                        if (answer == null)
+                        {
+                            exception = new UnauthorizedAccessException(
+                                String.Format(Resources.Error_UserInsufficentRights_2, username ?? currentUserName, backupFilename));
+                            return false;
+                        }
+                        username = answer;
 
                         // A blank or whitespace-only username clears both credentials, so the next
                         // pass uses the current process identity. The messages above then show
