@@ -86,6 +86,9 @@ namespace Melretro.SQLsafe.Tests
             {
                 Assert.Equal(0, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "MaxHydrations", "7"));
                 Assert.Equal(0, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "ActiveIOTrackedByDriver", "0"));
+                // A value that is no number is refused and changes nothing.
+                Assert.Equal(1, Programs.Run("SQLvdbCmd.exe", out output, "Cluster", "MaxHydrations", "many"));
+                Assert.Contains("Error: MaxHydrations must be a number.", output);
                 config = Programs.Service<IBackupServiceManager>().GetFilterServiceConfig();
             }
             Assert.Equal(7, config.MaxActiveHydrations);

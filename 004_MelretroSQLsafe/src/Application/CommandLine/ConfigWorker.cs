@@ -318,8 +318,8 @@ namespace Melretro.SQLsafe.Application.CommandLine
         }
 
         /// <summary>
-        /// Numbers that do not parse leave the setting unchanged and still count as success,
-        /// because no message is set; ClusterFilterService has no case and also returns true.
+        /// A value that is not a number leaves the setting unchanged and sets the message;
+        /// ClusterFilterService has no case and returns true.
         /// </summary>
         private bool UpdateBackupConfig(FilterServiceConfig config, FilterServiceSetting setting, string value, out string message)
         {
@@ -332,11 +332,19 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     {
                         config.MaxActiveHydrations = intValue;
                     }
+                    else
+                    {
+                        message = String.Format("{0} must be a number.", setting);
+                    }
                     break;
                 case FilterServiceSetting.InstantRestoreAsyncThreads:
                     if (Int32.TryParse(value, out intValue))
                     {
                         config.NumAsyncDriverThreads = intValue;
+                    }
+                    else
+                    {
+                        message = String.Format("{0} must be a number.", setting);
                     }
                     break;
                 case FilterServiceSetting.InstantRestorePoolSize:
@@ -344,11 +352,19 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     {
                         config.DecompressedCacheSize = intValue;
                     }
+                    else
+                    {
+                        message = String.Format("{0} must be a number.", setting);
+                    }
                     break;
                 case FilterServiceSetting.ActiveIOTrackedByDriver:
                     if (Int32.TryParse(value, out intValue))
                     {
                         config.ActiveIOTrackedByDriver = intValue;
+                    }
+                    else
+                    {
+                        message = String.Format("{0} must be a number.", setting);
                     }
                     break;
             }
