@@ -123,11 +123,16 @@ namespace Melretro.SQLsafe.Application.CommandLine
 
             // Determine the setting being changed
             FilterServiceSetting filterServiceSetting;
-            // Filter service settings are tried first, then cluster settings; a name in neither
-            // enum ends the command with an error.
+            BackupServiceSetting backupServiceSetting;
+            // Filter service settings are tried first, then backup service settings (config verb
+            // only), then cluster settings; a name in none ends the command with an error.
             if (ArgumentHelper.TryParseEnum(settingName, out filterServiceSetting))
             {
                 typedConfigValue = filterServiceSetting;
+            }
+            else if (configType == ConfigType.BackupService && ArgumentHelper.TryParseEnum(settingName, out backupServiceSetting))
+            {
+                typedConfigValue = backupServiceSetting;
             }
             else
             {
@@ -165,6 +170,14 @@ namespace Melretro.SQLsafe.Application.CommandLine
                                 if (UpdateBackupConfig(config, (FilterServiceSetting)typedConfigValue, values[0], out message))
                                 {
                                     backupPM.SetFilterServiceConfig(config);
+                                }
+                            }
+                            else if (typedConfigValue is BackupServiceSetting)
+                            {
+                                BackupServiceConfig config = backupPM.GetBackupServiceConfig();
+                                if (UpdateBackupConfig(config, (BackupServiceSetting)typedConfigValue, values[0], out message))
+                                {
+                                    backupPM.SetBackupServiceConfig(config);
                                 }
                             }
                             else if (typedConfigValue is ClusterSetting)
