@@ -460,7 +460,8 @@ namespace Melretro.SQLsafe.Application.CommandLine
                                     if (metadataLocation == null)
                                         break;
 
-                                    var shortPathName = new System.Text.StringBuilder(metadataLocation.Length);
+                                    // One more than the path for the terminating null.
+                                    var shortPathName = new System.Text.StringBuilder(metadataLocation.Length + 1);
                                     // GetShortPathName writes the 8.3 form of the master log
                                     // folder into the buffer, and that short form becomes the
                                     // metadata location; a zero return leaves the long path from
