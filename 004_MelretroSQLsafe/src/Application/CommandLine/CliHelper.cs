@@ -751,8 +751,9 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         {
                             string newFilePath = String.Empty;
 
-                            // Files that end in neither .mdf nor .ldf get an empty target path.
-                            // Several data files all map to the same name.
+                            // Other files, such as secondary data files, keep their logical name
+                            // and extension after the database name, so each gets a path of its
+                            // own. Several .mdf files all map to the same name.
                             if (file.PhysicalFilename.EndsWith(".mdf", StringComparison.OrdinalIgnoreCase))
                             {
                                 newFilePath = Path.Combine(defaultFileDir, String.Format("{0}.mdf", restoredDbName));
@@ -760,6 +761,10 @@ namespace Melretro.SQLsafe.Application.CommandLine
                             else if (file.PhysicalFilename.EndsWith(".ldf", StringComparison.OrdinalIgnoreCase))
                             {
                                 newFilePath = Path.Combine(defaultFileDir, String.Format("{0}_log.ldf", restoredDbName));
+                            }
+                            else
+                            {
+                                newFilePath = Path.Combine(defaultFileDir, String.Format("{0}_{1}{2}", restoredDbName, file.LogicalFilename, Path.GetExtension(file.PhysicalFilename)));
                             }
 
                             CommandLineArgument fileMoveArg =
