@@ -425,10 +425,10 @@ namespace Melretro.SQLsafe.Application.CommandLine
                     return 5;
 
                 case BackupType.File:
-                    return 2;
+                    return 4;
 
                 case BackupType.Log:
-                    return 4;
+                    return 2;
 
                 default:
                     throw new ArgumentOutOfRangeException("Unsupported BackupType.");
