@@ -124,8 +124,8 @@ Would you like to proceed (Y or N)?");
                         DeleteFiles(operationOutput, config);
                     }
 
-                    // Files deleted before a failure are still reported, unless the failure throws
-                    // past this point.
+                    // Files deleted before a failure are reported here, or in the catch below when
+                    // the failure throws.
                     if (config.ExpiredArchives.Count > 0)
                         CliHelper.SendDeleteArchiveStatus(agent, config.ExpiredArchives);
 
@@ -133,6 +133,8 @@ Would you like to proceed (Y or N)?");
                 }
                 catch (Exception e)
                 {
+                    if (config.ExpiredArchives.Count > 0)
+                        CliHelper.SendDeleteArchiveStatus(agent, config.ExpiredArchives);
                     Console.WriteLine(Resources.Info_Failure);
                     Console.WriteLine(Resources.Error_ReferToSystemEventLog, e.Message.Trim().TrimEnd('.'));
                     return CliResult.Error;
