@@ -64,7 +64,13 @@ namespace Melretro.SQLsafe.Application.CommandLine
                 try
                 {
                     string directory = Path.GetDirectoryName(config.BackupFilename);
-                    if (!Directory.Exists(directory))
+                    // The folder is looked for as the given Windows user, who may be the only one
+                    // that can reach a share.
+                    originalIdentity = AuthenticationHelper.ImpersonateRemoteUser(config.WindowsUsername,
+                        config.WindowsPassword, config.BackupFilename != null && config.BackupFilename.StartsWith(@"\\"));
+                    bool directoryExists = Directory.Exists(directory);
+                    AuthenticationHelper.UndoImpersonation(ref originalIdentity);
+                    if (!directoryExists)
                     {
                         ReportError(agent, config, true, Resources.Error_BackupLocationDoesNotExist_1, config.BackupFilename);
                         return CliResult.Error;
@@ -79,8 +85,8 @@ namespace Melretro.SQLsafe.Application.CommandLine
                         return CliResult.Error;
                     }
 
-                    // Impersonation starts only after the local directory check and the access
-                    // test, so those two run under the caller's own identity.
+                    // Impersonation for the run starts only after the access test, so the test runs
+                    // under the caller's own identity and its prompt can change the user.
                     originalIdentity = AuthenticationHelper.ImpersonateRemoteUser(config.WindowsUsername,
                         config.WindowsPassword, config.BackupFilename != null && config.BackupFilename.StartsWith(@"\\"));
 

@@ -63,11 +63,16 @@ namespace Melretro.SQLsafe.Application.CommandLine
             try
             {
                 bool prompt = args.Contains(CliOption.NoPrompt) == false;
-                // Only the backup file's folder is checked here; a missing folder is reported
-                // before any access test or impersonation.
+                // Only the backup file's folder is checked here, as the given Windows user, who
+                // may be the only one that can reach a share; a missing folder is reported before
+                // any access test.
                 string directory = Path.GetDirectoryName(config.BackupFilename);
+                impContext = AuthenticationHelper.ImpersonateRemoteUser(
+                    config.WindowsUsername, config.WindowsPassword, config.BackupFilename != null && config.BackupFilename.StartsWith("\\\\"));
+                bool directoryExists = Directory.Exists(directory);
+                AuthenticationHelper.UndoImpersonation(ref impContext);
 
-                if (Directory.Exists(directory) == false)
+                if (directoryExists == false)
                 {
                     ReportError(null, config, true, Resources.Error_BackupLocationDoesNotExist_1, config.BackupFilename);
                     return CliResult.Error;
