@@ -77,13 +77,12 @@ namespace Melretro.SQLsafe.Shared
                                                                         // Monitor.Wait. Checking Requests and waiting are
                                                                         // therefore atomic with respect to DoWork.
                                                                         Monitor.Enter(this.workerState.SyncRoot);
+                                                                        // Pulsed before the disposed check, so Initialize is
+                                                                        // released even when Dispose came first.
+                                                                        lock (startSync)
+                                                                            Monitor.Pulse(startSync);
                                                                         while (!disposed)
                                                                         {
-                                                                            // Only the first pulse has a waiter. Later passes
-                                                                            // pulse no one.
-                                                                            lock (startSync)
-                                                                                Monitor.Pulse(startSync);
-
                                                                             while (this.workerState.Requests > 0)
                                                                             {
                                                                                 // Take the newest state and clear the count under
