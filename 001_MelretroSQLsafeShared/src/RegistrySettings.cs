@@ -876,8 +876,9 @@ namespace Melretro.SQLsafe.Shared
             {
                 if (!_disposed)
                 {
-                    _disposed = true;
+                    // Stopped while not yet marked disposed, since Stop refuses a disposed monitor.
                     Stop();
+                    _disposed = true;
                     _eventTerminate.Close();
                     GC.SuppressFinalize(this);
                 }
