@@ -43,6 +43,12 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         private const string DropCreds = "DROP CREDENTIAL {0}";
 
         /// <summary>
+        /// Held from the drop of the fixed-name shared access signature credential to the end of
+        /// the read through it, so calls at the same time do not drop it under each other.
+        /// </summary>
+        private static readonly object SasCredentialLock = new object();
+
+        /// <summary>
         /// Doubles single quotes so the value can sit inside a T-SQL '...' literal.
         /// </summary>
         private static string EscapeSqlLiteral(string value)
@@ -192,6 +198,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                                                  EscapeSqlLiteral(azureConfig.AccessKey));
             string dropCredsText = string.Format(DropCreds, QuoteSqlIdentifier(containerName));
             SqlServerVersion sqlVersion = null;
+            bool sasCredentialLocked = false;
             //SQL 2016 support, shared access signature
             try
             {
@@ -223,6 +230,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                         dropCredsText = string.Format(DropCreds, QuoteSqlIdentifier(containerName.ToLower()));
                         // Drops any existing credential with this URL name first, because the name
                         // is fixed and the create below would fail if one exists.
+                        System.Threading.Monitor.Enter(SasCredentialLock, ref sasCredentialLocked);
                         SqlServerHelper.ExecuteNonQuery(connInfo, dropCredsText);
                     }
                 }
@@ -256,6 +264,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                 {
                     SqlServerHelper.ExecuteNonQuery(connInfo, dropCredsText);
                 }
+                if (sasCredentialLocked)
+                    System.Threading.Monitor.Exit(SasCredentialLock);
             }
         }
 
