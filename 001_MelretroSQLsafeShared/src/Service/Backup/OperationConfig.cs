@@ -648,21 +648,27 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 					}
 				}
 
-				// This assigns the macro-expanded name back into CloudConfig, so reading this
-				// property changes the stored bucket name. CloudConfig must be non-null for cloud
-				// storage. The same applies to AzureConfig below.
+				// The macro-expanded name is written into CloudConfig only for its ToString, then
+				// the stored template is put back, so each read expands it anew. CloudConfig must
+				// be non-null for cloud storage. The same applies to AzureConfig below.
 				if (storageType == StorageDevice.Cloud)
 				{
+					string bucketName = CloudConfig.BucketName;
 					// apply common macros to bucket name
 					CloudConfig.BucketName = FilenameMacro.Apply(CloudConfig.BucketName, databaseName, SqlServerName, BackupType, PolicyGuid, pitr);
-                    return CloudConfig.ToString();
+					string cloudOptions = CloudConfig.ToString();
+					CloudConfig.BucketName = bucketName;
+                    return cloudOptions;
 				}
 
 				if (storageType == StorageDevice.Azure)
 				{
+					string containerName = AzureConfig.ContainerName;
 					// apply common macros to container name
 					AzureConfig.ContainerName = FilenameMacro.Apply(AzureConfig.ContainerName, databaseName, SqlServerName, BackupType, PolicyGuid, pitr);
-                    return AzureConfig.ToString();
+					string azureOptions = AzureConfig.ToString();
+					AzureConfig.ContainerName = containerName;
+                    return azureOptions;
 				}
 
                 return tsmOptionsBuilder.ToString();
