@@ -32,6 +32,7 @@ namespace Melretro.SQLsafe.Shared.Service
 			formatter.TypeFilterLevel = TypeFilterLevel.Full;
 
 			var channelProps = new Hashtable();
+			channelProps["name"] = name + "+Ipc";
 			channelProps["portName"] = name;
 			channelProps["exclusiveAddressUse"] = false;
 			channelProps["authorizedGroup"] = RemotingHelper.EveryoneGroupName;
@@ -74,6 +75,10 @@ namespace Melretro.SQLsafe.Shared.Service
 				ChannelServices.UnregisterChannel(registered);
 
 			registered = ChannelServices.GetChannel(channelName + "+Open");
+			if (registered != null)
+				ChannelServices.UnregisterChannel(registered);
+
+			registered = ChannelServices.GetChannel(channelName + "+Ipc");
 			if (registered != null)
 				ChannelServices.UnregisterChannel(registered);
 		}
