@@ -1114,9 +1114,9 @@ namespace Melretro.SQLsafe.Shared
                         null,
                     };
                     registryProvider.InvokeMethod(readMethod, parameters);
-                    // A missing value leaves the slot null; for uint or ulong the cast then throws
-                    // NullReferenceException, while reference types return null.
-                    var result = (T)parameters[parameters.Length - 1];
+                    // A missing value leaves the slot null, which gives 0 for uint or ulong and
+                    // null for reference types.
+                    var result = (T)(parameters[parameters.Length - 1] ?? default(T));
                     return result;
                 }
             }
