@@ -264,11 +264,11 @@ namespace Core.BackupInfo
             }
             BackupFileSetCollection fileSets = _backupSets.GetNeededFileSetsForDate(info.FinishDate);
             SqlLSN prevSetLSN = _full.LastLSN;
-            fileSets.SortByStartDate();
             if (null == fileSets)
             {
                 return true;
             }
+            fileSets.SortByStartDate();
             if (1 > fileSets.Count)
             {
                 return true;
