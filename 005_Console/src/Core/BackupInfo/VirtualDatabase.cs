@@ -535,7 +535,7 @@ namespace Core.BackupInfo
         /// <summary>
         /// The async argument is not used; the mount call is always made with the same arguments.
         /// The key is taken from the generated config before the call, so the Guid.Empty check
-        /// tests that config's guid. Error and status returned by reference are not examined here.
+        /// tests that config's guid. A mount the service reports as failed throws its error.
         /// </summary>
         public bool Create(bool async)
         {
@@ -560,7 +560,8 @@ namespace Core.BackupInfo
 
             string error=null;
             OperationStatusCode operationStatus = default(OperationStatusCode);
-            filterRemoting.CreateVirtualDatabaseMount(config, null, true, out error, out operationStatus);
+            if (!filterRemoting.CreateVirtualDatabaseMount(config, null, true, out error, out operationStatus))
+                throw new ApplicationException(error);
 
             if (_key == Guid.Empty)
                 throw new ApplicationException("No virtual database key exists!");
